@@ -3,7 +3,7 @@ using System.IO;
 using System.Xml.Schema;
 using System.Xml.Serialization;
 
-using Item.Ralvitia.ObjectService.Logger;
+using Item.Logger;
 
 using System.Xml;
 using item.Translation;

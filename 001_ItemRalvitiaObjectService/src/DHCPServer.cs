@@ -5,7 +5,7 @@ using System.Net;
 using System.Net.NetworkInformation;
 using System.Security.Cryptography;
 using System.Text;
-using Item.Ralvitia.ObjectService.Logger;
+using Item.Logger;
 
 namespace Item.Ralvitia.ObjectService
 {

@@ -1,5 +1,5 @@
 using Item.Ralvitia.ObjectService.ScriptEngine;
-using Item.Ralvitia.ObjectService.Logger;
+using Item.Logger;
 using item.Translation;
 using System;
 using System.Collections.Generic;

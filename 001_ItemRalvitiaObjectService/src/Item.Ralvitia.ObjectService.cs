@@ -12,7 +12,7 @@ using System.Threading.Tasks;
 using Item.Ralvitia.ObjectService.Data;
 using Item.Ralvitia.ObjectService.DHCP;
 using Item.Ralvitia.ObjectService.IMD;
-using Item.Ralvitia.ObjectService.Logger;
+using Item.Logger;
 
 namespace Item.Ralvitia.ObjectService
 {

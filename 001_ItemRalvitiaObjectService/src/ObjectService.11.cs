@@ -1,6 +1,6 @@
 #define NOTEST
 
-using Item.Ralvitia.ObjectService.Logger;
+using Item.Logger;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;

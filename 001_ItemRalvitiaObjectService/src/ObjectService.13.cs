@@ -2,7 +2,7 @@ using System.Timers;
 
 using System.IO.Ports;
 
-using Item.Ralvitia.ObjectService.Logger;
+using Item.Logger;
 
 
 namespace Item.Ralvitia.ObjectService

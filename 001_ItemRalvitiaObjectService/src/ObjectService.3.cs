@@ -4,7 +4,7 @@ using System.IO.Ports;
 using System.Net.NetworkInformation;
 using System.Threading;
 using System.Windows;
-using Item.Ralvitia.ObjectService.Logger;
+using Item.Logger;
 using Item.Ralvitia.ObjectService.ScriptEngine;
 using log4net;
 using item.Translation;

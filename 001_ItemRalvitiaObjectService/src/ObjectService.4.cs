@@ -7,7 +7,7 @@ using item.Translation;
 using System.Linq;
 using System.Windows.Threading;
 using System.Configuration;
-using Item.Ralvitia.ObjectService.Logger;
+using Item.Logger;
 using Item.Ralvitia.ObjectService.ScriptEngine;
 
 namespace Item.Ralvitia.ObjectService

@@ -11,7 +11,7 @@ namespace Item.Ralvitia.ObjectService
     using Item.Ralvitia.ComService;
     using Item.Ralvitia.Utils;
     using System.Resources;
-    using Item.Ralvitia.ObjectService.Logger;
+    using Item.Logger;
 
     public sealed partial class ObjectService : IObjectService, IDisposable
     {

@@ -12,7 +12,7 @@ using System.IO;
 using System.Xml;
 using System.Xml.Linq;
 using System.Xml.XPath;
-using Item.Ralvitia.ObjectService.Logger;
+using Item.Logger;
 using log4net;
 
 namespace Item.Ralvitia.ObjectService

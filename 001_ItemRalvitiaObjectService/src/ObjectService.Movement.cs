@@ -1,4 +1,4 @@
-using Item.Ralvitia.ObjectService.Logger;
+using Item.Logger;
 using System;
 using System.Linq;
 using System.Threading;

@@ -1,7 +1,7 @@
 using System;
 using System.IO.Ports;
 using System.Threading;
-using Item.Ralvitia.ObjectService.Logger;
+using Item.Logger;
 
 
 namespace Item.Ralvitia.ObjectService

@@ -4,7 +4,7 @@ using System.Text;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
-using Item.Ralvitia.ObjectService.Logger;
+using Item.Logger;
 
 namespace Item.Ralvitia.ObjectService
 {

@@ -4,7 +4,7 @@ using System.Collections.Generic;
 using System.Threading;
 
 using System.Globalization;
-using Item.Ralvitia.ObjectService.Logger;
+using Item.Logger;
 
 
 namespace Item.Ralvitia.ObjectService.ScriptEngine

@@ -8,7 +8,7 @@ using log4net;
 using log4net.Config;
 
 
-namespace Item.Ralvitia.ObjectService.Logger
+namespace Item.Logger
 {
     public class LogMessageEventArgs
     {

@@ -1,0 +1,45 @@
+using System;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using Item.Ralvitia.Shared;
+using Xunit;
+
+namespace Item.Ralvitia.Tests
+{
+    public class TcpServerTests
+    {
+        [Fact]
+        public void AcceptedClientBytesReachOnDataReceived()
+        {
+            int port = FreePort();
+            var server = new TCP_Server(true, port);
+            var received = new StringBuilder();
+            var done = new ManualResetEventSlim();
+            server.OnDataReceived += (s, e) => { lock (received) { received.Append(Encoding.ASCII.GetString(e.Message)); if (received.ToString().Contains("\r\n")) done.Set(); } };
+            server.StartServer();
+            try
+            {
+                using (var client = new TcpClient())
+                {
+                    client.Connect(IPAddress.Loopback, port);
+                    Thread.Sleep(300);
+                    client.GetStream().Write(Encoding.ASCII.GetBytes("HELP\r\n"), 0, 6);
+                    Assert.True(done.Wait(5000));
+                    Assert.Equal("HELP\r\n", received.ToString());
+                }
+            }
+            finally { server.StopServer(); }
+        }
+
+        internal static int FreePort()
+        {
+            var l = new TcpListener(IPAddress.Loopback, 0);
+            l.Start();
+            int port = ((IPEndPoint)l.LocalEndpoint).Port;
+            l.Stop();
+            return port;
+        }
+    }
+}
