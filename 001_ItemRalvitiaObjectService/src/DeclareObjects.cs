@@ -114,7 +114,8 @@ namespace Item.Ralvitia.ObjectService
     }
 
     /// <summary>
-    /// This enum is not [Flags]. Exactly one method applies at a time, numbered 0 to 4.
+    /// This enum is not [Flags]. Exactly one method applies at a time; the first five are numbered
+    /// 0 to 4, the ones after them carry the homing method numbers written to REFERENZMETHODE.
     /// </summary>
     public enum ReferenceMethod
     {
@@ -141,7 +142,17 @@ namespace Item.Ralvitia.ObjectService
         /// <summary>
         /// Reference point is set to value specified in parameter. If the zero point offset is programmed, the calculated position will increase or decrease by this instead.
         /// </summary>
-        PARAMETER_ZP_SETZEN = 4
+        PARAMETER_ZP_SETZEN = 4,
+
+        BlockNegativePos = -17,
+        BlockPositivePos = 17,
+        EndSwitchPos = 1,
+        EndSwitchZeroPulsePos = 2,
+        LimitStopPos = 17,
+        LimitStopZeroPulsePos = 18,
+        RefSwitchPos = 11,
+        RefSwitchZeroPulsePos = 7,
+        NoDriveReferencing = 34,
     }
 
     /// <summary>
@@ -166,18 +177,33 @@ namespace Item.Ralvitia.ObjectService
         /// negative = anode = right = 1
         /// positive = cathode = left = 0
         /// </summary>
-        REVERSED
+        REVERSED,
+
+        /// <summary>
+        /// Drive directions of a referencing run.
+        /// </summary>
+        POSITIVE,
+        NEGATIVE,
+        NO_MOVEMENT
     }
 
     /// <summary>
     /// The analog outputs start at 1001, which keeps them apart from the DigitalOut range of 1 to
-    /// 19.
+    /// 19; Amon0 and Amon1 are the analog monitor channels 0 and 1.
     /// </summary>
     public enum AnalogOut
     {
         ProportionalValve1 = 1001,
         ProportionalValve2 = 1002,
-        Aout = 1003
+        Aout = 1003,
+        /// <summary>
+        /// Channel 0
+        /// </summary>
+        Amon0 = 0,
+        /// <summary>
+        /// Channel 1
+        /// </summary>
+        Amon1 = 1,
     }
 
     /// <summary>
@@ -186,6 +212,8 @@ namespace Item.Ralvitia.ObjectService
     /// </summary>
     public enum DigitalOut
     {
+        DOut0 = 0,
+
         /// <summary>
         /// Digitalausgang 1 setzen, wenn kleiner 0, digitalausgang auf false, wenn größer 0, digitalausgang 1 auf true setzen.
         /// </summary>

@@ -1163,7 +1163,7 @@ namespace Item.Ralvitia.ObjectService
 			ObjectOriginal.ClearFlag(ComStatusFlags.CHANGED);
 			ObjectOriginal.ClearFlag(ComStatusFlags.UNITCHANGED);
 
-			// Subscribers get a clone because BeginInvoke runs the handler on a thread-pool
+			// Subscribers get a clone because the handler runs on a thread-pool
 			// thread, so later changes to the live object do not reach a handler that is still
 			// running.
 			ComObjectValue o = ObjectOriginal.Clone();
@@ -1174,23 +1174,13 @@ namespace Item.Ralvitia.ObjectService
 
 				uint Index = this.Get(ObjectOriginal.PointerID).GetValue<uint>();
 
-				this.ArrayRegisterChanged?.BeginInvoke(
-					this,
-					o,
-					Index,
-					ObjectOriginal.PointerID,
-					null,
-					null
-				);
+				ComObjectType PointerID = ObjectOriginal.PointerID;
+				// BeginInvoke would throw on these multicast events, so each raise runs on the pool.
+				System.Threading.Tasks.Task.Run(() => this.ArrayRegisterChanged?.Invoke(this, o, Index, PointerID));
 			}
 			else
 			{
-				this.RegisterChanged?.BeginInvoke(
-					this,
-					o,
-					null,
-					null
-				);
+				System.Threading.Tasks.Task.Run(() => this.RegisterChanged?.Invoke(this, o));
 
 				if (this.UpdateCurrentStateFromComObject(o))
 				{
@@ -1304,12 +1294,7 @@ namespace Item.Ralvitia.ObjectService
 			ObjectOriginal.ClearFlag(ComStatusFlags.CHANGED);
 			ObjectOriginal.ClearFlag(ComStatusFlags.UNITCHANGED);
 
-			this.RegisterUnitChanged?.BeginInvoke(
-				this,
-				o,
-				null,
-				null
-			);
+			System.Threading.Tasks.Task.Run(() => this.RegisterUnitChanged?.Invoke(this, o));
 		}
 	}
 }

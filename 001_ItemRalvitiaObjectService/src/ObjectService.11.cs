@@ -152,7 +152,7 @@ namespace Item.Ralvitia.ObjectService
             {
                 // Objects with Index 0, no category, or any of NOWRITE, VOLATILE or READONLY are
                 // never sent here.
-                if (comObject.Index != 0 && comObject.Category != ComObjectCategory.NONE && !comObject.HasFlag(ComStatusFlags.NOWRITE) && !comObject.HasFlag(ComStatusFlags.VOLATILE) && !comObject.HasFlag(ComStatusFlags.READONLY))
+                if (comObject.Index != 0 && comObject.Category != XMLCategory.NOCATEGORY && !comObject.HasFlag(ComStatusFlags.NOWRITE) && !comObject.HasFlag(ComStatusFlags.VOLATILE) && !comObject.HasFlag(ComStatusFlags.READONLY))
                 {
                     // NONE means write every eligible object. Any other flag limits the write to
                     // objects carrying that flag.
@@ -616,7 +616,7 @@ namespace Item.Ralvitia.ObjectService
             {
                 // A failure is logged and shown to the user. The objects keep whatever limits they
                 // had before.
-                LogEvent("Loading default Min/Max file failed", LogId: (int)ItemLogger.LogEvents.LinearUnitProduct, ShowMessage: true, Type: LogType.Error, e: e);
+                LogEvent("Loading default Min/Max file failed", _ErrorCode: (int)ItemLogger.LogEvents.LinearUnitProduct, _ReportToUser: true, _EventType: LogType.Error, ex: e);
             }
         }
 
@@ -631,7 +631,7 @@ namespace Item.Ralvitia.ObjectService
             }
             catch (Exception e)
             {
-                LogEvent("Loading default ProductData file failed", LogId: (int)ItemLogger.LogEvents.MotorProduct, ShowMessage: true, Type: LogType.Error, e: e);
+                LogEvent("Loading default ProductData file failed", _ErrorCode: (int)ItemLogger.LogEvents.MotorProduct, _ReportToUser: true, _EventType: LogType.Error, ex: e);
             }
         }
 

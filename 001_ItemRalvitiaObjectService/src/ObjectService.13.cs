@@ -25,17 +25,6 @@ namespace Item.Ralvitia.ObjectService
         /// </summary>
         Ain2 = 2,
     }
-    public enum AnalogOut : int
-    {
-        /// <summary>
-        /// Channel 0
-        /// </summary>
-        Amon0 = 0,
-        /// <summary>
-        /// Channel 1
-        /// </summary>
-        Amon1 = 1,
-    }
     /// <summary>
     /// Values are passed as plain integers, so the numbers must stay stable.
     /// </summary>

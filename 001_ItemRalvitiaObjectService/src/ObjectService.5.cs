@@ -518,7 +518,7 @@ namespace Item.Ralvitia.ObjectService
                         Connection.SetUDPIPAddress(urlInfo.IP, urlInfo.Port);
                         Connection.SetUSBIndex(urlInfo.USBIndex);
 
-                        if (Connection.Connect(urlInfo.ConnectMethod) != ConnectionError.OK)
+                        if (Connection.Connect(urlInfo.ConnectMethod) != ComDeviceType.NONE)
                         {
                             ret = (GetConnectionSerial() == Serial);
                         }

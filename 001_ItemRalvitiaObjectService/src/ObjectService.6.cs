@@ -25,7 +25,7 @@ namespace Item.Ralvitia.ObjectService
         {
             // Every command is logged first, so even commands that fall through to the final
             // return leave a trace.
-            LogEvent("Send Controller Command: " + Command.ToString(), LogErrorCodes.COMMAND_SEND, false, LogType.Info, null);
+            LogEvent("Send Controller Command: " + Command.ToString(), (int)LogErrorCodes.ControllerCommand, false, LogType.Info, null);
             switch(Command)
             {
                 case RalvitiaCmd.EnableController:
@@ -154,7 +154,7 @@ namespace Item.Ralvitia.ObjectService
                             Error = LogErrorCodes.CommandTimeout;
                         }
 
-                        LogEvent("DeviceReset completed", LogErrorCodes.OBJSERV_SendDeviceCommandToController_DeviceReset_Success, true, LogType.Success, null);
+                        LogEvent("DeviceReset completed", (int)LogErrorCodes.DeviceResetCompleted, true, LogType.Success, null);
 
                         return Error;
                     }
@@ -164,11 +164,11 @@ namespace Item.Ralvitia.ObjectService
 
                         if (!Connection.SaveParams())
                         {
-                            LogEvent("SaveParams failed", LogErrorCodes.OBJSERV_SendDeviceCommandToController_SaveData_Failed, true, LogType.Warn, null);
+                            LogEvent("SaveParams failed", (int)LogErrorCodes.SaveParamsFailed, true, LogType.Warn, null);
                             return LogErrorCodes.SaveParamsFailed;
                         }
 
-                        LogEvent("SaveParams completed", LogErrorCodes.OBJSERV_SendDeviceCommandToController_SaveData_Success, true, LogType.Success, null);
+                        LogEvent("SaveParams completed", (int)LogErrorCodes.SaveParamsCompleted, true, LogType.Success, null);
 
                         return LogErrorCodes.OK;
                     }
@@ -183,7 +183,7 @@ namespace Item.Ralvitia.ObjectService
 
                         if (Result == LogErrorCodes.OK)
                         {
-                            LogEvent("SaveToSD completed", LogErrorCodes.OBJSERV_SendDeviceCommandToController_SaveToSD_Success, true, LogType.Success, null);
+                            LogEvent("SaveToSD completed", (int)LogErrorCodes.SaveToSDCompleted, true, LogType.Success, null);
                             return LogErrorCodes.SaveToSDCompleted;
                         }
 
@@ -214,12 +214,12 @@ namespace Item.Ralvitia.ObjectService
                             {
                                 Thread.Sleep(250);
 
-                                if (Connection.Connect() != LogErrorCodes.OK)
+                                if (Connection.Connect() != ComDeviceType.NONE)
                                 {
                                     Connection.ClearConnection();
                                     this.ComStatus = ComStatus.CONNECTED;
                                     OnStartConnection(false);
-                                    LogEvent("ReadFromSD completed", LogErrorCodes.OBJSERV_SendDeviceCommandToController_ReadFromSD_Success, true, LogType.Success, null);
+                                    LogEvent("ReadFromSD completed", (int)LogErrorCodes.LoadFromSDCompleted, true, LogType.Success, null);
 
                                     return LogErrorCodes.LoadFromSDCompleted;
                                 }
@@ -260,7 +260,7 @@ namespace Item.Ralvitia.ObjectService
                             Error = LogErrorCodes.CommandTimeout;
                         }
 
-                        LogEvent("DeviceSetFactoryValuesAndReset completed", LogErrorCodes.OBJSERV_SendDeviceCommandToController_DeviceSetFactoryValuesAndReset_Success, true, LogType.Success, null);
+                        LogEvent("DeviceSetFactoryValuesAndReset completed", (int)LogErrorCodes.DeviceToFactorySettingsCompleted, true, LogType.Success, null);
 
                         return Error;
                     }
@@ -268,7 +268,7 @@ namespace Item.Ralvitia.ObjectService
                 // The commands from here on return OK through the common return, whatever the
                 // underlying call did.
                 case RalvitiaCmd.SendAllValuesToController:
-                    WriteAllComObjectsToController();
+                    WriteAllComObjectsToController(ComStatusFlags.NONE);
                     break;
 
                 case RalvitiaCmd.ReadAllValuesFromController:
@@ -314,11 +314,11 @@ namespace Item.Ralvitia.ObjectService
         public LogErrorCodes SendMovementCommandToController(MovementMode Movement, double Position = 0, double Speed = 0, double Acceleration = 0,  PositioningMode Mode = PositioningMode.NoChange, bool ForceMode = true) {
             if (ComStatus != ComStatus.CONNECTED) {
                 MovementStatus = MovementStatus.OFFLINE;
-                LogEvent("SendMovementCommandToController - Not connected to controller", LogErrorCodes.NOT_CONNECTED_TO_CONTROLLER, true, LogType.Error, null);
+                LogEvent("SendMovementCommandToController - Not connected to controller", (int)LogErrorCodes.NotConnected, true, LogType.Error, null);
                 return LogErrorCodes.NotConnected;
             }
 
-            LogEvent("SendMovementCommandToController(" + Movement.ToString() + ", " + Position.ToString("0.0") + ", " + Speed.ToString("0.0") + ", " + Acceleration.ToString("0.0") + ", " + Mode.ToString() + ", " + ForceMode.ToString(), LogErrorCodes.MOVEMENT_COMMAND_SEND, false, LogType.Info, null);
+            LogEvent("SendMovementCommandToController(" + Movement.ToString() + ", " + Position.ToString("0.0") + ", " + Speed.ToString("0.0") + ", " + Acceleration.ToString("0.0") + ", " + Mode.ToString() + ", " + ForceMode.ToString(), (int)LogErrorCodes.MovementCommand, false, LogType.Info, null);
 
             LogErrorCodes Error = LogErrorCodes.OK;
 
@@ -347,13 +347,13 @@ namespace Item.Ralvitia.ObjectService
                 if ((!IsDinEnabled(4) && CurrentController.RequiresDin4) || (!IsDinEnabled(5) && CurrentController.RequiresDin5))
                 {
                     MovementStatus = MovementStatus.NOSWITCH;
-                    LogEvent("SendMovementCommandToController - Controller or power not enabled.", LogErrorCodes.OBJSERV_SendMovementCommandToController_NoDINEnabled, true, LogType.Error, null);
+                    LogEvent("SendMovementCommandToController - Controller or power not enabled.", (int)LogErrorCodes.NoPowerOrNotEnabled, true, LogType.Error, null);
                     return LogErrorCodes.NoPowerOrNotEnabled;
                 }
 
                 if (HasError) {
                     MovementStatus = MovementStatus.ERROR;
-                    LogEvent("SendMovementCommandToController - controller errors.", LogErrorCodes.OBJSERV_SendMovementCommandToController_HasErrors, true, LogType.Error, null);
+                    LogEvent("SendMovementCommandToController - controller errors.", (int)LogErrorCodes.ControllerErrorsPresent, true, LogType.Error, null);
                     return LogErrorCodes.ControllerErrorsPresent;
                 }
 
@@ -364,7 +364,7 @@ namespace Item.Ralvitia.ObjectService
                     if ((_ReglerFreigabeSelector & (uint)StatusWord.ReferenzPositionSet) == 0)
                     {
                         MovementStatus = MovementStatus.NOREFERENCE;
-                        LogEvent("SendMovementCommandToController - No reference position.", LogErrorCodes.OBJSERV_SendMovementCommandToController_NoReference, true, LogType.Error, null);
+                        LogEvent("SendMovementCommandToController - No reference position.", (int)LogErrorCodes.NoReferencePosition, true, LogType.Error, null);
 
                         return LogErrorCodes.NoReferencePosition;
                     }
@@ -378,7 +378,7 @@ namespace Item.Ralvitia.ObjectService
                     if ((_ReglerFreigabeSelector & (uint)StatusWord.EndstufeAktiv) == 0)
                     {
                         MovementStatus = MovementStatus.NOENABLE;
-                        LogEvent("SendMovementCommandToController - Controller not enabled.", LogErrorCodes.OBJSERV_SendMovementCommandToController_NotEnabled, true, LogType.Error, null);
+                        LogEvent("SendMovementCommandToController - Controller not enabled.", (int)LogErrorCodes.ControllerNotEnabled, true, LogType.Error, null);
 
                         return LogErrorCodes.ControllerNotEnabled;
                     }
@@ -395,7 +395,7 @@ namespace Item.Ralvitia.ObjectService
                         double SWENDSWITCHMINIMUMH = GetComObjectValue<double>(ComObjectType.SWENDSWITCHMINIMUMH);
                         double SWENDSWITCHMAXIMUMH = GetComObjectValue<double>(ComObjectType.SWENDSWITCHMAXIMUMH);
                         Error = Movement_CalibrateMotorStart();
-                        LogEvent("Switching Movement: " + this.MovementMode.ToString() + " -> " + Movement.ToString(), LogErrorCodes.OBJSERV_SendMovementCommandToController_SwitchDriveMode, false, LogType.Info, null);
+                        LogEvent("Switching Movement: " + this.MovementMode.ToString() + " -> " + Movement.ToString(), (int)LogErrorCodes.MovementCommand, false, LogType.Info, null);
                         this.MovementMode = Movement;
 
                         LastMovementSwitch = DateTime.UtcNow;
@@ -405,7 +405,7 @@ namespace Item.Ralvitia.ObjectService
                         // start result with the wait result.
                         ExecuteAndMergeError(ref Error, WaitForIdentStartAndEnd(120000));
 
-                        LogEvent("Switching Movement: " + this.MovementMode.ToString() + " -> " + MovementMode.NormalStop.ToString(), LogErrorCodes.OBJSERV_SendMovementCommandToController_SwitchDriveMode, false, LogType.Info, null);
+                        LogEvent("Switching Movement: " + this.MovementMode.ToString() + " -> " + MovementMode.NormalStop.ToString(), (int)LogErrorCodes.MovementCommand, false, LogType.Info, null);
 
                         // The tuning values found by identification are read back so the local
                         // copies match the drive.
@@ -432,7 +432,7 @@ namespace Item.Ralvitia.ObjectService
 
                 case MovementMode.CalibrateExtents:
                     {
-                        LogEvent("Switching Movement: " + this.MovementMode.ToString() + " -> " + Movement.ToString(), LogErrorCodes.OBJSERV_SendMovementCommandToController_SwitchDriveMode, false, LogType.Info, null);
+                        LogEvent("Switching Movement: " + this.MovementMode.ToString() + " -> " + Movement.ToString(), (int)LogErrorCodes.MovementCommand, false, LogType.Info, null);
                         // This case returns with MovementMode still CalibrateExtents. A later stop
                         // therefore goes to MessfahrtStop, and MovementStatus is left to
                         // Movement_DoMessfahrt.
@@ -443,7 +443,7 @@ namespace Item.Ralvitia.ObjectService
 
                         Error = Movement_DoMessfahrt(ForceMode);
 
-                        LogEvent("Switching Movement: " + Movement.ToString() + " -> " + this.MovementMode.ToString(), LogErrorCodes.OBJSERV_SendMovementCommandToController_SwitchDriveMode, false, LogType.Info, null);
+                        LogEvent("Switching Movement: " + Movement.ToString() + " -> " + this.MovementMode.ToString(), (int)LogErrorCodes.MovementCommand, false, LogType.Info, null);
 
                         return Error;
                     }
@@ -456,7 +456,7 @@ namespace Item.Ralvitia.ObjectService
 
                         Error = Movement_PositionierenStart(264, ForceMode);
 
-                        LogEvent("Switching Movement: " + this.MovementMode.ToString() + " -> " + Movement.ToString(), LogErrorCodes.OBJSERV_SendMovementCommandToController_SwitchDriveMode, false, LogType.Info, null);
+                        LogEvent("Switching Movement: " + this.MovementMode.ToString() + " -> " + Movement.ToString(), (int)LogErrorCodes.MovementCommand, false, LogType.Info, null);
                         this.MovementMode = Movement;
 
                         LastMovementSwitch = DateTime.UtcNow;
@@ -466,7 +466,7 @@ namespace Item.Ralvitia.ObjectService
                         // for up to 120 s.
                         ExecuteAndMergeError(ref Error, WaitForMovementStartAndEnd(120000, Position));
 
-                        LogEvent("Switching Movement: " + this.MovementMode.ToString() + " -> " + MovementMode.NormalStop.ToString(), LogErrorCodes.OBJSERV_SendMovementCommandToController_SwitchDriveMode, false, LogType.Info, null);
+                        LogEvent("Switching Movement: " + this.MovementMode.ToString() + " -> " + MovementMode.NormalStop.ToString(), (int)LogErrorCodes.MovementCommand, false, LogType.Info, null);
                         this.MovementMode = MovementMode.NormalStop;
                         SetMovementStatus(MovementStatus.NORMALEND);
 
@@ -479,7 +479,7 @@ namespace Item.Ralvitia.ObjectService
                         // AUTOPARAM 1 and 2 start the two automatic calibrations. Writing 0 in the
                         // stop path cancels them.
                         Error = WriteComObject(ComObjectType.AUTOPARAM, 1);
-                        LogEvent("Switching Movement: " + this.MovementMode.ToString() + " -> " + Movement.ToString(), LogErrorCodes.OBJSERV_SendMovementCommandToController_SwitchDriveMode, false, LogType.Info, null);
+                        LogEvent("Switching Movement: " + this.MovementMode.ToString() + " -> " + Movement.ToString(), (int)LogErrorCodes.MovementCommand, false, LogType.Info, null);
                         this.MovementMode = Movement;
 
                         LastMovementSwitch = DateTime.UtcNow;
@@ -489,7 +489,7 @@ namespace Item.Ralvitia.ObjectService
                         // again, within 5 s.
                         ExecuteAndMergeError(ref Error, WaitForPowerStageToggleOnAndThenOff(5000));
 
-                        LogEvent("Switching Movement: " + this.MovementMode.ToString() + " -> " + MovementMode.NormalStop.ToString(), LogErrorCodes.OBJSERV_SendMovementCommandToController_SwitchDriveMode, false, LogType.Info, null);
+                        LogEvent("Switching Movement: " + this.MovementMode.ToString() + " -> " + MovementMode.NormalStop.ToString(), (int)LogErrorCodes.MovementCommand, false, LogType.Info, null);
                         this.MovementMode = MovementMode.NormalStop;
                         SetMovementStatus(MovementStatus.NORMALEND);
 
@@ -502,7 +502,7 @@ namespace Item.Ralvitia.ObjectService
                 case MovementMode.CalibrateAngleEncoder:
                     {
                         Error = WriteComObject(ComObjectType.AUTOPARAM, 2);
-                        LogEvent("Switching Movement: " + this.MovementMode.ToString() + " -> " + Movement.ToString(), LogErrorCodes.OBJSERV_SendMovementCommandToController_SwitchDriveMode, false, LogType.Info, null);
+                        LogEvent("Switching Movement: " + this.MovementMode.ToString() + " -> " + Movement.ToString(), (int)LogErrorCodes.MovementCommand, false, LogType.Info, null);
                         this.MovementMode = Movement;
 
                         LastMovementSwitch = DateTime.UtcNow;
@@ -510,7 +510,7 @@ namespace Item.Ralvitia.ObjectService
 
                         ExecuteAndMergeError(ref Error, WaitForPowerStageToggleOnAndThenOff(5000));
 
-                        LogEvent("Switching Movement: " + this.MovementMode.ToString() + " -> " + MovementMode.NormalStop.ToString(), LogErrorCodes.OBJSERV_SendMovementCommandToController_SwitchDriveMode, false, LogType.Info, null);
+                        LogEvent("Switching Movement: " + this.MovementMode.ToString() + " -> " + MovementMode.NormalStop.ToString(), (int)LogErrorCodes.MovementCommand, false, LogType.Info, null);
                         this.MovementMode = MovementMode.NormalStop;
                         SetMovementStatus(MovementStatus.NORMALEND);
 
@@ -526,7 +526,7 @@ namespace Item.Ralvitia.ObjectService
                 case MovementMode.StartReferencingProcess:
                     {
                         Error = Movement_ReferenzfahrtStart(ForceMode);
-                        LogEvent("Switching Movement: " + this.MovementMode.ToString() + " -> " + Movement.ToString(), LogErrorCodes.OBJSERV_SendMovementCommandToController_SwitchDriveMode, false, LogType.Info, null);
+                        LogEvent("Switching Movement: " + this.MovementMode.ToString() + " -> " + Movement.ToString(), (int)LogErrorCodes.MovementCommand, false, LogType.Info, null);
                         this.MovementMode = Movement;
 
                         LastMovementSwitch = DateTime.UtcNow;
@@ -536,7 +536,7 @@ namespace Item.Ralvitia.ObjectService
                         // afterwards because referencing updates it.
                         ExecuteAndMergeError(ref Error, WaitForReferencingOnAndThenOff(120000));
 
-                        LogEvent("Switching Movement: " + this.MovementMode.ToString() + " -> " + MovementMode.NormalStop.ToString(), LogErrorCodes.OBJSERV_SendMovementCommandToController_SwitchDriveMode, false, LogType.Info, null);
+                        LogEvent("Switching Movement: " + this.MovementMode.ToString() + " -> " + MovementMode.NormalStop.ToString(), (int)LogErrorCodes.MovementCommand, false, LogType.Info, null);
                         this.MovementMode = MovementMode.NormalStop;
                         SetMovementStatus(MovementStatus.NORMALEND);
 
@@ -549,7 +549,7 @@ namespace Item.Ralvitia.ObjectService
                     {
                         // This references at the current position, without any drive movement.
                         Error = StartReferencing(ReferenceDirection.NO_MOVEMENT, ForceMode);
-                        LogEvent("Switching Movement: " + this.MovementMode.ToString() + " -> " + Movement.ToString(), LogErrorCodes.OBJSERV_SendMovementCommandToController_SwitchDriveMode, false, LogType.Info, null);
+                        LogEvent("Switching Movement: " + this.MovementMode.ToString() + " -> " + Movement.ToString(), (int)LogErrorCodes.MovementCommand, false, LogType.Info, null);
                         this.MovementMode = Movement;
 
                         LastMovementSwitch = DateTime.UtcNow;
@@ -557,7 +557,7 @@ namespace Item.Ralvitia.ObjectService
 
                         ExecuteAndMergeError(ref Error, WaitForReferencingOnAndThenOff(120000));
 
-                        LogEvent("Switching Movement: " + this.MovementMode.ToString() + " -> " + MovementMode.NormalStop.ToString(), LogErrorCodes.OBJSERV_SendMovementCommandToController_SwitchDriveMode, false, LogType.Info, null);
+                        LogEvent("Switching Movement: " + this.MovementMode.ToString() + " -> " + MovementMode.NormalStop.ToString(), (int)LogErrorCodes.MovementCommand, false, LogType.Info, null);
                         this.MovementMode = MovementMode.NormalStop;
                         SetMovementStatus(MovementStatus.NORMALEND);
 
@@ -616,7 +616,7 @@ namespace Item.Ralvitia.ObjectService
             // The non-blocking moves land here, still running when this method returns.
             // MovementMode is updated only after the start command. NormalStop also records its
             // mode here but does not mark a movement as active.
-            LogEvent("Switching Movement: " + this.MovementMode.ToString() + " -> " + Movement.ToString(), LogErrorCodes.OBJSERV_SendMovementCommandToController_SwitchDriveMode, false, LogType.Info, null);
+            LogEvent("Switching Movement: " + this.MovementMode.ToString() + " -> " + Movement.ToString(), (int)LogErrorCodes.MovementCommand, false, LogType.Info, null);
             this.MovementMode = Movement;
 
             if (Movement != MovementMode.NormalStop)
@@ -734,7 +734,7 @@ namespace Item.Ralvitia.ObjectService
             // rather than an error.
             if (CurrentMotor.HasAbsoluteEncoder)
             {
-                LogEvent("Send Encoder Command: " + cmd.ToString(), LogErrorCodes.OBJSERV_SendEncoderCommand, false, LogType.Info, null);
+                LogEvent("Send Encoder Command: " + cmd.ToString(), (int)LogErrorCodes.EncoderCommand, false, LogType.Info, null);
                 Thread.Sleep(250);
                 return WriteComObject(ComObjectType.ENCODER_SENDCOMMAND, (int)cmd);
             }

@@ -36,9 +36,9 @@ namespace Item.Ralvitia.ObjectService {
 			// returned.
 			switch (Which) {
 				case DigitalOut.DOut0:
-				case DigitalOut.DOut1:
-				case DigitalOut.DOut2:
-				case DigitalOut.DOut3:
+				case DigitalOut.Dout1:
+				case DigitalOut.Dout2:
+				case DigitalOut.Dout3:
 					// Reading and writing back the whole word is not atomic; a change to another
 					// output in the same word made between the read and the write is lost.
 					Int32 C1 = (Int32)GetComObjectValue<uint>(ComObjectType.DIGITALOUTFUNCTIONS);
@@ -55,10 +55,10 @@ namespace Item.Ralvitia.ObjectService {
 					}
 					RetVal = WriteComObject(ComObjectType.DIGITALOUTFUNCTIONS, (UInt32)C1);
 					break;
-				case DigitalOut.DOut4:
-				case DigitalOut.DOut5:
-				case DigitalOut.DOut6:
-				case DigitalOut.DOut7:
+				case DigitalOut.EA88_1_Dout0:
+				case DigitalOut.EA88_1_Dout1:
+				case DigitalOut.EA88_1_Dout2:
+				case DigitalOut.EA88_1_Dout3:
 					Int32 C2 = (Int32)GetComObjectValue<uint>(ComObjectType.DIGITALOUTFUNCTIONS2);
 					// DOut4..DOut7 live in the second word, so the enum value is rebased by 4 to
 					// get byte 0..3. Example: DOut6 uses byte 2, mask ~(0xFF << 16).
@@ -68,10 +68,10 @@ namespace Item.Ralvitia.ObjectService {
 					}
 					RetVal = WriteComObject(ComObjectType.DIGITALOUTFUNCTIONS2, (UInt32)C2);
 					break;
-				case DigitalOut.DOut8:
-				case DigitalOut.DOut9:
-				case DigitalOut.DOut10:
-				case DigitalOut.DOut11:
+				case DigitalOut.EA88_1_Dout4:
+				case DigitalOut.EA88_1_Dout5:
+				case DigitalOut.EA88_1_Dout6:
+				case DigitalOut.EA88_1_Dout7:
 					Int32 C3 = (Int32)GetComObjectValue<uint>(ComObjectType.DIGITALOUTFUNCTIONS3);
 					// DOut8..DOut11 are rebased by 8 into the third word, in the same
 					// byte-per-output layout.
@@ -81,10 +81,10 @@ namespace Item.Ralvitia.ObjectService {
 					}
 					RetVal = WriteComObject(ComObjectType.DIGITALOUTFUNCTIONS3, (UInt32)C3);
 					break;
-				case DigitalOut.DOut12:
-				case DigitalOut.DOut13:
-				case DigitalOut.DOut14:
-				case DigitalOut.DOut15:
+				case DigitalOut.EA88_2_Dout0:
+				case DigitalOut.EA88_2_Dout1:
+				case DigitalOut.EA88_2_Dout2:
+				case DigitalOut.EA88_2_Dout3:
 					Int32 C4 = (Int32)GetComObjectValue<uint>(ComObjectType.DIGITALOUTFUNCTIONS4);
 					// DOut12..DOut15 are rebased by 12 into the fourth word.
 					C4 &= ~(0xFF << (((Int32)Which - 12) * 8));
@@ -93,10 +93,10 @@ namespace Item.Ralvitia.ObjectService {
 					}
 					RetVal = WriteComObject(ComObjectType.DIGITALOUTFUNCTIONS4, (UInt32)C4);
 					break;
-				case DigitalOut.DOut16:
-				case DigitalOut.DOut17:
-				case DigitalOut.DOut18:
-				case DigitalOut.DOut19:
+				case DigitalOut.EA88_2_Dout4:
+				case DigitalOut.EA88_2_Dout5:
+				case DigitalOut.EA88_2_Dout6:
+				case DigitalOut.EA88_2_Dout7:
 					Int32 C5 = (Int32)GetComObjectValue<uint>(ComObjectType.DIGITALOUTFUNCTIONS5);
 					// DOut16..DOut19 are rebased by 16 into the fifth word.
 					C5 &= ~(0xFF << (((Int32)Which - 16) * 8));

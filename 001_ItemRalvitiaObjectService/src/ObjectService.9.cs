@@ -451,7 +451,7 @@ namespace Item.Ralvitia.ObjectService
             // value. Every failure returns 0.
             if (control == 1)
             {
-                LogEvent(string.Format("Read: {0} = {1:0.#}", Index.ToString(), SubIndex.ToString(), value.ToString()), (int)LogErrorCodes.ReadOK, false, Logger.LogType.Debug);
+                LogEvent(string.Format("Read: {0} = {1:0.#}", Index.ToString(), SubIndex.ToString(), value.ToString()), (int)LogErrorCodes.ReadCompleted, false, Logger.LogType.Debug);
                 return value;
             }
             else if (control == 0)
@@ -459,7 +459,7 @@ namespace Item.Ralvitia.ObjectService
                 // Reads are expected to fail while disconnected, so they are logged only when a
                 // connection is supposed to exist.
                 if (IsConnected) // don't report error when not connected - this is normal
-                    LogEvent($"ComObject: 0x{Index:X4}:{SubIndex} - Unable to read - Connection failed", (int)LogErrorCodes.NoRead_ConnectionClosed, true, Logger.LogType.Error);
+                    LogEvent($"ComObject: 0x{Index:X4}:{SubIndex} - Unable to read - Connection failed", (int)LogErrorCodes.NoRead_ConnectionFailed, true, Logger.LogType.Error);
             }
             else if (control == 2)
             {
@@ -469,11 +469,11 @@ namespace Item.Ralvitia.ObjectService
             else if (control == 3)
             {
                 ComError error = (ComError)GetConnectionErrorValue();
-                LogEvent($"ComObject: 0x{Index:X4}:{SubIndex} - Unable to read - Unknown error: {error.ToString()}", (int)LogErrorCodes.NoRead_Unspecified, true, Logger.LogType.Error);
+                LogEvent($"ComObject: 0x{Index:X4}:{SubIndex} - Unable to read - Unknown error: {error.ToString()}", (int)LogErrorCodes.NoRead_UnknownError, true, Logger.LogType.Error);
             }
             else
             {
-                LogEvent($"ComObject: 0x{Index:X4}:{SubIndex} - Unable to read - Unknown error.", (int)LogErrorCodes.NoRead_Unspecified, true, Logger.LogType.Error);
+                LogEvent($"ComObject: 0x{Index:X4}:{SubIndex} - Unable to read - Unknown error.", (int)LogErrorCodes.NoRead_UnknownError, true, Logger.LogType.Error);
             }
             return 0;
         }

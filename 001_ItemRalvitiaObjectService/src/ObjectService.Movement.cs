@@ -120,7 +120,7 @@ namespace Item.Ralvitia.ObjectService
                                 else
                                 {
                                     MessfahrtStop(MovementStatus.NOENABLE);
-                                    LogEvent("DoMessfahrt - Unable to enable controller, please do so manually.", (int)LogErrorCodes.NotEnabled, true, LogType.Error, null);
+                                    LogEvent("DoMessfahrt - Unable to enable controller, please do so manually.", (int)LogErrorCodes.ControllerNotEnabled, true, LogType.Error, null);
                                 }
                             }
                             else if (GetComObjectValue<uint>(ComObjectType.BETRIEBSART) != (int)BetriebsArt.Positioning)
@@ -135,7 +135,7 @@ namespace Item.Ralvitia.ObjectService
                                     // without restoring the saved filter time or selector.
                                     return LogErrorCodes.MovementFailed_WrongMode;
                                 }
-                                WaitForOperatingModeToggle(betriebsart: BetriebsArt.Positioning);
+                                WaitForOperatingModeToggle(500, BetriebsArt.Positioning);
                             }
                             else
                             {
@@ -187,7 +187,7 @@ namespace Item.Ralvitia.ObjectService
                             if (timerStartMs > 1000)
                             {
                                 MessfahrtStop(MovementStatus.NOSWITCH);
-                                LogEvent("DoMessfahrt - Timeout while preparing the operation. Unable to set values.", (int)LogErrorCodes.MotionMeasurementTimeout, true, LogType.Error, null);
+                                LogEvent("DoMessfahrt - Timeout while preparing the operation. Unable to set values.", (int)LogErrorCodes.MessfahrtTimeout, true, LogType.Error, null);
                             }
                             break;
 
@@ -341,7 +341,7 @@ namespace Item.Ralvitia.ObjectService
                             if (timerStartMs > 2000 && timerActualChangeMs > 2000)
                             {
                                 MessfahrtStop(MovementStatus.NOSWITCH);
-                                LogEvent("DoMessfahrt - Timeout while waiting for RefPositive completion.", (int)LogErrorCodes.MotionMeasurementTimeout, true, LogType.Error, null);
+                                LogEvent("DoMessfahrt - Timeout while waiting for RefPositive completion.", (int)LogErrorCodes.MessfahrtTimeout, true, LogType.Error, null);
                             }
                             break;
 
@@ -435,7 +435,7 @@ namespace Item.Ralvitia.ObjectService
                                 {
                                     var errors = string.Join(" | ", CurrentErrorCodes);
                                     LogEvent("DoMessfahrt - Aborted with " + CurrentErrorCodes.Count + " errors and UsableDistance of " + usableDistance.ToString("0.0")
-                                        + (string.IsNullOrWhiteSpace(errors) ? "" : " Error: " + errors), (int)LogErrorCodes.MotionMeasurement, true, LogType.Error, null);
+                                        + (string.IsNullOrWhiteSpace(errors) ? "" : " Error: " + errors), (int)LogErrorCodes.MovementAbortedForError, true, LogType.Error, null);
                                     MessfahrtStop(MovementStatus.ERROR);
                                     WriteComObject(ComObjectType.VERGLEICHSSCHLEPPFEHLERFILTERZEIT, oldVergFiltTime);
                                     SetClearanceSelector((ReglerFreigabeSelector)oldRGS);
@@ -445,7 +445,7 @@ namespace Item.Ralvitia.ObjectService
                             if (timerStartMs > 2000 && timerActualChangeMs > 2000)
                             {
                                 MessfahrtStop(MovementStatus.NOSWITCH);
-                                LogEvent("DoMessfahrt - Timeout while waiting for ReturnToZero completion.", (int)LogErrorCodes.MotionMeasurementTimeout, true, LogType.Error, null);
+                                LogEvent("DoMessfahrt - Timeout while waiting for ReturnToZero completion.", (int)LogErrorCodes.MessfahrtTimeout, true, LogType.Error, null);
                                 WriteComObject(ComObjectType.VERGLEICHSSCHLEPPFEHLERFILTERZEIT, oldVergFiltTime);
                                 SetClearanceSelector((ReglerFreigabeSelector)oldRGS);
                                 return LogErrorCodes.MessfahrtTimeout;
@@ -466,7 +466,7 @@ namespace Item.Ralvitia.ObjectService
                 MessfahrtStop(MovementStatus.EXCEPTION); // BUGHUNT#80405; 01.09.2012; Message exception had no default label
                 MovementMode = MovementMode.NormalStop;
                 MovementActive = false;
-                LogEvent("DoMessfahrt - Aborted due to exception!", (int)LogErrorCodes.UnableProcessData, true, LogType.Error, e);
+                LogEvent("DoMessfahrt - Aborted due to exception!", (int)LogErrorCodes.MovementAbortedForException, true, LogType.Error, e);
                 return LogErrorCodes.MovementAbortedForException;
             }
         }
@@ -524,7 +524,7 @@ namespace Item.Ralvitia.ObjectService
                 {
                     return LogErrorCodes.MovementFailed_WrongMode;
                 }
-                WaitForOperatingModeToggle(betriebsart: BetriebsArt.ControlledByTorque);
+                WaitForOperatingModeToggle(500, BetriebsArt.ControlledByTorque);
             }
             ComObject co = Get(ComObjectType.TORQUESELECTORA);
             co.SetValue(1);

@@ -59,6 +59,24 @@ namespace  Item.Ralvitia.ObjectService
             GetDriverInfo_Internal();
         }
 
+        /// <summary>
+        /// Creates the handles for the device and its two pipes and the receive event, and hooks
+        /// the read pipe's completion to Device_ReadComplete. Until this has run the class is
+        /// inactive and every transfer returns 0.
+        /// </summary>
+        public void InitUSBDriver()
+        {
+            sUsbioDevice = new USBIOCOMLib.USBIOInterface();
+            sUsbioReadPipe = new USBIOCOMLib.USBIOInterface();
+            sUsbioWritePipe = new USBIOCOMLib.USBIOInterface();
+
+            receiveEvent = new ManualResetEvent(false);
+
+            sUsbioReadPipe.ReadComplete += Device_ReadComplete;
+
+            active = true;
+        }
+
         public void SetUSBIndex(int _USBIndex)
         {
             this.USBIndex = _USBIndex;

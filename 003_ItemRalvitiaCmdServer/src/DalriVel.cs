@@ -111,7 +111,7 @@ namespace Item.Ralvitia.CmdServer
             {
                 foreach (var n in ObjectServices)
                 {
-                    n.SendDeviceCommandToControllerAsync(RalvitiaCmd.off);
+                    n.SendDeviceCommandToControllerAsync(RalvitiaCmd.DisableController);
                     n.Disconnect();
                 }
                 ObjectServices.Clear();
@@ -178,16 +178,16 @@ namespace Item.Ralvitia.CmdServer
                 - (Math.Abs(Accel) / Accel) * Math.Sqrt(Math.Pow(0.5 * Accel * TimeToSpent + CurrentVelocity, 2.0) - CurrentVelocity * CurrentVelocity - Distance * Accel);
         }
 
-        private void LogEvent(string _Message, LogType _EventType = LogType.EVENT, Exception ex = null)
+        private void LogEvent(string _Message, LogType _EventType = LogType.Info, Exception ex = null)
         {
             switch (_EventType)
             {
-                case LogType.DEBUG: Log.Debug(_Message, ex); break;
-                case LogType.EVENT: Log.Info(_Message, ex); ; break;
-                case LogType.COMMUNICATION: Log.Info(_Message, ex); break;
-                case LogType.WARN: Log.Warn(_Message, ex); break;
-                case LogType.ERROR: Log.Error(_Message, ex); break;
-                case LogType.FATAL: Log.Fatal(_Message, ex); break;
+                case LogType.Debug: Log.Debug(_Message, ex); break;
+                case LogType.Info: Log.Info(_Message, ex); ; break;
+                case LogType.Success: Log.Info(_Message, ex); break;
+                case LogType.Warn: Log.Warn(_Message, ex); break;
+                case LogType.Error: Log.Error(_Message, ex); break;
+                case LogType.Fatal: Log.Fatal(_Message, ex); break;
             }
         }
 
@@ -734,7 +734,7 @@ namespace Item.Ralvitia.CmdServer
                         double Position = 0;
                         double Speed = 100;
                         double Accel = 3000;
-                        PositioningMode mode = PositioningMode.Append;
+                        PositioningMode mode = PositioningMode.PosAppend;
 
                         double.TryParse(CommandInfo[2].Replace(",", "."), System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out Position);
                         if (CommandInfo.Length > 3)
@@ -743,9 +743,9 @@ namespace Item.Ralvitia.CmdServer
                             double.TryParse(CommandInfo[4].Replace(",", "."), System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out Accel);
                         if (CommandInfo.Length > 5)
                             if (CommandInfo[5] == "I")
-                                mode = PositioningMode.Ignore;
+                                mode = PositioningMode.PosIgnore;
                             else if (CommandInfo[5] == "R")
-                                mode = PositioningMode.Replace;
+                                mode = PositioningMode.PosReplace;
 
                         Command_MoveTo(SourceID, RalvitiaSerial, Position, Speed, Accel, mode);
                     }
@@ -764,14 +764,14 @@ namespace Item.Ralvitia.CmdServer
 
                         double Speed = 100;
                         double Accel = 3000;
-                        PositioningMode mode = PositioningMode.Append;
+                        PositioningMode mode = PositioningMode.PosAppend;
 
                         double.TryParse(CommandInfo[1].Replace(",", "."), System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out Speed);
                         double.TryParse(CommandInfo[2].Replace(",", "."), System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out Accel);
                         if (CommandInfo[3] == "I")
-                            mode = PositioningMode.Ignore;
+                            mode = PositioningMode.PosIgnore;
                         else if (CommandInfo[3] == "R")
-                            mode = PositioningMode.Replace;
+                            mode = PositioningMode.PosReplace;
 
                         try
                         {
@@ -810,7 +810,7 @@ namespace Item.Ralvitia.CmdServer
                         double Position = 0;
                         double Speed = 100;
                         double Accel = 3000;
-                        PositioningMode mode = PositioningMode.Append;
+                        PositioningMode mode = PositioningMode.PosAppend;
 
                         double.TryParse(CommandInfo[2].Replace(",", "."), System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out Position);
                         if (CommandInfo.Length > 3)
@@ -819,9 +819,9 @@ namespace Item.Ralvitia.CmdServer
                             double.TryParse(CommandInfo[4].Replace(",", "."), System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out Accel);
                         if (CommandInfo.Length > 5)
                             if (CommandInfo[5] == "I")
-                                mode = PositioningMode.Ignore;
+                                mode = PositioningMode.PosIgnore;
                             else if (CommandInfo[5] == "R")
-                                mode = PositioningMode.Replace;
+                                mode = PositioningMode.PosReplace;
 
                         Command_MoveToMM(SourceID, RalvitiaSerial, Position, Speed, Accel, mode);
                     }
@@ -993,7 +993,7 @@ namespace Item.Ralvitia.CmdServer
                         double Position = 0.0;
                         double Speed = 100;
                         double Accel = 3000;
-                        PositioningMode mode = PositioningMode.Append;
+                        PositioningMode mode = PositioningMode.PosAppend;
                         int Successor1 = -1;
                         int Successor2 = -1;
 
@@ -1001,9 +1001,9 @@ namespace Item.Ralvitia.CmdServer
                         double.TryParse(CommandInfo[4].Replace(",", "."), System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out Speed);
                         double.TryParse(CommandInfo[5].Replace(",", "."), System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out Accel);
                         if (CommandInfo[6] == "I")
-                            mode = PositioningMode.Ignore;
+                            mode = PositioningMode.PosIgnore;
                         else if (CommandInfo[6] == "R")
-                            mode = PositioningMode.Replace;
+                            mode = PositioningMode.PosReplace;
                         if (CommandInfo.Length > 7)
                             Int32.TryParse(CommandInfo[7], out Successor1);
                         if (CommandInfo.Length > 8)
@@ -1282,7 +1282,7 @@ namespace Item.Ralvitia.CmdServer
             var search_usb = false;
             var search_serial = false;
             var search_udp = false;
-            var search_udp_ip = "192.168.0.0";
+            var search_udp_ip = Config.DefaultControllerAddress;
             int search_udp_port = 8802;
 
             foreach (var ci in commandInfo)
@@ -1322,7 +1322,7 @@ namespace Item.Ralvitia.CmdServer
 
             if (search_usb || search_serial || search_udp)
             {
-                IObjectService objectService = new ObjectService.ObjectService(ObjectServiceMode.Expert, ObjectService.LoggingMode.UserEvents | ObjectService.LoggingMode.Communication | ObjectService.LoggingMode.Internal, false);
+                IObjectService objectService = new ObjectService.ObjectService(ObjectServiceMode.Expert, ObjectService.LoggingMode.Info | ObjectService.LoggingMode.Success | ObjectService.LoggingMode.Warn | ObjectService.LoggingMode.Debug, false);
                 var detectRALVITIAResult = await objectService.DetectRALVITIAHardwareAsync(new List<string>() { search_udp_ip }, new List<int>() { search_udp_port });
                 if (detectRALVITIAResult.Count > 0)
                 {
@@ -1352,11 +1352,11 @@ namespace Item.Ralvitia.CmdServer
                                 SendData(SocketID, SUCCESS);
                                 return;
                             }
-                            ObjectServices[0].Connect(ComDeviceType.Auto, "192.168.0.82", 8802, "AUTO", 0);
+                            ObjectServices[0].Connect(ComDeviceType.AUTO, Config.DefaultControllerAddress, 8802, "AUTO", 0);
                             SendData(SocketID, SUCCESS);
                             return;
                         }
-                        CreateNewObjectServiceConnection(SocketID, ComDeviceType.Auto, "192.168.0.82", 8802, "AUTO", 0);
+                        CreateNewObjectServiceConnection(SocketID, ComDeviceType.AUTO, Config.DefaultControllerAddress, 8802, "AUTO", 0);
                         break;
                     case "USB":
                         if (commandInfo.Length != 3) throw new Exception("Format Exception");
@@ -1379,7 +1379,7 @@ namespace Item.Ralvitia.CmdServer
                         break;
                     case "SERIAL":
                         if (commandInfo.Length != 3) throw new Exception("Format Exception");
-                        CreateNewObjectServiceConnection(SocketID, ComDeviceType.SERIAL, "", 0, commandInfo[2], 0);
+                        CreateNewObjectServiceConnection(SocketID, ComDeviceType.RS232, "", 0, commandInfo[2], 0);
                         break;
                     default:
                         throw new Exception("Format Exception");
@@ -1416,8 +1416,8 @@ namespace Item.Ralvitia.CmdServer
             {
                 if (!ios.IsConnected)
                 {
-                    var cConnected = await ios.ConnectAsync(default(ComDeviceType), "192.168.0.82", 8802, "AUTO", 0);
-                    if (cConnected != LogErrorCodes.NoError)
+                    var cConnected = await ios.ConnectAsync(ios.ConnectInfo.ToString());
+                    if (cConnected != LogErrorCodes.OK)
                         SendData(SocketID, ASYNC + "CONNECT:0000:" + FAILED + ":" + ios.ConnectInfo.ToString());
                 }
             }
@@ -1444,7 +1444,7 @@ namespace Item.Ralvitia.CmdServer
                 SendData(SocketID, GONE + "RALVITIA SERIAL not valid");
                 return;
             }
-            await ios.SendDeviceCommandToControllerAsync(RalvitiaCmd.off);
+            await ios.SendDeviceCommandToControllerAsync(RalvitiaCmd.DisableController);
             await ios.DisconnectAsync();
             lock (ObjectServiceLocker)
             {
@@ -1462,7 +1462,7 @@ namespace Item.Ralvitia.CmdServer
             }
             foreach (var n in UILMUS)
             {
-                await n.SendDeviceCommandToControllerAsync(RalvitiaCmd.off);
+                await n.SendDeviceCommandToControllerAsync(RalvitiaCmd.DisableController);
                 await n.DisconnectAsync();
             }
         }
@@ -1472,7 +1472,7 @@ namespace Item.Ralvitia.CmdServer
             var ios = GetObjectServiceBySerial(RalvitiaSerial);
             if (ios != null)
             {
-                if (await ios.SendDeviceCommandToControllerAsync(RalvitiaCmd.on) == LogErrorCodes.NoError)
+                if (await ios.SendDeviceCommandToControllerAsync(RalvitiaCmd.EnableController) == LogErrorCodes.OK)
                 {
                     SendData(SocketID, ASYNC + "ENABLE:" + RalvitiaSerial + ":" + SUCCESS);
                 }
@@ -1496,7 +1496,7 @@ namespace Item.Ralvitia.CmdServer
             }
             foreach (var ios in UILMUS)
             {
-                if (await ios.SendDeviceCommandToControllerAsync(RalvitiaCmd.on) == LogErrorCodes.NoError)
+                if (await ios.SendDeviceCommandToControllerAsync(RalvitiaCmd.EnableController) == LogErrorCodes.OK)
                 {
                     SendData(SocketID, ASYNC + "ENABLE:" + ios.SerialNumber + ":" + SUCCESS);
                 }
@@ -1512,8 +1512,8 @@ namespace Item.Ralvitia.CmdServer
             var ios = GetObjectServiceBySerial(RalvitiaSerial);
             if (ios != null)
             {
-                var ecode = await ios.SendDeviceCommandToControllerAsync(RalvitiaCmd.off);
-                if (ecode == LogErrorCodes.NoError)
+                var ecode = await ios.SendDeviceCommandToControllerAsync(RalvitiaCmd.DisableController);
+                if (ecode == LogErrorCodes.OK)
                 {
                     SendData(SocketID, ASYNC + "DISABLE:" + RalvitiaSerial + ":" + SUCCESS);
                 }
@@ -1537,8 +1537,8 @@ namespace Item.Ralvitia.CmdServer
             }
             foreach (var ios in UILMUS)
             {
-                var ecode = await ios.SendDeviceCommandToControllerAsync(RalvitiaCmd.off);
-                if (ecode == LogErrorCodes.NoError)
+                var ecode = await ios.SendDeviceCommandToControllerAsync(RalvitiaCmd.DisableController);
+                if (ecode == LogErrorCodes.OK)
                 {
                     SendData(SocketID, ASYNC + "DISABLE:" + ios.SerialNumber + ":" + SUCCESS);
                 }
@@ -1555,7 +1555,7 @@ namespace Item.Ralvitia.CmdServer
             if (ios != null)
             {
                 var ecode = await ios.ClearWarningsAndErrorsAsync();
-                if (ecode == LogErrorCodes.NoError)
+                if (ecode == LogErrorCodes.OK)
                 {
                     SendData(SocketID, ASYNC + "RESET:" + RalvitiaSerial + ":" + SUCCESS);
                 }
@@ -1580,7 +1580,7 @@ namespace Item.Ralvitia.CmdServer
             foreach (var ios in UILMUS)
             {
                 var ecode = await ios.ClearWarningsAndErrorsAsync();
-                if (ecode == LogErrorCodes.NoError)
+                if (ecode == LogErrorCodes.OK)
                 {
                     SendData(SocketID, ASYNC + "RESET:" + ios.SerialNumber + ":" + SUCCESS);
                 }
@@ -1596,8 +1596,8 @@ namespace Item.Ralvitia.CmdServer
             var ios = GetObjectServiceBySerial(RalvitiaSerial);
             if (ios != null)
             {
-                var swstartmin = await ios.GetComObjectValueAsync<double>(ComObjectType.POS_SWITCHSTART_MIN) + 1;
-                var swendmax = await ios.GetComObjectValueAsync<double>(ComObjectType.POS_SWITCHEND_MAX) - 1;
+                var swstartmin = await ios.GetComObjectValueAsync<double>(ComObjectType.SWENDSWITCHMINIMUMH) + 1;
+                var swendmax = await ios.GetComObjectValueAsync<double>(ComObjectType.SWENDSWITCHMAXIMUMH) - 1;
                 SendData(SocketID, ASYNC + "LIMITS:" + RalvitiaSerial + ":" + swstartmin.ToString("0.0") + ":" + swendmax.ToString("0.0"));
             }
             else
@@ -1652,8 +1652,8 @@ namespace Item.Ralvitia.CmdServer
             var ios = GetObjectServiceBySerial(RalvitiaSerial);
             if (ios != null)
             {
-                var ecode = await ios.StartReferencingAsync(Ralvitia.ObjectService.ReferenceDirection.Left, true);
-                if (ecode == LogErrorCodes.NoError)
+                var ecode = await ios.StartReferencingAsync(Ralvitia.ObjectService.ReferenceDirection.NEGATIVE, true);
+                if (ecode == LogErrorCodes.OK)
                 {
                     SendData(SocketID, ASYNC + "REF:" + RalvitiaSerial + ":200 OK");
                 }
@@ -1677,8 +1677,8 @@ namespace Item.Ralvitia.CmdServer
             }
             foreach (var ios in UILMUS)
             {
-                var ecode = await ios.StartReferencingAsync(Ralvitia.ObjectService.ReferenceDirection.Left, true);
-                if (ecode == LogErrorCodes.NoError)
+                var ecode = await ios.StartReferencingAsync(Ralvitia.ObjectService.ReferenceDirection.NEGATIVE, true);
+                if (ecode == LogErrorCodes.OK)
                 {
                     SendData(SocketID, ASYNC + "REF:" + ios.SerialNumber + ":200 OK");
                 }
@@ -1707,12 +1707,12 @@ namespace Item.Ralvitia.CmdServer
             var ios = GetObjectServiceBySerial(RalvitiaSerial);
             if (ios != null)
             {
-                var minpos = await ios.GetComObjectValueAsync<double>(ComObjectType.POS_SWITCHSTART_MIN) + 1;
-                var maxpos = await ios.GetComObjectValueAsync<double>(ComObjectType.POS_SWITCHEND_MAX) - 1;
+                var minpos = await ios.GetComObjectValueAsync<double>(ComObjectType.SWENDSWITCHMINIMUMH) + 1;
+                var maxpos = await ios.GetComObjectValueAsync<double>(ComObjectType.SWENDSWITCHMAXIMUMH) - 1;
                 double posmm =
                     Math.Min(1, Math.Max(0, Position)) * (maxpos - minpos) + minpos;
-                var ecode = await ios.SendMovementCommandToControllerAsync(MovementMode.MoveAbsoluteENDPOS, posmm, Speed, Accel, mode,true);
-                if (ecode == LogErrorCodes.NoError)
+                var ecode = await ios.SendMovementCommandToControllerAsync(MovementMode.MoveToPosition, posmm, Speed, Accel, mode,true);
+                if (ecode == LogErrorCodes.OK)
                 {
                     if (Position < 0.0 || Position > 1.0)
                     {
@@ -1739,12 +1739,12 @@ namespace Item.Ralvitia.CmdServer
             var ios = GetObjectServiceBySerial(RalvitiaSerial);
             if (ios != null)
             {
-                var minpos = await ios.GetComObjectValueAsync<double>(ComObjectType.POS_SWITCHSTART_MIN) + 1;
-                var maxpos = await ios.GetComObjectValueAsync<double>(ComObjectType.POS_SWITCHEND_MAX) - 1;
+                var minpos = await ios.GetComObjectValueAsync<double>(ComObjectType.SWENDSWITCHMINIMUMH) + 1;
+                var maxpos = await ios.GetComObjectValueAsync<double>(ComObjectType.SWENDSWITCHMAXIMUMH) - 1;
                 double endpos =
                     Math.Min(maxpos, Math.Max(minpos, Position));
-                var ecode = await ios.SendMovementCommandToControllerAsync(MovementMode.MoveAbsoluteENDPOS, endpos, Speed, Accel, mode,true);
-                if (ecode == LogErrorCodes.NoError)
+                var ecode = await ios.SendMovementCommandToControllerAsync(MovementMode.MoveToPosition, endpos, Speed, Accel, mode,true);
+                if (ecode == LogErrorCodes.OK)
                 {
                     if (endpos != Position)
                     {
@@ -1771,8 +1771,8 @@ namespace Item.Ralvitia.CmdServer
             var ios = GetObjectServiceBySerial(RalvitiaSerial);
             if (ios != null)
             {
-                var ecode = await ios.SendMovementCommandToControllerAsync(MovementMode.MoveAbsoluteWAYPOINT, Math.Min(256, Math.Max(0, WP)), 0, 0, default(PositioningMode), true);
-                if (ecode == LogErrorCodes.NoError)
+                var ecode = await ios.SendMovementCommandToControllerAsync(MovementMode.MoveToWaypoint, Math.Min(256, Math.Max(0, WP)), 0, 0, default(PositioningMode), true);
+                if (ecode == LogErrorCodes.OK)
                 {
                     SendData(SocketID, ASYNC + "MOVETOWP:" + RalvitiaSerial + ":" + SUCCESS);
                 }
@@ -1792,8 +1792,8 @@ namespace Item.Ralvitia.CmdServer
             var ios = GetObjectServiceBySerial(RalvitiaSerial);
             if (ios != null)
             {
-                var ecode = await ios.SendMovementCommandToControllerAsync(MovementMode.MoveStop, 0, 0, 0, default(PositioningMode), true);
-                if (ecode == LogErrorCodes.NoError)
+                var ecode = await ios.SendMovementCommandToControllerAsync(MovementMode.NormalStop, 0, 0, 0, default(PositioningMode), true);
+                if (ecode == LogErrorCodes.OK)
                 {
                     SendData(SocketID, ASYNC + "STOP:" + RalvitiaSerial + ":" + SUCCESS);
                 }
@@ -1813,8 +1813,8 @@ namespace Item.Ralvitia.CmdServer
             var ios = GetObjectServiceBySerial(RalvitiaSerial);
             if (ios != null)
             {
-                var ecode = await ios.SendMovementCommandToControllerAsync(MovementMode.MoveToNegativeHardwareLimit, 0, 0, 0, default(PositioningMode), true);
-                if (ecode == LogErrorCodes.NoError)
+                var ecode = await ios.SendMovementCommandToControllerAsync(MovementMode.JogBackwards, 0, 0, 0, default(PositioningMode), true);
+                if (ecode == LogErrorCodes.OK)
                 {
                     SendData(SocketID, ASYNC + "JOGBACK:" + RalvitiaSerial + ":" + SUCCESS);
                 }
@@ -1834,8 +1834,8 @@ namespace Item.Ralvitia.CmdServer
             var ios = GetObjectServiceBySerial(RalvitiaSerial);
             if (ios != null)
             {
-                var ecode = await ios.SendMovementCommandToControllerAsync(MovementMode.MoveToPositiveHardwareLimit, 0, 0, 0, default(PositioningMode), true);
-                if (ecode == LogErrorCodes.NoError)
+                var ecode = await ios.SendMovementCommandToControllerAsync(MovementMode.JogForward, 0, 0, 0, default(PositioningMode), true);
+                if (ecode == LogErrorCodes.OK)
                 {
                     SendData(SocketID, ASYNC + "JOGFWD:" + RalvitiaSerial + ":" + SUCCESS);
                 }
@@ -1870,8 +1870,8 @@ namespace Item.Ralvitia.CmdServer
                 if ((ios != null) && (ios.IsConnected))
                 {
                     posactual = await ios.GetComObjectValueAsync<double>(ComObjectType.POSACTUAL);
-                    swstartmin = await ios.GetComObjectValueAsync<double>(ComObjectType.POS_SWITCHSTART_MIN) + 1;
-                    swendmax = await ios.GetComObjectValueAsync<double>(ComObjectType.POS_SWITCHEND_MAX) - 1;
+                    swstartmin = await ios.GetComObjectValueAsync<double>(ComObjectType.SWENDSWITCHMINIMUMH) + 1;
+                    swendmax = await ios.GetComObjectValueAsync<double>(ComObjectType.SWENDSWITCHMAXIMUMH) - 1;
                     posmm = Math.Min(1, Math.Max(0, Pos.Value)) * (swendmax - swstartmin) + swstartmin;
                     OriginalPos = Math.Abs(posactual - posmm);
                     Distance[Pos.Key] = OriginalPos;
@@ -1901,7 +1901,7 @@ namespace Item.Ralvitia.CmdServer
             if (ios != null)
             {
                 var ecode = await ios.SetPositionAsync(WPIndex, mode, Position, Speed, Accel, 5.0, Successor1, Successor2, 0);
-                if (ecode == LogErrorCodes.NoError)
+                if (ecode == LogErrorCodes.OK)
                 {
                     SendData(SocketID, ASYNC + "SETWP:" + RalvitiaSerial + ":" + SUCCESS);
                 }
@@ -1923,9 +1923,9 @@ namespace Item.Ralvitia.CmdServer
             {
                 var WP = await ios.ReadPositionAsync(WPIndex);
                 string mode = "A";
-                if (WP.PosMode == PositioningMode.Ignore)
+                if (WP.PosMode == PositioningMode.PosIgnore)
                     mode = "I";
-                else if (WP.PosMode == PositioningMode.Replace)
+                else if (WP.PosMode == PositioningMode.PosReplace)
                     mode = "R";
                 SendData(SocketID, ASYNC + "GETWP:" + WP.Index + ":" + WP.Endpos.ToString("0.0", System.Globalization.CultureInfo.InvariantCulture) + ":" +
                     WP.Speed.ToString("0.0", System.Globalization.CultureInfo.InvariantCulture) + ":" + WP.Accel.ToString("0.0", System.Globalization.CultureInfo.InvariantCulture) + ":" + mode + ":" + WP.Successor1 + ":" + WP.Successor2);
@@ -1982,7 +1982,7 @@ namespace Item.Ralvitia.CmdServer
             }
         }
 
-        private async void CreateNewObjectServiceConnection(int SocketID, ComDeviceType ConnectMethod = ComDeviceType.Auto, string UDP_IPAddress = "192.168.0.82",
+        private async void CreateNewObjectServiceConnection(int SocketID, ComDeviceType ConnectMethod = ComDeviceType.AUTO, string UDP_IPAddress = "192.168.0.82",
             int UDP_Port = 8802, string COMPort = "AUTO", int USBIndex = 0)
         {
             Item.Ralvitia.ObjectService.ConnectionURL cURL = new ObjectService.ConnectionURL() { ConnectMethod = ConnectMethod, IP = UDP_IPAddress, Port = UDP_Port, COMPort = COMPort, USBIndex = USBIndex };
@@ -1990,12 +1990,12 @@ namespace Item.Ralvitia.CmdServer
             if (ios != null)
             {
                 var cConnected = await ios.ConnectAsync(cURL.ToString());
-                if (cConnected != LogErrorCodes.NoError)
+                if (cConnected != LogErrorCodes.OK)
                     SendData(SocketID, ASYNC + "CONNECT:0000:" + FAILED + ":" + cURL.ToString());
                 return;
             }
 
-            ObjectService.IObjectService axisController = new ObjectService.ObjectService(ObjectServiceMode.Advanced, ObjectService.LoggingMode.UserEvents | ObjectService.LoggingMode.Communication | ObjectService.LoggingMode.Internal, false);
+            ObjectService.IObjectService axisController = new ObjectService.ObjectService(ObjectServiceMode.Advanced, ObjectService.LoggingMode.Info | ObjectService.LoggingMode.Success | ObjectService.LoggingMode.Warn | ObjectService.LoggingMode.Debug, false);
 
             axisController.Connected += ObjectService_Connected;
             axisController.Disconnected += ObjectService_Disconnected;
@@ -2011,14 +2011,14 @@ namespace Item.Ralvitia.CmdServer
             }
 
             var isConnected = await axisController.ConnectAsync(cURL.ToString());
-            if (isConnected != LogErrorCodes.NoError)
+            if (isConnected != LogErrorCodes.OK)
                 SendData(SocketID, ASYNC + "CONNECT:0000:" + FAILED + ":" + cURL.ToString());
             return;
         }
 
         private async void CreateNewObjectServiceConnection(int SocketID, string ConnectURL)
         {
-            ObjectService.IObjectService axisController = new ObjectService.ObjectService(ObjectServiceMode.Advanced, ObjectService.LoggingMode.UserEvents | ObjectService.LoggingMode.Communication | ObjectService.LoggingMode.Internal, false);
+            ObjectService.IObjectService axisController = new ObjectService.ObjectService(ObjectServiceMode.Advanced, ObjectService.LoggingMode.Info | ObjectService.LoggingMode.Success | ObjectService.LoggingMode.Warn | ObjectService.LoggingMode.Debug, false);
 
             axisController.Connected += ObjectService_Connected;
             axisController.Disconnected += ObjectService_Disconnected;
@@ -2034,12 +2034,12 @@ namespace Item.Ralvitia.CmdServer
             }
 
             var isConnected = await axisController.ConnectAsync(ConnectURL);
-            if (isConnected != LogErrorCodes.NoError)
+            if (isConnected != LogErrorCodes.OK)
                 SendData(SocketID, ASYNC + "CONNECT:0000:" + FAILED + ":" + ConnectURL);
             return;
         }
 
-        private void ObjectService_LogMessage(ObjectService.ObjectService sender, Ralvitia.ObjectService.Logger.LogMessageEventArgs e)
+        private void ObjectService_LogMessage(ObjectService.ObjectService sender, LogMessageEventArgs e)
         {
             LogEvent(e.Message, e.EventType, e.Exception);
         }
@@ -2106,7 +2106,7 @@ namespace Item.Ralvitia.CmdServer
             }
         }
 
-        private void ObjectService_LogScriptOutput(ObjectService.ObjectService sender, Ralvitia.ObjectService.Logger.LogMessageEventArgs e)
+        private void ObjectService_LogScriptOutput(ObjectService.ObjectService sender, LogMessageEventArgs e)
         {
             SendDataToAll(ASYNC + "SCRIPT:" + sender.SerialNumber + ":" + e.Message);
             return;

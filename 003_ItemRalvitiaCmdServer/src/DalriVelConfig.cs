@@ -22,6 +22,11 @@ namespace Item.Ralvitia.CmdServer
     {
         public int CommandServerPort { get; set; } = 45000;
 
+        /// <summary>
+        /// The controller CONNECT AUTO connects to; SEARCH without an address scans its subnet.
+        /// </summary>
+        public string DefaultControllerAddress { get; set; } = "192.168.0.82";
+
         public List<Login> Logins = new List<Login>();
 
         public void SerializeToXML(System.Xml.XmlWriter writer)

@@ -138,9 +138,17 @@ namespace Item.Ralvitia.Shared
             {
                 m_SockClient = client;
                 m_SockClient.NoDelay = true;
-                // Receiving starts inside the constructor, so a handler attached after
-                // construction can miss data that arrives first; the server attaches its handlers
-                // right after this returns.
+            }
+        }
+
+        /// <summary>
+        /// Starts receiving on an accepted socket; called once the handlers are attached, so no
+        /// data that arrives first is missed.
+        /// </summary>
+        public void StartReceiving()
+        {
+            lock (SockedLock)
+            {
                 m_SockClient.BeginReceive(m_Buffer, 0, m_Buffer.Length, SocketFlags.None, new AsyncCallback(BeginReceive), m_SockClient);
             }
         }
@@ -237,8 +245,8 @@ namespace Item.Ralvitia.Shared
                 }
 
                 // The endpoint is read before Close, because RemoteEndPoint can no longer be read
-                // once the socket is closed.
-                TCPEventArgs arg = new TCPEventArgs(null, m_ID, m_SockClient.RemoteEndPoint);
+                // once the socket is closed; Mono also refuses it once the peer is gone.
+                TCPEventArgs arg = new TCPEventArgs(null, m_ID, m_SockClient.Connected ? m_SockClient.RemoteEndPoint : null);
 
                 try
                 {
@@ -352,9 +360,13 @@ namespace Item.Ralvitia.Shared
 
                 try
                 {
-                    // A return of 0 means the peer closed; nothing is reported, the next
-                    // BeginReceive follows, and its failure is what leads to Disconnect.
+                    // A return of 0 means the peer closed, which disconnects.
                     int recv = remote.EndReceive(ar);
+                    if (recv == 0)
+                    {
+                        Disconnect();
+                        return;
+                    }
                     if (recv > 0 && OnDataReceived != null)
                     {
                         // The shared buffer is reused by the next receive, so handlers get a copy

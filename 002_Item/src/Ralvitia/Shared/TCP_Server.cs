@@ -528,14 +528,15 @@ namespace Item.Ralvitia.Shared
 									throw e;
 								}
 							}
-							// Handlers are attached after the client already started receiving, so
-							// its first data may be raised with no server handler attached.
+							// Receiving starts only once the handlers are attached, so no first
+							// data is missed.
 							clients[p].OnDataReceived += TCP_Server_OnReadSocket;
 							clients[p].OnDataSent += TCP_Server_OnSentSocket;
 							clients[p].OnClientDisconnect += TCP_Server_OnDisconnectSocket;
 							// The sender is the new TCP_Client, which lets handlers reach its ID
 							// and endpoint directly.
 							OnClientConnect?.Invoke(clients[p], new TCPEventArgs(null, p, clients[p].RemoteEndPoint));
+							clients[p].StartReceiving();
 							break;
 						}
 					}

@@ -1,0 +1,13 @@
+using System;
+
+namespace Item.Ralvitia.CmdServer.Application
+{
+    static class Program
+    {
+        [STAThread]
+        static void Main()
+        {
+            System.Windows.Forms.Application.Run(new DalriVelForm());
+        }
+    }
+}

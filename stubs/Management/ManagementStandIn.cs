@@ -1,0 +1,93 @@
+// Stands in for System.Management (WMI), whose queries throw NotImplementedException under
+// Mono. Only the members USBCom.GetDriverInfo_Internal uses are here: SelectQuery with a
+// Condition, ManagementObjectSearcher.Get() and the ManagementObject indexer. There is no
+// WMI on this machine, so every query answers with no entries and GetDriverInfo then says
+// "Driver not found".
+using System;
+using System.Collections;
+using System.Collections.Generic;
+
+namespace System.Management
+{
+    /// <summary>
+    /// A query for the instances of one WMI class, optionally narrowed by a WQL condition.
+    /// </summary>
+    public class SelectQuery
+    {
+        public SelectQuery(string className)
+        {
+            ClassName = className;
+        }
+
+        public string ClassName { get; set; }
+
+        public string Condition { get; set; }
+    }
+
+    /// <summary>
+    /// Runs a query; the result is always empty.
+    /// </summary>
+    public class ManagementObjectSearcher : IDisposable
+    {
+        public ManagementObjectSearcher(SelectQuery query)
+        {
+            Query = query;
+        }
+
+        public SelectQuery Query { get; set; }
+
+        public ManagementObjectCollection Get()
+        {
+            return new ManagementObjectCollection(new List<ManagementObject>());
+        }
+
+        public void Dispose()
+        {
+        }
+    }
+
+    /// <summary>
+    /// The result of a query: the objects found, in order.
+    /// </summary>
+    public class ManagementObjectCollection : IEnumerable, IDisposable
+    {
+        private readonly List<ManagementObject> Objects;
+
+        internal ManagementObjectCollection(List<ManagementObject> objects)
+        {
+            Objects = objects;
+        }
+
+        public int Count
+        {
+            get { return Objects.Count; }
+        }
+
+        public IEnumerator GetEnumerator()
+        {
+            return Objects.GetEnumerator();
+        }
+
+        public void Dispose()
+        {
+        }
+    }
+
+    /// <summary>
+    /// One WMI instance: its properties by name; a property it does not have gives null.
+    /// </summary>
+    public class ManagementObject
+    {
+        private readonly Dictionary<string, object> Properties = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
+
+        public object this[string propertyName]
+        {
+            get
+            {
+                object value;
+                return Properties.TryGetValue(propertyName, out value) ? value : null;
+            }
+            set { Properties[propertyName] = value; }
+        }
+    }
+}
