@@ -125,15 +125,13 @@ namespace Item.Ralvitia.ObjectService
 						case ComObjectType.FUNCTIONAOUT0:
 						case ComObjectType.FUNCTIONAOUT1:
 							{
-								// NOTE accessing possitions list here.
-
 								ComObjectType child =
 									Object.ID == ComObjectType.FUNCTIONAOUT0
-										? ComObjectType.ANOUT1POSITIONLIST
-										: ComObjectType.ANOUT2POSITIONLIST;
+										? ComObjectType.SCALEAOUT0
+										: ComObjectType.SCALEAOUT1;
 
-								// The analog output function sets the unit type of the matching
-								// position list: AOUT0 goes with list 1 and AOUT1 with list 2.
+								// The analog output function sets the unit type of the same
+								// output's scale object, as on connect.
 								this.Get(child).SetAnalogUnitType(Object.GetValue<uint>());
 							}
 							break;
@@ -225,11 +223,11 @@ namespace Item.Ralvitia.ObjectService
 							ComObject Target =
 								this.Get(
 									Object.ID == ComObjectType.FUNCTIONAOUT0
-										? ComObjectType.ANOUT1POSITIONLIST
-										: ComObjectType.ANOUT2POSITIONLIST
+										? ComObjectType.SCALEAOUT0
+										: ComObjectType.SCALEAOUT1
 								);
 
-							// After the function is written, the position list is marked invalid
+							// After the function is written, the scale object is marked invalid
 							// so it is read again in its new units.
 							Target.ClearFlag(ComStatusFlags.VALID);
 							this.RaiseComObjectChangedEvent(Target.ID);

@@ -639,16 +639,14 @@ namespace Item.Ralvitia.ObjectService
         {
             // A product list file next to the application is used first. If it is missing or has
             // no linear units, the list embedded in the assembly is used instead.
-            if (itemProducts == null)
-                itemProducts = itemProductData.DeserializeFromXML("itemProductList.xml");
+            itemProducts = itemProductData.DeserializeFromXML("itemProductList.xml");
 
             if (itemProducts == null || itemProducts.LinearUnitList.Count == 0)
                 ReadDefaultProductDataFile();
         }
 
         /// <summary>
-        /// Custom entries are added to the lists that are already loaded. Nothing is deduplicated,
-        /// so calling this twice adds every entry twice.
+        /// Custom entries are added to the lists just loaded. Nothing is deduplicated.
         /// </summary>
         private void ReadCustomHardwareFiles()
         {

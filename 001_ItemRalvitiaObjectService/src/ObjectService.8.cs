@@ -90,7 +90,7 @@ namespace Item.Ralvitia.ObjectService
         public void SetComObjectUnit(ComObjectType ObjectType, ComUnitType UnitType)
         {
             if (ComObjects.ContainsKey(ObjectType))
-            { ComObjects[ObjectType].SetUnitType(UnitType); }
+            { ComObjects[ObjectType].SetUnitType(UnitType); RaiseComObjectUnitChangedEvent(ComObjects[ObjectType]); }
         }
 
         /// <summary>

@@ -106,7 +106,6 @@ namespace Item.Ralvitia.CmdServer
         public void Destroy()
         {
             StopServer();
-            CommandServer = null;
             lock (ObjectServiceLocker)
             {
                 foreach (var n in ObjectServices)
@@ -116,6 +115,8 @@ namespace Item.Ralvitia.CmdServer
                 }
                 ObjectServices.Clear();
             }
+            // Nulled only now: the disconnects above still broadcast through the stopped server.
+            CommandServer = null;
             disposedValue = true;
         }
 

@@ -261,7 +261,10 @@ namespace RalvitiaSim
                     case IDENTMOKSTATUS: if (identUntil > 0) return Now < identUntil ? 1 : 2; break;
                 }
             }
-            return Lookup(KoKey(k, nr));
+            long key = KoKey(k, nr);
+            if (k == 4 && SelectorOf(k, nr) >= 0 && !regs.ContainsKey(key))
+                return 2011 << 16;              // an empty Profibus telegram slot holds PNU NULL (2011)
+            return Lookup(key);
         }
 
         void WriteKo(int k, int nr, int value) {

@@ -383,6 +383,9 @@ namespace Item.Ralvitia.ObjectService.ScriptEngine
                         break;
                     }
                 }
+                // Without a call here the JIT keeps the dictionary's first read for the whole
+                // loop, so a signal arriving into a still-empty dictionary was never seen.
+                Thread.Sleep(1);
             };
             IsRunning = false;
             if (foundSignal)
@@ -561,6 +564,9 @@ namespace Item.Ralvitia.ObjectService.ScriptEngine
                             break;
                         case ScriptCommandType.WAITDIN:
                             ret_val = new ScriptCommand_WAITDIN();
+                            break;
+                        case ScriptCommandType.SETDOUT:
+                            ret_val = new ScriptCommand_SETDOUT();
                             break;
                         case ScriptCommandType.SETWP:
                             ret_val = new ScriptCommand_SETWP();

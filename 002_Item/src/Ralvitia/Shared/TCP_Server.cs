@@ -485,7 +485,12 @@ namespace Item.Ralvitia.Shared
 				// Disconnect the first matching address as it may not have been cleaned upon last disconnect.
 				foreach (TCP_Client clientc in clients.Values)
 				{
-					if ((clientc.RemoteEndPoint as IPEndPoint).Address.ToString()
+					// A client whose peer just closed may be mid-disconnect: Mono then refuses its
+					// endpoint, and it is null once cleared. Such a client is stale too, and reading
+					// its endpoint must not abort this accept.
+					EndPoint old = null;
+					try { old = clientc.RemoteEndPoint; } catch (Exception) { }
+					if (old == null || (old as IPEndPoint).Address.ToString()
 						== (client.RemoteEndPoint as IPEndPoint).Address.ToString())
 					{
 						clientc.Disconnect();
