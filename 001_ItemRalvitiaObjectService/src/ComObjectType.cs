@@ -470,8 +470,6 @@ namespace Item.Ralvitia.ObjectService
         PROFINETDEVICENAME = 0xFF0010,
 
         // never registered
-        ANOUT1POSITIONLIST = 0xFF0101,
-        ANOUT2POSITIONLIST = 0xFF0102,
         ERRORS = 0xFF0201,
         MOVEMENTSTATUS = 0xFF0202,
         IN_AGEFORMATRX0 = 0xFF0300,

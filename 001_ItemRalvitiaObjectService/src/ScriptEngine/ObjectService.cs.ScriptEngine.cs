@@ -383,8 +383,8 @@ namespace Item.Ralvitia.ObjectService.ScriptEngine
                         break;
                     }
                 }
-                // Without a call here the JIT keeps the dictionary's first read for the whole
-                // loop, so a signal arriving into a still-empty dictionary was never seen.
+                // The call makes each pass read the dictionary afresh; without it Mono's JIT may
+                // keep the first, still empty, read for the whole wait and miss the signal.
                 Thread.Sleep(1);
             };
             IsRunning = false;
