@@ -30,6 +30,13 @@ namespace Item.Ralvitia.Tests
             Service.Connected += s => connected.Set();
             Assert.Equal(LogErrorCodes.OK, Service.Connect("udp://127.0.0.1:" + Port));
             Assert.True(connected.Wait(10000));
+            // A busy machine (the build just ended) can make the first burst miss a reply, which
+            // drops the link for a moment: the tests start once it has held for a second.
+            var held = DateTime.UtcNow;
+            for (var end = DateTime.UtcNow.AddSeconds(15); DateTime.UtcNow < end && DateTime.UtcNow - held < TimeSpan.FromSeconds(1); Thread.Sleep(50))
+                if (!Service.IsConnected)
+                    held = DateTime.UtcNow;
+            Assert.True(Service.IsConnected);
         }
 
         /// <summary>
