@@ -14,9 +14,6 @@ namespace Item.Ralvitia.ObjectService
     /// </summary>
     public class UDPCom
     {
-        const string DEFAULT_IP = "192.168.0.82";
-        const int DEFAULT_PORT = 8802;
-
         /// <summary>
         /// Guards the target and the socket. Write/read pairs are already serialised by the
         /// caller's WriteReadLocker; SetUDPIPAddress, SendFWDData and Close may arrive from other
@@ -24,8 +21,9 @@ namespace Item.Ralvitia.ObjectService
         /// </summary>
         private readonly object Locker = new object();
 
-        private string TargetIP = DEFAULT_IP;
-        private int TargetPort = DEFAULT_PORT;
+        // No target until SetUDPIPAddress gives one.
+        private string TargetIP;
+        private int TargetPort;
 
         private Socket UdpSocket;
         private IPEndPoint ConnectedEndPoint;
