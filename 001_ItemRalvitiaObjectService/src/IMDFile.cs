@@ -434,20 +434,7 @@ namespace Item.Ralvitia.ObjectService
             public List<ComObjectArrayInfo> ComObjectArrays = new List<ComObjectArrayInfo>();
         }
 
-        private static readonly XmlSerializer Serializer = CreateSerializer();
-
-        /// <summary>
-        /// PositionInfo is stored through its raw words (ControlwordInt32, Successor, ...); the
-        /// views on them and the cache times are left out. The flag enums would not serialize
-        /// bits that have no name.
-        /// </summary>
-        private static XmlSerializer CreateSerializer()
-        {
-            XmlAttributeOverrides overrides = new XmlAttributeOverrides();
-            foreach (string member in new[] { "Controlword", "Controlword2", "SuccessorMode", "Successor1", "Successor2", "LastReadCompletely", "LastReadSuccessor", "LastReadEndpos" })
-                overrides.Add(typeof(PositionInfo), member, new XmlAttributes() { XmlIgnore = true });
-            return new XmlSerializer(typeof(IMDFile_V2), overrides);
-        }
+        private static readonly XmlSerializer Serializer = new XmlSerializer(typeof(IMDFile_V2));
 
         public IMDFile_V2()
         {

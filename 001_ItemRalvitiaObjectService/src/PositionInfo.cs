@@ -1,10 +1,12 @@
 using System;
+using System.Xml.Serialization;
 
 namespace Item.Ralvitia.ObjectService
 {
     /// <summary>
     /// One position record (waypoint) of the controller, in engineering units. An end position of
-    /// exactly zero marks an invalid record.
+    /// exactly zero marks an invalid record. XML keeps the raw words; their views and the cache
+    /// times are left out.
     /// </summary>
     public partial class PositionInfo
     {
@@ -27,12 +29,14 @@ namespace Item.Ralvitia.ObjectService
         /// </summary>
         public uint Successor { get; set; }
 
+        [XmlIgnore]
         public uint Successor1
         {
             get { return Successor & 0xFFFF; }
             set { Successor = (Successor & 0xFFFF0000) | (value & 0xFFFF); }
         }
 
+        [XmlIgnore]
         public uint Successor2
         {
             get { return Successor >> 16; }
@@ -41,6 +45,7 @@ namespace Item.Ralvitia.ObjectService
 
         public uint ControlwordInt32 { get; set; }
 
+        [XmlIgnore]
         public PositionControlword Controlword
         {
             get { return (PositionControlword)ControlwordInt32; }
@@ -49,6 +54,7 @@ namespace Item.Ralvitia.ObjectService
 
         public uint Controlword2Int32 { get; set; }
 
+        [XmlIgnore]
         public PositionControlword2 Controlword2
         {
             get { return (PositionControlword2)Controlword2Int32; }
@@ -58,6 +64,7 @@ namespace Item.Ralvitia.ObjectService
         /// <summary>
         /// Kept in the successor bits of the control word.
         /// </summary>
+        [XmlIgnore]
         public SuccessorMode SuccessorMode
         {
             get
@@ -100,8 +107,11 @@ namespace Item.Ralvitia.ObjectService
             get { return Endpos == 0; }
         }
 
+        [XmlIgnore]
         public DateTime LastReadCompletely { get; set; }
+        [XmlIgnore]
         public DateTime LastReadSuccessor { get; set; }
+        [XmlIgnore]
         public DateTime LastReadEndpos { get; set; }
 
         public PositionInfo()
