@@ -73,8 +73,12 @@ namespace Item.Ralvitia.ObjectService
         {
             lock (Locker)
             {
-                IPEndPoint target = ResolveTarget(TargetIP, TargetPort);
-                if (target == null)
+                IPEndPoint target;
+                try
+                {
+                    target = NetHelper.GetIPEndPointFromHostName(TargetIP, TargetPort);
+                }
+                catch (Exception)
                 {
                     CloseSocket();
                     return false;
@@ -261,37 +265,6 @@ namespace Item.Ralvitia.ObjectService
             catch (Exception)
             {
             }
-        }
-
-        /// <summary>
-        /// Dotted IPv4 addresses are taken as they are; a name is looked up and its first IPv4
-        /// address used. Returns null when neither works or the port is out of range.
-        /// </summary>
-        private static IPEndPoint ResolveTarget(string ip, int port)
-        {
-            if (string.IsNullOrWhiteSpace(ip) || port <= 0 || port > 65535)
-                return null;
-
-            IPAddress address;
-            if (IPAddress.TryParse(ip.Trim(), out address))
-            {
-                if (address.AddressFamily != AddressFamily.InterNetwork)
-                    return null;
-                return new IPEndPoint(address, port);
-            }
-
-            try
-            {
-                foreach (IPAddress candidate in Dns.GetHostAddresses(ip.Trim()))
-                {
-                    if (candidate.AddressFamily == AddressFamily.InterNetwork)
-                        return new IPEndPoint(candidate, port);
-                }
-            }
-            catch (Exception)
-            {
-            }
-            return null;
         }
     }
 }
