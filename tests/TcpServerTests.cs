@@ -13,7 +13,7 @@ namespace Item.Ralvitia.Tests
         [Fact]
         public void AcceptedClientBytesReachOnDataReceived()
         {
-            int port = FreePort();
+            int port = Sim.FreePort();
             var server = new TCP_Server(true, port);
             var received = new StringBuilder();
             var done = new ManualResetEventSlim();
@@ -31,15 +31,6 @@ namespace Item.Ralvitia.Tests
                 }
             }
             finally { server.StopServer(); }
-        }
-
-        internal static int FreePort()
-        {
-            var l = new TcpListener(IPAddress.Loopback, 0);
-            l.Start();
-            int port = ((IPEndPoint)l.LocalEndpoint).Port;
-            l.Stop();
-            return port;
         }
     }
 }
