@@ -134,6 +134,21 @@ namespace Item.Ralvitia.Tests
             }
         }
 
+        // L1 error paths: a save in a version the writer lacks, a file whose version is not found
+        [Fact]
+        public void ProjectFileOfAnUnknownVersionIsRefusedAndAnUnknownSaveVersionWritesVersion2()
+        {
+            string file = Path.Combine(f.Folder, "project3.imd");
+            Assert.Equal(LogErrorCodes.IMD_IMS_Write_UnsupportedVersion, os.SaveiMSiMDFile(file, 3));
+            Assert.Contains("FileVersion=\"2\"", File.ReadAllText(file));
+            Assert.Equal(LogErrorCodes.OK, os.LoadiMSiMDFile(file, ProductInfo: false));
+
+            Assert.Equal(LogErrorCodes.OK, os.WriteComObject(ComObjectType.PROFIADDRESSBASE, 21u));
+            File.WriteAllText(file, "<iMSFile><ComObject ID=\"887\" Value=\"5\"/></iMSFile>");
+            Assert.Equal(LogErrorCodes.IMD_IMS_Read_BadFormat, os.LoadiMSiMDFile(file));
+            Assert.Equal(21, os.GetComObjectValue(887, 0));
+        }
+
         // L2
         [Fact]
         public void CatalogueOffersCustomEntriesOnceAndComponentSetupAppliesThem()
@@ -158,6 +173,15 @@ namespace Item.Ralvitia.Tests
             Assert.Equal(9004, os.GetCurrentTempSensorData().ProductNumber); // the motor's sensor
             Assert.Equal(9005, os.GetCurrentLimitSwitchData().ProductNumber);
             Assert.Equal(new[] { 9001, 9002, 9003, 9005 }, new[] { 1504, 1505, 1506, 1514 }.Select(i => os.GetComObjectValue(i, 0)));
+            // A product number not in the catalogue writes nothing and reports no motor.
+            var reported = new List<MotorData>();
+            Action<ObjectService.ObjectService, MotorData> onMotor = (s, m) => reported.Add(m);
+            os.MotorChanged += onMotor;
+            try { Assert.Equal(LogErrorCodes.OK, os.SetNewMotor(4242)); }
+            finally { os.MotorChanged -= onMotor; }
+            Assert.Null(Assert.Single(reported));
+            Assert.Null(os.GetMotorData(4242));
+            Assert.Equal(9001, os.GetComObjectValue(1504, 0));
             Assert.Equal("Unknown", os.GetCurrentControllerData().Name); // the controller type is not in the catalogue
             Assert.Equal("2030", os.GetCurrentControllerData().ArsType);
         }
