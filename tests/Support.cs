@@ -57,20 +57,13 @@ namespace Item.Ralvitia.Tests
 
         public CmdServer()
         {
-            Port = Sim.FreePort();
-            File.WriteAllText("DalriVel.config",
-                "<DalriVelConfig><CommandServerPort>" + Port + "</CommandServerPort>" +
-                "<DefaultControllerAddress>127.0.0.1</DefaultControllerAddress>" +
-                "<Logins><Login><User>root</User><Pass>password</Pass></Login></Logins></DalriVelConfig>");
+            Port = Programs.WriteConfig(Directory.GetCurrentDirectory());
             Server = new DalriVel();
         }
 
         public Client Connect(bool login = true)
         {
-            var c = new Client(Port);
-            if (login)
-                c.Ask("LOGIN ROOT PASSWORD", "^200 OK");
-            return c;
+            return Programs.Connect(Port, login);
         }
 
         public void Dispose()
