@@ -36,8 +36,8 @@ namespace Item.Ralvitia.Tests
     }
 
     /// <summary>
-    /// The command-server jobs C1-C16 of jobs.md over a real TCP connection (the server keeps one
-    /// client per host, so each test opens its own).
+    /// The command server's commands over a real TCP connection (the server keeps one client per
+    /// host, so each test opens its own).
     /// </summary>
     public class CommandServerTests : IClassFixture<CommandServerFixture>
     {
@@ -191,14 +191,14 @@ namespace Item.Ralvitia.Tests
             {
                 Assert.Matches("^(2846 2847|2847 2846)$", List(c));
                 c.Send("DISCONNECT ALL");
-                c.Expect("^!!DISCONNECTED:");
-                c.Expect("^!!DISCONNECTED:");
+                c.Expect("^!!DISCONNECTED:284[67]:200 OK$");
+                c.Expect("^!!DISCONNECTED:284[67]:200 OK$");
                 Assert.Equal("", List(c));
                 c.Send("RECONNECT ALL");
                 c.Expect("^!!CONNECT:284[67]:200 OK$");
                 c.Expect("^!!CONNECT:284[67]:200 OK$");
 
-                c.Ask("DISCONNECT 2847", "^!!DISCONNECTED:");
+                c.Ask("DISCONNECT 2847", "^!!DISCONNECTED:2847:200 OK$");
                 c.Ask("RECONNECT 2847", "^!!CONNECT:2847:200 OK$");
                 Assert.Matches("^(2846 2847|2847 2846)$", List(c));
                 c.Ask("DISCONNECT 999", "^410 GONE$");
@@ -212,7 +212,7 @@ namespace Item.Ralvitia.Tests
             using (var c = fx.Server.Connect())
             {
                 fx.Sim[1].Handle("SIM:MUTE 10000");
-                c.Expect("^!!DISCONNECTED:", 8000);
+                c.Expect("^!!DISCONNECTED:2847:200 OK$", 8000);
                 fx.Sim[1].Handle("SIM:MUTE 0");
                 c.Ask("RECONNECT 2847", "^!!CONNECT:2847:200 OK$");
                 Assert.Matches("^(2846 2847|2847 2846)$", List(c));

@@ -129,12 +129,22 @@ namespace Item.Ralvitia.ObjectService
 
         /// <summary>
         /// With Permanently false only the cached state is cleared and the link stays up; with true
-        /// the connection is also closed and Disconnected is raised.
+        /// the connection is also closed and Disconnected is raised before the cache is cleared,
+        /// so its handlers still see the serial number of the axis that went.
         /// </summary>
         private void OnStopConnection(bool Permanently)
         {
             CurrentController = new ControllerData();
             ConnectionAttempts = 0;
+
+            if (Permanently)
+            {
+                Connection.Disconnect();
+                ConnectInfo.ConnectMethod = ComDeviceType.NONE;
+                ComStatus = ComStatus.OFFLINE;
+                LogEvent("Connection closed");
+                Disconnected?.Invoke(this);
+            }
 
             //clear comobjects
             PauseUpdating(); //Inhibit all changes to the ComObjects variables
@@ -149,15 +159,6 @@ namespace Item.Ralvitia.ObjectService
             }
             ClearPositionData();
             ResumeUpdating(); //Restore normal update handling           
-
-            if (Permanently)
-            {
-                Connection.Disconnect();
-                ConnectInfo.ConnectMethod = ComDeviceType.NONE;
-                ComStatus = ComStatus.OFFLINE;
-                LogEvent("Connection closed");
-                Disconnected?.Invoke(this);
-            }
         }
 
         /// <summary>
