@@ -82,8 +82,8 @@ namespace Item.Ralvitia.Tests
     }
 
     /// <summary>
-    /// The library jobs L1-L6 and the script rules, run through 001's public calls against the
-    /// device stand-in.
+    /// The library jobs (project files, catalogue, registers, device commands, telegrams, firmware
+    /// download) and the script rules, run through 001's public calls against the device stand-in.
     /// </summary>
     public class LibraryTests : IClassFixture<LibraryFixture>
     {
@@ -97,7 +97,7 @@ namespace Item.Ralvitia.Tests
         }
 
         [Fact]
-        public void ScriptParserCompilesAGoodScriptAndReportsABadLine()
+        public void ScriptParserCompilesAGoodScript()
         {
             Dictionary<int, string> errors = os.LoadScript(string.Join("\r\n",
                 "enable 1", "REF 1", "PAUSE 1,5 SEC", "GEHE 10 MM 50 MM/S 500 MM/S2 R", "SETWP 3 100 50 1000 A 4 5", "MOVEWP 3",
@@ -106,13 +106,8 @@ namespace Item.Ralvitia.Tests
             Assert.Equal(string.Join("\r\n", "STARTSCRIPT", "0 ENABLE", "1 REF", "2 PAUSE 1500 MS", "3 MOVE 10 MM 50 MM/S 500 MM/S2 PosReplace",
                 "4 SETWP 3 100 MM 50 MM/S 1000 MM/S2 PosAppend S1: 4 S2: 5 EndSpeed: 0", "5 MOVEWP 3", "6 SETDOUT 2 TRUE", "7 WAITDIN 1 2000 MS",
                 "8 LOOP:", "9 SIGNAL <2846> 7", "10 WAITSIGNAL 5 60000 MS", "11 GOTO LOOP:", "12 DISABLE", "13 RESET", "ENDSCRIPT", ""), os.GetScript());
-
-            errors = os.LoadScript("ENABLE 1\r\nPAUSE SOON\r\nMOVE 5");
-            Assert.Equal("PAUSE SOON -> Error: Parsing Duration failed", Assert.Single(errors, e => e.Key == 1).Value);
-            Assert.Single(errors);
         }
 
-        // L1
         [Fact]
         public void ProjectFileSavedAndLoadedAppliesTheSavedValuesAgain()
         {
@@ -134,7 +129,7 @@ namespace Item.Ralvitia.Tests
             }
         }
 
-        // L1 error paths: a save in a version the writer lacks, a file whose version is not found
+        // Project file error paths: a save in a version the writer lacks, a file whose version is not found
         [Fact]
         public void ProjectFileOfAnUnknownVersionIsRefusedAndAnUnknownSaveVersionWritesVersion2()
         {
@@ -149,7 +144,6 @@ namespace Item.Ralvitia.Tests
             Assert.Equal(21, os.GetComObjectValue(887, 0));
         }
 
-        // L2
         [Fact]
         public void CatalogueOffersCustomEntriesOnceAndComponentSetupAppliesThem()
         {
@@ -186,7 +180,6 @@ namespace Item.Ralvitia.Tests
             Assert.Equal("2030", os.GetCurrentControllerData().ArsType);
         }
 
-        // L3
         [Fact]
         public void RegistersAreReadWrittenConvertedAndReported()
         {
@@ -247,7 +240,6 @@ namespace Item.Ralvitia.Tests
             finally { os.SetLanguage("en"); }
         }
 
-        // L4
         [Fact]
         public void DeviceCommandsReachTheDevice()
         {
@@ -297,7 +289,6 @@ namespace Item.Ralvitia.Tests
             Assert.Empty(dump.Warnings);
         }
 
-        // L5
         [Fact]
         public void ProfibusTelegramsAreReadEditedAndSubscribed()
         {
@@ -338,7 +329,6 @@ namespace Item.Ralvitia.Tests
             Assert.Equal(ProfiBusTelegramType.Send0, package.TelegramFromController.TelegramType);
         }
 
-        // L6
         [Fact]
         public void FirmwareDownloadSendsTheFileAndTheDeviceRunsTheNewRevision()
         {

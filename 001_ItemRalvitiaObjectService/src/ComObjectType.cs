@@ -2,8 +2,11 @@ namespace Item.Ralvitia.ObjectService
 {
     /// <summary>
     /// Identifies a ComObject. The value decides the register type (see AddComObject): controller
-    /// objects carry their device index, CAN objects 0x10000 * (subindex + 1) + index, Profibus
-    /// objects 0x50000 + index; objects with index 0 and those never registered lie from 0xFF0001 up.
+    /// objects mostly carry their device index, CAN objects 0x10000 * (subindex + 1) + index,
+    /// Profibus objects 0x50000 + index; objects with index 0 and those never registered mostly lie
+    /// from 0xFF0001 up. Three controller objects lie below 0x10000 apart from their index:
+    /// REFERENZFLAGS (index 0), TORQUEACTUAL (index 69, as CURRENTACTUAL) and SPEEDRPM (index 377,
+    /// as SPEEDACTUAL).
     /// </summary>
     public enum ComObjectType
     {

@@ -207,8 +207,9 @@ namespace Item.Ralvitia.ObjectService
     }
 
     /// <summary>
-    /// The numbering here starts at 1, with Dout1 = 1. DigitalOutputsBits starts at bit 0 with
-    /// Dout0. The same output therefore does not map by its number across the two enums.
+    /// The numbering here starts at 0, with DOut0 = 0. Up to EA88_1_Dout7 (11) the number is the
+    /// bit of the same output in DigitalOutputsBits; the second EA88 module (12 to 19) lies at
+    /// bits 14 to 21 there.
     /// </summary>
     public enum DigitalOut
     {

@@ -1,6 +1,6 @@
 // Device stand-in for a RALVITIA linear-axis controller: power stage, referencing, positioning
 // and jog motion (constant speed, evaluated lazily on each request), error injection and the
-// SIM: control lines (design/device-protocol.md §5.4-§5.6).
+// SIM: control lines.
 using System;
 using System.Globalization;
 using Item.Ralvitia.ObjectService;
@@ -45,7 +45,7 @@ namespace RalvitiaSim
 
         void StopAll() { moving = referencing = false; }  // pos keeps the value of the last Tick
 
-        /// <summary>REGLERFREIGABE (16, k=1) is the command register (§5.4).</summary>
+        /// <summary>REGLERFREIGABE (16, k=1) is the command register.</summary>
         void Freigabe(int value) {
             int cmd = value & 0xFF;
             if (cmd == (int)ReglerFreigabeSelector.Disabled) {
@@ -119,7 +119,7 @@ namespace RalvitiaSim
             foreach (int[] e in stickyErrors) RaiseError(e[0], e[1]);
         }
 
-        // ---------------------------------------------------------------- SIM: control (§5.6)
+        // ---------------------------------------------------------------- SIM: control
 
         const string ControlUsage = "ERROR <main 1..96> <sub 0..9> [OFF] [STICKY] | CLEAR | DIN <hex> | "
             + "LOCKENABLE 0|1 | MUTE <ms> | REF 0|1 | POS <mm> | STATE";

@@ -1,8 +1,8 @@
 // Device stand-in for a RALVITIA linear-axis controller (an item ILMU axis) speaking its ASCII
-// protocol (design/device-protocol.md). It is not the device: it keeps a register store with
-// defaults that make connecting write nothing, answers every request with the exact reply length
-// the library's parsers demand (§1), and plays enable, referencing, positioning and jog motion at
-// constant speed (§5). Every status bit and command value comes from the library's own
+// text protocol. It is not the device: it keeps a register store with defaults that make
+// connecting write nothing, answers every request with the exact reply length the library's
+// parsers (ParametrierConnection) demand, and plays enable, referencing, positioning and jog
+// motion at constant speed. Every status bit and command value comes from the library's own
 // ControllerValues.cs, which this project compiles in.
 using System;
 using System.Collections.Generic;
@@ -19,7 +19,7 @@ namespace RalvitiaSim
     /// <summary>One simulated controller: register store, request dispatcher and motion.</summary>
     public sealed partial class SimDevice : IDisposable
     {
-        // Anchored at the end, so that "OW:0336:..." cannot be read as k=336 (§5.2).
+        // Anchored at the end, so that "OW:0336:..." cannot be read as k=336.
         const RegexOptions RO = RegexOptions.IgnoreCase | RegexOptions.CultureInvariant | RegexOptions.Compiled;
         static readonly Regex KoWrite = new Regex(@"^OW:(?:(\d+):)?([0-9A-F]{4}):([0-9A-F]{8})$", RO);
         static readonly Regex KoRead = new Regex(@"^O([RNX]):(?:(\d+):)?([0-9A-F]{4})$", RO);
@@ -71,13 +71,13 @@ namespace RalvitiaSim
             try { if (SerialStream != null) SerialStream.Close(); } catch (Exception) { }
         }
 
-        // ---------------------------------------------------------------- register store (§5.3)
+        // ---------------------------------------------------------------- register store
 
         static long Key(bool sdo, int k, int index, int sel) {
             return ((sdo ? 1L : 0L) << 60) | ((long)(k & 0xFF) << 52) | ((long)(index & 0xFFFF) << 32) | (uint)sel;
         }
 
-        /// <summary>The selector register a KO is keyed by (§4.14), or -1.</summary>
+        /// <summary>The selector register a KO is keyed by, or -1.</summary>
         static int SelectorOf(int k, int index) {
             if (k == 4) return index >= 17 && index <= 26 ? 896 : index >= 33 && index <= 42 ? 897 : -1;
             if (k != 0) return -1;
@@ -129,7 +129,7 @@ namespace RalvitiaSim
             Set(index + 1, unchecked((int)(uint)v));
         }
 
-        /// <summary>Defaults chosen so that connecting writes nothing (§3.2, §5.3).</summary>
+        /// <summary>Defaults chosen so that connecting writes nothing.</summary>
         void LoadDefaults(bool keepComm) {
             int[] kept = { UDPIPADDRESS, UDPIPADDRESS + 1, UDPIPADDRESS + 2, UDPIPADDRESS + 3, FWVERSION, FWVERSION + 1, FWVERSION + 2 };
             var keptValues = new int[kept.Length];
@@ -173,7 +173,7 @@ namespace RalvitiaSim
                 for (int i = 0; i < kept.Length; i++) Set(kept[i], keptValues[i]);
         }
 
-        // ---------------------------------------------------------------- dispatch (§5.2)
+        // ---------------------------------------------------------------- dispatch
 
         /// <summary>Answers one request (with or without its CR); null means no reply.</summary>
         public string Handle(string request) {
@@ -203,7 +203,7 @@ namespace RalvitiaSim
                 return string.Format("VERSSOFT:{0:D2}.{1:D2}.{2:D3}\r", Get(FWVERSION) % 100, Get(FWVERSION + 1) % 100, Get(FWVERSION + 2) % 1000);
             if (Starts(req, "SAVE!")) return "DONE.\r";
             if (Starts(req, "RESET!") || Starts(req, "INIT!")) {
-                Reboot(Starts(req, "INIT!"));   // no reply (§5.5)
+                Reboot(Starts(req, "INIT!"));   // no reply: the device restarts
                 return null;
             }
             if (Baud.IsMatch(req)) return "OK!\r";
@@ -213,7 +213,7 @@ namespace RalvitiaSim
                 return "OK!\r";
             }
             if ((m = KoRead.Match(req)).Success) {
-                // N and X answer "no min/max", so the library never clamps later writes (§1.8).
+                // N and X answer "no min/max", so the library never clamps later writes.
                 char spec = char.ToUpperInvariant(m.Groups[1].Value[0]);
                 if (spec == 'N') return Error(ComError.ComObjectHasNoMinValue);
                 if (spec == 'X') return Error(ComError.ComObjectHasNoMaxValue);
@@ -233,7 +233,7 @@ namespace RalvitiaSim
                 int width = digits.Length == 2 || digits.Length == 4 ? digits.Length : 8;
                 SetSdo(Hex(m.Groups[1].Value), Hex(m.Groups[2].Value),
                     Hex(digits.Length > 8 ? digits.Substring(digits.Length - 8) : digits), width);
-                return req + "\r";              // the verbatim echo is the accepted reply (§1.5)
+                return req + "\r";              // the verbatim echo is the accepted reply
             }
             if ((m = Telegram.Match(req)).Success)
                 return (char.ToUpperInvariant(m.Groups[1].Value[0]) == 'S' ? "DS:4:01:F0" : "DR:4:01:E0") + new string('0', 16) + "\r";
