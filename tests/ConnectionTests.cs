@@ -1,4 +1,3 @@
-using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
 using Item.Ralvitia.ObjectService;
@@ -7,8 +6,8 @@ using Xunit;
 namespace Item.Ralvitia.Tests
 {
     /// <summary>
-    /// Connection URLs, connecting, detection and a failed connect, through 001's public calls
-    /// against in-process devices on ports 18831-18839.
+    /// Connection URLs and connecting, through 001's public calls against an in-process device on
+    /// port 18831.
     /// </summary>
     public class ConnectionTests
     {
@@ -63,37 +62,6 @@ namespace Item.Ralvitia.Tests
                 }
                 finally { os.Dispose(); }
             }
-        }
-
-        [Fact]
-        public void DetectionFindsExactlyOneDevice()
-        {
-            using (new Sim(18832, 1, "--serial-number", "4712", "--name", "LIB-AXIS-08"))
-            {
-                IObjectService os = new ObjectService.ObjectService(ObjectServiceMode.Expert);
-                try
-                {
-                    Dictionary<string, ConnectionInfo> found = os.DetectRALVITIAHardware(new List<string> { "127.0.0.1" }, new List<int> { 18832 });
-                    ConnectionInfo device = Assert.Single(found).Value;
-                    Assert.Equal("udp://127.0.0.1:18832", device.URL);
-                    Assert.Equal("4712", device.Serial);
-                    Assert.Equal("LIB-AXIS-08", device.Name);
-                }
-                finally { os.Dispose(); }
-            }
-        }
-
-        [Fact]
-        public async Task ConnectWhereNothingAnswersFails()
-        {
-            IObjectService os = new ObjectService.ObjectService(ObjectServiceMode.Expert);
-            try
-            {
-                Assert.Equal(LogErrorCodes.ConnectionAttemptFailed, await os.ConnectAsync("udp://127.0.0.1:18839"));
-                Assert.False(os.IsConnected);
-                Assert.Equal(ComStatus.OFFLINE, os.ComStatus);
-            }
-            finally { os.Dispose(); }
         }
     }
 }

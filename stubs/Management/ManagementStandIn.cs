@@ -14,12 +14,12 @@ namespace System.Management
     /// </summary>
     public class SelectQuery
     {
+        private readonly string ClassName;
+
         public SelectQuery(string className)
         {
             ClassName = className;
         }
-
-        public string ClassName { get; set; }
 
         public string Condition { get; set; }
     }
@@ -27,29 +27,25 @@ namespace System.Management
     /// <summary>
     /// Runs a query; the result is always empty.
     /// </summary>
-    public class ManagementObjectSearcher : IDisposable
+    public class ManagementObjectSearcher
     {
+        private readonly SelectQuery Query;
+
         public ManagementObjectSearcher(SelectQuery query)
         {
             Query = query;
         }
 
-        public SelectQuery Query { get; set; }
-
         public ManagementObjectCollection Get()
         {
             return new ManagementObjectCollection(new List<ManagementObject>());
-        }
-
-        public void Dispose()
-        {
         }
     }
 
     /// <summary>
     /// The result of a query: the objects found, in order.
     /// </summary>
-    public class ManagementObjectCollection : IEnumerable, IDisposable
+    public class ManagementObjectCollection : IEnumerable
     {
         private readonly List<ManagementObject> Objects;
 
@@ -58,18 +54,9 @@ namespace System.Management
             Objects = objects;
         }
 
-        public int Count
-        {
-            get { return Objects.Count; }
-        }
-
         public IEnumerator GetEnumerator()
         {
             return Objects.GetEnumerator();
-        }
-
-        public void Dispose()
-        {
         }
     }
 
@@ -87,7 +74,6 @@ namespace System.Management
                 object value;
                 return Properties.TryGetValue(propertyName, out value) ? value : null;
             }
-            set { Properties[propertyName] = value; }
         }
     }
 }
