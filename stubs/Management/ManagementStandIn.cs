@@ -14,11 +14,8 @@ namespace System.Management
     /// </summary>
     public class SelectQuery
     {
-        private readonly string ClassName;
-
         public SelectQuery(string className)
         {
-            ClassName = className;
         }
 
         public string Condition { get; set; }
@@ -29,11 +26,8 @@ namespace System.Management
     /// </summary>
     public class ManagementObjectSearcher
     {
-        private readonly SelectQuery Query;
-
         public ManagementObjectSearcher(SelectQuery query)
         {
-            Query = query;
         }
 
         public ManagementObjectCollection Get()
@@ -61,19 +55,13 @@ namespace System.Management
     }
 
     /// <summary>
-    /// One WMI instance: its properties by name; a property it does not have gives null.
+    /// One WMI instance; no query makes one, so it has no properties and each gives null.
     /// </summary>
     public class ManagementObject
     {
-        private readonly Dictionary<string, object> Properties = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
-
         public object this[string propertyName]
         {
-            get
-            {
-                object value;
-                return Properties.TryGetValue(propertyName, out value) ? value : null;
-            }
+            get { return null; }
         }
     }
 }
