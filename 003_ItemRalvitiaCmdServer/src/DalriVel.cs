@@ -1396,7 +1396,9 @@ namespace Item.Ralvitia.CmdServer
         private async Task Command_ReconnectWithRALVITIA(int SocketID, UInt32 RalvitiaSerial)
         {
             var ios = GetObjectServiceBySerial(RalvitiaSerial);
-            if (ios == null)
+            // A closed link (connect method NONE) can still show its serial while its cache is
+            // cleared; it is reconnected through the stored URL like a missing one.
+            if (ios == null || ios.ConnectInfo.ConnectMethod == ComDeviceType.NONE)
             {
                 string url = "";
                 lock (ConnectionURLLocker)
