@@ -395,6 +395,11 @@ namespace Item.Ralvitia.Tests
                 Assert.Throws<TimeoutException>(() => c.Expect("^!!V:2846:POSACTUAL:20\\.0", 500));
                 c.Ask("SUBSCRIBE 2846 NAME", "^400 BAD REQUEST$");
                 c.Expect("^NAME can not be subscribed to, only GET works$");
+                c.Ask("GET 2846 NAME", "^!!V:2846:NAME:SIM-ILMU-01$");
+                c.Ask("GET 2846 MOVEMENTSTATUS", "^!!V:2846:MOVEMENTSTATUS:[A-Z_]+$");
+                c.Ask("GET 2846 ERRORS", "^!!(NOERROR:2846|ERROR:2846:.+)$");
+                c.Ask("GET 999 MOVEMENTSTATUS", "^410 GONE$");
+                Assert.Contains("2846", List(c));
             }
         }
 

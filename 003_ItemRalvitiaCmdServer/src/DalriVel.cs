@@ -1101,11 +1101,20 @@ namespace Item.Ralvitia.CmdServer
 
         private async void Command_GetVariable(int SocketID, UInt32 RalvitiaSerial, string Variable)
         {
+            if (Variable == "ERRORS")
+            {
+                Command_ErrorsRALVITIA(SocketID, RalvitiaSerial);
+                return;
+            }
             ComObjectType ComObject;
-            if (Enum.TryParse(Variable, out ComObject))
+            if (Enum.TryParse(Variable, out ComObject) || Variable == "NAME")
             {
                 var ios = GetObjectServiceBySerial(RalvitiaSerial);
-                if (ios != null)
+                if (ios != null && (Variable == "NAME" || Variable == "MOVEMENTSTATUS"))
+                {
+                    SendDataToAll(ASYNC + "V:" + RalvitiaSerial + ":" + Variable + ":" + (Variable == "NAME" ? ios.Name : ios.MovementStatus.ToString()));
+                }
+                else if (ios != null)
                 {
                     ComObjectValue result = await ios.GetComObjectAsync(ComObject);
                     switch (result.ID)
