@@ -124,6 +124,11 @@ namespace Item.Ralvitia.Tests
         [Fact]
         public void MissingConfigIsWrittenWithDefaultLogin()
         {
+            // a config that can't be read stops the start and is not overwritten with the defaults
+            File.WriteAllText("DalriVel.config", "<DalriVelConfig><CommandServerPort>45001");
+            Assert.ThrowsAny<InvalidOperationException>(() => new DalriVel());
+            Assert.Equal("<DalriVelConfig><CommandServerPort>45001", File.ReadAllText("DalriVel.config"));
+
             File.Delete("DalriVel.config");
             try
             {
@@ -412,6 +417,9 @@ namespace Item.Ralvitia.Tests
                 fx.Sim[0].Handle("SIM:POS 0");
                 c.Ask("STARTSCRIPT 2846", "^200 OK entered script mode$");
                 c.Send("WAITSIGNAL 106");
+                // a client on another host is answered meanwhile, and its lines stay out of the script
+                using (var other = new Client(fx.Server.Port, "127.0.0.2"))
+                    other.Ask("LOGIN ROOT PASSWORD", "^200 OK$");
                 c.Send("MOVE 100 1000 3000");
                 c.Ask("ENDSCRIPT", "^200 OK uploaded to RALVITIA: 2846$");
                 c.Expect("^1 MOVE 100 MM 1000 MM/S 3000 MM/S2 ");

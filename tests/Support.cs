@@ -82,9 +82,10 @@ namespace Item.Ralvitia.Tests
         private readonly Thread reader;
         private int next;
 
-        public Client(int port)
+        /// <param name="from">the local address to connect from (another host on the loopback), or null</param>
+        public Client(int port, string from = null)
         {
-            tcp = new TcpClient();
+            tcp = from == null ? new TcpClient() : new TcpClient(new IPEndPoint(IPAddress.Parse(from), 0));
             tcp.Connect(IPAddress.Loopback, port);
             reader = new Thread(Read) { IsBackground = true };
             reader.Start();

@@ -4,6 +4,7 @@ using Item.Ralvitia.Shared;
 using Item.Logger;
 using System;
 using System.Collections.Generic;
+using System.Collections.Concurrent;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Text;
@@ -46,18 +47,12 @@ namespace Item.Ralvitia.CmdServer
         private TCP_Server CommandServer = null;
         private List<Item.Ralvitia.ObjectService.IObjectService> ObjectServices = new List<ObjectService.IObjectService>();
        
-        private Dictionary<int, SocketInfo> Connections = new Dictionary<int, SocketInfo>();
+        private ConcurrentDictionary<int, SocketInfo> Connections = new ConcurrentDictionary<int, SocketInfo>();
         private Dictionary<EndPoint, DateTime> AccessGranted = new Dictionary<EndPoint, DateTime>();
         private List<SubscriptionRequestEx> Subscriptions = new List<SubscriptionRequestEx>();
         private Dictionary<uint, string> ConnectionURL = new Dictionary<uint, string>();
 
         private List<string> VariableList = new List<string> { "ERRORS", "STATUSWORD", "BETRIEBSART", "MOVEMENTSTATUS", "POSACTUAL", "SPEEDACTUAL", "TORQUEACTUAL", "CURRENTACTUAL", "WIRKLEISTUNGACTUAL", "BLINDSTROMACTUAL", "AXISTYPE", "NAME", "DIGITALINPUTS", "DIGITALOUTPUTS", "TEMPMOTOR", "TEMPLEISTUNG", "TEMPKONDENSATOR", "PRODNOMOTOR", "PRODNOLINEARUNIT", "PRODNOGEARBOX", "PRODNOLIMITSWITCH", "I2TENDSTUFE", "I2TMOTOR", "I2TPFC", "I2TBREMSCHOPPER" };
-        private string CommandBuild = "";
-
-        bool ScriptEntryMode = false;
-        bool DeleteQueue = false;
-        UInt32 ScriptRALVITIASerial = 0;
-        string ScriptCode = "";
 
         private object ObjectServiceLocker = new object();
         private object ConnectionURLLocker = new object();
@@ -224,12 +219,12 @@ namespace Item.Ralvitia.CmdServer
 
         private void CommandServer_OnClientDisconnect(object sender, TCPEventArgs e)
         {
-            Connections.Remove(e.SocketID);
+            Connections.TryRemove(e.SocketID, out _);
         }
 
         private void CommandServer_OnClientConnect(object sender, TCPEventArgs e)
         {
-            Connections.Add(e.SocketID, new SocketInfo() { SocketID = e.SocketID });
+            Connections.TryAdd(e.SocketID, new SocketInfo() { SocketID = e.SocketID });
         }
 
         private void CommandServer_OnLogMessage(object sender, LogMessageEventArgs e)
@@ -275,36 +270,37 @@ namespace Item.Ralvitia.CmdServer
                 }
             }
 
-            CommandBuild += msgtext;
-            int idx = CommandBuild.IndexOf("\r\n");
+            SocketInfo Info = Connections[e.SocketID];
+            Info.CommandBuild += msgtext;
+            int idx = Info.CommandBuild.IndexOf("\r\n");
             while (idx >= 0)
             {
 
                 if (idx > 0)
                 {
-                    string[] SerialTextRow = CommandBuild.Substring(0, idx).ToString().Split(' ');
-                    if (CommandBuild.Length > 2)
-                        CommandBuild = CommandBuild.Substring(idx + 2);
+                    string[] SerialTextRow = Info.CommandBuild.Substring(0, idx).ToString().Split(' ');
+                    if (Info.CommandBuild.Length > 2)
+                        Info.CommandBuild = Info.CommandBuild.Substring(idx + 2);
                     else
-                        CommandBuild = "";
-                    idx = CommandBuild.IndexOf("\r\n");
+                        Info.CommandBuild = "";
+                    idx = Info.CommandBuild.IndexOf("\r\n");
 
-                    if (ScriptEntryMode)
+                    if (Info.ScriptEntryMode)
                     {
                         if (!SerialTextRow[0].ToUpper().StartsWith("ENDSCRIPT"))
                         {
-                            ScriptCode += string.Join(" ", SerialTextRow) + "\r\n";
+                            Info.ScriptCode += string.Join(" ", SerialTextRow) + "\r\n";
                         }
                         else
                         {
-                            ScriptEntryMode = false;
+                            Info.ScriptEntryMode = false;
 
                             //add endscript string
-                            ScriptCode += "ENDSCRIPT\r\n";
-                            Command_StartScript(e.SocketID, ScriptRALVITIASerial, ScriptCode);
+                            Info.ScriptCode += "ENDSCRIPT\r\n";
+                            Command_StartScript(e.SocketID, Info.ScriptRALVITIASerial, Info.ScriptCode);
 
                             //Flush input ...
-                            CommandBuild = "";
+                            Info.CommandBuild = "";
                             idx = -1;
                         }
                     }
@@ -331,15 +327,15 @@ namespace Item.Ralvitia.CmdServer
                             if (ExecuteScriptCommand(e.SocketID, SerialTextRow, e.Endpoint) == false)
                             {
                                 SendData(e.SocketID, BADREQUEST + COMMANDS);
-                                CommandBuild = "";
+                                Info.CommandBuild = "";
                                 return;
                             }
 
                             //Flush input
-                            if (DeleteQueue)
+                            if (Info.DeleteQueue)
                             {
-                                DeleteQueue = false;
-                                CommandBuild = "";
+                                Info.DeleteQueue = false;
+                                Info.CommandBuild = "";
                                 return;
                             }
                         }
@@ -347,11 +343,11 @@ namespace Item.Ralvitia.CmdServer
                 }
                 else
                 {
-                    if (CommandBuild.Length > 2)
-                        CommandBuild = CommandBuild.Substring(idx + 2);
+                    if (Info.CommandBuild.Length > 2)
+                        Info.CommandBuild = Info.CommandBuild.Substring(idx + 2);
                     else
-                        CommandBuild = "";
-                    idx = CommandBuild.IndexOf("\r\n");
+                        Info.CommandBuild = "";
+                    idx = Info.CommandBuild.IndexOf("\r\n");
                     SendData(e.SocketID, "200 OK\r\n" + COMMANDS);
                 }
             }
@@ -487,8 +483,8 @@ namespace Item.Ralvitia.CmdServer
                     try
                     {
                         if (CommandInfo.Length < 2) throw new Exception("Format Exception");
-                        if (!UInt32.TryParse(CommandInfo[1], out ScriptRALVITIASerial)) throw new Exception("Format Exception");
-                        Command_ExecuteScript(SourceID, ScriptRALVITIASerial);
+                        if (!UInt32.TryParse(CommandInfo[1], out Connections[SourceID].ScriptRALVITIASerial)) throw new Exception("Format Exception");
+                        Command_ExecuteScript(SourceID, Connections[SourceID].ScriptRALVITIASerial);
                     }
                     catch
                     {
@@ -501,8 +497,8 @@ namespace Item.Ralvitia.CmdServer
                     try
                     {
                         if (CommandInfo.Length < 2) throw new Exception("Format Exception");
-                        if (!UInt32.TryParse(CommandInfo[1], out ScriptRALVITIASerial)) throw new Exception("Format Exception");
-                        Command_EnterScriptStart(SourceID, ScriptRALVITIASerial);
+                        if (!UInt32.TryParse(CommandInfo[1], out Connections[SourceID].ScriptRALVITIASerial)) throw new Exception("Format Exception");
+                        Command_EnterScriptStart(SourceID, Connections[SourceID].ScriptRALVITIASerial);
                     }
                     catch
                     {
@@ -1069,13 +1065,13 @@ namespace Item.Ralvitia.CmdServer
             var ralvitia = GetObjectServiceBySerial(RalvitiaSerial);
             if (ralvitia != null)
             {
-                ScriptEntryMode = true;
-                ScriptCode = "STARTSCRIPT\r\n";
+                Connections[SocketID].ScriptEntryMode = true;
+                Connections[SocketID].ScriptCode = "STARTSCRIPT\r\n";
                 SendData(SocketID, SUCCESS + " entered script mode");
             }
             else
             {
-                DeleteQueue = true;
+                Connections[SocketID].DeleteQueue = true;
                 SendData(SocketID, GONE + "RALVITIA SERIAL not valid - can't accept script");
             }
         }
@@ -1783,7 +1779,7 @@ namespace Item.Ralvitia.CmdServer
             var ios = GetObjectServiceBySerial(RalvitiaSerial);
             if (ios != null)
             {
-                var ecode = await ios.SendMovementCommandToControllerAsync(MovementMode.MoveToWaypoint, Math.Min(256, Math.Max(0, WP)), 0, 0, default(PositioningMode), true);
+                var ecode = await ios.SendMovementCommandToControllerAsync(MovementMode.MoveToWaypoint, Math.Min(255, Math.Max(0, WP)), 0, 0, default(PositioningMode), true);
                 if (ecode == LogErrorCodes.OK)
                 {
                     SendData(SocketID, ASYNC + "MOVETOWP:" + RalvitiaSerial + ":" + SUCCESS);

@@ -79,7 +79,7 @@ namespace Item.Ralvitia.CmdServer
                     return ret;
                 }
             }
-            catch (Exception)
+            catch (FileNotFoundException)
             {
                 var ret = new Item.Ralvitia.CmdServer.DalriVelConfig()
                 {
