@@ -82,7 +82,10 @@ namespace Item.Ralvitia.CmdServer.Application
                 {
                     if (Server != null)
                     {
-                        Server.Destroy();
+                        // A server that fails again while being destroyed must not end the thread,
+                        // and once destroyed it is not destroyed again on the next failure.
+                        try { Server.Destroy(); } catch { } // ignored
+                        Server = null;
                     }
                     UpdateLog("Exception: " + DateTime.UtcNow.ToString("HH:mm:ss") + " " + ex.Message);
                     error_count++;

@@ -21,13 +21,13 @@ namespace Item.Ralvitia.CmdServer.Service
 
         public Service()
         {
+            InitializeComponent();
+
             this.ServiceName = "item.CmdServer.Service";
             BaseDir = AppDomain.CurrentDomain.BaseDirectory;
             // Relative paths used by the service then resolve beside the program, not in the
             // service host's default working directory.
             System.IO.Directory.SetCurrentDirectory(BaseDir);
-
-            InitializeComponent();
         }
 
         protected override void OnStart(string[] args)
@@ -103,10 +103,13 @@ namespace Item.Ralvitia.CmdServer.Service
                 }
                 catch (Exception e1)
                 {
-                    // Server is null if the very first construction threw.
+                    // Server is null if this construction threw.
                     if(Server != null)
                     {
-                        Server.Destroy();
+                        // A server that fails again while being destroyed must not end the thread,
+                        // and once destroyed it is not destroyed again on the next failure.
+                        try { Server.Destroy(); } catch { }
+                        Server = null;
                     }
 
                     UpdateLog("Exception: " + DateTime.UtcNow.ToString("HH:mm:ss") + " " + e1.Message);
