@@ -309,6 +309,9 @@ namespace Item.Ralvitia.Tests
                 Assert.Equal(499.0, Pos(c, 2846), 2);
                 c.Ask("MOVETOMM 2846 -20 1000", "^!!MOVETO:2846:503 FAILED:Clamped to hardware limits$");
                 Assert.Equal(1.0, Pos(c, 2846), 2);
+                c.Ask("MOVETO 2846 X", "^400 BAD REQUEST$");
+                c.Ask("MOVETOMM 2846 X", "^400 BAD REQUEST$");
+                Assert.Equal(1.0, Pos(c, 2846), 2);
             }
         }
 
@@ -340,6 +343,7 @@ namespace Item.Ralvitia.Tests
                 c.Ask("MOVETOWP 2846 3", "^!!MOVETOWP:2846:200 OK$");
                 WaitState(0, "moving=0 .* posmm=100.000 ");
                 c.Ask("SETWP 2846 300 100 50 1000 R", "^400 BAD REQUEST$");
+                c.Ask("MOVETOWP 2846 X", "^400 BAD REQUEST$");
             }
         }
 

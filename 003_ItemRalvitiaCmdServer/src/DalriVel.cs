@@ -733,7 +733,7 @@ namespace Item.Ralvitia.CmdServer
                         double Accel = 3000;
                         PositioningMode mode = PositioningMode.PosAppend;
 
-                        double.TryParse(CommandInfo[2].Replace(",", "."), System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out Position);
+                        if (!double.TryParse(CommandInfo[2].Replace(",", "."), System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out Position)) throw new Exception("Format Exception");
                         if (CommandInfo.Length > 3)
                             double.TryParse(CommandInfo[3].Replace(",", "."), System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out Speed);
                         if (CommandInfo.Length > 4)
@@ -809,7 +809,7 @@ namespace Item.Ralvitia.CmdServer
                         double Accel = 3000;
                         PositioningMode mode = PositioningMode.PosAppend;
 
-                        double.TryParse(CommandInfo[2].Replace(",", "."), System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out Position);
+                        if (!double.TryParse(CommandInfo[2].Replace(",", "."), System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out Position)) throw new Exception("Format Exception");
                         if (CommandInfo.Length > 3)
                             double.TryParse(CommandInfo[3].Replace(",", "."), System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out Speed);
                         if (CommandInfo.Length > 4)
@@ -838,7 +838,7 @@ namespace Item.Ralvitia.CmdServer
                         if (!UInt32.TryParse(CommandInfo[1], out RalvitiaSerial)) throw new Exception("Format Exception");
 
                         int WP = 0;
-                        Int32.TryParse(CommandInfo[2], out WP);
+                        if (!Int32.TryParse(CommandInfo[2], out WP)) throw new Exception("Format Exception");
 
                         Command_MoveToWaypoint(SourceID, RalvitiaSerial, WP);
                     }
