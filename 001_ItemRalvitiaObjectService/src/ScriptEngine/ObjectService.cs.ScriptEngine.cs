@@ -89,9 +89,9 @@ namespace Item.Ralvitia.ObjectService.ScriptEngine
         {
             IsRunning = true;
             CommandStarted = System.DateTime.UtcNow;
-            ScriptEngine.SetDOUT(DOUT, Value);
+            var ret_val = ScriptEngine.SetDOUT(DOUT, Value);
             IsRunning = false;
-            return LogErrorCodes.OK;
+            return ret_val;
         }
     }
     internal class ScriptCommand_TAG : ScriptCommand
@@ -372,19 +372,23 @@ namespace Item.Ralvitia.ObjectService.ScriptEngine
             var foundSignal = false;
             while ((HowLongMS <= 0) || (System.DateTime.UtcNow - CommandStarted).TotalMilliseconds < HowLongMS)
             {
-                if (ScriptEngine.Signals.ContainsKey(SignalID))
+                // Signals are set from other threads, so the check and the clearing run under the
+                // same lock as those writes.
+                lock (ScriptEngine.Signals)
                 {
-                    if (ScriptEngine.Signals[SignalID])
+                    if (ScriptEngine.Signals.ContainsKey(SignalID))
                     {
-                        // Clearing the flag consumes the signal, so each SIGNAL releases only one
-                        // waiter.
-                        ScriptEngine.Signals[SignalID] = false;
-                        foundSignal = true;
-                        break;
+                        if (ScriptEngine.Signals[SignalID])
+                        {
+                            // Clearing the flag consumes the signal, so each SIGNAL releases only one
+                            // waiter.
+                            ScriptEngine.Signals[SignalID] = false;
+                            foundSignal = true;
+                            break;
+                        }
                     }
                 }
-                // The call makes each pass read the dictionary afresh; without it Mono's JIT may
-                // keep the first, still empty, read for the whole wait and miss the signal.
+                // The pause keeps the wait from spinning a core between checks.
                 Thread.Sleep(1);
             };
             IsRunning = false;
@@ -418,21 +422,24 @@ namespace Item.Ralvitia.ObjectService.ScriptEngine
             Accel = 3000;
             // Defaults apply to anything left unparsed: 100 MM/S, 3000 MM/S2, append mode.
             Mode = PositioningMode.PosAppend;
-            var linelist = line.Split(' ');
+            var linelist = line.Split(new Char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
             if (linelist.Length < 2)
             {
                 return line + " -> Error: Command missing arguments";
             }
-            // A bad position is ignored and stays 0, so the move targets 0 rather than failing.
-            double.TryParse(linelist[1].Replace(",", "."), NumberStyles.Number, CultureInfo.InvariantCulture, out Position);
+            if (!double.TryParse(linelist[1].Replace(",", "."), NumberStyles.Number, CultureInfo.InvariantCulture, out Position))
+            {
+                return line + " -> Error: Parsing Position failed";
+            }
             var iLine = 2;
             while (linelist.Length > iLine)
             {
                 // Non-numeric tokens such as unit words are skipped; the first number becomes
-                // speed and the next one acceleration. A token that fails TryParse still resets
-                // its out value to 0, so "MOVE 10 MM" with no numbers ends with Speed 0.
-                if (double.TryParse(linelist[iLine].Replace(",", "."), NumberStyles.Number, CultureInfo.InvariantCulture, out Speed))
+                // speed and the next one acceleration. A value is taken only from a token that
+                // parses, so "MOVE 10 MM" keeps the default speed.
+                if (double.TryParse(linelist[iLine].Replace(",", "."), NumberStyles.Number, CultureInfo.InvariantCulture, out var speed))
                 {
+                    Speed = speed;
                     iLine++;
                     break;
                 }
@@ -440,8 +447,9 @@ namespace Item.Ralvitia.ObjectService.ScriptEngine
             }
             while (linelist.Length > iLine)
             {
-                if (double.TryParse(linelist[iLine].Replace(",", "."), NumberStyles.Number, CultureInfo.InvariantCulture, out Accel))
+                if (double.TryParse(linelist[iLine].Replace(",", "."), NumberStyles.Number, CultureInfo.InvariantCulture, out var accel))
                 {
+                    Accel = accel;
                     iLine++;
                     break;
                 }
@@ -502,9 +510,8 @@ namespace Item.Ralvitia.ObjectService.ScriptEngine
         {
             ScriptCommand ret_val = null;
             LineError = null;
-            // A line with neither a space nor a trailing colon yields no command and no error, so
-            // a bare keyword such as ENABLE or REF on its own is silently dropped.
-            if ((line.Contains(" ") == false && line.EndsWith(":") == false))
+            // A blank line yields no command and no error.
+            if (string.IsNullOrWhiteSpace(line))
             {
                 return null;
             }
@@ -522,7 +529,7 @@ namespace Item.Ralvitia.ObjectService.ScriptEngine
             }
             // Only the first word is translated; German or synonym keywords map to the enum name,
             // and an unknown word returns null with no error.
-            var xline = ScriptParser.Translate(line.Substring(0, line.IndexOf(' ')));
+            var xline = ScriptParser.Translate(line.Split(' ')[0]);
             var stringnames = System.Enum.GetNames(typeof(ScriptCommandType));
             for (var i = 0; i < stringnames.Length; i++)
             {
@@ -679,7 +686,7 @@ namespace Item.Ralvitia.ObjectService.ScriptEngine
             RawScript = rawScript;
             var ScriptErrors = new Dictionary<int, string>();
             // Error keys are raw line indexes after empty lines are removed; they do not match
-            // command indexes, because untagged single words are dropped.
+            // command indexes, because lines without a known keyword are dropped.
             Script = ScriptParser.ParseToCommandQueue(this, rawScript, ref ScriptErrors);
             return ScriptErrors;
         }
@@ -702,7 +709,10 @@ namespace Item.Ralvitia.ObjectService.ScriptEngine
             }
             // Signals received before the start are discarded, so WAITSIGNAL only sees those sent
             // during this run.
-            Signals.Clear();
+            lock (Signals)
+            {
+                Signals.Clear();
+            }
             this.ScriptStarted = System.DateTime.UtcNow;
             this.CurrentCommand = 0;
             ReStartScriptingThread();
@@ -712,7 +722,10 @@ namespace Item.Ralvitia.ObjectService.ScriptEngine
         {
             ScriptRunning = false;
             this.ScriptStarted = System.DateTime.MinValue;
-            this.Signals.Clear();
+            lock (Signals)
+            {
+                this.Signals.Clear();
+            }
             if (ScriptEngineThread != null)
             {
                 // The thread gets 250 ms to finish its current command; a blocking PAUSE or WAIT
@@ -733,7 +746,10 @@ namespace Item.Ralvitia.ObjectService.ScriptEngine
                     // A non-integer Value throws on the unboxing cast and the signal is dropped
                     // without notice.
                     var signalID = (int)signal.Value;
-                    Signals[signalID] = true;
+                    lock (Signals)
+                    {
+                        Signals[signalID] = true;
+                    }
                 }
             }
             catch (System.Exception)

@@ -22,13 +22,13 @@ namespace Item.Ralvitia.ObjectService.ScriptEngine
 
         public override string Parse(string line)
         {
-            string[] parts = line.Split(' ');
+            string[] parts = line.Split(new char[]{' '},StringSplitOptions.RemoveEmptyEntries);
             if (parts.Length < 2)
                 return line + " -> Error: Command missing arguments";
 
 
-            // A non-numeric index is not reported; TryParse leaves WPIndex at 0.
-            int.TryParse(parts[1], NumberStyles.Number, CultureInfo.InvariantCulture, out WPIndex);
+            if (!int.TryParse(parts[1], NumberStyles.Number, CultureInfo.InvariantCulture, out WPIndex))
+                return line + " -> Error: Parsing WPIndex failed";
 
             return null;
         }

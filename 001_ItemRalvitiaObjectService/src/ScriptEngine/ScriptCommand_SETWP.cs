@@ -57,20 +57,22 @@ namespace Item.Ralvitia.ObjectService.ScriptEngine
                 return line + " -> Error: Command missing arguments";
 
             // get index
-            int.TryParse(parts[1], NumberStyles.Number, CultureInfo.InvariantCulture, out WPIndex);
+            if (!int.TryParse(parts[1], NumberStyles.Number, CultureInfo.InvariantCulture, out WPIndex))
+                return line + " -> Error: Parsing WPIndex failed";
 
             // get position
-            double.TryParse(parts[2].Replace(",", "."), NumberStyles.Number, CultureInfo.InvariantCulture, out Position);
+            if (!double.TryParse(parts[2].Replace(",", "."), NumberStyles.Number, CultureInfo.InvariantCulture, out Position))
+                return line + " -> Error: Parsing Position failed";
 
             // get speed
             int i = 3;
             while (parts.Length > i)
             {
-                // A failed TryParse sets Speed to 0 before the next token is tried, so when no
-                // token parses, Speed ends as 0 rather than the default 100; the same holds for
-                // the fields below.
-                if (double.TryParse(parts[i].Replace(",", "."), NumberStyles.Number, CultureInfo.InvariantCulture, out Speed))
+                // A value is taken only from a token that parses, so when no token parses,
+                // Speed keeps the default 100; the same holds for the fields below.
+                if (double.TryParse(parts[i].Replace(",", "."), NumberStyles.Number, CultureInfo.InvariantCulture, out double speed))
                 {
+                    Speed = speed;
                     i++;
                     break;
                 }
@@ -80,8 +82,9 @@ namespace Item.Ralvitia.ObjectService.ScriptEngine
             // get accel
             while (parts.Length > i)
             {
-                if (double.TryParse(parts[i].Replace(",", "."), NumberStyles.Number, CultureInfo.InvariantCulture, out Accel))
+                if (double.TryParse(parts[i].Replace(",", "."), NumberStyles.Number, CultureInfo.InvariantCulture, out double accel))
                 {
+                    Accel = accel;
                     i++;
                     break;
                 }
@@ -121,8 +124,9 @@ namespace Item.Ralvitia.ObjectService.ScriptEngine
             // get successor 1
             while (parts.Length > i)
             {
-                if (int.TryParse(parts[i], NumberStyles.Number, CultureInfo.InvariantCulture, out Successor1))
+                if (int.TryParse(parts[i], NumberStyles.Number, CultureInfo.InvariantCulture, out int successor1))
                 {
+                    Successor1 = successor1;
                     i++;
                     break;
                 }
@@ -132,8 +136,9 @@ namespace Item.Ralvitia.ObjectService.ScriptEngine
             // get successor 2
             while (parts.Length > i)
             {
-                if (int.TryParse(parts[i], NumberStyles.Number, CultureInfo.InvariantCulture, out Successor2))
+                if (int.TryParse(parts[i], NumberStyles.Number, CultureInfo.InvariantCulture, out int successor2))
                 {
+                    Successor2 = successor2;
                     i++;
                     break;
                 }
@@ -143,8 +148,9 @@ namespace Item.Ralvitia.ObjectService.ScriptEngine
             // get end speed
             while (parts.Length > i)
             {
-                if (double.TryParse(parts[i].Replace(",", "."), NumberStyles.Number, CultureInfo.InvariantCulture, out EndSpeed))
+                if (double.TryParse(parts[i].Replace(",", "."), NumberStyles.Number, CultureInfo.InvariantCulture, out double endSpeed))
                 {
+                    EndSpeed = endSpeed;
                     i++;
                     break;
                 }
