@@ -1084,8 +1084,7 @@ namespace Item.Ralvitia.ObjectService
         /// <summary>
         /// Splits the engineering position into high and low words (32 fractional bits) and writes
         /// both into this object and its partner, so the pair stays consistent. If the feed
-        /// constant is NaN or zero, both words become 0. Always returns true once the type checks
-        /// pass, even if the conversion throws.
+        /// constant is NaN or zero, both words become 0. Returns false if the conversion throws.
         /// </summary>
         internal bool SetValue64(double value, bool SetTemporary = false)
         {
@@ -1144,6 +1143,7 @@ namespace Item.Ralvitia.ObjectService
             }
             catch (Exception ex)
             {
+                return false;
             }
 
             return true;
@@ -1337,8 +1337,8 @@ namespace Item.Ralvitia.ObjectService
 
         /// <summary>
         /// Decimals, when 0 or more, rounds half away from zero before formatting. Formats always
-        /// use the invariant culture (dot as the decimal separator). Unit types not listed fall
-        /// back to Convert.ToString, which uses the current culture.
+        /// use the invariant culture (dot as the decimal separator), and so does the
+        /// Convert.ToString that unit types not listed fall back to.
         /// </summary>
         private String GetValue_String(int Decimals = -1)
         {
@@ -1418,7 +1418,7 @@ namespace Item.Ralvitia.ObjectService
                     return string.Format(System.Globalization.CultureInfo.InvariantCulture, "{0:0.0##}", OutValue);
             }
 
-            return System.Convert.ToString(OutValue);
+            return System.Convert.ToString(OutValue, System.Globalization.CultureInfo.InvariantCulture);
         }
 
         private Int32 GetValue_Int()
@@ -1467,9 +1467,9 @@ namespace Item.Ralvitia.ObjectService
         }
 
         /// <summary>
-        /// Reads the attributes after moving past the start element. ID must be numeric, because
-        /// enum names do not parse with int.Parse. An unknown Type keeps the current RegisterType.
-        /// The value is applied before Index and SubIndex are read.
+        /// Reads the attributes of the ComObject element that WriteXml writes inside the start
+        /// element, then moves past both. ID may be the enum name or its number. An unknown Type
+        /// keeps the current RegisterType. The value is applied before Index and SubIndex are read.
         /// </summary>
         public void ReadXml(XmlReader reader)
         {
@@ -1484,7 +1484,7 @@ namespace Item.Ralvitia.ObjectService
                 string _ID = reader.GetAttribute("ID");
                 string _Value = reader.GetAttribute("Value");
 
-                this.ID = (ComObjectType)int.Parse(_ID);
+                this.ID = (ComObjectType)Enum.Parse(typeof(ComObjectType), _ID);
 
                 switch (_Type.ToLower())
                 {
@@ -1531,6 +1531,7 @@ namespace Item.Ralvitia.ObjectService
                         }
                     }
                 }
+                reader.Skip();
             }
 
             reader.ReadEndElement();

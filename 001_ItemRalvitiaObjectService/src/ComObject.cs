@@ -30,8 +30,8 @@ namespace Item.Ralvitia.ObjectService
             // Goes through the subclass override, so the result is the boxed typed value, such as
             // an Int32 for ComObject_INT.
             get { return this.GetValue(); }
-            // The subclass SetValue ignores an object of the wrong boxed type, so assigning one
-            // leaves the value unchanged without any error.
+            // The subclass SetValue converts other numeric types to its own; a value that does
+            // not convert leaves the value unchanged without any error.
             set { this.SetValue(value); }
         }
 
@@ -533,9 +533,9 @@ namespace Item.Ralvitia.ObjectService
         {
             try
             {
-                // Unboxing needs an exact Int32. A boxed long, short or double throws here, and
+                // Other numeric types are converted. A value that does not convert throws here, and
                 // the exception is swallowed, leaving Value unchanged.
-                this.Value = (Int32)value;
+                this.Value = Convert.ToInt32(value, CultureInfo.InvariantCulture);
             }
             catch (Exception)
             {
@@ -741,9 +741,9 @@ namespace Item.Ralvitia.ObjectService
         {
             try
             {
-                // Unboxing needs an exact UInt32. A boxed int throws, and the exception is
-                // swallowed, leaving Value unchanged.
-                this.Value = (UInt32)value;
+                // Other numeric types are converted. A negative or non-numeric value throws, and
+                // the exception is swallowed, leaving Value unchanged.
+                this.Value = Convert.ToUInt32(value, CultureInfo.InvariantCulture);
             }
             catch (Exception)
             {
@@ -882,9 +882,8 @@ namespace Item.Ralvitia.ObjectService
                 case ComUnitType.FEEDCONSTANT:
                 case ComUnitType.FACTOR:
                     return string.Format(CultureInfo.InvariantCulture, "{0:0.000}", this.Value);
-                // Unlisted unit types use Convert.ToString, which applies the current culture and
-                // can produce a comma separator.
-                default: return Convert.ToString(this.Value);
+                // Unlisted unit types use Convert.ToString, also with the invariant culture.
+                default: return Convert.ToString(this.Value, CultureInfo.InvariantCulture);
             }
 
         }
@@ -919,9 +918,9 @@ namespace Item.Ralvitia.ObjectService
         {
             try
             {
-                // Only a boxed double unboxes here. A boxed int or float throws, the exception is
-                // swallowed, and Value stays unchanged.
-                this.Value = (double)(value);
+                // Other numeric types, such as a boxed int or float, are converted. A value that
+                // does not convert throws, the exception is swallowed, and Value stays unchanged.
+                this.Value = Convert.ToDouble(value, CultureInfo.InvariantCulture);
             }
             catch (Exception)
             {
