@@ -2,7 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
+using System.Text;
 using System.Threading;
+using System.Xml;
 using System.Xml.Serialization;
 using item.Translation;
 using Item.Ralvitia.ObjectService;
@@ -100,12 +103,19 @@ namespace Item.Ralvitia.Tests
         public void ScriptParserCompilesAGoodScript()
         {
             Dictionary<int, string> errors = os.LoadScript(string.Join("\r\n",
-                "enable 1", "REF 1", "PAUSE 1,5 SEC", "GEHE 10 MM 50 MM/S 500 MM/S2 R", "SETWP 3 100 50 1000 A 4 5", "MOVEWP 3",
-                "SETDOUT 2 TRUE", "WAITDIN 1 2 SEC", "LOOP:", "SIGNAL 2846 7", "WAITSIGNAL 5 1 MIN", "GOTO LOOP", "DISABLE 1", "RESET 1"));
+                "enable 1", "REF", "PAUSE 1,5 SEC", "GEHE 10 MM 50 MM/S 500 MM/S2 R", "SETWP 3 100 50 1000 A 4 5", "MOVEWP  3",
+                "SETDOUT 2 TRUE", "WAITDIN 1 2 SEC", "LOOP:", "SIGNAL 2846 7", "WAITSIGNAL 5 1 MIN", "GOTO LOOP", "DISABLE 1", "RESET 1",
+                "MOVE 20 MM", "MOVE 30 MM 40 MM/S", "SETWP 4 60 MM 70 MM/S"));
             Assert.Empty(errors);
             Assert.Equal(string.Join("\r\n", "STARTSCRIPT", "0 ENABLE", "1 REF", "2 PAUSE 1500 MS", "3 MOVE 10 MM 50 MM/S 500 MM/S2 PosReplace",
                 "4 SETWP 3 100 MM 50 MM/S 1000 MM/S2 PosAppend S1: 4 S2: 5 EndSpeed: 0", "5 MOVEWP 3", "6 SETDOUT 2 TRUE", "7 WAITDIN 1 2000 MS",
-                "8 LOOP:", "9 SIGNAL <2846> 7", "10 WAITSIGNAL 5 60000 MS", "11 GOTO LOOP:", "12 DISABLE", "13 RESET", "ENDSCRIPT", ""), os.GetScript());
+                "8 LOOP:", "9 SIGNAL <2846> 7", "10 WAITSIGNAL 5 60000 MS", "11 GOTO LOOP:", "12 DISABLE", "13 RESET",
+                "14 MOVE 20 MM 100 MM/S 3000 MM/S2 PosAppend", "15 MOVE 30 MM 40 MM/S 3000 MM/S2 PosAppend",
+                "16 SETWP 4 60 MM 70 MM/S 3000 MM/S2 PosAppend S1: -1 S2: -1 EndSpeed: 0", "ENDSCRIPT", ""), os.GetScript());
+
+            // A value that does not parse is reported, not taken as 0.
+            errors = os.LoadScript(string.Join("\r\n", "MOVE X", "MOVEWP X", "SETWP X 10"));
+            Assert.Equal(new[] { 0, 1, 2 }, errors.Keys);
         }
 
         [Fact]
@@ -127,6 +137,25 @@ namespace Item.Ralvitia.Tests
                 Assert.Equal(120.0 + version, os.GetComObjectValue<double>(ComObjectType.POSITIONPOINTER, 7, ComObjectType.POSITIONENDH), 3);
                 Assert.Equal(40.0 + version, os.GetComObjectValue<double>(ComObjectType.POSITIONPOINTER, 7, ComObjectType.POSITIONSPEED), 3);
             }
+
+            // A register reads back what its XML writer wrote, inside the element a serializer puts around it.
+            var register = (IXmlSerializable)typeof(ObjectService.ObjectService).GetMethod("Get", BindingFlags.NonPublic | BindingFlags.Instance,
+                null, new[] { typeof(ComObjectType) }, null).Invoke(f.Service, new object[] { ComObjectType.PROFIADDRESSBASE });
+            Func<string> toXml = () =>
+            {
+                var xml = new StringBuilder();
+                using (XmlWriter w = XmlWriter.Create(xml)) { w.WriteStartElement("Register"); register.WriteXml(w); w.WriteEndElement(); }
+                return xml.ToString();
+            };
+            string saved = toXml();
+            Assert.Equal(LogErrorCodes.OK, os.WriteComObject(ComObjectType.PROFIADDRESSBASE, 99u));
+            using (XmlReader r = XmlReader.Create(new StringReader(saved)))
+            {
+                r.MoveToContent();
+                register.ReadXml(r);
+                Assert.True(r.EOF);
+            }
+            Assert.Equal(saved, toXml());
         }
 
         // Project file error paths: a save in a version the writer lacks, a file whose version is not found
@@ -190,6 +219,10 @@ namespace Item.Ralvitia.Tests
             Assert.Equal(15000, os.GetComObjectValue(176, 0));
             Assert.Equal(LogErrorCodes.OK, os.WriteComObject(176, 0, 4, 25000));
             Assert.Equal(2.5, os.GetComObjectValue<double>(ComObjectType.VERGLEICHSSCHLEPPFEHLERFILTERZEIT));
+            ComObjectValue filter = os.GetComObject(ComObjectType.VERGLEICHSSCHLEPPFEHLERFILTERZEIT);
+            filter.TValue = 3; // a whole number for a register shown in ms
+            Assert.Equal(LogErrorCodes.OK, f.Service.WriteComObject(filter));
+            Assert.Equal(30000, os.GetComObjectValue(176, 0));
             Assert.Equal(LogErrorCodes.OK, os.WriteComObject(ComObjectType.POSITIONPOINTER, 9, ComObjectType.POSITIONSPEED, 55.0));
             Assert.Equal(55.0, os.GetComObjectValue<double>(ComObjectType.POSITIONPOINTER, 9, ComObjectType.POSITIONSPEED), 3);
             Assert.Contains(os.GetComObjectList(), v => v.ID == ComObjectType.TEMPMOTOR && v.GetValue<double>() == 25.0);
