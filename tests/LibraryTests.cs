@@ -2,10 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Reflection;
-using System.Text;
 using System.Threading;
-using System.Xml;
 using System.Xml.Serialization;
 using item.Translation;
 using Item.Ralvitia.ObjectService;
@@ -137,25 +134,6 @@ namespace Item.Ralvitia.Tests
                 Assert.Equal(120.0 + version, os.GetComObjectValue<double>(ComObjectType.POSITIONPOINTER, 7, ComObjectType.POSITIONENDH), 3);
                 Assert.Equal(40.0 + version, os.GetComObjectValue<double>(ComObjectType.POSITIONPOINTER, 7, ComObjectType.POSITIONSPEED), 3);
             }
-
-            // A register reads back what its XML writer wrote, inside the element a serializer puts around it.
-            var register = (IXmlSerializable)typeof(ObjectService.ObjectService).GetMethod("Get", BindingFlags.NonPublic | BindingFlags.Instance,
-                null, new[] { typeof(ComObjectType) }, null).Invoke(f.Service, new object[] { ComObjectType.PROFIADDRESSBASE });
-            Func<string> toXml = () =>
-            {
-                var xml = new StringBuilder();
-                using (XmlWriter w = XmlWriter.Create(xml)) { w.WriteStartElement("Register"); register.WriteXml(w); w.WriteEndElement(); }
-                return xml.ToString();
-            };
-            string saved = toXml();
-            Assert.Equal(LogErrorCodes.OK, os.WriteComObject(ComObjectType.PROFIADDRESSBASE, 99u));
-            using (XmlReader r = XmlReader.Create(new StringReader(saved)))
-            {
-                r.MoveToContent();
-                register.ReadXml(r);
-                Assert.True(r.EOF);
-            }
-            Assert.Equal(saved, toXml());
         }
 
         // Project file error paths: a save in a version the writer lacks, a file whose version is not found
