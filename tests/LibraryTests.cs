@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Xml.Serialization;
 using item.Translation;
 using Item.Ralvitia.ObjectService;
@@ -287,6 +288,20 @@ namespace Item.Ralvitia.Tests
             Assert.Equal("05-02", error.Code);
             Assert.Equal(0x12u, error.Const);
             Assert.Empty(dump.Warnings);
+
+            // An emergency stop of an enabled axis leaves it stopped; a subscriber that reads the
+            // status on another thread (as a window's Invoke does) gets it at once.
+            bool readElsewhere = true;
+            Action<ObjectService.ObjectService> onStatus = s => readElsewhere &= Task.Run(() => s.MovementStatus).Wait(2000);
+            os.MovementStatusChanged += onStatus;
+            try
+            {
+                Assert.Equal(LogErrorCodes.OK, os.SendDeviceCommandToController(RalvitiaCmd.EnableController));
+                Assert.Equal(LogErrorCodes.OK, os.SendMovementCommandToController(MovementMode.NotAus));
+            }
+            finally { os.MovementStatusChanged -= onStatus; }
+            Assert.Equal(MovementStatus.STOPPED, os.MovementStatus);
+            Assert.True(readElsewhere);
         }
 
         [Fact]

@@ -152,19 +152,23 @@ namespace Item.Ralvitia.ObjectService{
 			}
 			private set
 			{
+				bool changed = false;
 				lock (DataLocker)
 				{
 					// The backing field is always stored, but events fire only when CurrentState
-					// differs. Both events are raised while DataLocker is held, so handlers run
-					// under that lock.
+					// differs. Both events are raised after DataLocker is released, so a handler
+					// that waits for another thread reading these properties does not block it.
 					_MovementStatus = value;
 					if (CurrentState.MovementStatus != value)
 					{
 						CurrentState.MovementStatus = value;
-
-						MovementStatusChanged?.Invoke(this);
-						SendStatusChangedEvent();
+						changed = true;
 					}
+				}
+				if (changed)
+				{
+					MovementStatusChanged?.Invoke(this);
+					SendStatusChangedEvent();
 				}
 			}
 		}
@@ -180,17 +184,21 @@ namespace Item.Ralvitia.ObjectService{
 			}
 			private set
 			{
+				bool changed = false;
 				lock (DataLocker)
 				{
 					_MovementMode = value;
 					if (CurrentState.MovementMode != value)
 					{
 						CurrentState.MovementMode = value;
-
-						MovementStatusChanged?.Invoke(this);
-						SendStatusChangedEvent();
+						changed = true;
 					}
 
+				}
+				if (changed)
+				{
+					MovementStatusChanged?.Invoke(this);
+					SendStatusChangedEvent();
 				}
 			}
 		}

@@ -309,7 +309,8 @@ namespace Item.Ralvitia.ObjectService
         /// <summary>
         /// Checks run in this order: connection, digital inputs, controller errors, reference
         /// (position moves only), power stage (non-calibration moves only). The first failing check
-        /// sets MovementStatus and returns. NormalStop skips every check after the connection test.
+        /// sets MovementStatus and returns. NormalStop and NotAus skip every check after the connection
+        /// test.
         /// </summary>
         public LogErrorCodes SendMovementCommandToController(MovementMode Movement, double Position = 0, double Speed = 0, double Acceleration = 0,  PositioningMode Mode = PositioningMode.NoChange, bool ForceMode = true) {
             if (ComStatus != ComStatus.CONNECTED) {
@@ -327,7 +328,7 @@ namespace Item.Ralvitia.ObjectService
             switch(Movement){
                 case MovementMode.NotAus:
                     // For NotAus, the enable is withdrawn first and then the mode-specific stop is
-                    // sent. Unlike NormalStop, NotAus still goes through the checks below.
+                    // sent.
                     WriteComObject(ComObjectType.REGLERFREIGABE, (uint)ReglerFreigabeSelector.Disabled);
                     Error = SendMovementStopToController();
                 break;
@@ -336,7 +337,7 @@ namespace Item.Ralvitia.ObjectService
                 break;
             }
 
-            if (Movement != MovementMode.NormalStop)
+            if (Movement != MovementMode.NormalStop && Movement != MovementMode.NotAus)
             {
                 // This value is the status word, despite the variable name. Its
                 // ReferenzPositionSet and EndstufeAktiv bits gate the moves below.
@@ -614,12 +615,12 @@ namespace Item.Ralvitia.ObjectService
             }
 
             // The non-blocking moves land here, still running when this method returns.
-            // MovementMode is updated only after the start command. NormalStop also records its
-            // mode here but does not mark a movement as active.
+            // MovementMode is updated only after the start command. NormalStop and NotAus also
+            // record their mode here but do not mark a movement as active.
             LogEvent("Switching Movement: " + this.MovementMode.ToString() + " -> " + Movement.ToString(), (int)LogErrorCodes.MovementCommand, false, LogType.Info, null);
             this.MovementMode = Movement;
 
-            if (Movement != MovementMode.NormalStop)
+            if (Movement != MovementMode.NormalStop && Movement != MovementMode.NotAus)
             {
                 this.MovementStatus = MovementStatus.STARTED;
                 MovementActive = true;
