@@ -130,14 +130,20 @@ namespace Item.Ralvitia.Tests
             }
         }
 
-        // Project file error paths: a save in a version the writer lacks, a file whose version is not found
+        // Project file error paths: a save in a version the writer lacks, a step of the load that
+        // throws, a file whose version is not found
         [Fact]
         public void ProjectFileOfAnUnknownVersionIsRefusedAndAnUnknownSaveVersionWritesVersion2()
         {
             string file = Path.Combine(f.Folder, "project3.imd");
+            Assert.Equal(LogErrorCodes.OK, os.SetPosition(7, PositioningMode.PosAppend, 100, 40, 500));
             Assert.Equal(LogErrorCodes.IMD_IMS_Write_UnsupportedVersion, os.SaveiMSiMDFile(file, 3));
             Assert.Contains("FileVersion=\"2\"", File.ReadAllText(file));
             Assert.Equal(LogErrorCodes.OK, os.LoadiMSiMDFile(file, ProductInfo: false));
+            Action<ObjectService.ObjectService, PositionInfo> onPosition = (s, p) => { throw new InvalidOperationException(); };
+            f.Service.PositionChanged += onPosition;
+            try { Assert.Equal(LogErrorCodes.NoWrite_UnknownError, os.LoadiMSiMDFile(file, ProductInfo: false)); }
+            finally { f.Service.PositionChanged -= onPosition; }
 
             Assert.Equal(LogErrorCodes.OK, os.WriteComObject(ComObjectType.PROFIADDRESSBASE, 21u));
             File.WriteAllText(file, "<iMSFile><ComObject ID=\"887\" Value=\"5\"/></iMSFile>");

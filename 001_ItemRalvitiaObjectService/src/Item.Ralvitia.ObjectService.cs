@@ -21,11 +21,12 @@ namespace Item.Ralvitia.ObjectService
         /// <summary>
         /// Loads a project file into the connected controller. The flags choose which parts are
         /// applied: factory reset plus component setup, scalar and array ComObjects, and positions.
-        /// Updating is paused for the whole load and resumed afterwards, even when a step throws,
-        /// because the catch swallows the exception.
+        /// Updating is paused for the whole load and resumed afterwards, even when a step throws;
+        /// the caller is then told that the file was only partly applied.
         /// </summary>
-        private void ProcessIMDv2Data(IMDFile_V2 Data, bool ProductInfo = true, bool ControllerSettings = true, bool Positions = true)
+        private LogErrorCodes ProcessIMDv2Data(IMDFile_V2 Data, bool ProductInfo = true, bool ControllerSettings = true, bool Positions = true)
         {
+            LogErrorCodes RetCode = LogErrorCodes.OK;
             PauseUpdating();
 
             try
@@ -127,9 +128,12 @@ namespace Item.Ralvitia.ObjectService
                 if (ProductInfo) SendDeviceCommandToController(RalvitiaCmd.DeviceReset);
             }catch (Exception ex)
             {
+                // A step that throws leaves the file only partly applied, which the caller is told.
+                RetCode = LogErrorCodes.NoWrite_UnknownError;
             }
 
             ResumeUpdating();
+            return RetCode;
         }
 
         private void DHCPServer_OnOffer(DHCPMessageStruct RcvdDHCPMessage, string MacID) { }

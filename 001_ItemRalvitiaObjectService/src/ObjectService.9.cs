@@ -663,7 +663,7 @@ namespace Item.Ralvitia.ObjectService
 
                         if (RetCode == LogErrorCodes.OK && Data != null)
                         {                
-                            ProcessIMDv2Data(Data, ProductInfo, ControllerSettings, Positions);
+                            RetCode = ProcessIMDv2Data(Data, ProductInfo, ControllerSettings, Positions);
                         }
                         break;
                     }
