@@ -505,7 +505,7 @@ namespace Item.Ralvitia.ObjectService
 			WriteComObject(ComObjectType.ERRORACTIONINDEX, 3, ComObjectType.ERRORACTION, 0x0010);
 			WriteComObject(ComObjectType.ERRORACTIONINDEX, 4, ComObjectType.ERRORACTION, 0x0010);
 			WriteComObject(ComObjectType.ERRORACTIONINDEX, 8, ComObjectType.ERRORACTION, 0x0040);
-			WriteComObject(ComObjectType.ERRORACTIONINDEX, MaxReadErrors, ComObjectType.ERRORACTION, 0x0040);
+			WriteComObject(ComObjectType.ERRORACTIONINDEX, 10, ComObjectType.ERRORACTION, 0x0040);
 			WriteComObject(ComObjectType.ERRORACTIONINDEX, 11, ComObjectType.ERRORACTION, 0x0010);
 			WriteComObject(ComObjectType.ERRORACTIONINDEX, 12, ComObjectType.ERRORACTION, 0x0010);
 			WriteComObject(ComObjectType.ERRORACTIONINDEX, 17, ComObjectType.ERRORACTION, 0x0040);
