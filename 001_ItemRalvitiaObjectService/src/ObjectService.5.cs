@@ -304,9 +304,9 @@ namespace Item.Ralvitia.ObjectService
             TechModuleType Tech2 = (TechModuleType)GetComObjectValue<UInt32>(ComObjectType.TYPTECHMODUL2);
 
             // The FSM entry is found by searching for "- " followed by the FSM type name, anywhere
-            // in the module name and ignoring case. Find returns the catalog's own entry, not a
-            // copy, so Slot is written onto the shared product data.
-            ModuleData FSM = itemProducts.ModuleList.Find(x => x.Name.ToUpper().Contains("- " + Fsm.ToString().ToUpper()));
+            // in the module name and ignoring case. Each entry found is copied, so Slot is written
+            // onto the returned module and not onto the shared product data.
+            ModuleData FSM = itemProducts.ModuleList.Find(x => x.Name.ToUpper().Contains("- " + Fsm.ToString().ToUpper()))?.Clone();
 
             if (FSM != null)
             {
@@ -316,7 +316,7 @@ namespace Item.Ralvitia.ObjectService
 
             // Matched by substring of the enum name, so the first catalog module whose name
             // contains that text is taken.
-            ModuleData Mod1 = itemProducts.ModuleList.Find(x => x.Name.ToUpper().Contains(Tech1.ToString().ToUpper()));
+            ModuleData Mod1 = itemProducts.ModuleList.Find(x => x.Name.ToUpper().Contains(Tech1.ToString().ToUpper()))?.Clone();
 
             if (Mod1 != null)
             {
@@ -324,7 +324,7 @@ namespace Item.Ralvitia.ObjectService
                 ret.Add(Mod1);
             }
 
-            ModuleData Mod2 = itemProducts.ModuleList.Find(x => x.Name.ToUpper().Contains(Tech2.ToString().ToUpper()));
+            ModuleData Mod2 = itemProducts.ModuleList.Find(x => x.Name.ToUpper().Contains(Tech2.ToString().ToUpper()))?.Clone();
 
             if (Mod2 != null)
             {
