@@ -396,16 +396,17 @@ namespace Item.Ralvitia.ObjectService
             if (!Monitor.TryEnter(DetectionLocker))
                 return null;
 
+            ObjectServiceMode mode = ServiceMode;
+
             try
             {
                 // The active connection is dropped first, because probing reuses the same
                 // Connection object.
                 Disconnect();
 
-                ObjectServiceMode mode = ServiceMode;
-
                 // While probing, the service is held in read-only mode so nothing is written to a
-                // device that was found along the way. The previous mode is restored afterwards.
+                // device that was found along the way. The previous mode is restored afterwards,
+                // also when a probe throws.
                 ServiceMode = ObjectServiceMode.JustWatching_ReadOnly;
 
                 // Aller Identifier-Informationen
@@ -422,14 +423,11 @@ namespace Item.Ralvitia.ObjectService
                 // Schritt 3: Identifier über angeschlossenes Ethernet identifizieren
                 DetectRALVITIADevices_UDP(IP, Port, ret);
 
-                // The mode is only restored on the normal path. If a probe throws, the service
-                // stays read-only.
-                ServiceMode = mode;
-
                 return ret;
             }
             finally
             {
+                ServiceMode = mode;
                 Monitor.Exit(DetectionLocker);
             }
         }
@@ -444,11 +442,11 @@ namespace Item.Ralvitia.ObjectService
             // Unlike DetectRALVITIAHardware, this blocks until any running detection has finished.
             lock(DetectionLocker)
             {
+                ObjectServiceMode mode = ServiceMode;
+
                 try
                 {
                     Disconnect();
-
-                    ObjectServiceMode mode = ServiceMode;
 
                     ServiceMode = ObjectServiceMode.JustWatching_ReadOnly;
 
@@ -482,6 +480,7 @@ namespace Item.Ralvitia.ObjectService
                 }
                 catch
                 {
+                    ServiceMode = mode;
                 }
             }
 
@@ -499,13 +498,13 @@ namespace Item.Ralvitia.ObjectService
         {
             lock (DetectionLocker)
             {
+                ObjectServiceMode mode = ServiceMode;
+
                 try
                 {
                     Boolean ret = false;
 
                     Disconnect();
-
-                    ObjectServiceMode mode = ServiceMode;
 
                     ServiceMode = ObjectServiceMode.JustWatching_ReadOnly;
                     {
@@ -529,6 +528,7 @@ namespace Item.Ralvitia.ObjectService
                 }
                 catch
                 {
+                    ServiceMode = mode;
                 }
             }
 
