@@ -154,7 +154,7 @@ namespace Item.Ralvitia.ObjectService
                 // and the outer catch then returns with no results.
                 PortChecker = new UdpClient(60666);
                 UDPServerRunning = true;
-                Task t = TaskConverter.ToTask(new Action(() => PortChecker_OnDataReceived()));
+                Task t = PortChecker_OnDataReceived();
                 byte[] Message = Encoding.ASCII.GetBytes("BOOT?");
                 foreach (var item in IP)
                 {
@@ -278,7 +278,7 @@ namespace Item.Ralvitia.ObjectService
                 RespondingUDPEndpoints.Clear();
                 PortChecker = new UdpClient(60666);
                 UDPServerRunning = true;
-                Task t = TaskConverter.ToTask(new Action(() => PortChecker_OnDataReceived()));
+                Task t = PortChecker_OnDataReceived();
                 byte[] Message = Encoding.ASCII.GetBytes("BOOT?");
                 foreach (var item in IP)
                 {
@@ -495,7 +495,7 @@ namespace Item.Ralvitia.ObjectService
             ComStatus = ComStatus.OFFLINE;
         }
 
-        private async void PortChecker_OnDataReceived()
+        private async Task PortChecker_OnDataReceived()
         {
             while (UDPServerRunning)
             {
