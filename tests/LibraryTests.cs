@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Xml.Serialization;
 using item.Translation;
 using Item.Ralvitia.ObjectService;
@@ -136,14 +137,20 @@ namespace Item.Ralvitia.Tests
             }
         }
 
-        // Project file error paths: a save in a version the writer lacks, a file whose version is not found
+        // Project file error paths: a save in a version the writer lacks, a step of the load that
+        // throws, a file whose version is not found
         [Fact]
         public void ProjectFileOfAnUnknownVersionIsRefusedAndAnUnknownSaveVersionWritesVersion2()
         {
             string file = Path.Combine(f.Folder, "project3.imd");
+            Assert.Equal(LogErrorCodes.OK, os.SetPosition(7, PositioningMode.PosAppend, 100, 40, 500));
             Assert.Equal(LogErrorCodes.IMD_IMS_Write_UnsupportedVersion, os.SaveiMSiMDFile(file, 3));
             Assert.Contains("FileVersion=\"2\"", File.ReadAllText(file));
             Assert.Equal(LogErrorCodes.OK, os.LoadiMSiMDFile(file, ProductInfo: false));
+            Action<ObjectService.ObjectService, PositionInfo> onPosition = (s, p) => { throw new InvalidOperationException(); };
+            f.Service.PositionChanged += onPosition;
+            try { Assert.Equal(LogErrorCodes.NoWrite_UnknownError, os.LoadiMSiMDFile(file, ProductInfo: false)); }
+            finally { f.Service.PositionChanged -= onPosition; }
 
             Assert.Equal(LogErrorCodes.OK, os.WriteComObject(ComObjectType.PROFIADDRESSBASE, 21u));
             File.WriteAllText(file, "<iMSFile><ComObject ID=\"887\" Value=\"5\"/></iMSFile>");
@@ -298,6 +305,20 @@ namespace Item.Ralvitia.Tests
             Assert.Equal("05-02", error.Code);
             Assert.Equal(0x12u, error.Const);
             Assert.Empty(dump.Warnings);
+
+            // An emergency stop of an enabled axis leaves it stopped; a subscriber that reads the
+            // status on another thread (as a window's Invoke does) gets it at once.
+            bool readElsewhere = true;
+            Action<ObjectService.ObjectService> onStatus = s => readElsewhere &= Task.Run(() => s.MovementStatus).Wait(2000);
+            os.MovementStatusChanged += onStatus;
+            try
+            {
+                Assert.Equal(LogErrorCodes.OK, os.SendDeviceCommandToController(RalvitiaCmd.EnableController));
+                Assert.Equal(LogErrorCodes.OK, os.SendMovementCommandToController(MovementMode.NotAus));
+            }
+            finally { os.MovementStatusChanged -= onStatus; }
+            Assert.Equal(MovementStatus.STOPPED, os.MovementStatus);
+            Assert.True(readElsewhere);
         }
 
         [Fact]

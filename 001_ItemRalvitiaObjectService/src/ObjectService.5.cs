@@ -304,9 +304,9 @@ namespace Item.Ralvitia.ObjectService
             TechModuleType Tech2 = (TechModuleType)GetComObjectValue<UInt32>(ComObjectType.TYPTECHMODUL2);
 
             // The FSM entry is found by searching for "- " followed by the FSM type name, anywhere
-            // in the module name and ignoring case. Find returns the catalog's own entry, not a
-            // copy, so Slot is written onto the shared product data.
-            ModuleData FSM = itemProducts.ModuleList.Find(x => x.Name.ToUpper().Contains("- " + Fsm.ToString().ToUpper()));
+            // in the module name and ignoring case. Each entry found is copied, so Slot is written
+            // onto the returned module and not onto the shared product data.
+            ModuleData FSM = itemProducts.ModuleList.Find(x => x.Name.ToUpper().Contains("- " + Fsm.ToString().ToUpper()))?.Clone();
 
             if (FSM != null)
             {
@@ -316,7 +316,7 @@ namespace Item.Ralvitia.ObjectService
 
             // Matched by substring of the enum name, so the first catalog module whose name
             // contains that text is taken.
-            ModuleData Mod1 = itemProducts.ModuleList.Find(x => x.Name.ToUpper().Contains(Tech1.ToString().ToUpper()));
+            ModuleData Mod1 = itemProducts.ModuleList.Find(x => x.Name.ToUpper().Contains(Tech1.ToString().ToUpper()))?.Clone();
 
             if (Mod1 != null)
             {
@@ -324,7 +324,7 @@ namespace Item.Ralvitia.ObjectService
                 ret.Add(Mod1);
             }
 
-            ModuleData Mod2 = itemProducts.ModuleList.Find(x => x.Name.ToUpper().Contains(Tech2.ToString().ToUpper()));
+            ModuleData Mod2 = itemProducts.ModuleList.Find(x => x.Name.ToUpper().Contains(Tech2.ToString().ToUpper()))?.Clone();
 
             if (Mod2 != null)
             {
@@ -396,16 +396,17 @@ namespace Item.Ralvitia.ObjectService
             if (!Monitor.TryEnter(DetectionLocker))
                 return null;
 
+            ObjectServiceMode mode = ServiceMode;
+
             try
             {
                 // The active connection is dropped first, because probing reuses the same
                 // Connection object.
                 Disconnect();
 
-                ObjectServiceMode mode = ServiceMode;
-
                 // While probing, the service is held in read-only mode so nothing is written to a
-                // device that was found along the way. The previous mode is restored afterwards.
+                // device that was found along the way. The previous mode is restored afterwards,
+                // also when a probe throws.
                 ServiceMode = ObjectServiceMode.JustWatching_ReadOnly;
 
                 // Aller Identifier-Informationen
@@ -422,14 +423,11 @@ namespace Item.Ralvitia.ObjectService
                 // Schritt 3: Identifier über angeschlossenes Ethernet identifizieren
                 DetectRALVITIADevices_UDP(IP, Port, ret);
 
-                // The mode is only restored on the normal path. If a probe throws, the service
-                // stays read-only.
-                ServiceMode = mode;
-
                 return ret;
             }
             finally
             {
+                ServiceMode = mode;
                 Monitor.Exit(DetectionLocker);
             }
         }
@@ -444,11 +442,11 @@ namespace Item.Ralvitia.ObjectService
             // Unlike DetectRALVITIAHardware, this blocks until any running detection has finished.
             lock(DetectionLocker)
             {
+                ObjectServiceMode mode = ServiceMode;
+
                 try
                 {
                     Disconnect();
-
-                    ObjectServiceMode mode = ServiceMode;
 
                     ServiceMode = ObjectServiceMode.JustWatching_ReadOnly;
 
@@ -482,6 +480,7 @@ namespace Item.Ralvitia.ObjectService
                 }
                 catch
                 {
+                    ServiceMode = mode;
                 }
             }
 
@@ -499,13 +498,13 @@ namespace Item.Ralvitia.ObjectService
         {
             lock (DetectionLocker)
             {
+                ObjectServiceMode mode = ServiceMode;
+
                 try
                 {
                     Boolean ret = false;
 
                     Disconnect();
-
-                    ObjectServiceMode mode = ServiceMode;
 
                     ServiceMode = ObjectServiceMode.JustWatching_ReadOnly;
                     {
@@ -529,6 +528,7 @@ namespace Item.Ralvitia.ObjectService
                 }
                 catch
                 {
+                    ServiceMode = mode;
                 }
             }
 
