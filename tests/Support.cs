@@ -225,9 +225,16 @@ namespace Item.Ralvitia.Tests
         public readonly string Dir, Lock, Log;
         public readonly int Port;
 
-        public ServiceProgram(params string[] env)
+        public ServiceProgram(params string[] env) : this(new string[0], env)
+        {
+        }
+
+        /// <summary>As above, from a copy without the files named in leftOut.</summary>
+        public ServiceProgram(string[] leftOut, params string[] env)
         {
             Dir = Programs.Copy("005_ItemRalvitiaCmdServerService");
+            foreach (var f in leftOut)
+                File.Delete(Path.Combine(Dir, f));
             Port = Programs.WriteConfig(Dir);
             Lock = Path.Combine(Dir, "service.lock");
             Log = Path.Combine(Dir, "itemCmdServerService.log");

@@ -16,8 +16,9 @@ namespace Item.Ralvitia.Tests
         public void ConnectSerialDrivesTheAxisOverAPtyPair()
         {
             // Mono opens a pty as a serial port only with the modem-line shim preloaded, so the command
-            // server runs as the service program started with LD_PRELOAD, as the README shows.
-            using (var service = new ServiceProgram("LD_PRELOAD=" + Path.Combine(Programs.Repo, "stubs", "ptyshim", "libptyshim.so")))
+            // server runs as the service program started with LD_PRELOAD, as the README shows. Its
+            // copy lacks the WMI library, so its USB transport cannot start: serial works without it.
+            using (var service = new ServiceProgram(new[] { "ManagementStandIn.dll" }, "LD_PRELOAD=" + Path.Combine(Programs.Repo, "stubs", "ptyshim", "libptyshim.so")))
             {
                 string device = Path.Combine(service.Dir, "TTYSIM");
                 // The server upper-cases every line: the server's end is a link TTYRAL in its working folder.

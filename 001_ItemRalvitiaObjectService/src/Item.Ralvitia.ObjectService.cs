@@ -244,7 +244,7 @@ namespace Item.Ralvitia.ObjectService
 
         private void DetectRALVITIADevices_USB(Dictionary<string, ConnectionInfo> ret)
         {
-            var count = Connection.USBConnection.EnumerateAllConnectableDevices();
+            var count = Connection.USBConnection?.EnumerateAllConnectableDevices() ?? 0;
             for (int i = 0; i < count; i++)
             {
                 try

@@ -111,7 +111,9 @@ namespace Item.Ralvitia.ObjectService
 
         /// <summary>
         /// Each transport is built in its own try, so one that fails does not stop the others. A
-        /// transport that fails in its constructor stays null, and later calls on it will throw.
+        /// transport that fails in its constructor stays null and is skipped when connecting and
+        /// closing. Its error goes to the service's log, as nothing can subscribe to OnLogMessage
+        /// before the constructor returns.
         /// </summary>
         public ParametrierConnection(ObjectService _Service)
         {
@@ -123,7 +125,7 @@ namespace Item.Ralvitia.ObjectService
             }
             catch (Exception ex)
             {
-                LogEvent("Unable to create a SerialComm connector.", 0, true, LogType.Error, ex);
+                Service.LogEvent("Unable to create a SerialComm connector.", 0, true, LogType.Error, ex);
             }
 
             try
@@ -132,7 +134,7 @@ namespace Item.Ralvitia.ObjectService
             }
             catch (Exception ex)
             {
-                LogEvent("Unable to open an UDP socket.", 0, true, LogType.Error, ex);
+                Service.LogEvent("Unable to open an UDP socket.", 0, true, LogType.Error, ex);
             }
 
             try
@@ -142,7 +144,7 @@ namespace Item.Ralvitia.ObjectService
             }
             catch (Exception ex)
             {
-                LogEvent("Unable to create an USB connector.", 0, true, LogType.Error, ex);
+                Service.LogEvent("Unable to create an USB connector.", 0, true, LogType.Error, ex);
             }
 
             try
@@ -151,7 +153,7 @@ namespace Item.Ralvitia.ObjectService
             }
             catch (Exception ex)
             {
-                LogEvent("Unable to access Bluetooth", 0, true, LogType.Error, ex);
+                Service.LogEvent("Unable to access Bluetooth", 0, true, LogType.Error, ex);
             }
         }
 
@@ -201,7 +203,7 @@ namespace Item.Ralvitia.ObjectService
                         // ComDevice must be set before CheckStatus, because the read is routed by
                         // ComDevice.
                         ComDevice = ComDeviceType.USB;
-                        USBConnection.Connect();
+                        USBConnection?.Connect();
                         if (CheckStatus(ref status))
                         {
                             SetComDevice(ComDeviceType.USB);
@@ -249,7 +251,7 @@ namespace Item.Ralvitia.ObjectService
                             }
                         }
                         // did not work with serial, disconnect and drop down to UDP
-                        SerialConnection.Close();
+                        SerialConnection?.Close();
 
                         if (_Device != ComDeviceType.AUTO)
                             break;
@@ -262,7 +264,7 @@ namespace Item.Ralvitia.ObjectService
 						
 						// Ethernet Connect (UDP)
                         ComDevice = ComDeviceType.UDP;
-                        UDPConnection.Connect();
+                        UDPConnection?.Connect();
 
 
                         if (CheckStatus(ref status))
@@ -375,18 +377,18 @@ namespace Item.Ralvitia.ObjectService
         public void SetUSBIndex(int _USBIndex)
         {
             USBIndex = _USBIndex;
-            USBConnection.SetUSBIndex(USBIndex);
+            USBConnection?.SetUSBIndex(USBIndex);
         }
 
         public void SetBluetoothIndex(int _BluetoothIndex)
         {
             BluetoothIndex = _BluetoothIndex;
-            BluetoothConnection.SetBluetoothIndex(BluetoothIndex);
+            BluetoothConnection?.SetBluetoothIndex(BluetoothIndex);
         }
 
         public void SetUDPIPAddress(string IP, int Port)
         {
-            UDPConnection.SetUDPIPAddress(IP, Port);
+            UDPConnection?.SetUDPIPAddress(IP, Port);
         }
 
         public void SetUDPForwardMessageMode(bool IsFwdMode = true)
@@ -401,16 +403,16 @@ namespace Item.Ralvitia.ObjectService
                 // Every transport except the chosen one is closed, so at most one holds its device
                 // open.
                 if (_ComDevice != ComDeviceType.RS232)
-                    SerialConnection.Close();
+                    SerialConnection?.Close();
 
                 if (_ComDevice != ComDeviceType.UDP)
-                    UDPConnection.Close();
+                    UDPConnection?.Close();
 
                 if (_ComDevice != ComDeviceType.USB)
-                    USBConnection.Close();
+                    USBConnection?.Close();
 
                 if (_ComDevice != ComDeviceType.BLE)
-                    BluetoothConnection.Close();
+                    BluetoothConnection?.Close();
             }
 
             ComDevice = _ComDevice;
