@@ -2,7 +2,11 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Xml.Serialization;
 using item.Translation;
 using Item.Ralvitia.ObjectService;
@@ -339,6 +343,40 @@ namespace Item.Ralvitia.Tests
             Assert.Equal(0, os.FirmwareDownloadControl(0));
             Assert.True(os.IsConnected);
             Assert.Equal(revision + 1, os.GetComObjectValue<uint>(ComObjectType.FWREVISION));
+
+            // A device that leaves the end record unanswered (here: a relay that drops it) fails the download.
+            using (var relay = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
+            {
+                Task.Run(() =>
+                {
+                    IPEndPoint from = null, client = null;
+                    try
+                    {
+                        while (true)
+                        {
+                            byte[] d = relay.Receive(ref from);
+                            if (from.Port == LibraryFixture.Port)
+                                relay.Send(d, d.Length, client);
+                            else if (!Encoding.ASCII.GetString(d).StartsWith("FWDE"))
+                            {
+                                client = from;
+                                relay.Send(d, d.Length, new IPEndPoint(IPAddress.Loopback, LibraryFixture.Port));
+                            }
+                        }
+                    }
+                    catch (Exception) { } // the relay was closed
+                });
+                var other = new ObjectService.ObjectService(ObjectServiceMode.Expert);
+                try
+                {
+                    var connected = new ManualResetEventSlim();
+                    other.Connected += s => connected.Set();
+                    Assert.Equal(LogErrorCodes.OK, other.Connect("udp://127.0.0.1:" + ((IPEndPoint)relay.Client.LocalEndPoint).Port));
+                    Assert.True(connected.Wait(10000));
+                    Assert.Equal(-1, other.FirmwareDownload(file));
+                }
+                finally { other.Dispose(); }
+            }
         }
     }
 }

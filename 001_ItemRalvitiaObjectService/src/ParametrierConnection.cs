@@ -730,11 +730,8 @@ namespace Item.Ralvitia.ObjectService
                 WriteToSerialPort(sBuf);
                 ReadFromSerialPort(ref sBuf);
 
-                int err = GetFWDError(sBuf);
-                if (err > 0)
-                    return err;
+                return GetFWDError(sBuf);
             }
-            return 0;
         }
 		//====================================================================
 		public int SendForwardCancel ()
