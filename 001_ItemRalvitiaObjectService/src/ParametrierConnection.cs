@@ -323,6 +323,8 @@ namespace Item.Ralvitia.ObjectService
                         BluetoothConnection.Close();
 						break;
 				}
+                // No transport is selected any more, so later calls answer "no connection" (0).
+                ComDevice = ComDeviceType.NONE;
                 // The cached device identity is cleared so a later connection cannot show data
                 // from the old controller.
                 ARSType = "";
