@@ -427,7 +427,8 @@ namespace Item.Ralvitia.ObjectService
 
 		/// <summary>
 		/// The controller is told the new rate first, and the local port changes only after it
-		/// answers OK!. GetBoot then checks that the link still works at the new rate.
+		/// answers OK!. GetBoot then checks that the link still works at the new rate, and its
+		/// answer is the result.
 		/// </summary>
 		public bool SetBaudrate (int Baudrate)
 		{
@@ -437,8 +438,7 @@ namespace Item.Ralvitia.ObjectService
 				{
 					SerialConnection._serialPort.BaudRate = Baudrate;
 					ClearConnection ();
-					GetBoot ();
-					return true;
+					return GetBoot ();
 				}
 
 				return false;
