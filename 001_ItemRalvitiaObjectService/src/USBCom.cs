@@ -239,26 +239,39 @@ namespace  Item.Ralvitia.ObjectService
         }
 
         /// <summary>
-        /// Tears down in reverse order of opening: write pipe, read pipe, then the device. Any
-        /// exception, such as on handles never opened, ends the teardown silently.
+        /// Tears down in reverse order of opening: write pipe, read pipe, then the device. Each
+        /// has its own try, so an exception on a handle never opened (the write pipe when Connect
+        /// failed before it) is ignored silently and the handles opened before it still close.
         /// </summary>
         public void Close()
         {
             connected = false;
+            int failure;
 
             try
             {
                 // write path
                 sUsbioWritePipe.StopWriting();
-                int failure;
                 sUsbioWritePipe.Unbind(out failure);
                 sUsbioWritePipe.CloseDevice();
+            }
+            catch
+            {
+            }
 
+            try
+            {
                 // read path
                 sUsbioReadPipe.StopReading();
                 sUsbioReadPipe.Unbind(out failure);
                 sUsbioReadPipe.CloseDevice();
+            }
+            catch
+            {
+            }
 
+            try
+            {
                 sUsbioDevice.UnconfigureDevice(out failure);
                 sUsbioDevice.DeleteInterfaces();
                 sUsbioDevice.CloseDevice();
