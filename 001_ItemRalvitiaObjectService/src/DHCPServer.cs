@@ -243,6 +243,12 @@ namespace Item.Ralvitia.ObjectService
         {
             string IP = GetReservedIPAddress(Mac);
 
+            // Our server identifier is MyIP, 0.0.0.0. A request naming another server, or naming
+            // none (a renewal) from a MAC without an entry here, is for another server: no answer.
+            byte[] ServerID = GetOptionData(DHCPOptionEnum.ServerIdentifier, RcvdDHCPMessage);
+            if (ServerID != null ? ServerID.Any(b => b != 0) : string.IsNullOrWhiteSpace(IP))
+                return;
+
             // Only a MAC that this server has an entry for gets an ACK. Any other MAC gets a NAK
             // with a zero yiaddr.
             if(string.IsNullOrWhiteSpace(IP))
