@@ -591,16 +591,16 @@ namespace Item.Ralvitia.ObjectService
 
                 // Handle the standard values
                 Data = new byte[4];
-                // Big-endian lease time. For example, 2000 seconds gives 00 00 07 D0. The same
-                // four bytes are also sent as T1 and T2.
+                // Big-endian lease time. For example, 2000 seconds gives 00 00 07 D0. T1 (renew)
+                // is half of it and T2 (rebind) seven eighths, so the client renews in time.
                 Data[3] = (byte)ddHcps.dData.LeaseTime;
                 Data[2] = (byte)((ddHcps.dData.LeaseTime) >> 8);
                 Data[1] = (byte)((ddHcps.dData.LeaseTime) >> 16);
                 Data[0] = (byte)((ddHcps.dData.LeaseTime) >> 24);
 
                 CreateOptionElement(DHCPOptionEnum.IPAddressLeaseTime, Data, ref ddHcps.dStruct.D_options);
-                CreateOptionElement(DHCPOptionEnum.RenewalTimeValue_T1, Data, ref ddHcps.dStruct.D_options);
-                CreateOptionElement(DHCPOptionEnum.RebindingTimeValue_T2, Data, ref ddHcps.dStruct.D_options);
+                CreateOptionElement(DHCPOptionEnum.RenewalTimeValue_T1, BitConverter.GetBytes(IPAddress.HostToNetworkOrder((int)(ddHcps.dData.LeaseTime / 2))), ref ddHcps.dStruct.D_options);
+                CreateOptionElement(DHCPOptionEnum.RebindingTimeValue_T2, BitConverter.GetBytes(IPAddress.HostToNetworkOrder((int)(ddHcps.dData.LeaseTime / 8 * 7))), ref ddHcps.dStruct.D_options);
 
                 // Add END optioncode
                 Array.Resize(ref ddHcps.dStruct.D_options, ddHcps.dStruct.D_options.Length + 1);
