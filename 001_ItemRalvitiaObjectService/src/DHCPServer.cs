@@ -218,8 +218,10 @@ namespace Item.Ralvitia.ObjectService
         private void OfferIPAddress(DHCPMessageStruct RcvdDHCPMessage, string Mac)
         {
 
-            // This is null when no address is free. SendDHCPMessage then writes yiaddr as 0.0.0.0.
+            // This is null when no address is free; then nothing is offered.
             RcvdDHCPMessage.dData.IPAddr = GetFreeIPAddress(Mac);
+            if (RcvdDHCPMessage.dData.IPAddr == null)
+                return;
             RcvdDHCPMessage.dData.SubMask = "255.255.0.0";
             RcvdDHCPMessage.dData.LeaseTime = LEASE_TIME;
             RcvdDHCPMessage.dData.ServerName = "Fabrikam ObjectService";
