@@ -574,10 +574,8 @@ namespace Item.Ralvitia.ObjectService
                                 Element = System.Net.IPAddress.Parse(ddHcps.dData.MyIP).GetAddressBytes();
                                 break;
 
-                            // LogServerIP is sent as ASCII text of the dotted string, not as four
-                            // address bytes.
                             case DHCPOptionEnum.LogServer:
-                                Element = System.Text.Encoding.ASCII.GetBytes(ddHcps.dData.LogServerIP);
+                                Element = System.Net.IPAddress.Parse(ddHcps.dData.LogServerIP).GetAddressBytes();
                                 break;
 
                             // Element stays null, so this option is not added. Requested codes
