@@ -134,6 +134,12 @@ namespace Item.Ralvitia.ObjectService
                     case DHCPMessageType.DHCPDECLINE:
                         if (!RepeatedPackage(MsgType, Mac))
                             LogMessage?.Invoke(this, new LogMessageEventArgs { Message = $"DHCP -> DECLINE received from: {Mac}", ReportToUser = true, EventType = LogType.Info });
+
+                        // The client found its address in use: the address stays taken, but no
+                        // longer for this MAC, so its next DISCOVER gets another one.
+                        lock (OfferedIPsLocker)
+                            foreach (var Offer in OfferedIPs.Values.Where(x => x.RequestingMac == Mac))
+                                Offer.RequestingMac = null;
                         break;
 
                     // Client -> Server
