@@ -50,11 +50,12 @@ namespace Item.Ralvitia.ObjectService
         {
             try
             {
-                // Ask an earlier thread to stop, waiting at most 100 ms for it to exit.
+                // Ask an earlier thread to stop and wait for it to exit, so it neither runs on
+                // beside the new one nor closes the new sockets as it ends.
                 if (this.NetworkThread != null)
                 {
                     this.Closing = true;
-                    try { this.NetworkThread.Join(100); }
+                    try { this.NetworkThread.Join(); }
                     catch (Exception) { }
                 }
 
@@ -106,9 +107,9 @@ namespace Item.Ralvitia.ObjectService
 
             if (this.NetworkThread != null)
             {
-                // Wait at most one second for the thread to finish before closing the sockets
-                // here.
-                this.NetworkThread.Join(1000);
+                // Wait for the thread to finish before closing the sockets here; a thread still
+                // running would see Closing cleared by the next OpenConnection.
+                this.NetworkThread.Join();
                 this.NetworkThread = null;
             }
 
