@@ -65,11 +65,11 @@ namespace  Item.Ralvitia.ObjectService
                     // id embeds that UUID are opened.
                     if ( D.Id.Contains(MyServiceUuid.ToString()))
                     {
-                        device = BluetoothLEDevice.FromIdAsync(D.Id).GetAwaiter().GetResult();
+                        var found = BluetoothLEDevice.FromIdAsync(D.Id).GetAwaiter().GetResult();
 
-                        if ( device != null )
+                        if ( found != null )
                         {
-                            var servicesResult = device.GetGattServicesAsync().GetAwaiter().GetResult();
+                            var servicesResult = found.GetGattServicesAsync().GetAwaiter().GetResult();
 
                             foreach (var service in servicesResult.Services)
                             {
@@ -82,8 +82,10 @@ namespace  Item.Ralvitia.ObjectService
                                         if (characteristic.Uuid == MyCharacteristicsUuid)
                                         {
                                             // If several devices or characteristics match, the
-                                            // last one found wins, since the loop never breaks.
+                                            // last one found wins, since the loop never breaks;
+                                            // the device is kept together with its characteristic.
                                             connected = true;
+                                            device = found;
                                             dataCharacteristic = characteristic;
                                             deviceService = service;
                                         }
