@@ -134,6 +134,12 @@ namespace Item.Ralvitia.ObjectService
                     case DHCPMessageType.DHCPDECLINE:
                         if (!RepeatedPackage(MsgType, Mac))
                             LogMessage?.Invoke(this, new LogMessageEventArgs { Message = $"DHCP -> DECLINE received from: {Mac}", ReportToUser = true, EventType = LogType.Info });
+
+                        // The client found its address in use: the address stays taken, but no
+                        // longer for this MAC, so its next DISCOVER gets another one.
+                        lock (OfferedIPsLocker)
+                            foreach (var Offer in OfferedIPs.Values.Where(x => x.RequestingMac == Mac))
+                                Offer.RequestingMac = null;
                         break;
 
                     // Client -> Server
@@ -218,8 +224,10 @@ namespace Item.Ralvitia.ObjectService
         private void OfferIPAddress(DHCPMessageStruct RcvdDHCPMessage, string Mac)
         {
 
-            // This is null when no address is free. SendDHCPMessage then writes yiaddr as 0.0.0.0.
+            // This is null when no address is free; then nothing is offered.
             RcvdDHCPMessage.dData.IPAddr = GetFreeIPAddress(Mac);
+            if (RcvdDHCPMessage.dData.IPAddr == null)
+                return;
             RcvdDHCPMessage.dData.SubMask = "255.255.0.0";
             RcvdDHCPMessage.dData.LeaseTime = LEASE_TIME;
             RcvdDHCPMessage.dData.ServerName = "Fabrikam ObjectService";
@@ -242,6 +250,12 @@ namespace Item.Ralvitia.ObjectService
         private void AcknowledgeRequest(DHCPMessageStruct RcvdDHCPMessage, string Mac)
         {
             string IP = GetReservedIPAddress(Mac);
+
+            // Our server identifier is MyIP, 0.0.0.0. A request naming another server, or naming
+            // none (a renewal) from a MAC without an entry here, is for another server: no answer.
+            byte[] ServerID = GetOptionData(DHCPOptionEnum.ServerIdentifier, RcvdDHCPMessage);
+            if (ServerID != null ? ServerID.Any(b => b != 0) : string.IsNullOrWhiteSpace(IP))
+                return;
 
             // Only a MAC that this server has an entry for gets an ACK. Any other MAC gets a NAK
             // with a zero yiaddr.
@@ -566,10 +580,8 @@ namespace Item.Ralvitia.ObjectService
                                 Element = System.Net.IPAddress.Parse(ddHcps.dData.MyIP).GetAddressBytes();
                                 break;
 
-                            // LogServerIP is sent as ASCII text of the dotted string, not as four
-                            // address bytes.
                             case DHCPOptionEnum.LogServer:
-                                Element = System.Text.Encoding.ASCII.GetBytes(ddHcps.dData.LogServerIP);
+                                Element = System.Net.IPAddress.Parse(ddHcps.dData.LogServerIP).GetAddressBytes();
                                 break;
 
                             // Element stays null, so this option is not added. Requested codes
@@ -585,16 +597,16 @@ namespace Item.Ralvitia.ObjectService
 
                 // Handle the standard values
                 Data = new byte[4];
-                // Big-endian lease time. For example, 2000 seconds gives 00 00 07 D0. The same
-                // four bytes are also sent as T1 and T2.
+                // Big-endian lease time. For example, 2000 seconds gives 00 00 07 D0. T1 (renew)
+                // is half of it and T2 (rebind) seven eighths, so the client renews in time.
                 Data[3] = (byte)ddHcps.dData.LeaseTime;
                 Data[2] = (byte)((ddHcps.dData.LeaseTime) >> 8);
                 Data[1] = (byte)((ddHcps.dData.LeaseTime) >> 16);
                 Data[0] = (byte)((ddHcps.dData.LeaseTime) >> 24);
 
                 CreateOptionElement(DHCPOptionEnum.IPAddressLeaseTime, Data, ref ddHcps.dStruct.D_options);
-                CreateOptionElement(DHCPOptionEnum.RenewalTimeValue_T1, Data, ref ddHcps.dStruct.D_options);
-                CreateOptionElement(DHCPOptionEnum.RebindingTimeValue_T2, Data, ref ddHcps.dStruct.D_options);
+                CreateOptionElement(DHCPOptionEnum.RenewalTimeValue_T1, BitConverter.GetBytes(IPAddress.HostToNetworkOrder((int)(ddHcps.dData.LeaseTime / 2))), ref ddHcps.dStruct.D_options);
+                CreateOptionElement(DHCPOptionEnum.RebindingTimeValue_T2, BitConverter.GetBytes(IPAddress.HostToNetworkOrder((int)(ddHcps.dData.LeaseTime / 8 * 7))), ref ddHcps.dStruct.D_options);
 
                 // Add END optioncode
                 Array.Resize(ref ddHcps.dStruct.D_options, ddHcps.dStruct.D_options.Length + 1);
