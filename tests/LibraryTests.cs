@@ -53,7 +53,8 @@ namespace Item.Ralvitia.Tests
                 + "<HasAbsoluteEncoder>true</HasAbsoluteEncoder></MotorData></MotorList></itemProductData>");
             File.WriteAllText(Path.Combine(dir, "CustomLinearUnit.xml"), "<itemProductData><LinearUnitList><LinearUnitData><ProductNumber>9002</ProductNumber>"
                 + "<Name>Test unit</Name><FeedConstant>100</FeedConstant><MaximumPosition>500</MaximumPosition><MaximumSpeed>1000</MaximumSpeed>"
-                + "<MaximumAcceleration>5000</MaximumAcceleration><SecurityDistance>5</SecurityDistance></LinearUnitData></LinearUnitList></itemProductData>");
+                + "<MaximumAcceleration>5000</MaximumAcceleration><SecurityDistance>5</SecurityDistance></LinearUnitData>"
+                + "<LinearUnitData><ProductNumber>9006</ProductNumber><Name>Fine unit</Name><FeedConstant>0.25</FeedConstant></LinearUnitData></LinearUnitList></itemProductData>");
             File.WriteAllText(Path.Combine(dir, "CustomGearbox.xml"), "<itemProductData><GearboxUnitList><GearboxUnitData><ProductNumber>9003</ProductNumber>"
                 + "<Name>Test gearbox</Name><GearReduction>1</GearReduction></GearboxUnitData></GearboxUnitList></itemProductData>");
             File.WriteAllText(Path.Combine(dir, "CustomTempSensor.xml"), "<itemProductData><SensorList><TempSensorData><ProductNumber>9004</ProductNumber>"
@@ -151,7 +152,7 @@ namespace Item.Ralvitia.Tests
             // must not add the custom entries again.
             LibraryFixture.CreateWithCustomCatalogue().Dispose();
             Assert.Equal(new[] { "Test motor" }, os.GetMotorList().Select(x => x.Name));
-            Assert.Equal(new[] { "Test unit" }, os.GetLinearUnitList().Select(x => x.Name));
+            Assert.Equal(new[] { "Test unit", "Fine unit" }, os.GetLinearUnitList().Select(x => x.Name));
             Assert.Equal(new[] { "Test gearbox" }, os.GetGearboxList().Select(x => x.Name));
             Assert.Equal(new[] { "Test sensor" }, os.GetTempSensorList().Select(x => x.Name));
             Assert.Equal(new[] { "Test switch" }, os.GetLimitSwitchList().Select(x => x.Name));
@@ -178,6 +179,11 @@ namespace Item.Ralvitia.Tests
             Assert.Equal(9001, os.GetComObjectValue(1504, 0));
             Assert.Equal("Unknown", os.GetCurrentControllerData().Name); // the controller type is not in the catalogue
             Assert.Equal("2030", os.GetCurrentControllerData().ArsType);
+
+            // A total feed constant of 0.25: the speed factor (831 over 832) is still 60 / 0.25.
+            os.SetNewLinearMotionUnit(9006, ConvertPositions: false);
+            try { Assert.Equal(240.0, (double)os.GetComObjectValue(831, 0) / os.GetComObjectValue(832, 0)); }
+            finally { os.SetNewLinearMotionUnit(9002, ConvertPositions: false); }
         }
 
         [Fact]
@@ -243,6 +249,13 @@ namespace Item.Ralvitia.Tests
         [Fact]
         public void DeviceCommandsReachTheDevice()
         {
+            // A measuring drive refused for the operating mode can be asked for again (the
+            // factory values below put the mode back).
+            Assert.Equal(LogErrorCodes.OK, os.SendDeviceCommandToController(RalvitiaCmd.EnableController));
+            Assert.Equal(LogErrorCodes.OK, os.WriteComObject(ComObjectType.BETRIEBSART, 5u)); // speed control
+            for (int i = 0; i < 2; i++)
+                Assert.Equal(LogErrorCodes.MovementFailed_WrongMode, os.SendMovementCommandToController(MovementMode.CalibrateExtents, ForceMode: false));
+
             Assert.Equal(LogErrorCodes.OK, os.SendDeviceCommandToController(RalvitiaCmd.SaveData));
             Assert.Equal(LogErrorCodes.OK, os.SendDeviceCommandToController(RalvitiaCmd.DeviceReset));
             Assert.True(os.IsConnected);

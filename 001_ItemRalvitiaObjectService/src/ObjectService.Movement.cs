@@ -121,6 +121,7 @@ namespace Item.Ralvitia.ObjectService
                                 {
                                     MessfahrtStop(MovementStatus.NOENABLE);
                                     LogEvent("DoMessfahrt - Unable to enable controller, please do so manually.", (int)LogErrorCodes.ControllerNotEnabled, true, LogType.Error, null);
+                                    break;
                                 }
                             }
                             else if (GetComObjectValue<uint>(ComObjectType.BETRIEBSART) != (int)BetriebsArt.Positioning)
@@ -132,7 +133,9 @@ namespace Item.Ralvitia.ObjectService
                                 else
                                 {
                                     // Without ForceMode a wrong operating mode ends the drive
-                                    // without restoring the saved filter time or selector.
+                                    // without restoring the saved filter time or selector. The
+                                    // state goes back to None so the drive can be started again.
+                                    MessfahrtState = MessfahrtStep.None;
                                     return LogErrorCodes.MovementFailed_WrongMode;
                                 }
                                 WaitForOperatingModeToggle(500, BetriebsArt.Positioning);
@@ -589,7 +592,15 @@ namespace Item.Ralvitia.ObjectService
             }
             WriteComObject(ComObjectType.POSNUMERATOR, numerator);
             WriteComObject(ComObjectType.POSDIVISOR, divisor);
-            numerator = numerator * 60;
+            // Below about 0.28, 60 times the numerator passes the int range; numerator and divisor
+            // are then divided by 10 together. Example: 0.25 gives 240000000 over 1000000.
+            long speedNumerator = numerator * 60L;
+            while (speedNumerator > int.MaxValue)
+            {
+                speedNumerator /= 10;
+                divisor /= 10;
+            }
+            numerator = (int)speedNumerator;
             WriteComObject(ComObjectType.SPEEDNUMERATOR, numerator);
             WriteComObject(ComObjectType.SPEEDDIVISOR, divisor);
             WriteComObject(ComObjectType.ACCELNUMERATOR, numerator);
