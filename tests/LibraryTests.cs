@@ -236,6 +236,11 @@ namespace Item.Ralvitia.Tests
             }
             finally { os.DataHistoryChanged -= onHistory; }
 
+            // A field write the device refuses while record 0 is reset is reported.
+            f.Sim[0].Control("REFUSE 1442 1"); // POSITIONRUCKFREI
+            try { Assert.Equal(LogErrorCodes.NoWrite_ErrorReturned, os.DeleteAllPositions()); }
+            finally { f.Sim[0].Control("REFUSE 1442 0"); }
+
             try
             {
                 Assert.True(os.SetLanguage("de"));

@@ -416,11 +416,11 @@ namespace Item.Ralvitia.ObjectService
                     // Record 0 is fully reset through ResetPosition, which takes the same lock
                     // again (allowed, because the lock is re-entrant) and raises its own
                     // PositionChanged event. That is why data stays null here and no second event
-                    // is raised.
+                    // is raised. Its result is merged like the other writes.
                     if (i == 0)
                     {
                         data = null;
-                        ResetPosition(0);
+                        ExecuteAndMergeError(ref ret, ResetPosition(0));
                     }
                     else
                     {
@@ -434,9 +434,9 @@ namespace Item.Ralvitia.ObjectService
                 if (data != null && PositionChanged != null)
                     PositionChanged(this, data.Clone());
 
-                // Progress counts records before the current one. For example, i = 128 gives 50,
-                // and the last record gives 99, so this loop never reports 100.
-                PositionCachePercentage = Math.Min(100, Math.Max(0, (int)((i / 256.0) * 100)));
+                // Progress counts records done, the current one included. For example, i = 127
+                // gives 50, and the last record gives 100.
+                PositionCachePercentage = Math.Min(100, Math.Max(0, (int)(((i + 1) / 256.0) * 100)));
             }
 
             return ret;

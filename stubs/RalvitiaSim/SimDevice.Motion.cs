@@ -2,6 +2,7 @@
 // and jog motion (constant speed, evaluated lazily on each request), error injection and the
 // SIM: control lines.
 using System;
+using System.Collections.Generic;
 using System.Globalization;
 using Item.Ralvitia.ObjectService;
 
@@ -12,6 +13,7 @@ namespace RalvitiaSim
         bool enabled, referenced, referencing, moving, lockEnable;
         double pos, moveFrom, moveTo, moveVel, moveT0;   // POS raw, POS raw/s, seconds
         double refUntil, muteUntil, pulseUntil, identUntil;
+        readonly HashSet<int> refusedWrites = new HashSet<int>();  // KO numbers whose writes get an error reply
 
         void Tick() {
             double now = Now;
@@ -122,7 +124,7 @@ namespace RalvitiaSim
         // ---------------------------------------------------------------- SIM: control
 
         const string ControlUsage = "ERROR <main 1..96> <sub 0..9> [OFF] [STICKY] | CLEAR | DIN <hex> | "
-            + "LOCKENABLE 0|1 | MUTE <ms> | REF 0|1 | POS <mm> | STATE";
+            + "LOCKENABLE 0|1 | REFUSE <register> 0|1 | MUTE <ms> | REF 0|1 | POS <mm> | STATE";
 
         /// <summary>Applies one control line (the text after "SIM:"); the reply ends in CR.</summary>
         public string Control(string line) {
@@ -144,6 +146,10 @@ namespace RalvitiaSim
                         case "CLEAR": ClearErrors(true); break;
                         case "DIN": Set(DIGITALINPUTS, Hex(p[1])); break;
                         case "LOCKENABLE": lockEnable = p[1] != "0"; break;
+                        case "REFUSE":  // the device answers writes of this register with an error
+                            int nr = int.Parse(p[1], CultureInfo.InvariantCulture);
+                            if (p[2] != "0") refusedWrites.Add(nr); else refusedWrites.Remove(nr);
+                            break;
                         case "MUTE": muteUntil = Now + int.Parse(p[1], CultureInfo.InvariantCulture) / 1000.0; break;
                         case "REF": StopAll(); referenced = p[1] != "0"; break;
                         case "POS": StopAll(); pos = MmToPos(double.Parse(p[1], CultureInfo.InvariantCulture)); break;

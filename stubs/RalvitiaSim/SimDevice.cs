@@ -209,6 +209,8 @@ namespace RalvitiaSim
             if (Baud.IsMatch(req)) return "OK!\r";
             if (BootBaud.IsMatch(req)) return null;
             if ((m = KoWrite.Match(req)).Success) {
+                if (refusedWrites.Contains(Hex(m.Groups[2].Value)))
+                    return Error((ComError)4);  // SIM:REFUSE: a code other than ComObjectDoesNotExist
                 WriteKo(Dec(m.Groups[1]), Hex(m.Groups[2].Value), Hex(m.Groups[3].Value));
                 return "OK!\r";
             }
