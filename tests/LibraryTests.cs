@@ -329,22 +329,30 @@ namespace Item.Ralvitia.Tests
             Assert.Equal("PositionActualValue", slot.Name);
             Assert.Equal(ProfiBusPNU.NULL, os.GetTelegramStructure(ProfiBusTelegramType.Receive1).Structure[(ProfiBusDataSlot)1].PNU);
 
-            TelegramPackage package = null;
-            var sent = new ManualResetEventSlim();
-            Action<ObjectService.ObjectService, TelegramPackage> onData = (s, p) => { package = p; sent.Set(); };
-            os.TelegramDataSend += onData;
-            try
+            // First with the send telegram pointer refused: its layout cannot be read, and the
+            // telegram still arrives, without slots.
+            foreach (int refused in new[] { 1, 0 })
             {
-                os.SubscribeToTelegram();
-                Assert.True(sent.Wait(2000));
+                TelegramPackage package = null;
+                var sent = new ManualResetEventSlim();
+                Action<ObjectService.ObjectService, TelegramPackage> onData = (s, p) => { package = p; sent.Set(); };
+                f.Sim[0].Control("REFUSE 897 " + refused); // PROFINETSENDTELEGRAMPOINTER
+                os.TelegramDataSend += onData;
+                try
+                {
+                    os.SubscribeToTelegram();
+                    Assert.True(sent.Wait(2000));
+                }
+                finally
+                {
+                    os.UnsubscribeFromTelegram();
+                    os.TelegramDataSend -= onData;
+                    f.Sim[0].Control("REFUSE 897 0");
+                }
+                Assert.Equal(ProfiBusTelegramType.Receive0, package.TelegramFromSPS.TelegramType);
+                Assert.Equal(ProfiBusTelegramType.Send0, package.TelegramFromController.TelegramType);
+                Assert.Equal(refused == 1 ? 0 : 10, package.TelegramFromController.Structure.Count);
             }
-            finally
-            {
-                os.UnsubscribeFromTelegram();
-                os.TelegramDataSend -= onData;
-            }
-            Assert.Equal(ProfiBusTelegramType.Receive0, package.TelegramFromSPS.TelegramType);
-            Assert.Equal(ProfiBusTelegramType.Send0, package.TelegramFromController.TelegramType);
         }
 
         [Fact]

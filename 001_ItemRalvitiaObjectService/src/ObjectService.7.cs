@@ -239,14 +239,17 @@ namespace Item.Ralvitia.ObjectService {
 		/// fills the cache.
 		/// </summary>
 		private TelegramStructure ConvertToTelegramStructure(ProfiBusTelegramType type, String Data) {
-			// If GetTelegramStructure returns null because the pointer write failed, the
-			// DataString assignment below throws NullReferenceException, which is outside the try.
 			TelegramStructure RetVal = null;
 			if (!CachedTelegramStructure.ContainsKey(type)) {
 				RetVal = GetTelegramStructure(type);
 			}
 			else {
 				RetVal = CachedTelegramStructure[type];
+			}
+			// When the layout cannot be read because the pointer write failed, the telegram is
+			// passed on with its data string but without slots.
+			if (RetVal == null) {
+				return new TelegramStructure() { TelegramType = type, DataString = Data };
 			}
 			// The returned object is the cached instance itself, so its DataString and slot values
 			// are overwritten on every call for that telegram type.
@@ -292,6 +295,9 @@ namespace Item.Ralvitia.ObjectService {
 				}
 			}
 			catch (Exception) {
+				// A telegram that does not fit its layout is passed on without slots, so no
+				// half-filled structure with values of an earlier telegram goes out.
+				return new TelegramStructure() { TelegramType = type, DataString = Data };
 			}
 
 			return RetVal;
@@ -450,9 +456,7 @@ namespace Item.Ralvitia.ObjectService {
 		/// <param name="PNU">PNU to look for</param>
 		/// <returns></returns>
 		public String GetTelegramPNUName(ProfiBusPNU PNU, Int32 SubIndex) {
-			// First throws on no match instead of returning null, so the null check below only
-			// applies if PNUList holds a null entry.
-			PNUDescription Descriptor = PNUList.Values.First(x => x.PNU == PNU && x.SubIndex == SubIndex);
+			PNUDescription Descriptor = PNUList.Values.FirstOrDefault(x => x.PNU == PNU && x.SubIndex == SubIndex);
 			if (Descriptor == null) {
 				return "";
 			}
