@@ -93,6 +93,7 @@ namespace Item.Ralvitia.ObjectService
         {
             // Background updating is paused so polling does not run against this bulk read.
             // ResumeUpdating comes after the catch, so it also runs when the read throws.
+            LogErrorCodes RetCode = LogErrorCodes.OK;
             PauseUpdating();
             try
             {
@@ -111,10 +112,11 @@ namespace Item.Ralvitia.ObjectService
             }
             catch (Exception)
             {
+                // The objects are then only partly read, which the caller is told.
+                RetCode = LogErrorCodes.NoRead_UnknownError;
             }
             ResumeUpdating();
-            // Returns OK whatever happened during the read.
-            return LogErrorCodes.OK;
+            return RetCode;
         }
 
         private LogErrorCodes WriteAllChangedComObjectsToController()

@@ -645,7 +645,7 @@ namespace Item.Ralvitia.ObjectService
 
                         if(RetCode == LogErrorCodes.OK && Data != null)
                         {
-                            ProcessIMDv1Data(Data, ProductInfo, ControllerSettings, Positions);
+                            RetCode = ProcessIMDv1Data(Data, ProductInfo, ControllerSettings, Positions);
                         }
                         break;
                     }
@@ -686,9 +686,12 @@ namespace Item.Ralvitia.ObjectService
         /// </summary>
         public LogErrorCodes SaveiMSiMDFile(string Filename, int Version = 2)
         {
-            // Update all known COM objects
-            LoadAllComObjectsFromController(true);
-            LogErrorCodes RetCode = LogErrorCodes.OK;
+            // Update all known COM objects; nothing is saved when that read fails.
+            LogErrorCodes RetCode = LoadAllComObjectsFromController(true);
+            if (RetCode != LogErrorCodes.OK)
+            {
+                return RetCode;
+            }
             switch (Version)
             {
                 case 1:
@@ -1056,9 +1059,9 @@ namespace Item.Ralvitia.ObjectService
             }
         }
 
-        private void ProcessIMDv1Data(IMDFile_V1 Data, bool ProductInfo = true, bool ControllerSettings = true, bool Positions = true)
+        private LogErrorCodes ProcessIMDv1Data(IMDFile_V1 Data, bool ProductInfo = true, bool ControllerSettings = true, bool Positions = true)
         {
-            
+            LogErrorCodes RetCode = LogErrorCodes.OK;
             PauseUpdating();
             try
             {
@@ -1152,10 +1155,12 @@ namespace Item.Ralvitia.ObjectService
             }
             catch (Exception e)
             {
+                // A step that throws leaves the file only partly applied, which the caller is told.
+                RetCode = LogErrorCodes.NoWrite_UnknownError;
             }
 
             ResumeUpdating();
-          
+            return RetCode;
         }
         #endregion
     }
