@@ -451,7 +451,7 @@ namespace Item.Ralvitia.ObjectService
             // value. Every failure returns 0.
             if (control == 1)
             {
-                LogEvent(string.Format("Read: {0} = {1:0.#}", Index.ToString(), SubIndex.ToString(), value.ToString()), (int)LogErrorCodes.ReadCompleted, false, Logger.LogType.Debug);
+                LogEvent(string.Format("Read: {0}|{1} = {2:0.#}", Index.ToString(), SubIndex.ToString(), value.ToString()), (int)LogErrorCodes.ReadCompleted, false, Logger.LogType.Debug);
                 return value;
             }
             else if (control == 0)
@@ -505,9 +505,8 @@ namespace Item.Ralvitia.ObjectService
         /// </summary>
         public ComObjectValue GetComObject(ComObjectType ObjectType)
         {
-            // This throws if the internal read returns null; the other getters return a default
-            // value in that case.
-            return ReadComObjectFromController_Internal(ObjectType).Clone();
+            // Null when the object is unknown, as the other getters return a default value then.
+            return ReadComObjectFromController_Internal(ObjectType)?.Clone();
         }
 
         /// <summary>
@@ -547,9 +546,8 @@ namespace Item.Ralvitia.ObjectService
 
                 // A POSL object is the low half of a position pair. The subscription moves to the
                 // object just before it in the enum, so the pair is updated through that entry.
-                // This dereferences ComObjectPtr before the null check below, so an unknown type
-                // throws here.
-                if (RequestedSubscription.ComObjectPtr.OutUnitType == ComUnitType.POSL)
+                // An unknown type has no object and is skipped by the null check below.
+                if (RequestedSubscription.ComObjectPtr?.OutUnitType == ComUnitType.POSL)
                 {
                     RequestedSubscription.ComObject--;
                     RequestedSubscription.ComObjectPtr = Get(RequestedSubscription.ComObject);
