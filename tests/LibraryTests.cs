@@ -57,7 +57,8 @@ namespace Item.Ralvitia.Tests
                 + "<HasAbsoluteEncoder>true</HasAbsoluteEncoder></MotorData></MotorList></itemProductData>");
             File.WriteAllText(Path.Combine(dir, "CustomLinearUnit.xml"), "<itemProductData><LinearUnitList><LinearUnitData><ProductNumber>9002</ProductNumber>"
                 + "<Name>Test unit</Name><FeedConstant>100</FeedConstant><MaximumPosition>500</MaximumPosition><MaximumSpeed>1000</MaximumSpeed>"
-                + "<MaximumAcceleration>5000</MaximumAcceleration><SecurityDistance>5</SecurityDistance></LinearUnitData></LinearUnitList></itemProductData>");
+                + "<MaximumAcceleration>5000</MaximumAcceleration><SecurityDistance>5</SecurityDistance></LinearUnitData>"
+                + "<LinearUnitData><ProductNumber>9006</ProductNumber><Name>Fine unit</Name><FeedConstant>0.25</FeedConstant></LinearUnitData></LinearUnitList></itemProductData>");
             File.WriteAllText(Path.Combine(dir, "CustomGearbox.xml"), "<itemProductData><GearboxUnitList><GearboxUnitData><ProductNumber>9003</ProductNumber>"
                 + "<Name>Test gearbox</Name><GearReduction>1</GearReduction></GearboxUnitData></GearboxUnitList></itemProductData>");
             File.WriteAllText(Path.Combine(dir, "CustomTempSensor.xml"), "<itemProductData><SensorList><TempSensorData><ProductNumber>9004</ProductNumber>"
@@ -168,7 +169,7 @@ namespace Item.Ralvitia.Tests
             // must not add the custom entries again.
             LibraryFixture.CreateWithCustomCatalogue().Dispose();
             Assert.Equal(new[] { "Test motor" }, os.GetMotorList().Select(x => x.Name));
-            Assert.Equal(new[] { "Test unit" }, os.GetLinearUnitList().Select(x => x.Name));
+            Assert.Equal(new[] { "Test unit", "Fine unit" }, os.GetLinearUnitList().Select(x => x.Name));
             Assert.Equal(new[] { "Test gearbox" }, os.GetGearboxList().Select(x => x.Name));
             Assert.Equal(new[] { "Test sensor" }, os.GetTempSensorList().Select(x => x.Name));
             Assert.Equal(new[] { "Test switch" }, os.GetLimitSwitchList().Select(x => x.Name));
@@ -195,6 +196,11 @@ namespace Item.Ralvitia.Tests
             Assert.Equal(9001, os.GetComObjectValue(1504, 0));
             Assert.Equal("Unknown", os.GetCurrentControllerData().Name); // the controller type is not in the catalogue
             Assert.Equal("2030", os.GetCurrentControllerData().ArsType);
+
+            // A total feed constant of 0.25: the speed factor (831 over 832) is still 60 / 0.25.
+            os.SetNewLinearMotionUnit(9006, ConvertPositions: false);
+            try { Assert.Equal(240.0, (double)os.GetComObjectValue(831, 0) / os.GetComObjectValue(832, 0)); }
+            finally { os.SetNewLinearMotionUnit(9002, ConvertPositions: false); }
         }
 
         [Fact]
@@ -251,6 +257,11 @@ namespace Item.Ralvitia.Tests
             }
             finally { os.DataHistoryChanged -= onHistory; }
 
+            // A field write the device refuses while record 0 is reset is reported.
+            f.Sim[0].Control("REFUSE 1442 1"); // POSITIONRUCKFREI
+            try { Assert.Equal(LogErrorCodes.NoWrite_ErrorReturned, os.DeleteAllPositions()); }
+            finally { f.Sim[0].Control("REFUSE 1442 0"); }
+
             try
             {
                 Assert.True(os.SetLanguage("de"));
@@ -264,6 +275,13 @@ namespace Item.Ralvitia.Tests
         [Fact]
         public void DeviceCommandsReachTheDevice()
         {
+            // A measuring drive refused for the operating mode can be asked for again (the
+            // factory values below put the mode back).
+            Assert.Equal(LogErrorCodes.OK, os.SendDeviceCommandToController(RalvitiaCmd.EnableController));
+            Assert.Equal(LogErrorCodes.OK, os.WriteComObject(ComObjectType.BETRIEBSART, 5u)); // speed control
+            for (int i = 0; i < 2; i++)
+                Assert.Equal(LogErrorCodes.MovementFailed_WrongMode, os.SendMovementCommandToController(MovementMode.CalibrateExtents, ForceMode: false));
+
             Assert.Equal(LogErrorCodes.OK, os.SendDeviceCommandToController(RalvitiaCmd.SaveData));
             Assert.Equal(LogErrorCodes.OK, os.SendDeviceCommandToController(RalvitiaCmd.DeviceReset));
             Assert.True(os.IsConnected);
@@ -346,22 +364,30 @@ namespace Item.Ralvitia.Tests
             Assert.Equal("PositionActualValue", slot.Name);
             Assert.Equal(ProfiBusPNU.NULL, os.GetTelegramStructure(ProfiBusTelegramType.Receive1).Structure[(ProfiBusDataSlot)1].PNU);
 
-            TelegramPackage package = null;
-            var sent = new ManualResetEventSlim();
-            Action<ObjectService.ObjectService, TelegramPackage> onData = (s, p) => { package = p; sent.Set(); };
-            os.TelegramDataSend += onData;
-            try
+            // First with the send telegram pointer refused: its layout cannot be read, and the
+            // telegram still arrives, without slots.
+            foreach (int refused in new[] { 1, 0 })
             {
-                os.SubscribeToTelegram();
-                Assert.True(sent.Wait(2000));
+                TelegramPackage package = null;
+                var sent = new ManualResetEventSlim();
+                Action<ObjectService.ObjectService, TelegramPackage> onData = (s, p) => { package = p; sent.Set(); };
+                f.Sim[0].Control("REFUSE 897 " + refused); // PROFINETSENDTELEGRAMPOINTER
+                os.TelegramDataSend += onData;
+                try
+                {
+                    os.SubscribeToTelegram();
+                    Assert.True(sent.Wait(2000));
+                }
+                finally
+                {
+                    os.UnsubscribeFromTelegram();
+                    os.TelegramDataSend -= onData;
+                    f.Sim[0].Control("REFUSE 897 0");
+                }
+                Assert.Equal(ProfiBusTelegramType.Receive0, package.TelegramFromSPS.TelegramType);
+                Assert.Equal(ProfiBusTelegramType.Send0, package.TelegramFromController.TelegramType);
+                Assert.Equal(refused == 1 ? 0 : 10, package.TelegramFromController.Structure.Count);
             }
-            finally
-            {
-                os.UnsubscribeFromTelegram();
-                os.TelegramDataSend -= onData;
-            }
-            Assert.Equal(ProfiBusTelegramType.Receive0, package.TelegramFromSPS.TelegramType);
-            Assert.Equal(ProfiBusTelegramType.Send0, package.TelegramFromController.TelegramType);
         }
 
         [Fact]

@@ -451,7 +451,7 @@ namespace Item.Ralvitia.ObjectService
             // value. Every failure returns 0.
             if (control == 1)
             {
-                LogEvent(string.Format("Read: {0} = {1:0.#}", Index.ToString(), SubIndex.ToString(), value.ToString()), (int)LogErrorCodes.ReadCompleted, false, Logger.LogType.Debug);
+                LogEvent(string.Format("Read: {0}|{1} = {2:0.#}", Index.ToString(), SubIndex.ToString(), value.ToString()), (int)LogErrorCodes.ReadCompleted, false, Logger.LogType.Debug);
                 return value;
             }
             else if (control == 0)
@@ -505,9 +505,8 @@ namespace Item.Ralvitia.ObjectService
         /// </summary>
         public ComObjectValue GetComObject(ComObjectType ObjectType)
         {
-            // This throws if the internal read returns null; the other getters return a default
-            // value in that case.
-            return ReadComObjectFromController_Internal(ObjectType).Clone();
+            // Null when the object is unknown, as the other getters return a default value then.
+            return ReadComObjectFromController_Internal(ObjectType)?.Clone();
         }
 
         /// <summary>
@@ -547,9 +546,8 @@ namespace Item.Ralvitia.ObjectService
 
                 // A POSL object is the low half of a position pair. The subscription moves to the
                 // object just before it in the enum, so the pair is updated through that entry.
-                // This dereferences ComObjectPtr before the null check below, so an unknown type
-                // throws here.
-                if (RequestedSubscription.ComObjectPtr.OutUnitType == ComUnitType.POSL)
+                // An unknown type has no object and is skipped by the null check below.
+                if (RequestedSubscription.ComObjectPtr?.OutUnitType == ComUnitType.POSL)
                 {
                     RequestedSubscription.ComObject--;
                     RequestedSubscription.ComObjectPtr = Get(RequestedSubscription.ComObject);
@@ -645,7 +643,7 @@ namespace Item.Ralvitia.ObjectService
 
                         if(RetCode == LogErrorCodes.OK && Data != null)
                         {
-                            ProcessIMDv1Data(Data, ProductInfo, ControllerSettings, Positions);
+                            RetCode = ProcessIMDv1Data(Data, ProductInfo, ControllerSettings, Positions);
                         }
                         break;
                     }
@@ -686,9 +684,12 @@ namespace Item.Ralvitia.ObjectService
         /// </summary>
         public LogErrorCodes SaveiMSiMDFile(string Filename, int Version = 2)
         {
-            // Update all known COM objects
-            LoadAllComObjectsFromController(true);
-            LogErrorCodes RetCode = LogErrorCodes.OK;
+            // Update all known COM objects; nothing is saved when that read fails.
+            LogErrorCodes RetCode = LoadAllComObjectsFromController(true);
+            if (RetCode != LogErrorCodes.OK)
+            {
+                return RetCode;
+            }
             switch (Version)
             {
                 case 1:
@@ -1056,9 +1057,9 @@ namespace Item.Ralvitia.ObjectService
             }
         }
 
-        private void ProcessIMDv1Data(IMDFile_V1 Data, bool ProductInfo = true, bool ControllerSettings = true, bool Positions = true)
+        private LogErrorCodes ProcessIMDv1Data(IMDFile_V1 Data, bool ProductInfo = true, bool ControllerSettings = true, bool Positions = true)
         {
-            
+            LogErrorCodes RetCode = LogErrorCodes.OK;
             PauseUpdating();
             try
             {
@@ -1152,10 +1153,12 @@ namespace Item.Ralvitia.ObjectService
             }
             catch (Exception e)
             {
+                // A step that throws leaves the file only partly applied, which the caller is told.
+                RetCode = LogErrorCodes.NoWrite_UnknownError;
             }
 
             ResumeUpdating();
-          
+            return RetCode;
         }
         #endregion
     }
