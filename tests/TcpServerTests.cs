@@ -32,5 +32,28 @@ namespace Item.Ralvitia.Tests
             }
             finally { server.StopServer(); }
         }
+
+        [Fact]
+        public void ClientGoneBeforeTheAnswerIsDisconnected()
+        {
+            int port = Sim.FreePort();
+            var server = new TCP_Server(true, port);
+            var gone = new ManualResetEventSlim();
+            // The answer reaches a closed peer, which resets the connection.
+            server.OnDataReceived += (s, e) => { Thread.Sleep(200); server.SendData(e.SocketID, e.Message); Thread.Sleep(200); };
+            server.OnClientDisconnect += (s, e) => gone.Set();
+            server.StartServer();
+            try
+            {
+                using (var client = new TcpClient())
+                {
+                    client.Connect(IPAddress.Loopback, port);
+                    client.GetStream().Write(new byte[] { 65 }, 0, 1);
+                }
+                Assert.True(gone.Wait(5000));
+                Assert.Equal(0, server.CurrentConnections);
+            }
+            finally { server.StopServer(); }
+        }
     }
 }

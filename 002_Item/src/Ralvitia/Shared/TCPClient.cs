@@ -245,8 +245,11 @@ namespace Item.Ralvitia.Shared
                 }
 
                 // The endpoint is read before Close, because RemoteEndPoint can no longer be read
-                // once the socket is closed; Mono also refuses it once the peer is gone.
-                TCPEventArgs arg = new TCPEventArgs(null, m_ID, m_SockClient.Connected ? m_SockClient.RemoteEndPoint : null);
+                // once the socket is closed; Mono also refuses it once the peer is gone, and the
+                // event then carries no endpoint.
+                EndPoint remoteEP = null;
+                try { remoteEP = m_SockClient.Connected ? m_SockClient.RemoteEndPoint : null; } catch (Exception) { }
+                TCPEventArgs arg = new TCPEventArgs(null, m_ID, remoteEP);
 
                 try
                 {
