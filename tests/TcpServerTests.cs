@@ -55,5 +55,35 @@ namespace Item.Ralvitia.Tests
             }
             finally { server.StopServer(); }
         }
+
+        [Fact]
+        public void ReconnectedClientKeepsNewConnection()
+        {
+            var first = new TcpListener(IPAddress.Loopback, 0);
+            var second = new TcpListener(IPAddress.Loopback, 0);
+            first.Start();
+            second.Start();
+            try
+            {
+                var client = new TCP_Client(0);
+                int disconnects = 0;
+                client.OnClientDisconnect += (s, e) => Interlocked.Increment(ref disconnects);
+                client.Connect("127.0.0.1", ((IPEndPoint)first.LocalEndpoint).Port);
+                using (var a = first.AcceptTcpClient())
+                {
+                    // Connecting again replaces the socket; the old one's ending receive must not
+                    // drop the new one.
+                    client.Connect("127.0.0.1", ((IPEndPoint)second.LocalEndpoint).Port);
+                    using (var b = second.AcceptTcpClient())
+                    {
+                        Thread.Sleep(500);
+                        Assert.True(client.IsConnected);
+                        Assert.Equal(0, disconnects);
+                        client.Disconnect();
+                    }
+                }
+            }
+            finally { first.Stop(); second.Stop(); }
+        }
     }
 }

@@ -350,7 +350,7 @@ namespace Item.Ralvitia.Shared
                 }
                 catch
                 {
-                    Disconnect();
+                    if (iar.AsyncState == m_SockClient) { Disconnect(); }
                 }
             }
         }
@@ -367,7 +367,7 @@ namespace Item.Ralvitia.Shared
                     int recv = remote.EndReceive(ar);
                     if (recv == 0)
                     {
-                        Disconnect();
+                        if (remote == m_SockClient) { Disconnect(); }
                         return;
                     }
                     if (recv > 0 && OnDataReceived != null)
@@ -388,8 +388,8 @@ namespace Item.Ralvitia.Shared
                 {
                     // Any failure, including ending a receive on a socket that Disconnect already
                     // closed, lands here; Disconnect returns early if m_SockClient is already
-                    // null.
-                    Disconnect();
+                    // null, and a socket that Connect has since replaced leaves the new one alone.
+                    if (remote == m_SockClient) { Disconnect(); }
                 }
             }
         }
