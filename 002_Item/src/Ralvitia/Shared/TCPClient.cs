@@ -266,8 +266,10 @@ namespace Item.Ralvitia.Shared
                 }
                 catch (Exception) { }
 
-                // Cleared even when the socket was already disconnected or Shutdown threw, so a
-                // second call returns early and never raises the event twice.
+                // Closed and cleared even when the socket was already disconnected or Shutdown
+                // threw, so no handle is left open and a second call returns early and never
+                // raises the event twice.
+                m_SockClient.Close();
                 m_SockClient = null;
                 // Raised while still holding the lock; a handler that calls back into this client
                 // runs on the same thread and re-enters the lock.
