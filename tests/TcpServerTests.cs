@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -52,6 +53,46 @@ namespace Item.Ralvitia.Tests
                 }
                 Assert.True(gone.Wait(5000));
                 Assert.Equal(0, server.CurrentConnections);
+            }
+            finally { server.StopServer(); }
+        }
+
+        [Fact]
+        public void ClientsComingAndGoingFromManyHostsAreAllServed()
+        {
+            int port = Sim.FreePort();
+            var server = new TCP_Server(true, port);
+            server.OnDataReceived += (s, e) => server.SendData(e.SocketID, e.Message);
+            server.StartServer();
+            int served = 0, lost = 0;
+            try
+            {
+                // One connection at a time per host, so the same-host rule drops only that host's
+                // finished one, while accepts, disconnects and sends of the hosts overlap.
+                var threads = new Thread[6];
+                for (int t = 0; t < threads.Length; t++)
+                {
+                    var local = IPAddress.Parse("127.0.0." + (10 + t));
+                    threads[t] = new Thread(() =>
+                    {
+                        var sw = Stopwatch.StartNew();
+                        while (sw.ElapsedMilliseconds < 3000)
+                        {
+                            using (var c = new TcpClient(new IPEndPoint(local, 0)))
+                            {
+                                c.Connect(IPAddress.Loopback, port);
+                                c.ReceiveTimeout = 5000;
+                                c.GetStream().Write(new byte[] { 65 }, 0, 1);
+                                try { if (c.GetStream().ReadByte() == 65) Interlocked.Increment(ref served); else Interlocked.Increment(ref lost); }
+                                catch (Exception) { Interlocked.Increment(ref lost); }
+                            }
+                        }
+                    });
+                    threads[t].Start();
+                }
+                foreach (var t in threads) t.Join();
+                Assert.Equal(0, lost);
+                Assert.True(served > 100);
             }
             finally { server.StopServer(); }
         }

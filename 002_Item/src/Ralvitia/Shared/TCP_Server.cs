@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net;
@@ -119,9 +120,10 @@ namespace Item.Ralvitia.Shared
 		/// </summary>
 		private bool m_AcceptEnabled = true;
 		/// <summary>
-		/// Collected clients from the server.
+		/// Collected clients from the server; accepts, client disconnects and sends reach it from
+		/// different threads.
 		/// </summary>
-		private SortedList<int, TCP_Client> clients = new SortedList<int, TCP_Client>();
+		private ConcurrentDictionary<int, TCP_Client> clients = new ConcurrentDictionary<int, TCP_Client>();
         #endregion
 
         #region Server Main
@@ -224,7 +226,7 @@ namespace Item.Ralvitia.Shared
             {
                 // A copy is iterated because each Disconnect raises an event that removes the
                 // client from the list.
-                foreach (TCP_Client c in clients.Values.ToArray()) // Synchronization issues - no lock object
+                foreach (TCP_Client c in clients.Values.ToArray())
                 {
                     if (c.IsConnected)
                     {
@@ -314,7 +316,7 @@ namespace Item.Ralvitia.Shared
 		/// </summary>
         public void SendDataToAll(byte[] package)
         {
-            foreach (TCP_Client c in clients.Values.ToArray()) // Synchronization issues - no lock object
+            foreach (TCP_Client c in clients.Values.ToArray())
             {
                 if (c.IsConnected)
                 {
@@ -331,7 +333,7 @@ namespace Item.Ralvitia.Shared
         {
             // "\r\n" is appended so line-based clients such as telnet see one line per message.
             var package = Encoding.ASCII.GetBytes(Message + "\r\n");
-            foreach (TCP_Client c in clients.Values.ToArray()) // Synchronization issues - no lock object
+            foreach (TCP_Client c in clients.Values.ToArray())
             {
                 if (c.IsConnected)
                 {
@@ -348,7 +350,7 @@ namespace Item.Ralvitia.Shared
         public void SendDataToAll(string PlainMessage, byte[] MaskedPackage)
         {
             var package = Encoding.ASCII.GetBytes(PlainMessage + "\r\n");
-            foreach (TCP_Client c in clients.Values.ToArray()) // Synchronization issues - no lock object
+            foreach (TCP_Client c in clients.Values.ToArray())
             {
                 if (c.IsConnected)
                 {
@@ -521,7 +523,7 @@ namespace Item.Ralvitia.Shared
 						{
 							try
 							{
-								clients.Add(p, new TCP_Client(client, p));
+								clients.TryAdd(p, new TCP_Client(client, p));
 							}
 							catch(Exception e)
 							{
@@ -564,7 +566,7 @@ namespace Item.Ralvitia.Shared
             if (clients.ContainsKey(e.SocketID))
             {
                 // Frees the ID so the next accepted client can take it.
-                clients.Remove(e.SocketID);
+                clients.TryRemove(e.SocketID, out TCP_Client gone);
             }
 
             OnClientDisconnect?.Invoke(sender, e);
