@@ -556,8 +556,13 @@ namespace Item.Ralvitia.Shared
 			finally
             {
                 // Re-armed in finally so one failed accept does not stop the server from accepting
-                // further clients; after StopServer the listener is null here.
-                listener.BeginAccept(new AsyncCallback(BeginAccept), listener);
+                // further clients; after StopServer the listener is closed or null here, and then
+                // no accept is re-armed.
+                try
+                {
+                    listener.BeginAccept(new AsyncCallback(BeginAccept), listener);
+                }
+                catch (Exception) { }
             }
         }
 
