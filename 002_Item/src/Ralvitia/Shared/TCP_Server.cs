@@ -455,7 +455,7 @@ namespace Item.Ralvitia.Shared
 		{
 			try
 			{
-				// A socket that is not connected is left open and returned as is.
+				// A socket that is not connected is only closed.
 				if (socket.Connected == false)
 				{
 					return;
@@ -468,6 +468,10 @@ namespace Item.Ralvitia.Shared
 			catch(Exception e)
 			{
 				OnLogMessage?.Invoke(this, new Logger.LogMessageEventArgs() { Message = "[TCP Server] " + e.Message, Exception = e, EventType = Logger.LogType.Error});
+			}
+			finally
+			{
+				socket.Close();
 			}
         }
 		#endregion
@@ -528,12 +532,13 @@ namespace Item.Ralvitia.Shared
 							catch(Exception e)
 							{
 								// A failure while the listener is still open goes to the outer
-								// catch; after StopServer it is swallowed and the code below runs
-								// on the missing entry.
+								// catch; after StopServer the socket is closed and the accept ends.
 								if (listener != null)
 								{
 									throw e;
 								}
+								DisconnectSocket(client);
+								return;
 							}
 							// Receiving starts only once the handlers are attached, so no first
 							// data is missed.
