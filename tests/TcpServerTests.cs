@@ -126,5 +126,28 @@ namespace Item.Ralvitia.Tests
             }
             finally { first.Stop(); second.Stop(); }
         }
+
+        [Fact]
+        public void UdpServerReopenedDuringSlowHandlerEndsOldLoop()
+        {
+            int port = Sim.FreePort();
+            var server = new UDP_Server();
+            Thread oldLoop = null;
+            var inHandler = new ManualResetEventSlim();
+            server.OnDataReceived += (s, e) => { if (oldLoop == null) { oldLoop = Thread.CurrentThread; inHandler.Set(); Thread.Sleep(500); } };
+            server.OpenConnection(true, "127.0.0.1", port, false, null, 0);
+            try
+            {
+                using (var u = new UdpClient())
+                {
+                    u.Send(new byte[] { 1 }, 1, "127.0.0.1", port);
+                    Assert.True(inHandler.Wait(5000));
+                    server.OpenConnection(true, "127.0.0.1", port, false, null, 0);
+                    Assert.True(oldLoop.Join(2000));
+                    Assert.True(server.IsRunning);
+                }
+            }
+            finally { server.CloseConnection(); }
+        }
     }
 }

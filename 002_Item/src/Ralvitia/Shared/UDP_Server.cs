@@ -71,9 +71,9 @@ namespace Item.Ralvitia.Shared
             {
                 if (NetworkThread != null)
                 {
-                    // Join waits at most 100 ms; if the old thread is still running afterwards it
-                    // keeps working alongside the new one, because Closing is reset to false
-                    // further down.
+                    // Join waits at most 100 ms; an old thread still running afterwards ends at
+                    // its next pass, because NetworkThread no longer names it, and leaves the
+                    // sockets opened below to the new thread.
                     Closing = true;
                     try
                     {
@@ -81,6 +81,7 @@ namespace Item.Ralvitia.Shared
                     }
                     catch (System.Exception) 
                     {}
+                    NetworkThread = null;
                 }
 
                 if (Receive)
@@ -131,8 +132,8 @@ namespace Item.Ralvitia.Shared
             if (NetworkThread != null)
             {
                 // After up to 1000 ms the reference is dropped whether or not the thread has
-                // ended, and the sockets are closed underneath it; the loop also closes them
-                // itself on exit.
+                // ended, and the sockets are closed underneath it; a loop that ended within the
+                // wait has closed them itself.
                 NetworkThread.Join(1000); // wait up to 1000 ms to quit
                 NetworkThread = null;
             }
@@ -457,7 +458,7 @@ namespace Item.Ralvitia.Shared
             // ReceiveFrom overwrites ep with each sender's address, so the same variable is reused
             // for every packet.
             EndPoint ep = new IPEndPoint(IPAddress.Any, 0);
-            while (!Closing)
+            while (!Closing && NetworkThread == Thread.CurrentThread)
             {
                 // send and/or receive messages
                 Thread.Sleep(1);
@@ -580,8 +581,12 @@ namespace Item.Ralvitia.Shared
                 }
             }
 
-            CloseReceiveSocket();
-            CloseSendSocket();
+            // Sockets that a later OpenConnection opened for a newer thread are left to it.
+            if (NetworkThread == Thread.CurrentThread)
+            {
+                CloseReceiveSocket();
+                CloseSendSocket();
+            }
         }
         #endregion Private
     }
