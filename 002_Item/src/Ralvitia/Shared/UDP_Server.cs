@@ -231,9 +231,8 @@ namespace Item.Ralvitia.Shared
             {
                 if (SendSocket != null || ReceiveSocket != null)
                 {
-                    // NetworkThread can be null when no thread was started or after
-                    // CloseConnection, and reading IsAlive then throws.
-                    if (NetworkThread.IsAlive)
+                    // NetworkThread is null when no thread was started or after CloseConnection.
+                    if (NetworkThread?.IsAlive == true)
                     {
                         return !PermanentError;
                     }
