@@ -37,7 +37,7 @@ namespace Item.Logger
 
             // Only the first call creates the logger; later calls just re-apply the configuration.
             if (logger == null)
-                logger = LogManager.GetLogger(assembly.GetType());
+                logger = LogManager.GetLogger(assembly, assembly.GetName().Name);
 
             // The relative config path resolves against the process working directory, and the
             // file is watched so edits take effect without a restart.
