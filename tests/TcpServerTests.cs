@@ -35,6 +35,31 @@ namespace Item.Ralvitia.Tests
         }
 
         [Fact]
+        public void ClientClosingItsSendingSideGetsTheAnswer()
+        {
+            int port = Sim.FreePort();
+            var server = new TCP_Server(true, port);
+            server.OnDataReceived += (s, e) => server.SendData(e.SocketID, e.Message);
+            server.StartServer();
+            try
+            {
+                // As `printf 'HELP\r\n' | nc -q1` does: send, close the sending side, read to the end.
+                for (int i = 0; i < 50; i++)
+                {
+                    using (var c = new TcpClient())
+                    {
+                        c.Connect(IPAddress.Loopback, port);
+                        c.GetStream().Write(new byte[] { 65 }, 0, 1);
+                        c.Client.Shutdown(SocketShutdown.Send);
+                        c.ReceiveTimeout = 5000;
+                        Assert.Equal(65, c.GetStream().ReadByte());
+                    }
+                }
+            }
+            finally { server.StopServer(); }
+        }
+
+        [Fact]
         public void ClientGoneBeforeTheAnswerIsDisconnected()
         {
             int port = Sim.FreePort();

@@ -121,6 +121,7 @@ namespace Item.Ralvitia.Shared
         private int m_ID;
         private byte[] m_Buffer;
         private Socket m_SockClient;
+        private IAsyncResult m_LastSend;
         private object SockedLock = new object();
 
         /// <summary>
@@ -255,6 +256,9 @@ namespace Item.Ralvitia.Shared
                 {
                     if (m_SockClient.Connected)
                     {
+                        // A send begun just before, such as the answer to a peer that sent its
+                        // request and then closed its side, is let out before Shutdown cuts it off.
+                        m_LastSend?.AsyncWaitHandle.WaitOne(1000);
                         m_SockClient.Shutdown(SocketShutdown.Both);
                         // Short pause after Shutdown to give pending outgoing data a chance to
                         // leave before Close.
@@ -291,7 +295,7 @@ namespace Item.Ralvitia.Shared
                     {
 						// Only the start of the send is guarded; its completion arrives in
 						// SendData, where failures also disconnect.
-						m_SockClient.BeginSend(value, 0, value.Length, SocketFlags.None, new AsyncCallback(SendData), m_SockClient);
+						m_LastSend = m_SockClient.BeginSend(value, 0, value.Length, SocketFlags.None, new AsyncCallback(SendData), m_SockClient);
                     }
 				}
 				catch (SocketException)
@@ -322,7 +326,7 @@ namespace Item.Ralvitia.Shared
                         // ASCII encoding turns every character above 127 into '?', so non-ASCII
                         // text is not sent as written.
                         byte[] buffer = Encoding.ASCII.GetBytes(message);
-                        m_SockClient.BeginSend(buffer, 0, buffer.Length, SocketFlags.None, new AsyncCallback(SendData), m_SockClient);
+                        m_LastSend = m_SockClient.BeginSend(buffer, 0, buffer.Length, SocketFlags.None, new AsyncCallback(SendData), m_SockClient);
                     }
                 }
                 catch (SocketException)
