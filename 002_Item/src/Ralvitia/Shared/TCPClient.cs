@@ -121,6 +121,7 @@ namespace Item.Ralvitia.Shared
         private int m_ID;
         private byte[] m_Buffer;
         private Socket m_SockClient;
+        private IAsyncResult m_LastSend;
         private object SockedLock = new object();
 
         /// <summary>
@@ -245,13 +246,19 @@ namespace Item.Ralvitia.Shared
                 }
 
                 // The endpoint is read before Close, because RemoteEndPoint can no longer be read
-                // once the socket is closed; Mono also refuses it once the peer is gone.
-                TCPEventArgs arg = new TCPEventArgs(null, m_ID, m_SockClient.Connected ? m_SockClient.RemoteEndPoint : null);
+                // once the socket is closed; Mono also refuses it once the peer is gone, and the
+                // event then carries no endpoint.
+                EndPoint remoteEP = null;
+                try { remoteEP = m_SockClient.Connected ? m_SockClient.RemoteEndPoint : null; } catch (Exception) { }
+                TCPEventArgs arg = new TCPEventArgs(null, m_ID, remoteEP);
 
                 try
                 {
                     if (m_SockClient.Connected)
                     {
+                        // A send begun just before, such as the answer to a peer that sent its
+                        // request and then closed its side, is let out before Shutdown cuts it off.
+                        m_LastSend?.AsyncWaitHandle.WaitOne(1000);
                         m_SockClient.Shutdown(SocketShutdown.Both);
                         // Short pause after Shutdown to give pending outgoing data a chance to
                         // leave before Close.
@@ -263,8 +270,10 @@ namespace Item.Ralvitia.Shared
                 }
                 catch (Exception) { }
 
-                // Cleared even when the socket was already disconnected or Shutdown threw, so a
-                // second call returns early and never raises the event twice.
+                // Closed and cleared even when the socket was already disconnected or Shutdown
+                // threw, so no handle is left open and a second call returns early and never
+                // raises the event twice.
+                m_SockClient.Close();
                 m_SockClient = null;
                 // Raised while still holding the lock; a handler that calls back into this client
                 // runs on the same thread and re-enters the lock.
@@ -286,7 +295,7 @@ namespace Item.Ralvitia.Shared
                     {
 						// Only the start of the send is guarded; its completion arrives in
 						// SendData, where failures also disconnect.
-						m_SockClient.BeginSend(value, 0, value.Length, SocketFlags.None, new AsyncCallback(SendData), m_SockClient);
+						m_LastSend = m_SockClient.BeginSend(value, 0, value.Length, SocketFlags.None, new AsyncCallback(SendData), m_SockClient);
                     }
 				}
 				catch (SocketException)
@@ -317,7 +326,7 @@ namespace Item.Ralvitia.Shared
                         // ASCII encoding turns every character above 127 into '?', so non-ASCII
                         // text is not sent as written.
                         byte[] buffer = Encoding.ASCII.GetBytes(message);
-                        m_SockClient.BeginSend(buffer, 0, buffer.Length, SocketFlags.None, new AsyncCallback(SendData), m_SockClient);
+                        m_LastSend = m_SockClient.BeginSend(buffer, 0, buffer.Length, SocketFlags.None, new AsyncCallback(SendData), m_SockClient);
                     }
                 }
                 catch (SocketException)
@@ -347,7 +356,7 @@ namespace Item.Ralvitia.Shared
                 }
                 catch
                 {
-                    Disconnect();
+                    if (iar.AsyncState == m_SockClient) { Disconnect(); }
                 }
             }
         }
@@ -364,7 +373,7 @@ namespace Item.Ralvitia.Shared
                     int recv = remote.EndReceive(ar);
                     if (recv == 0)
                     {
-                        Disconnect();
+                        if (remote == m_SockClient) { Disconnect(); }
                         return;
                     }
                     if (recv > 0 && OnDataReceived != null)
@@ -385,8 +394,8 @@ namespace Item.Ralvitia.Shared
                 {
                     // Any failure, including ending a receive on a socket that Disconnect already
                     // closed, lands here; Disconnect returns early if m_SockClient is already
-                    // null.
-                    Disconnect();
+                    // null, and a socket that Connect has since replaced leaves the new one alone.
+                    if (remote == m_SockClient) { Disconnect(); }
                 }
             }
         }
