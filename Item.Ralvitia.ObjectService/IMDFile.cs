@@ -8,7 +8,7 @@ using System.Xml.Linq;
 using System.Xml.Serialization;
 using Item.Logger;
 
-// Imported by Item.Ralvitia.ObjectService.cs; no types of their own.
+// Imported by ObjectService.DetectionAndPositions.cs; no types of their own.
 namespace Item.Ralvitia.ObjectService.IMD
 {
 }
