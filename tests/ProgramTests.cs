@@ -15,7 +15,7 @@ namespace Item.Ralvitia.Tests
         [Fact]
         public void WindowAnswersHelpAndStopsWhenClosed()
         {
-            string bin = Programs.Copy("004_ItemRalvitiaCmdServerApplication"), work = Programs.TempDir();
+            string bin = Programs.Copy("Item.Ralvitia.CmdServer.Application"), work = Programs.TempDir();
             string home = Directory.CreateDirectory(Path.Combine(work, "home")).FullName;
             int port = Programs.WriteConfig(work);
             var window = Programs.Start("mono", Path.Combine(bin, "Item.Ralvitia.CmdServer.Application.exe"), work, "HOME=" + home);
