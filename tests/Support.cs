@@ -233,7 +233,7 @@ namespace Item.Ralvitia.Tests
         /// <summary>As above, from a copy without the files named in leftOut.</summary>
         public ServiceProgram(string[] leftOut, params string[] env)
         {
-            Dir = Programs.Copy("005_ItemRalvitiaCmdServerService");
+            Dir = Programs.Copy("Item.Ralvitia.CmdServer.Service");
             foreach (var f in leftOut)
                 File.Delete(Path.Combine(Dir, f));
             Port = Programs.WriteConfig(Dir);
