@@ -861,16 +861,22 @@ namespace Item.Ralvitia.ObjectService
         }
         /// <summary>
         /// The flag is cleared before the backlog is raised, so events raised while flushing are
-        /// delivered at once instead of being queued again.
+        /// delivered at once instead of being queued again. The backlog is taken under its lock,
+        /// as another thread (the worker, or a caller disconnecting) may queue into it meanwhile.
         /// </summary>
         private void ResumeUpdating()
         {
             IsUpdatingInhibited = false;
-            foreach (var objType in UpdateBacklog)
+            List<ComObjectType> backlog;
+            lock (UpdateBacklog)
+            {
+                backlog = new List<ComObjectType>(UpdateBacklog);
+                UpdateBacklog.Clear();
+            }
+            foreach (var objType in backlog)
             {
                 RaiseComObjectChangedEvent(objType);
             }
-            UpdateBacklog.Clear();
         }
 
         /// <summary>

@@ -1150,9 +1150,12 @@ namespace Item.Ralvitia.ObjectService
 			{
 				// keep a reference to changed COM object for later use.
 
-				if (!this.UpdateBacklog.Contains(ObjectOriginal.ID))
+				lock (this.UpdateBacklog)
 				{
-					this.UpdateBacklog.Add(ObjectOriginal.ID);
+					if (!this.UpdateBacklog.Contains(ObjectOriginal.ID))
+					{
+						this.UpdateBacklog.Add(ObjectOriginal.ID);
+					}
 				}
 
 				return;
