@@ -6,7 +6,7 @@ using Xunit;
 namespace Item.Ralvitia.Tests
 {
     /// <summary>
-    /// Connection URLs and connecting, through 001's public calls against an in-process device on
+    /// Connection URLs and connecting, through the ObjectService library's public calls against an in-process device on
     /// port 18831.
     /// </summary>
     public class ConnectionTests

@@ -88,7 +88,7 @@ namespace Item.Ralvitia.Tests
 
     /// <summary>
     /// The library jobs (project files, catalogue, registers, device commands, telegrams, firmware
-    /// download) and the script rules, run through 001's public calls against the device stand-in.
+    /// download) and the script rules, run through the ObjectService library's public calls against the device stand-in.
     /// </summary>
     public class LibraryTests : IClassFixture<LibraryFixture>
     {

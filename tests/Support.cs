@@ -144,7 +144,7 @@ namespace Item.Ralvitia.Tests
     }
 
     /// <summary>
-    /// The programs 004 and 005 as their users start them: each from a temp copy of its bin folder
+    /// The window and service programs as their users start them: each from a temp copy of its bin folder
     /// (built through the test project's references), with a DalriVel.config using a free port.
     /// </summary>
     internal static class Programs
@@ -218,7 +218,7 @@ namespace Item.Ralvitia.Tests
     }
 
     /// <summary>
-    /// The service program (005) started by mono-service from a temp copy (also its working folder),
+    /// The service program started by mono-service from a temp copy (also its working folder),
     /// with the extra NAME=value environment variables; stopped with SIGTERM.
     /// </summary>
     internal sealed class ServiceProgram : IDisposable
