@@ -122,7 +122,7 @@ namespace Item.Ralvitia.Shared
         private byte[] m_Buffer;
         private Socket m_SockClient;
         private IAsyncResult m_LastSend;
-        private object SockedLock = new object();
+        private object SocketLock = new object();
 
         /// <summary>
         /// Initializes a new instance of the <see cref="TCP_Client"/> class.
@@ -135,7 +135,7 @@ namespace Item.Ralvitia.Shared
             // The receive buffer matches the accepted socket's own receive buffer size, so one
             // read never exceeds what the socket holds at once.
             m_Buffer = new byte[client.ReceiveBufferSize];
-            lock (SockedLock)
+            lock (SocketLock)
             {
                 m_SockClient = client;
                 m_SockClient.NoDelay = true;
@@ -148,7 +148,7 @@ namespace Item.Ralvitia.Shared
         /// </summary>
         public void StartReceiving()
         {
-            lock (SockedLock)
+            lock (SocketLock)
             {
                 m_SockClient.BeginReceive(m_Buffer, 0, m_Buffer.Length, SocketFlags.None, new AsyncCallback(BeginReceive), m_SockClient);
             }
@@ -187,7 +187,7 @@ namespace Item.Ralvitia.Shared
         /// <param name="port">Port.</param>
         public void Connect(string ip, int port)
         {
-            lock (SockedLock)
+            lock (SocketLock)
             {
                 // Silent so that reconnecting does not raise OnClientDisconnect for the socket
                 // being replaced.
@@ -238,7 +238,7 @@ namespace Item.Ralvitia.Shared
 		/// raise an event.</param>
 		public void Disconnect(bool silent)
         {
-            lock (SockedLock)
+            lock (SocketLock)
             {
                 if (m_SockClient == null)
                 {
@@ -287,7 +287,7 @@ namespace Item.Ralvitia.Shared
 		/// <param name="value">Value.</param>
 		public void Send(byte[] value)
         {
-            lock (SockedLock)
+            lock (SocketLock)
             {
                 try
                 {
@@ -317,7 +317,7 @@ namespace Item.Ralvitia.Shared
 		/// <param name="message">Message.</param>
 		public void Send(string message)
         {
-            lock (SockedLock)
+            lock (SocketLock)
             {
                 try
                 {
@@ -344,7 +344,7 @@ namespace Item.Ralvitia.Shared
 
         private void SendData(IAsyncResult iar)
         {
-            lock (SockedLock)
+            lock (SocketLock)
             {
                 try
                 {
@@ -363,7 +363,7 @@ namespace Item.Ralvitia.Shared
 
         private void BeginReceive(IAsyncResult ar)
         {
-            lock (SockedLock)
+            lock (SocketLock)
             {
                 Socket remote = (Socket)ar.AsyncState;
 
