@@ -83,7 +83,7 @@ namespace Item.Ralvitia.Shared
 		/// Gets or sets the local IP address the server will use to
 		/// accept client connections.
 		/// </summary>		
-    	public System.Net.IPAddress IPAddress
+    	public IPAddress IPAddress
     	{
     	    get { return m_IPAddress; }
     	    set { m_IPAddress = value; }
