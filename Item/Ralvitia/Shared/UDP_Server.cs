@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Data;
 using System.Threading;
 using System.Text;
 using System.Net.Sockets;
@@ -262,9 +261,9 @@ namespace Item.Ralvitia.Shared
                 SendSocket.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.MulticastLoopback, true);
 
                 // bind on random port
-                byte[] mc;
+                byte[] mac;
                 IPAddress localIP;
-                NetHelper.GetMacAddressAndIP(out mc, out localIP);
+                NetHelper.GetMacAddressAndIP(out mac, out localIP);
 
                 // Port 0 lets the OS choose a free local port; localIP picks the interface that
                 // outgoing datagrams use.
@@ -276,25 +275,25 @@ namespace Item.Ralvitia.Shared
                 {
                     SendSocket.EnableBroadcast = true;
                     SendSocket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.Broadcast, 1);
-                    IPEndPoint bar = new IPEndPoint(IPAddress.Broadcast, port);
+                    IPEndPoint broadcastEP = new IPEndPoint(IPAddress.Broadcast, port);
                     // Connecting fixes the destination, so the loop can use Send without an
                     // address; the OS then drops datagrams from other sources on this socket.
-                    SendSocket.Connect(bar);
+                    SendSocket.Connect(broadcastEP);
                 }
                 else if(!String.IsNullOrWhiteSpace(mcastGroup))
                 {
                     SendEP = NetHelper.ParseEndpoint(mcastGroup, port);                  
-                    int num = 0;
+                    int firstOctet = 0;
                     try
                     {
-                        num = Int32.Parse(mcastGroup.Substring(0, mcastGroup.IndexOf('.')));
+                        firstOctet = Int32.Parse(mcastGroup.Substring(0, mcastGroup.IndexOf('.')));
                     }
                     catch
                     {
                         mcastGroup = "127.0.0.1";
                     }
 
-                    if (num >= 224 && num <= 239)
+                    if (firstOctet >= 224 && firstOctet <= 239)
                     {
                         // Joins the group on the send socket as well, so with loopback enabled
                         // this socket also receives group traffic, which the loop delivers.
@@ -345,17 +344,17 @@ namespace Item.Ralvitia.Shared
                 }
                 else
                 {
-                    int num = 0;
+                    int firstOctet = 0;
                     try
                     {
-                        num = Int32.Parse(mcastGroup.Substring(0, mcastGroup.IndexOf('.')));
+                        firstOctet = Int32.Parse(mcastGroup.Substring(0, mcastGroup.IndexOf('.')));
                     }
                     catch
                     {
                         mcastGroup = "127.0.0.1";
                     }
 
-                    if (num >= 224 && num <= 239)
+                    if (firstOctet >= 224 && firstOctet <= 239)
                     {
                         IPAddress ip = NetHelper.ParseEndpoint(mcastGroup).Address;
                         // Join multicast group -> signals interest to the router
