@@ -16,7 +16,7 @@ namespace Item.Ralvitia.CmdServer.Application
     {
         private FileStream m_logfile = null;
         private StreamWriter m_logwriter = null;
-        private Thread StartForm = null;
+        private Thread HeartbeatThread = null;
         private bool stop = false;
         private DalriVel Server = null;
         private IContainer components = null;
@@ -44,10 +44,10 @@ namespace Item.Ralvitia.CmdServer.Application
             UpdateLog(DateTime.UtcNow.ToString("HH:mm:ss") + " Item.Ralvitia.CmdServer.Service: Service Starting...");
 
             stop = false;
-            StartForm = new Thread(new ThreadStart(StartFormThread));
-            StartForm.Priority = ThreadPriority.Normal;
-            StartForm.Name = "Item.Ralvitia.CmdServer Heartbeat";
-            StartForm.Start();
+            HeartbeatThread = new Thread(new ThreadStart(HeartbeatLoop));
+            HeartbeatThread.Priority = ThreadPriority.Normal;
+            HeartbeatThread.Name = "Item.Ralvitia.CmdServer Heartbeat";
+            HeartbeatThread.Start();
         }
 
         private void DalriVelForm_FormClosing(object sender, FormClosingEventArgs e)
@@ -59,7 +59,7 @@ namespace Item.Ralvitia.CmdServer.Application
             m_logfile.Close();
         }
 
-        private void StartFormThread()
+        private void HeartbeatLoop()
         {
             int error_count = 0;
             // Outer loop recreates the server after any exception; error_count resets on every
