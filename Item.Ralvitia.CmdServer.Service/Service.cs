@@ -11,7 +11,7 @@ namespace Item.Ralvitia.CmdServer.Service
         private FileStream m_logfile = null;
         private StreamWriter m_logwriter = null;
 
-        private Thread StartForm;
+        private Thread HeartbeatThread;
         private bool stop = false;
         private DalriVel Server;
 
@@ -27,7 +27,7 @@ namespace Item.Ralvitia.CmdServer.Service
             BaseDir = AppDomain.CurrentDomain.BaseDirectory;
             // Relative paths used by the service then resolve beside the program, not in the
             // service host's default working directory.
-            System.IO.Directory.SetCurrentDirectory(BaseDir);
+            Directory.SetCurrentDirectory(BaseDir);
         }
 
         protected override void OnStart(string[] args)
@@ -38,9 +38,9 @@ namespace Item.Ralvitia.CmdServer.Service
             {
                 // Deleting first gives each start a fresh log. Failure, such as a missing file, is
                 // ignored.
-                System.IO.File.Delete(logFileName);
+                File.Delete(logFileName);
             }
-            catch (Exception e1)
+            catch (Exception)
             {
             }
 
@@ -61,10 +61,10 @@ namespace Item.Ralvitia.CmdServer.Service
             UpdateLog(DateTime.UtcNow.ToString("HH:mm:ss") + " item.CmdServer.Service: Service Starting...");
 
             stop = false;
-            StartForm = new System.Threading.Thread(StartFormThread);
-            StartForm.Priority = ThreadPriority.Normal;
-            StartForm.Name = "itemCmdServer Heartbeat";
-            StartForm.Start();
+            HeartbeatThread = new Thread(HeartbeatLoop);
+            HeartbeatThread.Priority = ThreadPriority.Normal;
+            HeartbeatThread.Name = "itemCmdServer Heartbeat";
+            HeartbeatThread.Start();
         }
 
         protected override void OnStop()
@@ -78,7 +78,7 @@ namespace Item.Ralvitia.CmdServer.Service
             if (m_logfile != null) m_logfile.Close();
         }
 
-        private void StartFormThread()
+        private void HeartbeatLoop()
         {
             var startAttempts = 0;
 
@@ -101,7 +101,7 @@ namespace Item.Ralvitia.CmdServer.Service
 
                     Server.Destroy();
                 }
-                catch (Exception e1)
+                catch (Exception ex)
                 {
                     // Server is null if this construction threw.
                     if(Server != null)
@@ -112,7 +112,7 @@ namespace Item.Ralvitia.CmdServer.Service
                         Server = null;
                     }
 
-                    UpdateLog("Exception: " + DateTime.UtcNow.ToString("HH:mm:ss") + " " + e1.Message);
+                    UpdateLog("Exception: " + DateTime.UtcNow.ToString("HH:mm:ss") + " " + ex.Message);
                     startAttempts++;
 
                     // With a one-second pause per failure, the thread stops after 101 consecutive
@@ -152,7 +152,7 @@ namespace Item.Ralvitia.CmdServer.Service
 
         private void InitializeComponent()
         {
-            components = new System.ComponentModel.Container();
+            components = new Container();
             this.ServiceName = "Service1";
         }
     }
