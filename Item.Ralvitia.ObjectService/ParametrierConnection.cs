@@ -1137,7 +1137,7 @@ namespace Item.Ralvitia.ObjectService
                     string Buf = "";
 
                     //CAN create send telegram
-                    string sBuf = string.Format("DS:4:01\r", new object[0]);
+                    string sBuf = "DS:4:01\r";
                     WriteToSerialPort(sBuf);
 
                     //get the controller's response
@@ -1149,7 +1149,7 @@ namespace Item.Ralvitia.ObjectService
                     Buf = "";
 
                     //CAN create send telegram
-                    sBuf = string.Format("DR:4:01\r", new object[0]);
+                    sBuf = "DR:4:01\r";
                     WriteToSerialPort(sBuf);
 
                     //get the controller's response
@@ -1272,8 +1272,7 @@ namespace Item.Ralvitia.ObjectService
 						
 					try
 					{
-                        var retval = HexToInt(bytes);
-                        return retval;
+                        return HexToInt(bytes);
                     }
 					catch (Exception ex)
 					{
