@@ -25,7 +25,7 @@ namespace Item.Ralvitia.ObjectService.ScriptEngine
         public override LogErrorCodes Execute()
         {
             IsRunning = true;
-            CommandStarted = System.DateTime.UtcNow;
+            CommandStarted = DateTime.UtcNow;
             var ret_val = ScriptEngine.EnableController();
             IsRunning = false;
             return ret_val;
@@ -47,7 +47,7 @@ namespace Item.Ralvitia.ObjectService.ScriptEngine
         public override LogErrorCodes Execute()
         {
             IsRunning = true;
-            CommandStarted = System.DateTime.UtcNow;
+            CommandStarted = DateTime.UtcNow;
             var ret_val = ScriptEngine.StartReferencing();
             IsRunning = false;
             return ret_val;
@@ -88,7 +88,7 @@ namespace Item.Ralvitia.ObjectService.ScriptEngine
         public override LogErrorCodes Execute()
         {
             IsRunning = true;
-            CommandStarted = System.DateTime.UtcNow;
+            CommandStarted = DateTime.UtcNow;
             var ret_val = ScriptEngine.SetDOUT(DOUT, Value);
             IsRunning = false;
             return ret_val;
@@ -143,7 +143,7 @@ namespace Item.Ralvitia.ObjectService.ScriptEngine
         public override LogErrorCodes Execute()
         {
             IsRunning = true;
-            CommandStarted = System.DateTime.UtcNow;
+            CommandStarted = DateTime.UtcNow;
             ScriptEngine.GotoLine(TagIndex);
             IsRunning = false;
             return LogErrorCodes.OK;
@@ -183,7 +183,7 @@ namespace Item.Ralvitia.ObjectService.ScriptEngine
         public override LogErrorCodes Execute()
         {
             IsRunning = true;
-            CommandStarted = System.DateTime.UtcNow;
+            CommandStarted = DateTime.UtcNow;
             var sig = new ScriptSignal()
             {
                 Destination = RALVITIASerial,
@@ -237,9 +237,9 @@ namespace Item.Ralvitia.ObjectService.ScriptEngine
         public override LogErrorCodes Execute()
         {
             IsRunning = true;
-            CommandStarted = System.DateTime.UtcNow;
+            CommandStarted = DateTime.UtcNow;
             // This busy-waits for the full duration on the script thread and keeps one core busy.
-            while ((System.DateTime.UtcNow - CommandStarted).TotalMilliseconds < DurationMS)
+            while ((DateTime.UtcNow - CommandStarted).TotalMilliseconds < DurationMS)
             {
             };
             IsRunning = false;
@@ -296,10 +296,10 @@ namespace Item.Ralvitia.ObjectService.ScriptEngine
         public override LogErrorCodes Execute()
         {
             IsRunning = true;
-            CommandStarted = System.DateTime.UtcNow;
+            CommandStarted = DateTime.UtcNow;
             var foundSignal = false;
             // A timeout of zero or less waits forever until the input becomes active.
-            while ((HowLongMS <= 0) || (System.DateTime.UtcNow - CommandStarted).TotalMilliseconds < HowLongMS)
+            while ((HowLongMS <= 0) || (DateTime.UtcNow - CommandStarted).TotalMilliseconds < HowLongMS)
             {
                 if (ScriptEngine.GetDigitalIn(DIN))
                 {
@@ -368,9 +368,9 @@ namespace Item.Ralvitia.ObjectService.ScriptEngine
         public override LogErrorCodes Execute()
         {
             IsRunning = true;
-            CommandStarted = System.DateTime.UtcNow;
+            CommandStarted = DateTime.UtcNow;
             var foundSignal = false;
-            while ((HowLongMS <= 0) || (System.DateTime.UtcNow - CommandStarted).TotalMilliseconds < HowLongMS)
+            while ((HowLongMS <= 0) || (DateTime.UtcNow - CommandStarted).TotalMilliseconds < HowLongMS)
             {
                 // Signals are set from other threads, so the check and the clearing run under the
                 // same lock as those writes.
@@ -484,7 +484,7 @@ namespace Item.Ralvitia.ObjectService.ScriptEngine
         public override LogErrorCodes Execute()
         {
             IsRunning = true;
-            CommandStarted = System.DateTime.UtcNow;
+            CommandStarted = DateTime.UtcNow;
             // Positions and speeds go to the service as given; unit words such as CM are not
             // scaled here.
             var ret_val = ScriptEngine.SendMovementCommandToController(MovementMode.MoveToPosition, Position, Speed, Accel, Mode);
@@ -530,14 +530,14 @@ namespace Item.Ralvitia.ObjectService.ScriptEngine
             // Only the first word is translated; German or synonym keywords map to the enum name,
             // and an unknown word returns null with no error.
             var xline = ScriptParser.Translate(line.Split(' ')[0]);
-            var stringnames = System.Enum.GetNames(typeof(ScriptCommandType));
+            var stringnames = Enum.GetNames(typeof(ScriptCommandType));
             for (var i = 0; i < stringnames.Length; i++)
             {
                 if (xline == stringnames[i])
                 {
                     // The index into GetNames matches the index into GetValues, which ties the
                     // name match to its enum value.
-                    switch ((ScriptCommandType)System.Enum.GetValues(typeof(ScriptCommandType)).GetValue(i))
+                    switch ((ScriptCommandType)Enum.GetValues(typeof(ScriptCommandType)).GetValue(i))
                     {
                         case ScriptCommandType.MOVE:
                             ret_val = new ScriptCommand_MOVE();
@@ -603,8 +603,8 @@ namespace Item.Ralvitia.ObjectService.ScriptEngine
         internal IObjectService Service;
         internal Thread ScriptEngineThread;
         internal Dictionary<int, bool> Signals = new Dictionary<int, bool>();
-        public event System.Action<ScriptEngine, LogMessageEventArgs> LogMessage;
-        public event System.Action<ScriptEngine, ScriptSignal> ScriptSignal;
+        public event Action<ScriptEngine, LogMessageEventArgs> LogMessage;
+        public event Action<ScriptEngine, ScriptSignal> ScriptSignal;
         internal ScriptEngine(IObjectService _Service)
         {
             Service = _Service;
@@ -621,11 +621,11 @@ namespace Item.Ralvitia.ObjectService.ScriptEngine
             {
                 switch (ScriptEngineThread.ThreadState)
                 {
-                    case System.Threading.ThreadState.Stopped:
-                    case System.Threading.ThreadState.Aborted:
-                    case System.Threading.ThreadState.AbortRequested:
-                    case System.Threading.ThreadState.StopRequested:
-                        ScriptEngineThread = new System.Threading.Thread(new ThreadStart(Heartbeat)); ScriptEngineThread.Name = "ScriptingEngine"; ScriptEngineThread.Start();
+                    case ThreadState.Stopped:
+                    case ThreadState.Aborted:
+                    case ThreadState.AbortRequested:
+                    case ThreadState.StopRequested:
+                        ScriptEngineThread = new Thread(new ThreadStart(Heartbeat)); ScriptEngineThread.Name = "ScriptingEngine"; ScriptEngineThread.Start();
                         break;
                     default:
                         break;
@@ -633,7 +633,7 @@ namespace Item.Ralvitia.ObjectService.ScriptEngine
             }
             else
             {
-                ScriptEngineThread = new System.Threading.Thread(new ThreadStart(Heartbeat)); ScriptEngineThread.Name = "ScriptingEngine"; ScriptEngineThread.Start();
+                ScriptEngineThread = new Thread(new ThreadStart(Heartbeat)); ScriptEngineThread.Name = "ScriptingEngine"; ScriptEngineThread.Start();
             }
         }
         internal void Heartbeat()
@@ -713,7 +713,7 @@ namespace Item.Ralvitia.ObjectService.ScriptEngine
             {
                 Signals.Clear();
             }
-            this.ScriptStarted = System.DateTime.UtcNow;
+            this.ScriptStarted = DateTime.UtcNow;
             this.CurrentCommand = 0;
             ReStartScriptingThread();
             return true;
@@ -721,7 +721,7 @@ namespace Item.Ralvitia.ObjectService.ScriptEngine
         internal void StopScript()
         {
             ScriptRunning = false;
-            this.ScriptStarted = System.DateTime.MinValue;
+            this.ScriptStarted = DateTime.MinValue;
             lock (Signals)
             {
                 this.Signals.Clear();
@@ -752,7 +752,7 @@ namespace Item.Ralvitia.ObjectService.ScriptEngine
                     }
                 }
             }
-            catch (System.Exception)
+            catch (Exception)
             {
 
             }
@@ -865,7 +865,7 @@ namespace Item.Ralvitia.ObjectService.ScriptEngine
             var retVal = new List<ScriptCommand>();
 
             // Only CRLF separates lines; a script with bare LF line breaks parses as one line.
-            var lines = input.Split(new string[] { "\r\n" }, System.StringSplitOptions.RemoveEmptyEntries);
+            var lines = input.Split(new string[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries);
             for (var i = 0; i < lines.Length; i++)
             {
                 var ret = ScriptCommand.ParseScriptCommand(engine, lines[i], out var error);
@@ -927,7 +927,7 @@ namespace Item.Ralvitia.ObjectService.ScriptEngine
                     // report as a parse error.
                     numberVal = double.Parse(numberStr.Replace(',', '.'), CultureInfo.InvariantCulture);
                 }
-                catch (System.Exception)
+                catch (Exception)
                 {
 
                 }
