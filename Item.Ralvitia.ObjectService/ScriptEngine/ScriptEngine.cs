@@ -529,11 +529,11 @@ namespace Item.Ralvitia.ObjectService.ScriptEngine
             }
             // Only the first word is translated; German or synonym keywords map to the enum name,
             // and an unknown word returns null with no error.
-            var xline = ScriptParser.Translate(line.Split(' ')[0]);
-            var stringnames = Enum.GetNames(typeof(ScriptCommandType));
-            for (var i = 0; i < stringnames.Length; i++)
+            var keyword = ScriptParser.Translate(line.Split(' ')[0]);
+            var commandNames = Enum.GetNames(typeof(ScriptCommandType));
+            for (var i = 0; i < commandNames.Length; i++)
             {
-                if (xline == stringnames[i])
+                if (keyword == commandNames[i])
                 {
                     // The index into GetNames matches the index into GetValues, which ties the
                     // name match to its enum value.
@@ -657,7 +657,7 @@ namespace Item.Ralvitia.ObjectService.ScriptEngine
                     var returnval = cmd.Execute();
                     // A failing command is only logged; the script still continues with the next
                     // line.
-                    if ((int)returnval != 0)
+                    if (returnval != LogErrorCodes.OK)
                     {
                         LogMessage?.Invoke(this, new LogMessageEventArgs()
                         {
@@ -821,7 +821,7 @@ namespace Item.Ralvitia.ObjectService.ScriptEngine
         }
         internal LogErrorCodes SetPosition(int PositionIndex, PositioningMode Modus, double Ziel, double Speed, double Accel, int Successor1, int Successor2, double EndSpeed)
         {
-            // The fixed 5 is passed to the service positional parameter between Accel and
+            // The fixed 5 is passed as Ruck, the jerk parameter between Accel and
             // Successor1.
             return Service.SetPosition(PositionIndex, Modus, Ziel, Speed, Accel, 5, Successor1, Successor2, EndSpeed);
         }
