@@ -332,11 +332,10 @@ namespace Item.Ralvitia.ObjectService
         // as a long value
         private static uint IPAddressToLongBackwards(string IPAddr)
         {
-            System.Net.IPAddress ip = System.Net.IPAddress.Parse(IPAddr);
+            IPAddress ip = IPAddress.Parse(IPAddr);
             byte[] byteIP = ip.GetAddressBytes();
 
-            uint BackIP = (((uint)byteIP[0]) << 24) + ((uint)byteIP[1] << 16) + ((uint)byteIP[2] << 8) + (byteIP[3]);
-            return BackIP;
+            return (((uint)byteIP[0]) << 24) + ((uint)byteIP[1] << 16) + ((uint)byteIP[2] << 8) + (byteIP[3]);
         }
 
         private string GetFreeIPAddress(string Mac)
@@ -549,7 +548,7 @@ namespace Item.Ralvitia.ObjectService
 
                 // Replace the server ip with our own ip, 
                 // don't use the value from the dss
-                byte[] tmpIP = System.Net.IPAddress.Parse(ddHcps.dData.MyIP).GetAddressBytes();
+                byte[] tmpIP = IPAddress.Parse(ddHcps.dData.MyIP).GetAddressBytes();
                 CreateOptionElement(DHCPOptionEnum.ServerIdentifier, tmpIP, ref ddHcps.dStruct.D_options);
 
                 if (ParamReq != null)
@@ -561,27 +560,27 @@ namespace Item.Ralvitia.ObjectService
                         switch ((DHCPOptionEnum)ReqOption)
                         {
                             case DHCPOptionEnum.SubnetMask:
-                                Element = System.Net.IPAddress.Parse(ddHcps.dData.SubMask).GetAddressBytes();
+                                Element = IPAddress.Parse(ddHcps.dData.SubMask).GetAddressBytes();
                                 break;
 
                             case DHCPOptionEnum.Router:
-                                Element = System.Net.IPAddress.Parse(ddHcps.dData.RouterIP).GetAddressBytes();
+                                Element = IPAddress.Parse(ddHcps.dData.RouterIP).GetAddressBytes();
                                 break;
 
                             case DHCPOptionEnum.DomainNameServer:
-                                Element = System.Net.IPAddress.Parse(ddHcps.dData.DomainIP).GetAddressBytes();
+                                Element = IPAddress.Parse(ddHcps.dData.DomainIP).GetAddressBytes();
                                 break;
 
                             case DHCPOptionEnum.DomainName:
-                                Element = System.Text.Encoding.ASCII.GetBytes(ddHcps.dData.ServerName);
+                                Element = Encoding.ASCII.GetBytes(ddHcps.dData.ServerName);
                                 break;
 
                             case DHCPOptionEnum.ServerIdentifier:
-                                Element = System.Net.IPAddress.Parse(ddHcps.dData.MyIP).GetAddressBytes();
+                                Element = IPAddress.Parse(ddHcps.dData.MyIP).GetAddressBytes();
                                 break;
 
                             case DHCPOptionEnum.LogServer:
-                                Element = System.Net.IPAddress.Parse(ddHcps.dData.LogServerIP).GetAddressBytes();
+                                Element = IPAddress.Parse(ddHcps.dData.LogServerIP).GetAddressBytes();
                                 break;
 
                             // Element stays null, so this option is not added. Requested codes
@@ -623,12 +622,12 @@ namespace Item.Ralvitia.ObjectService
                 //------data structure------
                 ddHcpS.dStruct.D_op = (byte)DHCPMessageType.DHCPOFFER;
 
-                byte[] tmpMask = System.Net.IPAddress.Parse(ddHcpS.dData.SubMask).GetAddressBytes();
+                byte[] tmpMask = IPAddress.Parse(ddHcpS.dData.SubMask).GetAddressBytes();
 
                 if (string.IsNullOrWhiteSpace(ddHcpS.dData.IPAddr)) ddHcpS.dStruct.D_yiaddr = new byte[4];
-                else ddHcpS.dStruct.D_yiaddr = System.Net.IPAddress.Parse(ddHcpS.dData.IPAddr).GetAddressBytes();
+                else ddHcpS.dStruct.D_yiaddr = IPAddress.Parse(ddHcpS.dData.IPAddr).GetAddressBytes();
 
-                byte[] tmpServerName = System.Text.Encoding.ASCII.GetBytes(ddHcpS.dData.ServerName);
+                byte[] tmpServerName = Encoding.ASCII.GetBytes(ddHcpS.dData.ServerName);
 
                 CreateOptionStruct(ref ddHcpS, msgType);
 
