@@ -419,7 +419,7 @@ namespace Item.Ralvitia.ObjectService
                                 {
                                     // The socket is connected in OpenSendSocket, so no destination
                                     // is given here.
-                                    this.SendSocket.Send(globaldata, globaldata.Length, System.Net.Sockets.SocketFlags.None);
+                                    this.SendSocket.Send(globaldata, globaldata.Length, SocketFlags.None);
                                     this.FailedAttempts = 0;
                                 }
                                 catch

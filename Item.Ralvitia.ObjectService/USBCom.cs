@@ -34,7 +34,7 @@ namespace  Item.Ralvitia.ObjectService
 
         private USBIOCOMLib.USBIOInterface sUsbioWritePipe;
 
-        private System.Threading.ManualResetEvent receiveEvent;
+        private ManualResetEvent receiveEvent;
 
         private bool active;
         private bool connected;
