@@ -46,13 +46,13 @@ namespace Item.Ralvitia.ObjectService
 
         private void SerializeToXML(string filename)
         {
-            XmlSerializer seriealizer = new XmlSerializer(typeof(ComObjectMinMax));
+            XmlSerializer serializer = new XmlSerializer(typeof(ComObjectMinMax));
             XmlSerializerNamespaces ns = new XmlSerializerNamespaces();
             ns.Add("", "");
 
             using (TextWriter textWriter = new StreamWriter(filename))
             {
-                seriealizer.Serialize(textWriter, this, ns);
+                serializer.Serialize(textWriter, this, ns);
                 textWriter.Close();
             }
         }
