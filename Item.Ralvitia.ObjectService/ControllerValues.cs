@@ -2,7 +2,7 @@ using System;
 
 namespace Item.Ralvitia.ObjectService
 {
-    // The values the controller reports or accepts in its registers. The device stand-in in
+    // The values the controller reports or accepts in its registers. The device simulator in
     // stubs/ compiles this same file, so the two never disagree.
 
     /// <summary>
