@@ -462,9 +462,6 @@ namespace Item.Ralvitia.ObjectService
         MinMaxReadCompleted = 43,
         MinMaxReadFailure = 44,
 
-        /// <summary>
-        /// The numbering continues across the blank line, so there is no gap at 45.
-        /// </summary>
         ReadCompleted = 45,
         WriteCompleted = 46,
         MovementCommand = 47,
