@@ -875,7 +875,7 @@ namespace Item.Ralvitia.ObjectService
                             }
                             catch (Exception ex)
                             {
-                                LogEvent("Invalid number conversion in HexToInt - Wrong format", 29, true, LogType.Warn, ex);
+                                LogEvent("Invalid number conversion in HexToInt - Wrong format", (int)LogErrorCodes.InvalidHexConversion, true, LogType.Warn, ex);
                                 return 3;
                             }
                             return 2;
@@ -889,7 +889,7 @@ namespace Item.Ralvitia.ObjectService
 			}
 			catch (Exception ex)
 			{
-                LogEvent("SDO Write Exception", 25, true, LogType.Warn, ex);
+                LogEvent("SDO Write Exception", (int)LogErrorCodes.SDOWriteException, true, LogType.Warn, ex);
 			}
 
 			return 3;
@@ -952,7 +952,7 @@ namespace Item.Ralvitia.ObjectService
                         }
                         catch (Exception ex)
                         {
-                            LogEvent("Invalid number conversion - Wrong format", 29, true, LogType.Warn, ex);
+                            LogEvent("Invalid number conversion - Wrong format", (int)LogErrorCodes.InvalidHexConversion, true, LogType.Warn, ex);
                             return 3;
                         }
                     }
@@ -965,7 +965,7 @@ namespace Item.Ralvitia.ObjectService
                         }
                         catch (Exception ex)
                         {
-                            LogEvent("Invalid number conversion in HexToInt - Wrong format", 29, true, LogType.Warn, ex);
+                            LogEvent("Invalid number conversion in HexToInt - Wrong format", (int)LogErrorCodes.InvalidHexConversion, true, LogType.Warn, ex);
                             return 3;
                         }
                         return 2;
@@ -976,7 +976,7 @@ namespace Item.Ralvitia.ObjectService
 			}
 			catch (Exception ex)
 			{
-                LogEvent("SDO Read Exception", 27, true, LogType.Warn, ex);
+                LogEvent("SDO Read Exception", (int)LogErrorCodes.SDOReadException, true, LogType.Warn, ex);
 			}
 
 			return 3;
@@ -1029,7 +1029,7 @@ namespace Item.Ralvitia.ObjectService
                         }
                         catch (Exception ex)
                         {
-                            LogEvent("Invalid number conversion in HexToInt - Wrong format", 29, true, LogType.Warn, ex);
+                            LogEvent("Invalid number conversion in HexToInt - Wrong format", (int)LogErrorCodes.InvalidHexConversion, true, LogType.Warn, ex);
                             return 3;
                         }
                         return 2;
@@ -1040,7 +1040,7 @@ namespace Item.Ralvitia.ObjectService
 			}
 			catch (Exception ex)
 			{
-                LogEvent("KO Write Exception", 26, true, LogType.Warn, ex);
+                LogEvent("KO Write Exception", (int)LogErrorCodes.KOWriteException, true, LogType.Warn, ex);
 			}
 			return 3;
 		}
@@ -1097,7 +1097,7 @@ namespace Item.Ralvitia.ObjectService
                         }
                         catch (Exception ex)
                         {
-                            LogEvent("Invalid number conversion - Wrong format", 29, true, LogType.Warn, ex);
+                            LogEvent("Invalid number conversion - Wrong format", (int)LogErrorCodes.InvalidHexConversion, true, LogType.Warn, ex);
                             return 3;
                         }
                     }
@@ -1111,7 +1111,7 @@ namespace Item.Ralvitia.ObjectService
                         }
                         catch (Exception ex)
                         {
-                            LogEvent("Invalid number conversion in HexToInt - Wrong format", 29, true, LogType.Warn, ex);
+                            LogEvent("Invalid number conversion in HexToInt - Wrong format", (int)LogErrorCodes.InvalidHexConversion, true, LogType.Warn, ex);
                             return 3;
                         }
                         return 2;
@@ -1122,7 +1122,7 @@ namespace Item.Ralvitia.ObjectService
 			}
 			catch (Exception ex)
 			{
-                LogEvent("KO Read Exception", 28, true, LogType.Warn, ex);
+                LogEvent("KO Read Exception", (int)LogErrorCodes.KOReadException, true, LogType.Warn, ex);
 			}
 
 			return 3;
@@ -1163,7 +1163,7 @@ namespace Item.Ralvitia.ObjectService
             }
             catch(Exception ex)
             {
-                LogEvent("Telegram Read Exception", 51, true, LogType.Warn, ex);
+                LogEvent("Telegram Read Exception", (int)LogErrorCodes.TelegramReadException, true, LogType.Warn, ex);
             }
 
 			return 0;
@@ -1276,7 +1276,7 @@ namespace Item.Ralvitia.ObjectService
                     }
 					catch (Exception ex)
 					{
-                        LogEvent("Invalid number conversion in HexToInt - Wrong format", 29, true, LogType.Warn, ex);
+                        LogEvent("Invalid number conversion in HexToInt - Wrong format", (int)LogErrorCodes.InvalidHexConversion, true, LogType.Warn, ex);
                         return -1;
 					}
 				}
