@@ -140,11 +140,11 @@ namespace Item.Ralvitia.ObjectService
                 try
                 {
                     // Characters outside ASCII are encoded as '?'.
-                    byte[] globaldata = Encoding.ASCII.GetBytes(package);
+                    byte[] cmd = Encoding.ASCII.GetBytes(package);
 
                     lock (this.QueueLock)
                     {
-                        this.QueuedCommands.Enqueue(globaldata);
+                        this.QueuedCommands.Enqueue(cmd);
                     }
                 }
                 catch (Exception Ex)
@@ -335,7 +335,7 @@ namespace Item.Ralvitia.ObjectService
         {            
             //* setup UDP-receiving socket
             byte[] receiveBuffer = null;
-            byte[] globaldata = null;
+            byte[] queueBuf = null;
             int readBytes = 0;
 
             if (this.ReceiveSocket != null)
@@ -413,13 +413,13 @@ namespace Item.Ralvitia.ObjectService
                         {
                             while (this.QueuedCommands.Count != 0)
                             {
-                                globaldata = this.QueuedCommands.Dequeue();
+                                queueBuf = this.QueuedCommands.Dequeue();
 
                                 try
                                 {
                                     // The socket is connected in OpenSendSocket, so no destination
                                     // is given here.
-                                    this.SendSocket.Send(globaldata, globaldata.Length, SocketFlags.None);
+                                    this.SendSocket.Send(queueBuf, queueBuf.Length, SocketFlags.None);
                                     this.FailedAttempts = 0;
                                 }
                                 catch
