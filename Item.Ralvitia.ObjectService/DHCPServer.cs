@@ -90,11 +90,11 @@ namespace Item.Ralvitia.ObjectService
         {
             try
             {
-                DHCPMessageStruct dd = new DHCPMessageStruct(e.Message);
+                DHCPMessageStruct RcvdDHCPMessage = new DHCPMessageStruct(e.Message);
 
-                DHCPMessageType MsgType = GetMessageType(dd);
+                DHCPMessageType MsgType = GetMessageType(RcvdDHCPMessage);
 
-                string Mac = ByteToString(dd.dStruct.D_chaddr, dd.dStruct.D_hlen);
+                string Mac = ByteToString(RcvdDHCPMessage.dStruct.D_chaddr, RcvdDHCPMessage.dStruct.D_hlen);
 
                 switch (MsgType)
                 {
@@ -102,18 +102,18 @@ namespace Item.Ralvitia.ObjectService
                     case DHCPMessageType.DHCPDISCOVER:
                         // Subscribers get every DISCOVER. Only the log line is subject to repeat
                         // suppression.
-                        DiscoverReceived?.Invoke(dd,Mac);
+                        DiscoverReceived?.Invoke(RcvdDHCPMessage,Mac);
 
                         if (!RepeatedPackage(MsgType, Mac))
                             LogMessage?.Invoke(this, new LogMessageEventArgs { Message = $"DHCP -> DISCOVER received from: {Mac}", ReportToUser = true, EventType = LogType.Info });
 
-                        OfferIPAddress(dd,Mac);
+                        OfferIPAddress(RcvdDHCPMessage,Mac);
                         break;
 
                     // Server -> Client or Broadcast
                     case DHCPMessageType.DHCPOFFER:
                         
-                        OfferReceived?.Invoke(dd, Mac);
+                        OfferReceived?.Invoke(RcvdDHCPMessage, Mac);
 
                         if (!RepeatedPackage(MsgType, Mac))
                             LogMessage?.Invoke(this, new LogMessageEventArgs { Message = $"DHCP -> OFFER received from: {Mac}", ReportToUser = true, EventType = LogType.Info });
@@ -122,12 +122,12 @@ namespace Item.Ralvitia.ObjectService
 
                     // Client -> Broadcast
                     case DHCPMessageType.DHCPREQUEST:
-                        RequestReceived?.Invoke(dd,Mac);
+                        RequestReceived?.Invoke(RcvdDHCPMessage,Mac);
 
                         if (!RepeatedPackage(MsgType, Mac))
                             LogMessage?.Invoke(this, new LogMessageEventArgs { Message = $"DHCP -> REQUEST received from: {Mac}", ReportToUser = true, EventType = LogType.Info });
 
-                        AcknowledgeRequest(dd, Mac);
+                        AcknowledgeRequest(RcvdDHCPMessage, Mac);
                         break;
 
                     // Client -> Broadcast
@@ -304,9 +304,9 @@ namespace Item.Ralvitia.ObjectService
             {
                 try
                 {
-                    IPAddress TheWholeWorld = IPAddress.Parse(IpAdd);
+                    IPAddress PingAddress = IPAddress.Parse(IpAdd);
                     // A timeout of 150 ms.
-                    PingReply PingReturn = AnotherPing.Send(TheWholeWorld, 150);
+                    PingReply PingReturn = AnotherPing.Send(PingAddress, 150);
 
                     if (PingReturn.Status == IPStatus.Success)
                     {
