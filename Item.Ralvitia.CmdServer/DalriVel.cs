@@ -45,7 +45,7 @@ namespace Item.Ralvitia.CmdServer
 
         private DalriVelConfig Config = null;
         private TCP_Server CommandServer = null;
-        private List<Item.Ralvitia.ObjectService.IObjectService> ObjectServices = new List<ObjectService.IObjectService>();
+        private List<IObjectService> ObjectServices = new List<IObjectService>();
        
         private ConcurrentDictionary<int, SocketInfo> Connections = new ConcurrentDictionary<int, SocketInfo>();
         private Dictionary<EndPoint, DateTime> AccessGranted = new Dictionary<EndPoint, DateTime>();
@@ -78,7 +78,7 @@ namespace Item.Ralvitia.CmdServer
         public DalriVel()
         {
             //Init Logging
-            Item.Logger.Log.Initialize();
+            Log.Initialize();
 
             //Get all controllers we are allowed to access, their Logins as well as IP and COM ports where they should be accessable from
             Config = DalriVelConfig.DeserializeFromXML("DalriVel.config");
@@ -197,7 +197,7 @@ namespace Item.Ralvitia.CmdServer
             return result;
         }
 
-        private ObjectService.IObjectService GetObjectServiceBySerial(uint RalvitiaSerial)
+        private IObjectService GetObjectServiceBySerial(uint RalvitiaSerial)
         {
             lock (ObjectServiceLocker)
             {
@@ -205,7 +205,7 @@ namespace Item.Ralvitia.CmdServer
             }
         }
 
-        private ObjectService.IObjectService GetObjectServiceByConnectInfo(Item.Ralvitia.ObjectService.ConnectionURL ConnectInfo)
+        private IObjectService GetObjectServiceByConnectInfo(ObjectService.ConnectionURL ConnectInfo)
         {
             lock (ObjectServiceLocker)
             {
@@ -239,7 +239,7 @@ namespace Item.Ralvitia.CmdServer
 
         private void CommandServer_OnDataReceived(object sender, TCPReadMessageArgs e)
         {
-            string SerialText = System.Text.Encoding.ASCII.GetString(e.Message);
+            string SerialText = Encoding.ASCII.GetString(e.Message);
             string msgtext = "";
             if (CommandServer.IsWebSocket(e.SocketID))
             {
@@ -257,7 +257,7 @@ namespace Item.Ralvitia.CmdServer
             }
             else
             {
-                SerialText = System.Text.Encoding.ASCII.GetString(e.Message);
+                SerialText = Encoding.ASCII.GetString(e.Message);
                 msgtext = SerialText.ToUpper();
                 if (msgtext.Contains("UPGRADE: WEBSOCKET") && msgtext.Contains("SEC-WEBSOCKET-KEY: "))
                 {
@@ -1116,7 +1116,7 @@ namespace Item.Ralvitia.CmdServer
                     switch (result.ID)
                     {
                         case ComObjectType.ERRORS:
-                            var statusword = (Item.Ralvitia.ObjectService.StatusWord)result.GetValue<UInt32>();
+                            var statusword = (StatusWord)result.GetValue<UInt32>();
                             SendDataToAll(ASYNC + "V:" + RalvitiaSerial + ":" + result.Name + ":" + statusword.ToString());
                             break;
                         case ComObjectType.BETRIEBSART:
@@ -1328,7 +1328,7 @@ namespace Item.Ralvitia.CmdServer
 
             if (search_usb || search_serial || search_udp)
             {
-                IObjectService objectService = new ObjectService.ObjectService(ObjectServiceMode.Expert, ObjectService.LoggingMode.Info | ObjectService.LoggingMode.Success | ObjectService.LoggingMode.Warn | ObjectService.LoggingMode.Debug, false);
+                IObjectService objectService = new ObjectService.ObjectService(ObjectServiceMode.Expert, LoggingMode.Info | LoggingMode.Success | LoggingMode.Warn | LoggingMode.Debug, false);
                 var detectRALVITIAResult = await objectService.DetectRALVITIAHardwareAsync(new List<string>() { search_udp_ip }, new List<int>() { search_udp_port });
                 if (detectRALVITIAResult.Count > 0)
                 {
@@ -1462,7 +1462,7 @@ namespace Item.Ralvitia.CmdServer
 
         private async void Command_DisconnectAll(int SocketID)
         {
-            ObjectService.IObjectService[] UILMUS;
+            IObjectService[] UILMUS;
             lock (ObjectServiceLocker)
             {
                 UILMUS = ObjectServices.ToArray();
@@ -1497,7 +1497,7 @@ namespace Item.Ralvitia.CmdServer
 
         private async void Command_EnableAll(int SocketID)
         {
-            ObjectService.IObjectService[] UILMUS;
+            IObjectService[] UILMUS;
             lock (ObjectServiceLocker)
             {
                 UILMUS = ObjectServices.ToArray();
@@ -1538,7 +1538,7 @@ namespace Item.Ralvitia.CmdServer
 
         private async void Command_DisableAll(int SocketID)
         {
-            ObjectService.IObjectService[] UILMUS;
+            IObjectService[] UILMUS;
             lock (ObjectServiceLocker)
             {
                 UILMUS = ObjectServices.ToArray();
@@ -1580,7 +1580,7 @@ namespace Item.Ralvitia.CmdServer
 
         private async void Command_ResetRALVITIAAll(int SocketID)
         {
-            ObjectService.IObjectService[] UILMUS;
+            IObjectService[] UILMUS;
             lock (ObjectServiceLocker)
             {
                 UILMUS = ObjectServices.ToArray();
@@ -1660,7 +1660,7 @@ namespace Item.Ralvitia.CmdServer
             var ios = GetObjectServiceBySerial(RalvitiaSerial);
             if (ios != null)
             {
-                var ecode = await ios.StartReferencingAsync(Ralvitia.ObjectService.ReferenceDirection.NEGATIVE, true);
+                var ecode = await ios.StartReferencingAsync(ReferenceDirection.NEGATIVE, true);
                 if (ecode == LogErrorCodes.OK)
                 {
                     SendData(SocketID, ASYNC + "REF:" + RalvitiaSerial + ":200 OK");
@@ -1678,14 +1678,14 @@ namespace Item.Ralvitia.CmdServer
 
         private async void Command_ReferenceRALVITIAAll(int SocketID)
         {
-            ObjectService.IObjectService[] UILMUS;
+            IObjectService[] UILMUS;
             lock (ObjectServiceLocker)
             {
                 UILMUS = ObjectServices.ToArray();
             }
             foreach (var ios in UILMUS)
             {
-                var ecode = await ios.StartReferencingAsync(Ralvitia.ObjectService.ReferenceDirection.NEGATIVE, true);
+                var ecode = await ios.StartReferencingAsync(ReferenceDirection.NEGATIVE, true);
                 if (ecode == LogErrorCodes.OK)
                 {
                     SendData(SocketID, ASYNC + "REF:" + ios.SerialNumber + ":200 OK");
@@ -1702,7 +1702,7 @@ namespace Item.Ralvitia.CmdServer
             string message = SUCCESS + "\r\n";
             lock (ObjectServiceLocker)
             {
-                foreach (ObjectService.IObjectService n in ObjectServices.Where(x => x.IsConnected == true))
+                foreach (IObjectService n in ObjectServices.Where(x => x.IsConnected == true))
                 {
                     message += n.SerialNumber + " ";
                 }
@@ -1873,7 +1873,7 @@ namespace Item.Ralvitia.CmdServer
 
             foreach (var Pos in positions)
             {
-                ObjectService.IObjectService ios;
+                IObjectService ios;
                 ios = GetObjectServiceBySerial(Pos.Key);
                 if ((ios != null) && (ios.IsConnected))
                 {
@@ -1891,7 +1891,7 @@ namespace Item.Ralvitia.CmdServer
 
             foreach (var Pos in positions)
             {
-                ObjectService.IObjectService ios;
+                IObjectService ios;
                 ios = GetObjectServiceBySerial(Pos.Key);
                 if ((ios != null) && (Distance.ContainsKey(Pos.Key)))
                 {
@@ -1993,7 +1993,7 @@ namespace Item.Ralvitia.CmdServer
         private async void CreateNewObjectServiceConnection(int SocketID, ComDeviceType ConnectMethod = ComDeviceType.AUTO, string UDP_IPAddress = "192.168.0.82",
             int UDP_Port = 8802, string COMPort = "AUTO", int USBIndex = 0)
         {
-            Item.Ralvitia.ObjectService.ConnectionURL cURL = new ObjectService.ConnectionURL() { ConnectMethod = ConnectMethod, IP = UDP_IPAddress, Port = UDP_Port, COMPort = COMPort, USBIndex = USBIndex };
+            ObjectService.ConnectionURL cURL = new ObjectService.ConnectionURL() { ConnectMethod = ConnectMethod, IP = UDP_IPAddress, Port = UDP_Port, COMPort = COMPort, USBIndex = USBIndex };
             var ios = GetObjectServiceByConnectInfo(cURL);
             if (ios != null)
             {
@@ -2003,7 +2003,7 @@ namespace Item.Ralvitia.CmdServer
                 return;
             }
 
-            ObjectService.IObjectService axisController = new ObjectService.ObjectService(ObjectServiceMode.Advanced, ObjectService.LoggingMode.Info | ObjectService.LoggingMode.Success | ObjectService.LoggingMode.Warn | ObjectService.LoggingMode.Debug, false);
+            IObjectService axisController = new ObjectService.ObjectService(ObjectServiceMode.Advanced, LoggingMode.Info | LoggingMode.Success | LoggingMode.Warn | LoggingMode.Debug, false);
 
             axisController.Connected += ObjectService_Connected;
             axisController.Disconnected += ObjectService_Disconnected;
@@ -2026,7 +2026,7 @@ namespace Item.Ralvitia.CmdServer
 
         private async void CreateNewObjectServiceConnection(int SocketID, string ConnectURL)
         {
-            ObjectService.IObjectService axisController = new ObjectService.ObjectService(ObjectServiceMode.Advanced, ObjectService.LoggingMode.Info | ObjectService.LoggingMode.Success | ObjectService.LoggingMode.Warn | ObjectService.LoggingMode.Debug, false);
+            IObjectService axisController = new ObjectService.ObjectService(ObjectServiceMode.Advanced, LoggingMode.Info | LoggingMode.Success | LoggingMode.Warn | LoggingMode.Debug, false);
 
             axisController.Connected += ObjectService_Connected;
             axisController.Disconnected += ObjectService_Disconnected;
@@ -2078,7 +2078,7 @@ namespace Item.Ralvitia.CmdServer
                     switch (e.ID)
                     {
                         case ComObjectType.ERRORS:
-                            var statusword = (Item.Ralvitia.ObjectService.StatusWord)e.GetValue<UInt32>();
+                            var statusword = (StatusWord)e.GetValue<UInt32>();
                             SendDataToAll(ASYNC + "V:" + sender.SerialNumber + ":" + e.Name + ":" + statusword.ToString());
                             break;
                         case ComObjectType.BETRIEBSART:

@@ -81,7 +81,7 @@ namespace Item.Ralvitia.CmdServer
             }
             catch (FileNotFoundException)
             {
-                var ret = new Item.Ralvitia.CmdServer.DalriVelConfig()
+                var ret = new DalriVelConfig()
                 {
                     Logins = { new Login() { User = "root", Pass = "password" } }
                 }; 
