@@ -179,7 +179,7 @@ namespace Item.Ralvitia.CmdServer
             switch (_EventType)
             {
                 case LogType.Debug: Log.Debug(_Message, ex); break;
-                case LogType.Info: Log.Info(_Message, ex); ; break;
+                case LogType.Info: Log.Info(_Message, ex); break;
                 case LogType.Success: Log.Info(_Message, ex); break;
                 case LogType.Warn: Log.Warn(_Message, ex); break;
                 case LogType.Error: Log.Error(_Message, ex); break;
@@ -278,7 +278,7 @@ namespace Item.Ralvitia.CmdServer
 
                 if (idx > 0)
                 {
-                    string[] SerialTextRow = Info.CommandBuild.Substring(0, idx).ToString().Split(' ');
+                    string[] SerialTextRow = Info.CommandBuild.Substring(0, idx).Split(' ');
                     if (Info.CommandBuild.Length > 2)
                         Info.CommandBuild = Info.CommandBuild.Substring(idx + 2);
                     else
