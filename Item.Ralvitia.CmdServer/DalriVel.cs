@@ -402,12 +402,12 @@ namespace Item.Ralvitia.CmdServer
             if (message.Length < len)
                 return null;
 
-            byte[] decoded = new byte[] { message[bytesOffset], message[bytesOffset + 1], message[bytesOffset + 2], message[bytesOffset + 3] };
+            byte[] mask = new byte[] { message[bytesOffset], message[bytesOffset + 1], message[bytesOffset + 2], message[bytesOffset + 3] };
 
             int j = 0;
             for (int i = bytesOffset + 4; i < len; i++)
             {
-                message[i] = (byte)(message[i] ^ decoded[j % 4]);
+                message[i] = (byte)(message[i] ^ mask[j % 4]);
                 j++;
             }
 
