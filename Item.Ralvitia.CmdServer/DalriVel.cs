@@ -1868,7 +1868,7 @@ namespace Item.Ralvitia.CmdServer
             var swstartmin = 0.0;
             var swendmax = 0.0;
             double posmm = 0.0;
-            double OriginalPos = 0.0;
+            double MoveDistance = 0.0;
             Dictionary<uint, double> Distance = new Dictionary<uint, double>();
 
             foreach (var Pos in positions)
@@ -1881,9 +1881,9 @@ namespace Item.Ralvitia.CmdServer
                     swstartmin = await ios.GetComObjectValueAsync<double>(ComObjectType.SWENDSWITCHMINIMUMH) + 1;
                     swendmax = await ios.GetComObjectValueAsync<double>(ComObjectType.SWENDSWITCHMAXIMUMH) - 1;
                     posmm = Math.Min(1, Math.Max(0, Pos.Value)) * (swendmax - swstartmin) + swstartmin;
-                    OriginalPos = Math.Abs(posactual - posmm);
-                    Distance[Pos.Key] = OriginalPos;
-                    EstimatedTime = GetEstimatedTimeToMove(speed, 0, accel, OriginalPos);
+                    MoveDistance = Math.Abs(posactual - posmm);
+                    Distance[Pos.Key] = MoveDistance;
+                    EstimatedTime = GetEstimatedTimeToMove(speed, 0, accel, MoveDistance);
                     if (EstimatedTime > LongestTime)
                         LongestTime = EstimatedTime;
                 }
@@ -1895,8 +1895,8 @@ namespace Item.Ralvitia.CmdServer
                 ios = GetObjectServiceBySerial(Pos.Key);
                 if ((ios != null) && (Distance.ContainsKey(Pos.Key)))
                 {
-                    OriginalPos = Distance[Pos.Key];
-                    OptimizedVelocity = GetNeededVelocity(LongestTime, 0, accel, OriginalPos);
+                    MoveDistance = Distance[Pos.Key];
+                    OptimizedVelocity = GetNeededVelocity(LongestTime, 0, accel, MoveDistance);
                     Command_MoveTo(socketID, Pos.Key, Pos.Value, OptimizedVelocity, accel, mode);
                 }
             }
