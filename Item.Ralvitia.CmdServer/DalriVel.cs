@@ -1433,12 +1433,12 @@ namespace Item.Ralvitia.CmdServer
 
         private async void Command_ReconnectAll(int SocketID)
         {
-            UInt32[] uUILMUS;
+            UInt32[] serials;
             lock (ConnectionURLLocker)
             {
-                uUILMUS = ConnectionURL.Keys.ToArray();
+                serials = ConnectionURL.Keys.ToArray();
             }
-            foreach (var serial in uUILMUS)
+            foreach (var serial in serials)
             {
                 await Command_ReconnectWithRALVITIA(SocketID, serial);
             }
@@ -1462,13 +1462,13 @@ namespace Item.Ralvitia.CmdServer
 
         private async void Command_DisconnectAll(int SocketID)
         {
-            IObjectService[] UILMUS;
+            IObjectService[] services;
             lock (ObjectServiceLocker)
             {
-                UILMUS = ObjectServices.ToArray();
+                services = ObjectServices.ToArray();
                 ObjectServices.Clear();
             }
-            foreach (var n in UILMUS)
+            foreach (var n in services)
             {
                 await n.SendDeviceCommandToControllerAsync(RalvitiaCmd.DisableController);
                 await n.DisconnectAsync();
@@ -1497,12 +1497,12 @@ namespace Item.Ralvitia.CmdServer
 
         private async void Command_EnableAll(int SocketID)
         {
-            IObjectService[] UILMUS;
+            IObjectService[] services;
             lock (ObjectServiceLocker)
             {
-                UILMUS = ObjectServices.ToArray();
+                services = ObjectServices.ToArray();
             }
-            foreach (var ios in UILMUS)
+            foreach (var ios in services)
             {
                 if (await ios.SendDeviceCommandToControllerAsync(RalvitiaCmd.EnableController) == LogErrorCodes.OK)
                 {
@@ -1538,12 +1538,12 @@ namespace Item.Ralvitia.CmdServer
 
         private async void Command_DisableAll(int SocketID)
         {
-            IObjectService[] UILMUS;
+            IObjectService[] services;
             lock (ObjectServiceLocker)
             {
-                UILMUS = ObjectServices.ToArray();
+                services = ObjectServices.ToArray();
             }
-            foreach (var ios in UILMUS)
+            foreach (var ios in services)
             {
                 var ecode = await ios.SendDeviceCommandToControllerAsync(RalvitiaCmd.DisableController);
                 if (ecode == LogErrorCodes.OK)
@@ -1580,12 +1580,12 @@ namespace Item.Ralvitia.CmdServer
 
         private async void Command_ResetRALVITIAAll(int SocketID)
         {
-            IObjectService[] UILMUS;
+            IObjectService[] services;
             lock (ObjectServiceLocker)
             {
-                UILMUS = ObjectServices.ToArray();
+                services = ObjectServices.ToArray();
             }
-            foreach (var ios in UILMUS)
+            foreach (var ios in services)
             {
                 var ecode = await ios.ClearWarningsAndErrorsAsync();
                 if (ecode == LogErrorCodes.OK)
@@ -1678,12 +1678,12 @@ namespace Item.Ralvitia.CmdServer
 
         private async void Command_ReferenceRALVITIAAll(int SocketID)
         {
-            IObjectService[] UILMUS;
+            IObjectService[] services;
             lock (ObjectServiceLocker)
             {
-                UILMUS = ObjectServices.ToArray();
+                services = ObjectServices.ToArray();
             }
-            foreach (var ios in UILMUS)
+            foreach (var ios in services)
             {
                 var ecode = await ios.StartReferencingAsync(ReferenceDirection.NEGATIVE, true);
                 if (ecode == LogErrorCodes.OK)
