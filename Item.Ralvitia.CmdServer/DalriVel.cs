@@ -475,7 +475,7 @@ namespace Item.Ralvitia.CmdServer
             CommandServer.SendDataToAll(message, EncodeWebSocketMessage(message));
         }
 
-        private bool ExecuteScriptCommand(int SourceID, string[] CommandInfo, EndPoint e)
+        private bool ExecuteScriptCommand(int SourceID, string[] CommandInfo, EndPoint endpoint)
         {
             switch (CommandInfo[0])
             {
@@ -948,7 +948,7 @@ namespace Item.Ralvitia.CmdServer
                     }
                     if (Config.Logins.Where(x => x.User.ToUpper() == CommandInfo[1] && x.Pass.ToUpper() == CommandInfo[2]).FirstOrDefault() != null)
                     {
-                        AccessGranted[e] = DateTime.UtcNow;
+                        AccessGranted[endpoint] = DateTime.UtcNow;
                         SendData(SourceID, SUCCESS);
                     }
                     else
@@ -2018,8 +2018,8 @@ namespace Item.Ralvitia.CmdServer
                 ObjectServices.Add(axisController);
             }
 
-            var isConnected = await axisController.ConnectAsync(cURL.ToString());
-            if (isConnected != LogErrorCodes.OK)
+            var ecode = await axisController.ConnectAsync(cURL.ToString());
+            if (ecode != LogErrorCodes.OK)
                 SendData(SocketID, ASYNC + "CONNECT:0000:" + FAILED + ":" + cURL.ToString());
             return;
         }
@@ -2041,8 +2041,8 @@ namespace Item.Ralvitia.CmdServer
                 ObjectServices.Add(axisController);
             }
 
-            var isConnected = await axisController.ConnectAsync(ConnectURL);
-            if (isConnected != LogErrorCodes.OK)
+            var ecode = await axisController.ConnectAsync(ConnectURL);
+            if (ecode != LogErrorCodes.OK)
                 SendData(SocketID, ASYNC + "CONNECT:0000:" + FAILED + ":" + ConnectURL);
             return;
         }
@@ -2127,18 +2127,18 @@ namespace Item.Ralvitia.CmdServer
             {
                 lock (ObjectServiceLocker)
                 {
-                    foreach (var ito in ObjectServices)
+                    foreach (var ios in ObjectServices)
                     {
-                        ito.SendScriptSignal(e);
+                        ios.SendScriptSignal(e);
                     }
                 }
             }
             else
             {
-                var ido = GetObjectServiceBySerial(e.Destination);
-                if (ido != null)
+                var ios = GetObjectServiceBySerial(e.Destination);
+                if (ios != null)
                 {
-                    ido.SendScriptSignal(e);
+                    ios.SendScriptSignal(e);
                 }
             }
         }
