@@ -308,7 +308,7 @@ namespace Item.Ralvitia.CmdServer
                     {
                         if (string.IsNullOrWhiteSpace(SerialTextRow[0]) || SerialTextRow[0].StartsWith("HELP"))
                         {
-                            SendData(e.SocketID, "200 OK\r\n" + COMMANDS);
+                            SendData(e.SocketID, SUCCESS + "\r\n" + COMMANDS);
                         }
                         else
                         {
@@ -348,7 +348,7 @@ namespace Item.Ralvitia.CmdServer
                     else
                         Info.CommandBuild = "";
                     idx = Info.CommandBuild.IndexOf("\r\n");
-                    SendData(e.SocketID, "200 OK\r\n" + COMMANDS);
+                    SendData(e.SocketID, SUCCESS + "\r\n" + COMMANDS);
                 }
             }
         }
@@ -1663,7 +1663,7 @@ namespace Item.Ralvitia.CmdServer
                 var ecode = await ios.StartReferencingAsync(ReferenceDirection.NEGATIVE, true);
                 if (ecode == LogErrorCodes.OK)
                 {
-                    SendData(SocketID, ASYNC + "REF:" + RalvitiaSerial + ":200 OK");
+                    SendData(SocketID, ASYNC + "REF:" + RalvitiaSerial + ":" + SUCCESS);
                 }
                 else
                 {
@@ -1688,7 +1688,7 @@ namespace Item.Ralvitia.CmdServer
                 var ecode = await ios.StartReferencingAsync(ReferenceDirection.NEGATIVE, true);
                 if (ecode == LogErrorCodes.OK)
                 {
-                    SendData(SocketID, ASYNC + "REF:" + ios.SerialNumber + ":200 OK");
+                    SendData(SocketID, ASYNC + "REF:" + ios.SerialNumber + ":" + SUCCESS);
                 }
                 else
                 {
@@ -1728,7 +1728,7 @@ namespace Item.Ralvitia.CmdServer
                     }
                     else
                     {
-                        SendData(SocketID, ASYNC + "MOVETO:" + RalvitiaSerial + ":200 OK");
+                        SendData(SocketID, ASYNC + "MOVETO:" + RalvitiaSerial + ":" + SUCCESS);
                     }
                 }
                 else
