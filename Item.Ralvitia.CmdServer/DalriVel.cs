@@ -45,7 +45,7 @@ namespace Item.Ralvitia.CmdServer
 
         private DalriVelConfig Config = null;
         private TCP_Server CommandServer = null;
-        private List<Item.Ralvitia.ObjectService.IObjectService> ObjectServices = new List<ObjectService.IObjectService>();
+        private List<IObjectService> ObjectServices = new List<IObjectService>();
        
         private ConcurrentDictionary<int, SocketInfo> Connections = new ConcurrentDictionary<int, SocketInfo>();
         private Dictionary<EndPoint, DateTime> AccessGranted = new Dictionary<EndPoint, DateTime>();
@@ -78,7 +78,7 @@ namespace Item.Ralvitia.CmdServer
         public DalriVel()
         {
             //Init Logging
-            Item.Logger.Log.Initialize();
+            Log.Initialize();
 
             //Get all controllers we are allowed to access, their Logins as well as IP and COM ports where they should be accessable from
             Config = DalriVelConfig.DeserializeFromXML("DalriVel.config");
@@ -179,7 +179,7 @@ namespace Item.Ralvitia.CmdServer
             switch (_EventType)
             {
                 case LogType.Debug: Log.Debug(_Message, ex); break;
-                case LogType.Info: Log.Info(_Message, ex); ; break;
+                case LogType.Info: Log.Info(_Message, ex); break;
                 case LogType.Success: Log.Info(_Message, ex); break;
                 case LogType.Warn: Log.Warn(_Message, ex); break;
                 case LogType.Error: Log.Error(_Message, ex); break;
@@ -197,7 +197,7 @@ namespace Item.Ralvitia.CmdServer
             return result;
         }
 
-        private ObjectService.IObjectService GetObjectServiceBySerial(uint RalvitiaSerial)
+        private IObjectService GetObjectServiceBySerial(uint RalvitiaSerial)
         {
             lock (ObjectServiceLocker)
             {
@@ -205,7 +205,7 @@ namespace Item.Ralvitia.CmdServer
             }
         }
 
-        private ObjectService.IObjectService GetObjectServiceByConnectInfo(Item.Ralvitia.ObjectService.ConnectionURL ConnectInfo)
+        private IObjectService GetObjectServiceByConnectInfo(ObjectService.ConnectionURL ConnectInfo)
         {
             lock (ObjectServiceLocker)
             {
@@ -239,7 +239,7 @@ namespace Item.Ralvitia.CmdServer
 
         private void CommandServer_OnDataReceived(object sender, TCPReadMessageArgs e)
         {
-            string SerialText = System.Text.Encoding.ASCII.GetString(e.Message);
+            string SerialText = Encoding.ASCII.GetString(e.Message);
             string msgtext = "";
             if (CommandServer.IsWebSocket(e.SocketID))
             {
@@ -257,7 +257,7 @@ namespace Item.Ralvitia.CmdServer
             }
             else
             {
-                SerialText = System.Text.Encoding.ASCII.GetString(e.Message);
+                SerialText = Encoding.ASCII.GetString(e.Message);
                 msgtext = SerialText.ToUpper();
                 if (msgtext.Contains("UPGRADE: WEBSOCKET") && msgtext.Contains("SEC-WEBSOCKET-KEY: "))
                 {
@@ -278,7 +278,7 @@ namespace Item.Ralvitia.CmdServer
 
                 if (idx > 0)
                 {
-                    string[] SerialTextRow = Info.CommandBuild.Substring(0, idx).ToString().Split(' ');
+                    string[] SerialTextRow = Info.CommandBuild.Substring(0, idx).Split(' ');
                     if (Info.CommandBuild.Length > 2)
                         Info.CommandBuild = Info.CommandBuild.Substring(idx + 2);
                     else
@@ -308,7 +308,7 @@ namespace Item.Ralvitia.CmdServer
                     {
                         if (string.IsNullOrWhiteSpace(SerialTextRow[0]) || SerialTextRow[0].StartsWith("HELP"))
                         {
-                            SendData(e.SocketID, "200 OK\r\n" + COMMANDS);
+                            SendData(e.SocketID, SUCCESS + "\r\n" + COMMANDS);
                         }
                         else
                         {
@@ -348,7 +348,7 @@ namespace Item.Ralvitia.CmdServer
                     else
                         Info.CommandBuild = "";
                     idx = Info.CommandBuild.IndexOf("\r\n");
-                    SendData(e.SocketID, "200 OK\r\n" + COMMANDS);
+                    SendData(e.SocketID, SUCCESS + "\r\n" + COMMANDS);
                 }
             }
         }
@@ -402,12 +402,12 @@ namespace Item.Ralvitia.CmdServer
             if (message.Length < len)
                 return null;
 
-            byte[] decoded = new byte[] { message[bytesOffset], message[bytesOffset + 1], message[bytesOffset + 2], message[bytesOffset + 3] };
+            byte[] mask = new byte[] { message[bytesOffset], message[bytesOffset + 1], message[bytesOffset + 2], message[bytesOffset + 3] };
 
             int j = 0;
             for (int i = bytesOffset + 4; i < len; i++)
             {
-                message[i] = (byte)(message[i] ^ decoded[j % 4]);
+                message[i] = (byte)(message[i] ^ mask[j % 4]);
                 j++;
             }
 
@@ -475,7 +475,7 @@ namespace Item.Ralvitia.CmdServer
             CommandServer.SendDataToAll(message, EncodeWebSocketMessage(message));
         }
 
-        private bool ExecuteScriptCommand(int SourceID, string[] CommandInfo, EndPoint e)
+        private bool ExecuteScriptCommand(int SourceID, string[] CommandInfo, EndPoint endpoint)
         {
             switch (CommandInfo[0])
             {
@@ -948,7 +948,7 @@ namespace Item.Ralvitia.CmdServer
                     }
                     if (Config.Logins.Where(x => x.User.ToUpper() == CommandInfo[1] && x.Pass.ToUpper() == CommandInfo[2]).FirstOrDefault() != null)
                     {
-                        AccessGranted[e] = DateTime.UtcNow;
+                        AccessGranted[endpoint] = DateTime.UtcNow;
                         SendData(SourceID, SUCCESS);
                     }
                     else
@@ -1116,7 +1116,7 @@ namespace Item.Ralvitia.CmdServer
                     switch (result.ID)
                     {
                         case ComObjectType.ERRORS:
-                            var statusword = (Item.Ralvitia.ObjectService.StatusWord)result.GetValue<UInt32>();
+                            var statusword = (StatusWord)result.GetValue<UInt32>();
                             SendDataToAll(ASYNC + "V:" + RalvitiaSerial + ":" + result.Name + ":" + statusword.ToString());
                             break;
                         case ComObjectType.BETRIEBSART:
@@ -1328,7 +1328,7 @@ namespace Item.Ralvitia.CmdServer
 
             if (search_usb || search_serial || search_udp)
             {
-                IObjectService objectService = new ObjectService.ObjectService(ObjectServiceMode.Expert, ObjectService.LoggingMode.Info | ObjectService.LoggingMode.Success | ObjectService.LoggingMode.Warn | ObjectService.LoggingMode.Debug, false);
+                IObjectService objectService = new ObjectService.ObjectService(ObjectServiceMode.Expert, LoggingMode.Info | LoggingMode.Success | LoggingMode.Warn | LoggingMode.Debug, false);
                 var detectRALVITIAResult = await objectService.DetectRALVITIAHardwareAsync(new List<string>() { search_udp_ip }, new List<int>() { search_udp_port });
                 if (detectRALVITIAResult.Count > 0)
                 {
@@ -1433,12 +1433,12 @@ namespace Item.Ralvitia.CmdServer
 
         private async void Command_ReconnectAll(int SocketID)
         {
-            UInt32[] uUILMUS;
+            UInt32[] serials;
             lock (ConnectionURLLocker)
             {
-                uUILMUS = ConnectionURL.Keys.ToArray();
+                serials = ConnectionURL.Keys.ToArray();
             }
-            foreach (var serial in uUILMUS)
+            foreach (var serial in serials)
             {
                 await Command_ReconnectWithRALVITIA(SocketID, serial);
             }
@@ -1462,13 +1462,13 @@ namespace Item.Ralvitia.CmdServer
 
         private async void Command_DisconnectAll(int SocketID)
         {
-            ObjectService.IObjectService[] UILMUS;
+            IObjectService[] services;
             lock (ObjectServiceLocker)
             {
-                UILMUS = ObjectServices.ToArray();
+                services = ObjectServices.ToArray();
                 ObjectServices.Clear();
             }
-            foreach (var n in UILMUS)
+            foreach (var n in services)
             {
                 await n.SendDeviceCommandToControllerAsync(RalvitiaCmd.DisableController);
                 await n.DisconnectAsync();
@@ -1497,12 +1497,12 @@ namespace Item.Ralvitia.CmdServer
 
         private async void Command_EnableAll(int SocketID)
         {
-            ObjectService.IObjectService[] UILMUS;
+            IObjectService[] services;
             lock (ObjectServiceLocker)
             {
-                UILMUS = ObjectServices.ToArray();
+                services = ObjectServices.ToArray();
             }
-            foreach (var ios in UILMUS)
+            foreach (var ios in services)
             {
                 if (await ios.SendDeviceCommandToControllerAsync(RalvitiaCmd.EnableController) == LogErrorCodes.OK)
                 {
@@ -1538,12 +1538,12 @@ namespace Item.Ralvitia.CmdServer
 
         private async void Command_DisableAll(int SocketID)
         {
-            ObjectService.IObjectService[] UILMUS;
+            IObjectService[] services;
             lock (ObjectServiceLocker)
             {
-                UILMUS = ObjectServices.ToArray();
+                services = ObjectServices.ToArray();
             }
-            foreach (var ios in UILMUS)
+            foreach (var ios in services)
             {
                 var ecode = await ios.SendDeviceCommandToControllerAsync(RalvitiaCmd.DisableController);
                 if (ecode == LogErrorCodes.OK)
@@ -1580,12 +1580,12 @@ namespace Item.Ralvitia.CmdServer
 
         private async void Command_ResetRALVITIAAll(int SocketID)
         {
-            ObjectService.IObjectService[] UILMUS;
+            IObjectService[] services;
             lock (ObjectServiceLocker)
             {
-                UILMUS = ObjectServices.ToArray();
+                services = ObjectServices.ToArray();
             }
-            foreach (var ios in UILMUS)
+            foreach (var ios in services)
             {
                 var ecode = await ios.ClearWarningsAndErrorsAsync();
                 if (ecode == LogErrorCodes.OK)
@@ -1660,10 +1660,10 @@ namespace Item.Ralvitia.CmdServer
             var ios = GetObjectServiceBySerial(RalvitiaSerial);
             if (ios != null)
             {
-                var ecode = await ios.StartReferencingAsync(Ralvitia.ObjectService.ReferenceDirection.NEGATIVE, true);
+                var ecode = await ios.StartReferencingAsync(ReferenceDirection.NEGATIVE, true);
                 if (ecode == LogErrorCodes.OK)
                 {
-                    SendData(SocketID, ASYNC + "REF:" + RalvitiaSerial + ":200 OK");
+                    SendData(SocketID, ASYNC + "REF:" + RalvitiaSerial + ":" + SUCCESS);
                 }
                 else
                 {
@@ -1678,17 +1678,17 @@ namespace Item.Ralvitia.CmdServer
 
         private async void Command_ReferenceRALVITIAAll(int SocketID)
         {
-            ObjectService.IObjectService[] UILMUS;
+            IObjectService[] services;
             lock (ObjectServiceLocker)
             {
-                UILMUS = ObjectServices.ToArray();
+                services = ObjectServices.ToArray();
             }
-            foreach (var ios in UILMUS)
+            foreach (var ios in services)
             {
-                var ecode = await ios.StartReferencingAsync(Ralvitia.ObjectService.ReferenceDirection.NEGATIVE, true);
+                var ecode = await ios.StartReferencingAsync(ReferenceDirection.NEGATIVE, true);
                 if (ecode == LogErrorCodes.OK)
                 {
-                    SendData(SocketID, ASYNC + "REF:" + ios.SerialNumber + ":200 OK");
+                    SendData(SocketID, ASYNC + "REF:" + ios.SerialNumber + ":" + SUCCESS);
                 }
                 else
                 {
@@ -1702,7 +1702,7 @@ namespace Item.Ralvitia.CmdServer
             string message = SUCCESS + "\r\n";
             lock (ObjectServiceLocker)
             {
-                foreach (ObjectService.IObjectService n in ObjectServices.Where(x => x.IsConnected == true))
+                foreach (IObjectService n in ObjectServices.Where(x => x.IsConnected == true))
                 {
                     message += n.SerialNumber + " ";
                 }
@@ -1728,7 +1728,7 @@ namespace Item.Ralvitia.CmdServer
                     }
                     else
                     {
-                        SendData(SocketID, ASYNC + "MOVETO:" + RalvitiaSerial + ":200 OK");
+                        SendData(SocketID, ASYNC + "MOVETO:" + RalvitiaSerial + ":" + SUCCESS);
                     }
                 }
                 else
@@ -1868,12 +1868,12 @@ namespace Item.Ralvitia.CmdServer
             var swstartmin = 0.0;
             var swendmax = 0.0;
             double posmm = 0.0;
-            double OriginalPos = 0.0;
+            double MoveDistance = 0.0;
             Dictionary<uint, double> Distance = new Dictionary<uint, double>();
 
             foreach (var Pos in positions)
             {
-                ObjectService.IObjectService ios;
+                IObjectService ios;
                 ios = GetObjectServiceBySerial(Pos.Key);
                 if ((ios != null) && (ios.IsConnected))
                 {
@@ -1881,9 +1881,9 @@ namespace Item.Ralvitia.CmdServer
                     swstartmin = await ios.GetComObjectValueAsync<double>(ComObjectType.SWENDSWITCHMINIMUMH) + 1;
                     swendmax = await ios.GetComObjectValueAsync<double>(ComObjectType.SWENDSWITCHMAXIMUMH) - 1;
                     posmm = Math.Min(1, Math.Max(0, Pos.Value)) * (swendmax - swstartmin) + swstartmin;
-                    OriginalPos = Math.Abs(posactual - posmm);
-                    Distance[Pos.Key] = OriginalPos;
-                    EstimatedTime = GetEstimatedTimeToMove(speed, 0, accel, OriginalPos);
+                    MoveDistance = Math.Abs(posactual - posmm);
+                    Distance[Pos.Key] = MoveDistance;
+                    EstimatedTime = GetEstimatedTimeToMove(speed, 0, accel, MoveDistance);
                     if (EstimatedTime > LongestTime)
                         LongestTime = EstimatedTime;
                 }
@@ -1891,12 +1891,12 @@ namespace Item.Ralvitia.CmdServer
 
             foreach (var Pos in positions)
             {
-                ObjectService.IObjectService ios;
+                IObjectService ios;
                 ios = GetObjectServiceBySerial(Pos.Key);
                 if ((ios != null) && (Distance.ContainsKey(Pos.Key)))
                 {
-                    OriginalPos = Distance[Pos.Key];
-                    OptimizedVelocity = GetNeededVelocity(LongestTime, 0, accel, OriginalPos);
+                    MoveDistance = Distance[Pos.Key];
+                    OptimizedVelocity = GetNeededVelocity(LongestTime, 0, accel, MoveDistance);
                     Command_MoveTo(socketID, Pos.Key, Pos.Value, OptimizedVelocity, accel, mode);
                 }
             }
@@ -1993,7 +1993,7 @@ namespace Item.Ralvitia.CmdServer
         private async void CreateNewObjectServiceConnection(int SocketID, ComDeviceType ConnectMethod = ComDeviceType.AUTO, string UDP_IPAddress = "192.168.0.82",
             int UDP_Port = 8802, string COMPort = "AUTO", int USBIndex = 0)
         {
-            Item.Ralvitia.ObjectService.ConnectionURL cURL = new ObjectService.ConnectionURL() { ConnectMethod = ConnectMethod, IP = UDP_IPAddress, Port = UDP_Port, COMPort = COMPort, USBIndex = USBIndex };
+            ObjectService.ConnectionURL cURL = new ObjectService.ConnectionURL() { ConnectMethod = ConnectMethod, IP = UDP_IPAddress, Port = UDP_Port, COMPort = COMPort, USBIndex = USBIndex };
             var ios = GetObjectServiceByConnectInfo(cURL);
             if (ios != null)
             {
@@ -2003,7 +2003,7 @@ namespace Item.Ralvitia.CmdServer
                 return;
             }
 
-            ObjectService.IObjectService axisController = new ObjectService.ObjectService(ObjectServiceMode.Advanced, ObjectService.LoggingMode.Info | ObjectService.LoggingMode.Success | ObjectService.LoggingMode.Warn | ObjectService.LoggingMode.Debug, false);
+            IObjectService axisController = new ObjectService.ObjectService(ObjectServiceMode.Advanced, LoggingMode.Info | LoggingMode.Success | LoggingMode.Warn | LoggingMode.Debug, false);
 
             axisController.Connected += ObjectService_Connected;
             axisController.Disconnected += ObjectService_Disconnected;
@@ -2018,15 +2018,15 @@ namespace Item.Ralvitia.CmdServer
                 ObjectServices.Add(axisController);
             }
 
-            var isConnected = await axisController.ConnectAsync(cURL.ToString());
-            if (isConnected != LogErrorCodes.OK)
+            var ecode = await axisController.ConnectAsync(cURL.ToString());
+            if (ecode != LogErrorCodes.OK)
                 SendData(SocketID, ASYNC + "CONNECT:0000:" + FAILED + ":" + cURL.ToString());
             return;
         }
 
         private async void CreateNewObjectServiceConnection(int SocketID, string ConnectURL)
         {
-            ObjectService.IObjectService axisController = new ObjectService.ObjectService(ObjectServiceMode.Advanced, ObjectService.LoggingMode.Info | ObjectService.LoggingMode.Success | ObjectService.LoggingMode.Warn | ObjectService.LoggingMode.Debug, false);
+            IObjectService axisController = new ObjectService.ObjectService(ObjectServiceMode.Advanced, LoggingMode.Info | LoggingMode.Success | LoggingMode.Warn | LoggingMode.Debug, false);
 
             axisController.Connected += ObjectService_Connected;
             axisController.Disconnected += ObjectService_Disconnected;
@@ -2041,8 +2041,8 @@ namespace Item.Ralvitia.CmdServer
                 ObjectServices.Add(axisController);
             }
 
-            var isConnected = await axisController.ConnectAsync(ConnectURL);
-            if (isConnected != LogErrorCodes.OK)
+            var ecode = await axisController.ConnectAsync(ConnectURL);
+            if (ecode != LogErrorCodes.OK)
                 SendData(SocketID, ASYNC + "CONNECT:0000:" + FAILED + ":" + ConnectURL);
             return;
         }
@@ -2078,7 +2078,7 @@ namespace Item.Ralvitia.CmdServer
                     switch (e.ID)
                     {
                         case ComObjectType.ERRORS:
-                            var statusword = (Item.Ralvitia.ObjectService.StatusWord)e.GetValue<UInt32>();
+                            var statusword = (StatusWord)e.GetValue<UInt32>();
                             SendDataToAll(ASYNC + "V:" + sender.SerialNumber + ":" + e.Name + ":" + statusword.ToString());
                             break;
                         case ComObjectType.BETRIEBSART:
@@ -2127,18 +2127,18 @@ namespace Item.Ralvitia.CmdServer
             {
                 lock (ObjectServiceLocker)
                 {
-                    foreach (var ito in ObjectServices)
+                    foreach (var ios in ObjectServices)
                     {
-                        ito.SendScriptSignal(e);
+                        ios.SendScriptSignal(e);
                     }
                 }
             }
             else
             {
-                var ido = GetObjectServiceBySerial(e.Destination);
-                if (ido != null)
+                var ios = GetObjectServiceBySerial(e.Destination);
+                if (ios != null)
                 {
-                    ido.SendScriptSignal(e);
+                    ios.SendScriptSignal(e);
                 }
             }
         }
