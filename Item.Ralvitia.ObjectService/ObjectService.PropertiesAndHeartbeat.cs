@@ -403,7 +403,7 @@ namespace Item.Ralvitia.ObjectService{
         double SubscriptionInterval = 10;
 		double CacheValidIntervalInMins = 5;
 		int IdleWorkInterval = 5;
-		System.Random rand = new System.Random();
+		Random rand = new Random();
 
 		List<ComObjectType> UpdateBacklog = new List<ComObjectType>();
 		object PointerAccessLocker = new object();

@@ -32,12 +32,12 @@ namespace Item.Ralvitia.ObjectService
         /// </summary>
         private volatile bool StopThread;
         private bool InitCompleted;
-        private System.DateTime LastDrehmomentCheck;
-        private System.DateTime LastUpdateConnection;
-        private System.DateTime LastUpdateMovement;
-        private System.DateTime LastSubscriptionUpdate;
-        private System.DateTime LastAlwaysReadUpdate;
-        private System.DateTime LastIdleWork;
+        private DateTime LastDrehmomentCheck;
+        private DateTime LastUpdateConnection;
+        private DateTime LastUpdateMovement;
+        private DateTime LastSubscriptionUpdate;
+        private DateTime LastAlwaysReadUpdate;
+        private DateTime LastIdleWork;
 
         private int ConnectionAttempts;
         /// <summary>
@@ -75,7 +75,7 @@ namespace Item.Ralvitia.ObjectService
         private double Anfahrmoment;
         private double MessfahrtSpeed;
         private int AnfahrmomentTimer;
-        private System.DateTime LastMovementSwitch;
+        private DateTime LastMovementSwitch;
         private double LastActualSpeed;
         private uint LastInputs;
         private double SollDrehmoment;
