@@ -742,7 +742,7 @@ namespace Item.Ralvitia.ObjectService{
 								// NONE and a Connect that throws. The third failure in either form
 								// switches to OFFLINE and stops the connection. ConnectionAttempts
 								// is not reset anywhere in this loop.
-								if (ConnectionAttempts >= 3)
+								if (ConnectionAttempts >= MaxConnectionAttempts)
 								{
 									ComStatus = ComStatus.OFFLINE;
 									OnStopConnection(true);
@@ -755,7 +755,7 @@ namespace Item.Ralvitia.ObjectService{
 						catch (Exception e)
 						{
 							LogEvent("Connection attempt #" + ConnectionAttempts + " failed", 41, true, LogType.Warn, e);
-							if (ConnectionAttempts >= 3)
+							if (ConnectionAttempts >= MaxConnectionAttempts)
 							{
 								ComStatus = ComStatus.OFFLINE;
 								OnStopConnection(true);
