@@ -709,11 +709,11 @@ namespace Item.Ralvitia.ObjectService{
 				else if (ComStatus == ComStatus.TRYCONNECTION)
 				{
 					// Stuff what we want to for connection
-					var secondsSinceLastUpdateConnection = (DateTime.UtcNow - LastUpdateConnection).TotalMilliseconds;
+					var millisecondsSinceLastUpdateConnection = (DateTime.UtcNow - LastUpdateConnection).TotalMilliseconds;
 					// An UpdateConnectionInterval of zero or below disables connection attempts
 					// while in TRYCONNECTION. Unlike the other timers, this stamp gets no random
 					// offset.
-					if ((UpdateConnectionInterval > 0) && (secondsSinceLastUpdateConnection >= UpdateConnectionInterval))
+					if ((UpdateConnectionInterval > 0) && (millisecondsSinceLastUpdateConnection >= UpdateConnectionInterval))
 					{
 						LastUpdateConnection = DateTime.UtcNow;
 						ConnectionAttempts++;
