@@ -437,9 +437,9 @@ namespace Item.Ralvitia.ObjectService
             }
             else
             {
-                // Without bit 0x00001000 in the status word the movement is stopped before the
+                // Without EndstufeAktiv in the status word the movement is stopped before the
                 // ramp continues.
-                if ((statusword & 0x00001000) == 0)
+                if ((statusword & (uint)StatusWord.EndstufeAktiv) == 0)
                 {
                     //No enabled bit
                     Movement_AnfahrenStop();
