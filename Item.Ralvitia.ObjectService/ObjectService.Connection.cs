@@ -277,7 +277,7 @@ namespace Item.Ralvitia.ObjectService
                     CacheReads++;
                     // Progress is reads over MAXPOSITIONS, clamped to 0..100. Example: 30 reads of
                     // 120 positions gives 25.
-                    PositionCachePercentage = Math.Min(100, Math.Max(0, (int)(((double)CacheReads / (double)ObjectService.MAXPOSITIONS) * 100)));
+                    PositionCachePercentage = Math.Min(100, Math.Max(0, (int)(((double)CacheReads / MAXPOSITIONS) * 100)));
                 }
                 LastCachedPositionIndex = loadPos;
             }
@@ -288,7 +288,7 @@ namespace Item.Ralvitia.ObjectService
                 if (CacheReads < MAXPOSITIONS)
                 {
                     CacheReads++;
-                    PositionCachePercentage = Math.Min(100, Math.Max(0, (int)(((double)CacheReads / (double)ObjectService.MAXPOSITIONS) *100)));
+                    PositionCachePercentage = Math.Min(100, Math.Max(0, (int)(((double)CacheReads / MAXPOSITIONS) *100)));
                 }
                 LastCachedPositionIndex = emptyPos;
             }
@@ -1036,14 +1036,14 @@ namespace Item.Ralvitia.ObjectService
             {
                 Thread.Sleep(50);
             }
-            if (this.ComStatus == Item.Ralvitia.ObjectService.ComStatus.CONNECTED)
+            if (this.ComStatus == ComStatus.CONNECTED)
             {
 			   return LogErrorCodes.OK;
             }
 
             // Still TRYCONNECTION after the wait means timeout; any other status apart from
             // CONNECTED means the attempt failed.
-            if (this.ComStatus == Item.Ralvitia.ObjectService.ComStatus.TRYCONNECTION)
+            if (this.ComStatus == ComStatus.TRYCONNECTION)
             {
                return LogErrorCodes.CommandTimeout; 
             }
