@@ -1029,10 +1029,10 @@ namespace Item.Ralvitia.ObjectService
             }
             LogEvent("Connecting to RALVITIA via: " + msg, _ErrorCode : 40);
 
-            var connectTimeout = DateTime.UtcNow;
+            var connectStarted = DateTime.UtcNow;
             // Polls every 50 ms until ComStatus leaves TRYCONNECTION or CONNECT_TIMEOUT ms pass;
             // this blocks the calling thread.
-            while (ComStatus == ComStatus.TRYCONNECTION && (DateTime.UtcNow - connectTimeout).TotalMilliseconds < ObjectService.CONNECT_TIMEOUT)
+            while (ComStatus == ComStatus.TRYCONNECTION && (DateTime.UtcNow - connectStarted).TotalMilliseconds < ObjectService.CONNECT_TIMEOUT)
             {
                 Thread.Sleep(50);
             }
