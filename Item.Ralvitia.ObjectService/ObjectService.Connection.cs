@@ -1128,12 +1128,12 @@ namespace Item.Ralvitia.ObjectService
         /// <returns></returns>
         public List<LimitSwitchData> GetLimitSwitchList()
         {
-            List<LimitSwitchData> sensors = new List<LimitSwitchData>();
+            List<LimitSwitchData> limitSwitches = new List<LimitSwitchData>();
             foreach (var c in itemProducts.LimitSwitchList)
             {
-                sensors.Add(c.Clone());
+                limitSwitches.Add(c.Clone());
             }
-            return sensors;
+            return limitSwitches;
         }
 
         /// <summary>
@@ -1142,12 +1142,12 @@ namespace Item.Ralvitia.ObjectService
         /// <returns></returns>
         public List<ModuleData> GetModuleList()
         {
-            List<ModuleData> sensors = new List<ModuleData>();
+            List<ModuleData> modules = new List<ModuleData>();
             foreach (var c in itemProducts.ModuleList)
             {
-                sensors.Add(c.Clone());
+                modules.Add(c.Clone());
             }
-            return sensors;
+            return modules;
         }
 
         /// <summary>
@@ -1156,12 +1156,12 @@ namespace Item.Ralvitia.ObjectService
         /// <returns></returns>
         public List<ControllerData> GetControllerList()
         {
-            List<ControllerData> sensors = new List<ControllerData>();
+            List<ControllerData> controllers = new List<ControllerData>();
             foreach (var c in itemProducts.ControllerList)
             {
-                sensors.Add(c.Clone());
+                controllers.Add(c.Clone());
             }
-            return sensors;
+            return controllers;
         }
 
         /// <summary>
