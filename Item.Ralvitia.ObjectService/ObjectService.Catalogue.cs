@@ -28,7 +28,7 @@ namespace Item.Ralvitia.ObjectService
                 IEnumerable<TempSensorData> result = itemProducts.SensorList.Where(x => x.ProductNumber == SensorNr);
 
                 if (result.Count() > 0)
-                    return result.First().Clone() as TempSensorData;
+                    return result.First().Clone();
                 else
                     return null;
             }
@@ -49,7 +49,7 @@ namespace Item.Ralvitia.ObjectService
                 IEnumerable<TempSensorData> result = itemProducts.SensorList.Where(x => x.Name == SensorName);
 
                 if (result.Count() > 0)
-                    return result.First().Clone() as TempSensorData;
+                    return result.First().Clone();
                 else
                     return null;
             }
@@ -66,7 +66,7 @@ namespace Item.Ralvitia.ObjectService
                 IEnumerable<LimitSwitchData> result = itemProducts.LimitSwitchList.Where(x => x.ProductNumber == LimitSwitchNr);
 
                 if (result.Count() > 0)
-                    return result.First().Clone() as LimitSwitchData;
+                    return result.First().Clone();
                 else
                     return null;
             }
@@ -83,7 +83,7 @@ namespace Item.Ralvitia.ObjectService
                 IEnumerable<ModuleData> result = itemProducts.ModuleList.Where(x => x.ProductNumber == ModuleNr);
 
                 if (result.Count() > 0)
-                    return result.First().Clone() as ModuleData;
+                    return result.First().Clone();
                 else
                     return null;
             }
@@ -100,7 +100,7 @@ namespace Item.Ralvitia.ObjectService
                 IEnumerable<ControllerData> result = itemProducts.ControllerList.Where(x => x.ProductNumber == ControllerNr);
 
                 if (result.Count() > 0)
-                    return result.First().Clone() as ControllerData;
+                    return result.First().Clone();
                 else
                     return null;
             }
@@ -117,7 +117,7 @@ namespace Item.Ralvitia.ObjectService
                 IEnumerable<LinearUnitData> result = itemProducts.LinearUnitList.Where(x => x.ProductNumber == LinearUnitNr);
 
                 if (result.Count() > 0)
-                    return result.First().Clone() as LinearUnitData;
+                    return result.First().Clone();
                 else
                     return null;
             }
@@ -134,7 +134,7 @@ namespace Item.Ralvitia.ObjectService
                 IEnumerable<GearboxUnitData> result = itemProducts.GearboxUnitList.Where(x => x.ProductNumber == GearboxUnitNr);
 
                 if (result.Count() > 0)
-                    return result.First().Clone() as GearboxUnitData;
+                    return result.First().Clone();
                 else
                     return null;
             }
@@ -245,7 +245,7 @@ namespace Item.Ralvitia.ObjectService
             // Each value is cloned, so callers get a snapshot that later reads cannot change.
             foreach (var item in ComObjects.Values)
             {
-                ret.Add(item.Clone() as ComObjectValue);
+                ret.Add(item.Clone());
             }
 
             return ret;
@@ -257,7 +257,7 @@ namespace Item.Ralvitia.ObjectService
 
             foreach (var item in PositionData.Values)
             {
-                ret.Add(item.Clone() as PositionInfo);
+                ret.Add(item.Clone());
             }
 
             return ret;
@@ -265,27 +265,27 @@ namespace Item.Ralvitia.ObjectService
 
         public MotorData GetCurrentMotorData()
         {
-            return CurrentMotor.Clone() as MotorData;
+            return CurrentMotor.Clone();
         }
 
         public LinearUnitData GetCurrentLMUData()
         {
-            return CurrentRALVITIA.Clone() as LinearUnitData;
+            return CurrentRALVITIA.Clone();
         }
 
         public GearboxUnitData GetCurrentGearboxData()
         {
-            return CurrentGearbox.Clone() as GearboxUnitData;
+            return CurrentGearbox.Clone();
         }
 
         public TempSensorData GetCurrentTempSensorData()
         {
-            return CurrentTempSensor.Clone() as TempSensorData;
+            return CurrentTempSensor.Clone();
         }
 
         public LimitSwitchData GetCurrentLimitSwitchData()
         {
-            return CurrentLimitSwitch.Clone() as LimitSwitchData;
+            return CurrentLimitSwitch.Clone();
         }
 
         public async Task<List<ModuleData>> GetCurrentModuleDataAsync()
@@ -337,7 +337,7 @@ namespace Item.Ralvitia.ObjectService
 
         public ControllerData GetCurrentControllerData()
         {
-            return CurrentController.Clone() as ControllerData;
+            return CurrentController.Clone();
         }
 
         #endregion ControllerInfo
