@@ -225,7 +225,7 @@ namespace Item.Ralvitia.ObjectService
         {
             // LanguageID is compared with the culture's two-letter ISO name, for example "de" or
             // "en", not with a full culture name such as "de-DE".
-            item.Translation.LanguageModel lang = Languages.Where(x => x.Culture.TwoLetterISOLanguageName == LanguageID).FirstOrDefault();
+            LanguageModel lang = Languages.Where(x => x.Culture.TwoLetterISOLanguageName == LanguageID).FirstOrDefault();
 
             if (lang != null)
             {
