@@ -339,9 +339,9 @@ namespace Item.Ralvitia.ObjectService
 
             if (Movement != MovementMode.NormalStop && Movement != MovementMode.NotAus)
             {
-                // This value is the status word, despite the variable name. Its
-                // ReferenzPositionSet and EndstufeAktiv bits gate the moves below.
-                uint _ReglerFreigabeSelector = GetComObjectValue<uint>(ComObjectType.STATUSWORD);
+                // The ReferenzPositionSet and EndstufeAktiv bits of the status word gate the moves
+                // below.
+                uint statusWord = GetComObjectValue<uint>(ComObjectType.STATUSWORD);
 
                 // DIN 4 and DIN 5 are only required when the current controller type asks for
                 // them.
@@ -362,7 +362,7 @@ namespace Item.Ralvitia.ObjectService
                 // moves may run unreferenced.
                 if (Movement == MovementMode.MoveToWaypoint || Movement == MovementMode.MoveToPosition)
                 {
-                    if ((_ReglerFreigabeSelector & (uint)StatusWord.ReferenzPositionSet) == 0)
+                    if ((statusWord & (uint)StatusWord.ReferenzPositionSet) == 0)
                     {
                         MovementStatus = MovementStatus.NOREFERENCE;
                         LogEvent("SendMovementCommandToController - No reference position.", (int)LogErrorCodes.NoReferencePosition, true, LogType.Error, null);
@@ -376,7 +376,7 @@ namespace Item.Ralvitia.ObjectService
                 // Calibration jobs are exempt from the power-stage check, since they switch the
                 // stage themselves.
                 if (Movement != MovementMode.CalibrateMotor && Movement != MovementMode.CalibrateAngleEncoder && Movement != MovementMode.CalibrateMotorVoltage && Movement != MovementMode.CalibrateExtents) {
-                    if ((_ReglerFreigabeSelector & (uint)StatusWord.EndstufeAktiv) == 0)
+                    if ((statusWord & (uint)StatusWord.EndstufeAktiv) == 0)
                     {
                         MovementStatus = MovementStatus.NOENABLE;
                         LogEvent("SendMovementCommandToController - Controller not enabled.", (int)LogErrorCodes.ControllerNotEnabled, true, LogType.Error, null);
