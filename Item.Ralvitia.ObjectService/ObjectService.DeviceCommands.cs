@@ -423,7 +423,7 @@ namespace Item.Ralvitia.ObjectService
 
                         // The final status depends on the identification status read just above,
                         // not on Error.
-                        SetMovementStatus(IdentMOKStatus.HasFlag(Item.Ralvitia.ObjectService.IdentMOKStatus.IdentSuccess) ? Item.Ralvitia.ObjectService.MovementStatus.NORMALEND : Item.Ralvitia.ObjectService.MovementStatus.ERROR);
+                        SetMovementStatus(IdentMOKStatus.HasFlag(IdentMOKStatus.IdentSuccess) ? MovementStatus.NORMALEND : MovementStatus.ERROR);
 
                         WriteComObject(ComObjectType.SWENDSWITCHMINIMUMH, Math.Max(-100000.0, SWENDSWITCHMINIMUMH));
                         WriteComObject(ComObjectType.SWENDSWITCHMAXIMUMH, Math.Min(100000.0, SWENDSWITCHMAXIMUMH));
