@@ -166,12 +166,12 @@ namespace Item.Ralvitia.ObjectService
                     {
                         try
                         {
-                            foreach (var item2 in Port)
+                            foreach (var port in Port)
                             {
                                 try
                                 {
                                     string target = netw + i.ToString();
-                                    PortChecker.Send(Message, Message.Length, target, item2);
+                                    PortChecker.Send(Message, Message.Length, target, port);
                                 }
                                 catch (Exception ex)
                                 {
@@ -290,12 +290,12 @@ namespace Item.Ralvitia.ObjectService
                     {
                         try
                         {
-                            foreach (var item2 in Port)
+                            foreach (var port in Port)
                             {
                                 try
                                 {
                                     string target = netw + i.ToString();
-                                    PortChecker.Send(Message, Message.Length, target, item2);
+                                    PortChecker.Send(Message, Message.Length, target, port);
                                 }
                                 catch (Exception ex)
                                 {
