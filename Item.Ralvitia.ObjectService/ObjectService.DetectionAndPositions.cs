@@ -475,7 +475,7 @@ namespace Item.Ralvitia.ObjectService
             }
 
             ret.FSMType = ((FsmType)iFsmType).ToString();
-            ret.TechModuleType = ((TechModuleType)(int)iTechModType1).ToString() + " " + ((TechModuleType)(int)iTechModType2).ToString();
+            ret.TechModuleType = ((TechModuleType)iTechModType1).ToString() + " " + ((TechModuleType)iTechModType2).ToString();
             ret.Name = Name;
             ret.Model = CurrentController.ArsType;
             ret.ControllerName = CurrentController.ShortName;
