@@ -395,9 +395,8 @@ namespace Item.Ralvitia.ObjectService {
 							return null;
 						}
 						UInt32 Offset = 0;
-						// MaxReadErrors is used as the slot count, so every slot up to that bound
-						// is read, including NULL entries.
-						for (Int32 Slot = 0; Slot < MaxReadErrors; Slot++) {
+						// All 10 slots are read, including NULL entries.
+						for (Int32 Slot = 0; Slot < 10; Slot++) {
 							Int32 PNUID = GetComObjectValue<Int32>((ComObjectType)(327697 + Slot));
 							// Unpacks the layout written by EditTelegramStructure: the upper 16
 							// bits are the PNU and bits 8..15 the sub-index. Example: 0x12340200
@@ -428,7 +427,7 @@ namespace Item.Ralvitia.ObjectService {
 							return null;
 						}
 						UInt32 OffsetW = 0;
-						for (Int32 Slot = 0; Slot < MaxReadErrors; Slot++) {
+						for (Int32 Slot = 0; Slot < 10; Slot++) {
 							Int32 PNUID = GetComObjectValue<Int32>((ComObjectType)(327713 + Slot));
 							// Uses the same bit layout as the receive branch, applied to the send
 							// slot objects.
