@@ -773,10 +773,10 @@ namespace Item.Ralvitia.ObjectService {
 		/// <returns>   <see cref="Logger.LogErrorCodes.OK" />  : If Writing was successful</returns>
 		public LogErrorCodes SetNewLimitSwitch(Int32 LimitSwitchProductNumber) {
 			try {
-				LimitSwitchData RetVal = GetLimitSwitchData(LimitSwitchProductNumber);
+				LimitSwitchData LimitSwitch = GetLimitSwitchData(LimitSwitchProductNumber);
 				// An unknown number raises LimitSwitchChanged with null and still returns OK.
-				if (RetVal != null) {
-					WriteLimitSwitch(RetVal);
+				if (LimitSwitch != null) {
+					WriteLimitSwitch(LimitSwitch);
 					UpdateCurrentLimitSwitchObject();
 				}
 				else {
