@@ -1027,7 +1027,7 @@ namespace Item.Ralvitia.ObjectService
                     msg = "USB: " + USBIndex.ToString();
                     break;
             }
-            LogEvent("Connecting to RALVITIA via: " + msg, _ErrorCode : 40);
+            LogEvent("Connecting to RALVITIA via: " + msg, _ErrorCode : (int)LogErrorCodes.ConnectionAttempt);
 
             var connectStarted = DateTime.UtcNow;
             // Polls every 50 ms until ComStatus leaves TRYCONNECTION or CONNECT_TIMEOUT ms pass;

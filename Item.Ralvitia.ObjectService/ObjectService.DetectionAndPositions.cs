@@ -81,7 +81,7 @@ namespace Item.Ralvitia.ObjectService
                             else WriteComObject((ComObjectType)item.ID, item.Value);
                         }catch (Exception ex)
                         {
-                            LogEvent("Exception while reading file on ComObject: " + item.Name + " with value: " + item.Value, 0x9, true, LogType.Warn, ex);
+                            LogEvent("Exception while reading file on ComObject: " + item.Name + " with value: " + item.Value, (int)LogErrorCodes.IMD_IMS_Read_BadFormat, true, LogType.Warn, ex);
                         }
                     }
                     foreach (var item in Data.iMS.ComObjectArrays)
@@ -98,7 +98,7 @@ namespace Item.Ralvitia.ObjectService
                         }
                         catch (Exception ex)
                         {
-                            LogEvent("Exception while reading file on ComObject: " + item.Name + " with value: " + item.Value, 0x9, true, LogType.Warn, ex);
+                            LogEvent("Exception while reading file on ComObject: " + item.Name + " with value: " + item.Value, (int)LogErrorCodes.IMD_IMS_Read_BadFormat, true, LogType.Warn, ex);
                             continue;
                         }
                     }

@@ -228,7 +228,7 @@ namespace Item.Ralvitia.ObjectService {
 			// unsupported link.
 			if (ConnectInfo.ConnectMethod != ComDeviceType.RS232 && ConnectInfo.ConnectMethod != ComDeviceType.USB) {
 				UnsubscribeFromTelegram();
-				LogEvent("Telegram Data can only be read with a serial connection.", 52, true, Logger.LogType.Warn);
+				LogEvent("Telegram Data can only be read with a serial connection.", (int)LogErrorCodes.TelegramNoSerialDevice, true, Logger.LogType.Warn);
 			}
 			return false;
 		}

@@ -736,7 +736,7 @@ namespace Item.Ralvitia.ObjectService{
 							}
 							else
 							{
-								LogEvent("Connection attempt #" + ConnectionAttempts + " failed", 41, false, LogType.Warn, null);
+								LogEvent("Connection attempt #" + ConnectionAttempts + " failed", (int)LogErrorCodes.ConnectionAttemptFailed, false, LogType.Warn, null);
 
 								// Both outcomes count toward the limit: a Connect that returns
 								// NONE and a Connect that throws. The third failure in either form
@@ -747,19 +747,19 @@ namespace Item.Ralvitia.ObjectService{
 									ComStatus = ComStatus.OFFLINE;
 									OnStopConnection(true);
 
-									LogEvent("Maximum attempts reached, going offline", 42, false, LogType.Error, null);
+									LogEvent("Maximum attempts reached, going offline", (int)LogErrorCodes.ConnectionLastTryFailed, false, LogType.Error, null);
 
 								}
 							}
 						}
 						catch (Exception e)
 						{
-							LogEvent("Connection attempt #" + ConnectionAttempts + " failed", 41, true, LogType.Warn, e);
+							LogEvent("Connection attempt #" + ConnectionAttempts + " failed", (int)LogErrorCodes.ConnectionAttemptFailed, true, LogType.Warn, e);
 							if (ConnectionAttempts >= MaxConnectionAttempts)
 							{
 								ComStatus = ComStatus.OFFLINE;
 								OnStopConnection(true);
-								LogEvent("Maximum attempts reached, going offline", 42, false, LogType.Error, e);
+								LogEvent("Maximum attempts reached, going offline", (int)LogErrorCodes.ConnectionLastTryFailed, false, LogType.Error, e);
 
 							}
 						}
