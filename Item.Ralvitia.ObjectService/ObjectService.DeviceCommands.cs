@@ -479,7 +479,7 @@ namespace Item.Ralvitia.ObjectService
                     {
                         // AUTOPARAM 1 and 2 start the two automatic calibrations. Writing 0 in the
                         // stop path cancels them.
-                        Error = WriteComObject(ComObjectType.AUTOPARAM, 1);
+                        Error = WriteComObject(ComObjectType.AUTOPARAM, (int)AutoParam2C8.MOTOR_ID_I);
                         LogEvent("Switching Movement: " + this.MovementMode.ToString() + " -> " + Movement.ToString(), (int)LogErrorCodes.MovementCommand, false, LogType.Info, null);
                         this.MovementMode = Movement;
 
@@ -502,7 +502,7 @@ namespace Item.Ralvitia.ObjectService
 
                 case MovementMode.CalibrateAngleEncoder:
                     {
-                        Error = WriteComObject(ComObjectType.AUTOPARAM, 2);
+                        Error = WriteComObject(ComObjectType.AUTOPARAM, (int)AutoParam2C8.MOTOR_ID_W);
                         LogEvent("Switching Movement: " + this.MovementMode.ToString() + " -> " + Movement.ToString(), (int)LogErrorCodes.MovementCommand, false, LogType.Info, null);
                         this.MovementMode = Movement;
 
@@ -685,7 +685,7 @@ namespace Item.Ralvitia.ObjectService
 
                 case MovementMode.CalibrateMotorVoltage:
                 case MovementMode.CalibrateAngleEncoder:
-                    WriteComObject(ComObjectType.AUTOPARAM, 0);
+                    WriteComObject(ComObjectType.AUTOPARAM, (int)AutoParam2C8.STOP_AUTO_PARAM);
                     break;
 
                 case MovementMode.MoveBackwards:
