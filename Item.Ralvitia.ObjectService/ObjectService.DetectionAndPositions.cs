@@ -505,7 +505,6 @@ namespace Item.Ralvitia.ObjectService
                     // Errors such as the socket being closed are swallowed, and the loop ends once
                     // UDPServerRunning is cleared.
                     var recv = await PortChecker.ReceiveAsync();
-                    var recvMess = Encoding.UTF8.GetString(recv.Buffer);
                     RespondingUDPEndpoints.Add(new ConnectionURL()
                     {
                         IP = recv.RemoteEndPoint.Address.ToString(),
