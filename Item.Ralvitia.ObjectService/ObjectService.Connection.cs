@@ -277,7 +277,7 @@ namespace Item.Ralvitia.ObjectService
                     CacheReads++;
                     // Progress is reads over MAXPOSITIONS, clamped to 0..100. Example: 30 reads of
                     // 120 positions gives 25.
-                    PositionCachePercentage = Math.Min(100, Math.Max(0, (int)(((double)CacheReads / (double)ObjectService.MAXPOSITIONS) * 100)));
+                    PositionCachePercentage = Math.Min(100, Math.Max(0, (int)(((double)CacheReads / MAXPOSITIONS) * 100)));
                 }
                 LastCachedPositionIndex = loadPos;
             }
@@ -288,7 +288,7 @@ namespace Item.Ralvitia.ObjectService
                 if (CacheReads < MAXPOSITIONS)
                 {
                     CacheReads++;
-                    PositionCachePercentage = Math.Min(100, Math.Max(0, (int)(((double)CacheReads / (double)ObjectService.MAXPOSITIONS) *100)));
+                    PositionCachePercentage = Math.Min(100, Math.Max(0, (int)(((double)CacheReads / MAXPOSITIONS) *100)));
                 }
                 LastCachedPositionIndex = emptyPos;
             }
@@ -437,9 +437,9 @@ namespace Item.Ralvitia.ObjectService
             }
             else
             {
-                // Without bit 0x00001000 in the status word the movement is stopped before the
+                // Without EndstufeAktiv in the status word the movement is stopped before the
                 // ramp continues.
-                if ((statusword & 0x00001000) == 0)
+                if ((statusword & (uint)StatusWord.EndstufeAktiv) == 0)
                 {
                     //No enabled bit
                     Movement_AnfahrenStop();
@@ -1027,23 +1027,23 @@ namespace Item.Ralvitia.ObjectService
                     msg = "USB: " + USBIndex.ToString();
                     break;
             }
-            LogEvent("Connecting to RALVITIA via: " + msg, _ErrorCode : 40);
+            LogEvent("Connecting to RALVITIA via: " + msg, _ErrorCode : (int)LogErrorCodes.ConnectionAttempt);
 
-            var connectTimeout = DateTime.UtcNow;
+            var connectStarted = DateTime.UtcNow;
             // Polls every 50 ms until ComStatus leaves TRYCONNECTION or CONNECT_TIMEOUT ms pass;
             // this blocks the calling thread.
-            while (ComStatus == ComStatus.TRYCONNECTION && (DateTime.UtcNow - connectTimeout).TotalMilliseconds < ObjectService.CONNECT_TIMEOUT)
+            while (ComStatus == ComStatus.TRYCONNECTION && (DateTime.UtcNow - connectStarted).TotalMilliseconds < ObjectService.CONNECT_TIMEOUT)
             {
                 Thread.Sleep(50);
             }
-            if (this.ComStatus == Item.Ralvitia.ObjectService.ComStatus.CONNECTED)
+            if (this.ComStatus == ComStatus.CONNECTED)
             {
 			   return LogErrorCodes.OK;
             }
 
             // Still TRYCONNECTION after the wait means timeout; any other status apart from
             // CONNECTED means the attempt failed.
-            if (this.ComStatus == Item.Ralvitia.ObjectService.ComStatus.TRYCONNECTION)
+            if (this.ComStatus == ComStatus.TRYCONNECTION)
             {
                return LogErrorCodes.CommandTimeout; 
             }
@@ -1128,12 +1128,12 @@ namespace Item.Ralvitia.ObjectService
         /// <returns></returns>
         public List<LimitSwitchData> GetLimitSwitchList()
         {
-            List<LimitSwitchData> sensors = new List<LimitSwitchData>();
+            List<LimitSwitchData> limitSwitches = new List<LimitSwitchData>();
             foreach (var c in itemProducts.LimitSwitchList)
             {
-                sensors.Add(c.Clone());
+                limitSwitches.Add(c.Clone());
             }
-            return sensors;
+            return limitSwitches;
         }
 
         /// <summary>
@@ -1142,12 +1142,12 @@ namespace Item.Ralvitia.ObjectService
         /// <returns></returns>
         public List<ModuleData> GetModuleList()
         {
-            List<ModuleData> sensors = new List<ModuleData>();
+            List<ModuleData> modules = new List<ModuleData>();
             foreach (var c in itemProducts.ModuleList)
             {
-                sensors.Add(c.Clone());
+                modules.Add(c.Clone());
             }
-            return sensors;
+            return modules;
         }
 
         /// <summary>
@@ -1156,12 +1156,12 @@ namespace Item.Ralvitia.ObjectService
         /// <returns></returns>
         public List<ControllerData> GetControllerList()
         {
-            List<ControllerData> sensors = new List<ControllerData>();
+            List<ControllerData> controllers = new List<ControllerData>();
             foreach (var c in itemProducts.ControllerList)
             {
-                sensors.Add(c.Clone());
+                controllers.Add(c.Clone());
             }
-            return sensors;
+            return controllers;
         }
 
         /// <summary>

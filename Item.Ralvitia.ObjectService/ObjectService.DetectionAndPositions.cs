@@ -81,7 +81,7 @@ namespace Item.Ralvitia.ObjectService
                             else WriteComObject((ComObjectType)item.ID, item.Value);
                         }catch (Exception ex)
                         {
-                            LogEvent("Exception while reading file on ComObject: " + item.Name + " with value: " + item.Value, 0x9, true, LogType.Warn, ex);
+                            LogEvent("Exception while reading file on ComObject: " + item.Name + " with value: " + item.Value, (int)LogErrorCodes.IMD_IMS_Read_BadFormat, true, LogType.Warn, ex);
                         }
                     }
                     foreach (var item in Data.iMS.ComObjectArrays)
@@ -98,7 +98,7 @@ namespace Item.Ralvitia.ObjectService
                         }
                         catch (Exception ex)
                         {
-                            LogEvent("Exception while reading file on ComObject: " + item.Name + " with value: " + item.Value, 0x9, true, LogType.Warn, ex);
+                            LogEvent("Exception while reading file on ComObject: " + item.Name + " with value: " + item.Value, (int)LogErrorCodes.IMD_IMS_Read_BadFormat, true, LogType.Warn, ex);
                             continue;
                         }
                     }
@@ -166,12 +166,12 @@ namespace Item.Ralvitia.ObjectService
                     {
                         try
                         {
-                            foreach (var item2 in Port)
+                            foreach (var port in Port)
                             {
                                 try
                                 {
                                     string target = netw + i.ToString();
-                                    PortChecker.Send(Message, Message.Length, target, item2);
+                                    PortChecker.Send(Message, Message.Length, target, port);
                                 }
                                 catch (Exception ex)
                                 {
@@ -290,12 +290,12 @@ namespace Item.Ralvitia.ObjectService
                     {
                         try
                         {
-                            foreach (var item2 in Port)
+                            foreach (var port in Port)
                             {
                                 try
                                 {
                                     string target = netw + i.ToString();
-                                    PortChecker.Send(Message, Message.Length, target, item2);
+                                    PortChecker.Send(Message, Message.Length, target, port);
                                 }
                                 catch (Exception ex)
                                 {
@@ -475,7 +475,7 @@ namespace Item.Ralvitia.ObjectService
             }
 
             ret.FSMType = ((FsmType)iFsmType).ToString();
-            ret.TechModuleType = ((TechModuleType)(int)iTechModType1).ToString() + " " + ((TechModuleType)(int)iTechModType2).ToString();
+            ret.TechModuleType = ((TechModuleType)iTechModType1).ToString() + " " + ((TechModuleType)iTechModType2).ToString();
             ret.Name = Name;
             ret.Model = CurrentController.ArsType;
             ret.ControllerName = CurrentController.ShortName;
@@ -505,7 +505,6 @@ namespace Item.Ralvitia.ObjectService
                     // Errors such as the socket being closed are swallowed, and the loop ends once
                     // UDPServerRunning is cleared.
                     var recv = await PortChecker.ReceiveAsync();
-                    var recvMess = Encoding.UTF8.GetString(recv.Buffer);
                     RespondingUDPEndpoints.Add(new ConnectionURL()
                     {
                         IP = recv.RemoteEndPoint.Address.ToString(),

@@ -339,9 +339,9 @@ namespace Item.Ralvitia.ObjectService
 
             if (Movement != MovementMode.NormalStop && Movement != MovementMode.NotAus)
             {
-                // This value is the status word, despite the variable name. Its
-                // ReferenzPositionSet and EndstufeAktiv bits gate the moves below.
-                uint _ReglerFreigabeSelector = GetComObjectValue<uint>(ComObjectType.STATUSWORD);
+                // The ReferenzPositionSet and EndstufeAktiv bits of the status word gate the moves
+                // below.
+                uint statusWord = GetComObjectValue<uint>(ComObjectType.STATUSWORD);
 
                 // DIN 4 and DIN 5 are only required when the current controller type asks for
                 // them.
@@ -362,7 +362,7 @@ namespace Item.Ralvitia.ObjectService
                 // moves may run unreferenced.
                 if (Movement == MovementMode.MoveToWaypoint || Movement == MovementMode.MoveToPosition)
                 {
-                    if ((_ReglerFreigabeSelector & (uint)StatusWord.ReferenzPositionSet) == 0)
+                    if ((statusWord & (uint)StatusWord.ReferenzPositionSet) == 0)
                     {
                         MovementStatus = MovementStatus.NOREFERENCE;
                         LogEvent("SendMovementCommandToController - No reference position.", (int)LogErrorCodes.NoReferencePosition, true, LogType.Error, null);
@@ -376,7 +376,7 @@ namespace Item.Ralvitia.ObjectService
                 // Calibration jobs are exempt from the power-stage check, since they switch the
                 // stage themselves.
                 if (Movement != MovementMode.CalibrateMotor && Movement != MovementMode.CalibrateAngleEncoder && Movement != MovementMode.CalibrateMotorVoltage && Movement != MovementMode.CalibrateExtents) {
-                    if ((_ReglerFreigabeSelector & (uint)StatusWord.EndstufeAktiv) == 0)
+                    if ((statusWord & (uint)StatusWord.EndstufeAktiv) == 0)
                     {
                         MovementStatus = MovementStatus.NOENABLE;
                         LogEvent("SendMovementCommandToController - Controller not enabled.", (int)LogErrorCodes.ControllerNotEnabled, true, LogType.Error, null);
@@ -423,7 +423,7 @@ namespace Item.Ralvitia.ObjectService
 
                         // The final status depends on the identification status read just above,
                         // not on Error.
-                        SetMovementStatus(IdentMOKStatus.HasFlag(Item.Ralvitia.ObjectService.IdentMOKStatus.IdentSuccess) ? Item.Ralvitia.ObjectService.MovementStatus.NORMALEND : Item.Ralvitia.ObjectService.MovementStatus.ERROR);
+                        SetMovementStatus(IdentMOKStatus.HasFlag(IdentMOKStatus.IdentSuccess) ? MovementStatus.NORMALEND : MovementStatus.ERROR);
 
                         WriteComObject(ComObjectType.SWENDSWITCHMINIMUMH, Math.Max(-100000.0, SWENDSWITCHMINIMUMH));
                         WriteComObject(ComObjectType.SWENDSWITCHMAXIMUMH, Math.Min(100000.0, SWENDSWITCHMAXIMUMH));
@@ -479,7 +479,7 @@ namespace Item.Ralvitia.ObjectService
                     {
                         // AUTOPARAM 1 and 2 start the two automatic calibrations. Writing 0 in the
                         // stop path cancels them.
-                        Error = WriteComObject(ComObjectType.AUTOPARAM, 1);
+                        Error = WriteComObject(ComObjectType.AUTOPARAM, (int)AutoParam2C8.MOTOR_ID_I);
                         LogEvent("Switching Movement: " + this.MovementMode.ToString() + " -> " + Movement.ToString(), (int)LogErrorCodes.MovementCommand, false, LogType.Info, null);
                         this.MovementMode = Movement;
 
@@ -502,7 +502,7 @@ namespace Item.Ralvitia.ObjectService
 
                 case MovementMode.CalibrateAngleEncoder:
                     {
-                        Error = WriteComObject(ComObjectType.AUTOPARAM, 2);
+                        Error = WriteComObject(ComObjectType.AUTOPARAM, (int)AutoParam2C8.MOTOR_ID_W);
                         LogEvent("Switching Movement: " + this.MovementMode.ToString() + " -> " + Movement.ToString(), (int)LogErrorCodes.MovementCommand, false, LogType.Info, null);
                         this.MovementMode = Movement;
 
@@ -685,7 +685,7 @@ namespace Item.Ralvitia.ObjectService
 
                 case MovementMode.CalibrateMotorVoltage:
                 case MovementMode.CalibrateAngleEncoder:
-                    WriteComObject(ComObjectType.AUTOPARAM, 0);
+                    WriteComObject(ComObjectType.AUTOPARAM, (int)AutoParam2C8.STOP_AUTO_PARAM);
                     break;
 
                 case MovementMode.MoveBackwards:

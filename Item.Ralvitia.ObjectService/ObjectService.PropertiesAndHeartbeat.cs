@@ -403,7 +403,7 @@ namespace Item.Ralvitia.ObjectService{
         double SubscriptionInterval = 10;
 		double CacheValidIntervalInMins = 5;
 		int IdleWorkInterval = 5;
-		System.Random rand = new System.Random();
+		Random rand = new Random();
 
 		List<ComObjectType> UpdateBacklog = new List<ComObjectType>();
 		object PointerAccessLocker = new object();
@@ -709,11 +709,11 @@ namespace Item.Ralvitia.ObjectService{
 				else if (ComStatus == ComStatus.TRYCONNECTION)
 				{
 					// Stuff what we want to for connection
-					var secondsSinceLastUpdateConnection = (DateTime.UtcNow - LastUpdateConnection).TotalMilliseconds;
+					var millisecondsSinceLastUpdateConnection = (DateTime.UtcNow - LastUpdateConnection).TotalMilliseconds;
 					// An UpdateConnectionInterval of zero or below disables connection attempts
 					// while in TRYCONNECTION. Unlike the other timers, this stamp gets no random
 					// offset.
-					if ((UpdateConnectionInterval > 0) && (secondsSinceLastUpdateConnection >= UpdateConnectionInterval))
+					if ((UpdateConnectionInterval > 0) && (millisecondsSinceLastUpdateConnection >= UpdateConnectionInterval))
 					{
 						LastUpdateConnection = DateTime.UtcNow;
 						ConnectionAttempts++;
@@ -736,30 +736,30 @@ namespace Item.Ralvitia.ObjectService{
 							}
 							else
 							{
-								LogEvent("Connection attempt #" + ConnectionAttempts + " failed", 41, false, LogType.Warn, null);
+								LogEvent("Connection attempt #" + ConnectionAttempts + " failed", (int)LogErrorCodes.ConnectionAttemptFailed, false, LogType.Warn, null);
 
 								// Both outcomes count toward the limit: a Connect that returns
 								// NONE and a Connect that throws. The third failure in either form
 								// switches to OFFLINE and stops the connection. ConnectionAttempts
 								// is not reset anywhere in this loop.
-								if (ConnectionAttempts >= 3)
+								if (ConnectionAttempts >= MaxConnectionAttempts)
 								{
 									ComStatus = ComStatus.OFFLINE;
 									OnStopConnection(true);
 
-									LogEvent("Maximum attempts reached, going offline", 42, false, LogType.Error, null);
+									LogEvent("Maximum attempts reached, going offline", (int)LogErrorCodes.ConnectionLastTryFailed, false, LogType.Error, null);
 
 								}
 							}
 						}
 						catch (Exception e)
 						{
-							LogEvent("Connection attempt #" + ConnectionAttempts + " failed", 41, true, LogType.Warn, e);
-							if (ConnectionAttempts >= 3)
+							LogEvent("Connection attempt #" + ConnectionAttempts + " failed", (int)LogErrorCodes.ConnectionAttemptFailed, true, LogType.Warn, e);
+							if (ConnectionAttempts >= MaxConnectionAttempts)
 							{
 								ComStatus = ComStatus.OFFLINE;
 								OnStopConnection(true);
-								LogEvent("Maximum attempts reached, going offline", 42, false, LogType.Error, e);
+								LogEvent("Maximum attempts reached, going offline", (int)LogErrorCodes.ConnectionLastTryFailed, false, LogType.Error, e);
 
 							}
 						}
