@@ -9,7 +9,7 @@ namespace Item.Ralvitia.ObjectService
 		/// will work everywhere.
 		/// </summary>
 		private void BeforeSettingComObjectValue(
-			Item.Ralvitia.ObjectService.ComObject Object,
+			ComObject Object,
 			ref object Value)
 		{
 			// Only Controller registers are adjusted. Value is passed by ref, so the caller writes
@@ -107,7 +107,7 @@ namespace Item.Ralvitia.ObjectService
 		/// then things will work everywhere.
 		/// </summary>
 		private void AfterSettingComObjectValue(
-			Item.Ralvitia.ObjectService.ComObject Object)
+			ComObject Object)
 		{
 			switch (Object.RegisterType)
 			{
@@ -200,7 +200,7 @@ namespace Item.Ralvitia.ObjectService
 		}
 
 		private void BeforeWritingComObjectValueToController(
-			Item.Ralvitia.ObjectService.ComObject Object)
+			ComObject Object)
 		{
 			// At the moment, this doesn't do anything, but we leave it in as our
 			// "choke point" for before writes, and so it's easy for us to add something
@@ -211,7 +211,7 @@ namespace Item.Ralvitia.ObjectService
 		/// After writing a COM object's value to the controller take steps to ensure
 		/// dependent values are kept consistent and raise the changed events.
 		/// </summary>
-		private void AfterWritingComObjectValueToController(Item.Ralvitia.ObjectService.ComObject Object)
+		private void AfterWritingComObjectValueToController(ComObject Object)
 		{
 			if (Object.RegisterType == RegisterType.Controller)
 			{
@@ -275,7 +275,7 @@ namespace Item.Ralvitia.ObjectService
 			}
 		}
 
-		private void AfterReadingComObjectFromController(Item.Ralvitia.ObjectService.ComObject Object)
+		private void AfterReadingComObjectFromController(ComObject Object)
 		{
 			if (Object.RegisterType == RegisterType.Controller)
 			{
@@ -338,7 +338,7 @@ namespace Item.Ralvitia.ObjectService
 			}
 		}
 
-		private LogErrorCodes SendComObjectToController_Internal(Item.Ralvitia.ObjectService.ComObject Object)
+		private LogErrorCodes SendComObjectToController_Internal(ComObject Object)
 		{
 			if (Object == null)
 			{
@@ -394,8 +394,8 @@ namespace Item.Ralvitia.ObjectService
 			return LogError;
 		}
 
-		private Item.Ralvitia.ObjectService.ComObject ReadComObjectFromController_Internal(
-			Item.Ralvitia.ObjectService.ComObjectType ObjectType)
+		private ComObject ReadComObjectFromController_Internal(
+			ComObjectType ObjectType)
 		{
 			// This method reads a single register, or a split register, and does nothing
 			// but put the value on the wire.
@@ -405,7 +405,7 @@ namespace Item.Ralvitia.ObjectService
 				return null;
 			}
 
-			Item.Ralvitia.ObjectService.ComObject Object = this.ComObjects[ObjectType];
+			ComObject Object = this.ComObjects[ObjectType];
 
 			LogErrorCodes LogError = LogErrorCodes.NoRead_UnknownError;
 			// IDs outside the range 1 to 0x00FEFFFF are not plain registers. Of those, only
@@ -534,7 +534,7 @@ namespace Item.Ralvitia.ObjectService
 		}
 
 		private LogErrorCodes WriteSingleRegisterInController_Internal(
-			Item.Ralvitia.ObjectService.ComObject Object)
+			ComObject Object)
 		{
 			if( this.CheckComObjectDoesNotExistOnController(Object.ID))
 			{
@@ -670,7 +670,7 @@ namespace Item.Ralvitia.ObjectService
 		}
 
 		private LogErrorCodes ReadSingleRegisterFromController_Internal(
-			Item.Ralvitia.ObjectService.ComObject Object)
+			ComObject Object)
 		{
 			if( this.CheckComObjectDoesNotExistOnController(Object.ID))
 			{
@@ -826,12 +826,12 @@ namespace Item.Ralvitia.ObjectService
 		/// </summary>
 		/// <returns></returns>
 		private bool ReadMinMaxFromController_Internal(
-			Item.Ralvitia.ObjectService.ComObject Object)
+			ComObject Object)
 		{
 			bool ret = false;
 
-			Object.SetFlag(Item.Ralvitia.ObjectService.ComStatusFlags.MINNOTREADABLE);
-			Object.SetFlag(Item.Ralvitia.ObjectService.ComStatusFlags.MAXNOTREADABLE);
+			Object.SetFlag(ComStatusFlags.MINNOTREADABLE);
+			Object.SetFlag(ComStatusFlags.MAXNOTREADABLE);
 
 			int Min = int.MinValue;
 			int Max = int.MaxValue;
@@ -846,7 +846,7 @@ namespace Item.Ralvitia.ObjectService
 
 			if (TransactionReturnValue == 1)
 			{
-				Object.ClearFlag(Item.Ralvitia.ObjectService.ComStatusFlags.MINNOTREADABLE);
+				Object.ClearFlag(ComStatusFlags.MINNOTREADABLE);
 				ret = true;
 			}
 			else if (TransactionReturnValue == 0)
@@ -887,7 +887,7 @@ namespace Item.Ralvitia.ObjectService
 
 			if (TransactionReturnValue == 1)
 			{
-				Object.ClearFlag(Item.Ralvitia.ObjectService.ComStatusFlags.MAXNOTREADABLE);
+				Object.ClearFlag(ComStatusFlags.MAXNOTREADABLE);
 				// ret is true only when the min read succeeded. A failed max read leaves it as it
 				// was, so limits are applied whenever the min is readable, with int.MaxValue as
 				// the max if the max read failed.
@@ -931,7 +931,7 @@ namespace Item.Ralvitia.ObjectService
 				Object.SetMinMax(Min, Max);
 			}
 
-			Object.SetFlag(Item.Ralvitia.ObjectService.ComStatusFlags.MINMAXVALID);
+			Object.SetFlag(ComStatusFlags.MINMAXVALID);
 
 			// The method always returns true, whatever the outcome of the reads.
 			return true;
@@ -946,9 +946,9 @@ namespace Item.Ralvitia.ObjectService
 			// Compares the controller values with the stored ones and only marks differences with
 			// PARAMCHANGED; the stored values are left unchanged. A connection failure stops the
 			// whole pass, while other errors are logged and the pass goes on.
-			foreach (Item.Ralvitia.ObjectService.ComObject o in this.ComObjects.Values)
+			foreach (ComObject o in this.ComObjects.Values)
 			{
-				o.ClearFlag(Item.Ralvitia.ObjectService.ComStatusFlags.PARAMCHANGED);
+				o.ClearFlag(ComStatusFlags.PARAMCHANGED);
 
 				// This removes all of the weirdness that used to come back from the check on the
 				// wrappers when you called it in this way, because the ComObjects collection
@@ -1092,7 +1092,7 @@ namespace Item.Ralvitia.ObjectService
 			return this.ComObjects.ContainsKey(ObjectType) && this.ClearFlag(this.ComObjects[ObjectType], Flag);
 		}
 
-		internal bool SetMinMax(ComObject Object, System.Double min, System.Double max)
+		internal bool SetMinMax(ComObject Object, double min, double max)
 		{
 			if (Object != null)
 			{
@@ -1104,12 +1104,12 @@ namespace Item.Ralvitia.ObjectService
 			return false;
 		}
 
-		internal bool SetMinMax(ComObjectType ObjectType, System.Double min, System.Double max)
+		internal bool SetMinMax(ComObjectType ObjectType, double min, double max)
 		{
 			return this.ComObjects.ContainsKey(ObjectType) && this.SetMinMax(this.ComObjects[ObjectType], min, max);
 		}
 
-		internal bool SetMinMax(ComObject Object, System.Int32 min, System.Int32 max)
+		internal bool SetMinMax(ComObject Object, int min, int max)
 		{
 			if (Object != null)
 			{
@@ -1121,7 +1121,7 @@ namespace Item.Ralvitia.ObjectService
 			return false;
 		}
 
-		internal bool SetMinMax(ComObjectType ObjectType, System.Int32 min, System.Int32 max)
+		internal bool SetMinMax(ComObjectType ObjectType, int min, int max)
 		{
 			return this.ComObjects.ContainsKey(ObjectType) && this.SetMinMax(this.ComObjects[ObjectType], min, max);
 		}
@@ -1228,7 +1228,7 @@ namespace Item.Ralvitia.ObjectService
 					}
 					break;
 				case ComObjectType.BETRIEBSART:
-					Item.Ralvitia.ObjectService.BetriebsArt b = (BetriebsArt)o.GetValue<uint>();
+					BetriebsArt b = (BetriebsArt)o.GetValue<uint>();
 					if (this.CurrentState.BetriebsArt != b)
 					{
 						StateChanged = true;
