@@ -962,25 +962,25 @@ namespace Item.Ralvitia.ObjectService
 					continue;
 				}
 
-				int returnValue = 0;
-				int registerGroup = this.Connection.ReadComObjectFromController(
+				int readValue = 0;
+				int ret = this.Connection.ReadComObjectFromController(
 					o.RegisterType,
 					'R',
 					o.Index,
 					o.SubIndex,
-					ref returnValue
+					ref readValue
 				);
 
-				if (registerGroup == 1)
+				if (ret == 1)
 				{
-					if (returnValue != o.GetValue<int>())
+					if (readValue != o.GetValue<int>())
 					{
 						o.SetFlag(ComStatusFlags.PARAMCHANGED);
 					}
 
 					continue;
 				}
-				else if (registerGroup == 0)
+				else if (ret == 0)
 				{
 					if (this.IsConnected)
 					{
@@ -995,7 +995,7 @@ namespace Item.Ralvitia.ObjectService
 
 					return false;
 				}
-				else if (registerGroup == 2)
+				else if (ret == 2)
 				{
 					ComError ErrorValue = (ComError)this.GetConnectionErrorValue();
 					this.LogEvent(
@@ -1005,7 +1005,7 @@ namespace Item.Ralvitia.ObjectService
 						Logger.LogType.Error
 					);
 				}
-				else if (registerGroup == 3)
+				else if (ret == 3)
 				{
 					ComError ErrorValue = (ComError)this.GetConnectionErrorValue();
 					this.LogEvent(
@@ -1217,55 +1217,55 @@ namespace Item.Ralvitia.ObjectService
 			switch (o.ID)
 			{
 				case ComObjectType.STATUSWORD:
-					StatusWord s = (StatusWord)o.GetValue<uint>();
-					if (this.CurrentState.StatusWord != s)
+					StatusWord statusWord = (StatusWord)o.GetValue<uint>();
+					if (this.CurrentState.StatusWord != statusWord)
 					{
 						// Only the status word and the actual position are stored here. The other
 						// cases only report a change, and SendStatusChangedEvent then fills in
 						// their values.
-						this.CurrentState.StatusWord = s;
+						this.CurrentState.StatusWord = statusWord;
 						StateChanged = true;
 					}
 					break;
 				case ComObjectType.BETRIEBSART:
-					BetriebsArt b = (BetriebsArt)o.GetValue<uint>();
-					if (this.CurrentState.BetriebsArt != b)
+					BetriebsArt betriebsArt = (BetriebsArt)o.GetValue<uint>();
+					if (this.CurrentState.BetriebsArt != betriebsArt)
 					{
 						StateChanged = true;
 					}
 					break;
 				case ComObjectType.SWENDSWITCHMINIMUMH:
-					double d = o.GetValue<double>();
-					if (this.CurrentState.MinPosition != d)
+					double minPosition = o.GetValue<double>();
+					if (this.CurrentState.MinPosition != minPosition)
 					{
 						StateChanged = true;
 					}
 					break;
 				case ComObjectType.SWENDSWITCHMAXIMUMH:
-					double d1 = o.GetValue<double>();
-					if (this.CurrentState.MaxPosition != d1)
+					double maxPosition = o.GetValue<double>();
+					if (this.CurrentState.MaxPosition != maxPosition)
 					{
 						StateChanged = true;
 					}
 					break;
 
 				case ComObjectType.POSACTUAL:
-					double d2 = o.GetValue<double>();
-					if (this.CurrentState.CurrentPosition != d2)
+					double currentPosition = o.GetValue<double>();
+					if (this.CurrentState.CurrentPosition != currentPosition)
 					{
-						this.CurrentState.CurrentPosition = d2;
+						this.CurrentState.CurrentPosition = currentPosition;
 						StateChanged = true;
 					}
 					break;
 
 				case ComObjectType.IDENTMOKSTATUS:
 					IdentMOKStatus mokStatus = (IdentMOKStatus)(o.GetValue<int>() & 0X000000FF);
-					IdentMOKError mokState = (IdentMOKError)(o.GetValue<int>() & 0X0000FF00);
+					IdentMOKError mokError = (IdentMOKError)(o.GetValue<int>() & 0X0000FF00);
 					if (CurrentState.IdentMOKStatus != mokStatus)
 					{
 						StateChanged = true;
 					}
-					if (CurrentState.IdentMOKError != mokState)
+					if (CurrentState.IdentMOKError != mokError)
 					{
 						StateChanged = true;
 					}
