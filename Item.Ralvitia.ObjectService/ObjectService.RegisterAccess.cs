@@ -1,3 +1,5 @@
+using Item.Ralvitia.ComService;
+
 namespace Item.Ralvitia.ObjectService
 {
 	public sealed partial class ObjectService : IObjectService, System.IDisposable
@@ -240,9 +242,9 @@ namespace Item.Ralvitia.ObjectService
 						// where we're still not doing it right outside the parametrier.
 						// It doesn't hurt to retain it because the condition is
 						// checked first.
-						if (this.Get(ComObjectType.SPEEDSELECTIONMATRIX).GetValue<int>() != 545)
+						if (this.Get(ComObjectType.SPEEDSELECTIONMATRIX).GetValue<int>() != (int)SpeedSelectionMatrix.Acceleration)
 						{
-							this.WriteComObject(ComObjectType.SPEEDSELECTIONMATRIX, 545);
+							this.WriteComObject(ComObjectType.SPEEDSELECTIONMATRIX, (int)SpeedSelectionMatrix.Acceleration);
 						}
 
 						break;
@@ -253,9 +255,9 @@ namespace Item.Ralvitia.ObjectService
 						// where we're still not doing it right outside the parametrier.
 						// It doesn't hurt to retain it because the condition is
 						// checked first.
-						if (this.Get(ComObjectType.TORQUESELECTIONMATRIX).GetValue<int>() != 18)
+						if (this.Get(ComObjectType.TORQUESELECTIONMATRIX).GetValue<int>() != (int)TorqueSelectionMatrix.TorqueNoRamp)
 						{
-							this.WriteComObject(ComObjectType.TORQUESELECTIONMATRIX, 18);
+							this.WriteComObject(ComObjectType.TORQUESELECTIONMATRIX, (int)TorqueSelectionMatrix.TorqueNoRamp);
 						}
 
 						break;
@@ -600,7 +602,7 @@ namespace Item.Ralvitia.ObjectService
 						this.ComStatus = ComStatus.TRYCONNECTION;
 						this.LogEvent(
 							"ComObject: "+Object.ID+" = "+writeValue.ToString()+" - Unable to write - Connection failed", 
-							17,
+							(int)LogErrorCodes.NoWrite_ConnectionFailed,
 							true,
 							Logger.LogType.Error
 						);
@@ -625,7 +627,7 @@ namespace Item.Ralvitia.ObjectService
 						+ writeValue.ToString()
 						+ " - Unable to write - Error: "
 						+ ErrorValue.ToString(),
-						18,
+						(int)LogErrorCodes.NoWrite_ErrorReturned,
 						true,
 						Logger.LogType.Warn
 					);
@@ -642,7 +644,7 @@ namespace Item.Ralvitia.ObjectService
 						+ writeValue.ToString()
 						+ " - Unable to write - Unknown error: "
 						+ ErrorValue.ToString(),
-						19,
+						(int)LogErrorCodes.NoWrite_UnknownError,
 						true,
 						Logger.LogType.Error
 					);
@@ -656,7 +658,7 @@ namespace Item.Ralvitia.ObjectService
 					+ " = "
 					+ writeValue.ToString()
 					+ " - Unable to write - Unknown error.",
-					19,
+					(int)LogErrorCodes.NoWrite_UnknownError,
 					true,
 					Logger.LogType.Error
 				);
@@ -770,7 +772,7 @@ namespace Item.Ralvitia.ObjectService
 
 					this.LogEvent(
 						"ComObject: " + Object.ID + " = " + Object.GetValueForController().ToString() + " - Unable to read - Connection failed",
-						20,
+						(int)LogErrorCodes.NoRead_ConnectionFailed,
 						true,
 						Logger.LogType.Error
 					);
@@ -789,7 +791,7 @@ namespace Item.Ralvitia.ObjectService
 
 				this.LogEvent(
 					"ComObject: " + Object.ID + " = " + Object.GetValueForController().ToString() + " - Unable to read - Connection error: " + ErrorValue.ToString(),
-					21,
+					(int)LogErrorCodes.NoRead_ErrorReturned,
 					true,
 					Logger.LogType.Warn
 				);
@@ -803,7 +805,7 @@ namespace Item.Ralvitia.ObjectService
 
 				this.LogEvent(
 					"ComObject: " + Object.ID + " = " + Object.GetValueForController().ToString() + " - Unable to read - Unknown error: " + ErrorValue.ToString(),
-					22,
+					(int)LogErrorCodes.NoRead_UnknownError,
 					true,
 					Logger.LogType.Error
 				);
@@ -813,7 +815,7 @@ namespace Item.Ralvitia.ObjectService
 
 			this.LogEvent(
 				"ComObject: " + Object.ID + " = " + Object.GetValueForController().ToString() + " - Unable to read - Unknown error.",
-				22,
+				(int)LogErrorCodes.NoRead_UnknownError,
 				true,
 				Logger.LogType.Error
 			);
@@ -855,7 +857,7 @@ namespace Item.Ralvitia.ObjectService
 				{
 					this.LogEvent(
 						"ReadMinFromController: " + Object.ID + " - Unable to read - Connection failed",
-						20,
+						(int)LogErrorCodes.NoRead_ConnectionFailed,
 						false,
 						Logger.LogType.Error
 					);
@@ -870,7 +872,7 @@ namespace Item.Ralvitia.ObjectService
 				{
 					this.LogEvent(
 						"Min: " + Object.ID + " = " + Object.ToString() + " - Unable to read - Connection error: " + ErrorValue.ToString(),
-						21,
+						(int)LogErrorCodes.NoRead_ErrorReturned,
 						false,
 						Logger.LogType.Error
 					);
@@ -899,7 +901,7 @@ namespace Item.Ralvitia.ObjectService
 				{
 					this.LogEvent(
 						"ReadMaxFromController: " + Object.ID + " - Unable to read - Connection failed",
-						20,
+						(int)LogErrorCodes.NoRead_ConnectionFailed,
 						false,
 						Logger.LogType.Error
 					);
@@ -913,7 +915,7 @@ namespace Item.Ralvitia.ObjectService
 				{
 					this.LogEvent(
 						"Max: " + Object.ID + " = " + Object.ToString() + " - Unable to read - Connection error: " + ErrorValue.ToString(),
-						21,
+						(int)LogErrorCodes.NoRead_ErrorReturned,
 						false,
 						Logger.LogType.Error
 					);
@@ -987,7 +989,7 @@ namespace Item.Ralvitia.ObjectService
 						this.ComStatus = ComStatus.TRYCONNECTION;
 						this.LogEvent(
 							"ComObject: " + o.ID + " - Unable to read - Connection failed",
-							20,
+							(int)LogErrorCodes.NoRead_ConnectionFailed,
 							true,
 							Logger.LogType.Error
 						);
@@ -1000,7 +1002,7 @@ namespace Item.Ralvitia.ObjectService
 					ComError ErrorValue = (ComError)this.GetConnectionErrorValue();
 					this.LogEvent(
 						"ComObject: " + o.ID + " = " + o.GetValue<int>().ToString() + " - Unable to read - Connection error: " + ErrorValue.ToString(),
-						21,
+						(int)LogErrorCodes.NoRead_ErrorReturned,
 						true,
 						Logger.LogType.Error
 					);
@@ -1010,7 +1012,7 @@ namespace Item.Ralvitia.ObjectService
 					ComError ErrorValue = (ComError)this.GetConnectionErrorValue();
 					this.LogEvent(
 						"ComObject: " + o.ID + " = " + o.GetValue<int>().ToString() + " - Unable to read - Unknown error: " + ErrorValue.ToString(),
-						22,
+						(int)LogErrorCodes.NoRead_UnknownError,
 						true,
 						Logger.LogType.Error
 					);
@@ -1019,7 +1021,7 @@ namespace Item.Ralvitia.ObjectService
 				{
 					this.LogEvent(
 						"ComObject: " + o.ID + " = " + o.GetValue<int>().ToString() + " - Unable to read - Unknown error.",
-						22,
+						(int)LogErrorCodes.NoRead_UnknownError,
 						true,
 						Logger.LogType.Error
 					);
