@@ -23,7 +23,7 @@ namespace Item.Ralvitia.ObjectService
                 MotorData Motor = GetMotorData(ProductNumber);
                 if (Motor == null)
                 {
-                    LogEvent("WriteMotorParameters failed - motor not found in product list", 56, true, Logger.LogType.Error, null);
+                    LogEvent("WriteMotorParameters failed - motor not found in product list", (int)LogErrorCodes.MotorParameters_MotorNotFound, true, Logger.LogType.Error, null);
                     return LogErrorCodes.MotorParameters_MotorNotFound;
                 }
                 LogErrorCodes result = LogErrorCodes.OK;
@@ -77,7 +77,7 @@ namespace Item.Ralvitia.ObjectService
             }
             catch (Exception exc)
             {
-                LogEvent("WriteMotorParameters failed", 55, true, Logger.LogType.Error, exc);
+                LogEvent("WriteMotorParameters failed", (int)LogErrorCodes.MotorParameters_WriteFailed, true, Logger.LogType.Error, exc);
                 return LogErrorCodes.MotorParameters_WriteFailed;
             }
         }
@@ -228,7 +228,7 @@ namespace Item.Ralvitia.ObjectService
             // failure.
             if (ret == 1)
             {
-                LogEvent(string.Format("Write: {0}|{1} = {2:0.#}", Index.ToString(), SubIndex.ToString(), Value.ToString()), 46, false, Logger.LogType.Debug, null);
+                LogEvent(string.Format("Write: {0}|{1} = {2:0.#}", Index.ToString(), SubIndex.ToString(), Value.ToString()), (int)LogErrorCodes.WriteCompleted, false, Logger.LogType.Debug, null);
                 return LogErrorCodes.OK;
             }
             else if (ret == 0)
@@ -239,25 +239,25 @@ namespace Item.Ralvitia.ObjectService
                 if (IsConnected)
                 {
                     ComStatus = ComStatus.TRYCONNECTION;
-                    LogEvent(string.Format("ComObject: 0x{0:X4}:{1} = {2} - Unable to write - Connection failed", Index, SubIndex, Value), 17, true, Logger.LogType.Error, null);
+                    LogEvent(string.Format("ComObject: 0x{0:X4}:{1} = {2} - Unable to write - Connection failed", Index, SubIndex, Value), (int)LogErrorCodes.NoWrite_ConnectionFailed, true, Logger.LogType.Error, null);
                 }
                 return LogErrorCodes.NoWrite_ConnectionFailed;
             }
             else if (ret == 2)
             {
                 ComError comErr = (ComError)GetConnectionErrorValue();
-                LogEvent(string.Format("ComObject: 0x{0:X4}:{1} = {2} - Unable to write - Error: {3}", Index, SubIndex, Value, comErr.ToString()), 18, true, Logger.LogType.Error, null);
+                LogEvent(string.Format("ComObject: 0x{0:X4}:{1} = {2} - Unable to write - Error: {3}", Index, SubIndex, Value, comErr.ToString()), (int)LogErrorCodes.NoWrite_ErrorReturned, true, Logger.LogType.Error, null);
                 return LogErrorCodes.NoWrite_ErrorReturned;
             }
             else if (ret == 3)
             {
                 ComError comErr = (ComError)GetConnectionErrorValue();
-                LogEvent(string.Format("ComObject: 0x{0:X4}:{1} = {2} - Unable to write - Unknown error: {3}", Index, SubIndex, Value, comErr.ToString()), 19, true, Logger.LogType.Error, null);
+                LogEvent(string.Format("ComObject: 0x{0:X4}:{1} = {2} - Unable to write - Unknown error: {3}", Index, SubIndex, Value, comErr.ToString()), (int)LogErrorCodes.NoWrite_UnknownError, true, Logger.LogType.Error, null);
                 return LogErrorCodes.NoWrite_UnknownError;
             }
             else
             {
-                LogEvent(string.Format("ComObject: 0x{0:X4}:{1} = {2} - Unable to write - Unknown error.", Index, SubIndex, Value), 19, true, Logger.LogType.Error, null);
+                LogEvent(string.Format("ComObject: 0x{0:X4}:{1} = {2} - Unable to write - Unknown error.", Index, SubIndex, Value), (int)LogErrorCodes.NoWrite_UnknownError, true, Logger.LogType.Error, null);
                 return LogErrorCodes.NoWrite_UnknownError;
             }
         }
