@@ -300,7 +300,7 @@ namespace Item.Ralvitia.ObjectService
                 this.PositionData[PositionIndex] = data;
 
                 // A zero end position is replaced by 0.001 unless sic is set. The cached object
-                // stored on line 271 is the same instance, so it also sees the change.
+                // stored above is the same instance, so it also sees the change.
                 if (!sic && (data.Endpos == 0))
                     data.Endpos = 0.001;
 
@@ -487,8 +487,8 @@ namespace Item.Ralvitia.ObjectService
                 if (error != LogErrorCodes.OK)
                     return LogErrorCodes.NoWrite_ErrorReturned;
 
-                // These reads and all the following writes go to the record selected on line 435,
-                // so they must stay inside the lock and after the pointer write.
+                // These reads and all the following writes go to the record selected by the
+                // pointer write, so they must stay inside the lock and after it.
                 data.Successor = (uint)GetComObjectValue<uint>(ComObjectType.POSITIONSUCCESSOR);
                 data.Controlword = (PositionControlword)GetComObjectValue<uint>(ComObjectType.POSITIONCONTROLWORD);
                 // Only the low six bits (mask 63) of the controlword read from the controller are
@@ -619,14 +619,14 @@ namespace Item.Ralvitia.ObjectService
                         break;
                 }
                 // This is merged with a bitwise OR, unlike the ExecuteAndMergeError calls used
-                // elsewhere. The controlword read on line 506 now carries the SuccessorMode chosen
+                // elsewhere. The controlword read above now carries the SuccessorMode chosen
                 // by the successor arguments and the bits chosen by Modus. Bits that Modus does
                 // not touch keep their read-back value.
                 ret |= WriteComObject(ComObjectType.POSITIONCONTROLWORD, value);
                 data.ControlwordInt32 = value;
 
                 // A zero target is written as 0.001, and this adjusted value is also what gets
-                // cached on line 569.
+                // cached in data.Endpos below.
                 if (Ziel == 0)
                     Ziel = 0.001;
                 ExecuteAndMergeError(ref ret, WriteComObject(ComObjectType.POSITIONENDH, Ziel));
