@@ -291,7 +291,7 @@ namespace Item.Ralvitia.ObjectService
             {
                 // If the pointer cannot be set, the method returns before anything is cached or
                 // written, and PositionChanged is not raised.
-                ret = WriteComObject(ComObjectType.POSITIONPOINTER, (int)PositionIndex);
+                ret = WriteComObject(ComObjectType.POSITIONPOINTER, PositionIndex);
                 if (ret != LogErrorCodes.OK)
                     return LogErrorCodes.NoWrite_ErrorReturned;
 
@@ -367,7 +367,7 @@ namespace Item.Ralvitia.ObjectService
                 data.LastReadSuccessor = DateTime.UtcNow;
                 data.LastReadEndpos = DateTime.UtcNow;
 
-                var error = WriteComObject(ComObjectType.POSITIONPOINTER, (int)PositionIndex);
+                var error = WriteComObject(ComObjectType.POSITIONPOINTER, PositionIndex);
                 if (error != LogErrorCodes.OK)
                     return LogErrorCodes.NoWrite_ErrorReturned;
 
@@ -483,13 +483,13 @@ namespace Item.Ralvitia.ObjectService
                 data.LastReadSuccessor = DateTime.UtcNow;
                 data.LastReadEndpos = DateTime.UtcNow;
 
-                var error = WriteComObject(ComObjectType.POSITIONPOINTER, (int)PositionIndex);
+                var error = WriteComObject(ComObjectType.POSITIONPOINTER, PositionIndex);
                 if (error != LogErrorCodes.OK)
                     return LogErrorCodes.NoWrite_ErrorReturned;
 
                 // These reads and all the following writes go to the record selected by the
                 // pointer write, so they must stay inside the lock and after it.
-                data.Successor = (uint)GetComObjectValue<uint>(ComObjectType.POSITIONSUCCESSOR);
+                data.Successor = GetComObjectValue<uint>(ComObjectType.POSITIONSUCCESSOR);
                 data.Controlword = (PositionControlword)GetComObjectValue<uint>(ComObjectType.POSITIONCONTROLWORD);
                 // Only the low six bits (mask 63) of the controlword read from the controller are
                 // kept. Every higher bit is cleared on reset.
@@ -558,13 +558,13 @@ namespace Item.Ralvitia.ObjectService
                 // below are updated in it.
                 data = GetCachedPosition(PositionIndex);
 
-                var error = WriteComObject(ComObjectType.POSITIONPOINTER, (int)PositionIndex);
+                var error = WriteComObject(ComObjectType.POSITIONPOINTER, PositionIndex);
                 if (error != LogErrorCodes.OK)
                     return LogErrorCodes.NoWrite_ErrorReturned;
 
                 // The controlword is read from the selected record so that bits not owned by the
                 // successor mode or Modus keep their controller value.
-                uint value = (uint)GetComObjectValue<uint>(ComObjectType.POSITIONCONTROLWORD);
+                uint value = GetComObjectValue<uint>(ComObjectType.POSITIONCONTROLWORD);
                 var newData = new PositionInfo(TotalFeedConstant) { Controlword = (PositionControlword)value };
                 if ((Successor1 >= 0) && (Successor2 >= 0))
                     newData.SuccessorMode = SuccessorMode.Dynamic;
@@ -663,7 +663,7 @@ namespace Item.Ralvitia.ObjectService
                     {
                         // When only one successor is given, the stored word is read back first so
                         // that the other half keeps its value on the controller.
-                        uint value2 = (uint)GetComObjectValue<uint>(ComObjectType.POSITIONSUCCESSOR);
+                        uint value2 = GetComObjectValue<uint>(ComObjectType.POSITIONSUCCESSOR);
                         PositionInfo data2 = new PositionInfo(TotalFeedConstant) { Successor = value2 };
                         if (Successor1 >= 0)
                             data2.Successor1 = (uint)Successor1;
@@ -708,7 +708,7 @@ namespace Item.Ralvitia.ObjectService
             {
                 data = GetCachedPosition(PositionIndex);
 
-                var error = WriteComObject(ComObjectType.POSITIONPOINTER, (int)PositionIndex);
+                var error = WriteComObject(ComObjectType.POSITIONPOINTER, PositionIndex);
                 if (error != LogErrorCodes.OK)
                     return LogErrorCodes.NoWrite_ErrorReturned;
 
@@ -727,7 +727,7 @@ namespace Item.Ralvitia.ObjectService
                     {
                         // When only one successor is given, the stored successor word is read back
                         // so that the half not passed in is preserved.
-                        uint value = (uint)GetComObjectValue<uint>(ComObjectType.POSITIONSUCCESSOR);
+                        uint value = GetComObjectValue<uint>(ComObjectType.POSITIONSUCCESSOR);
                         PositionInfo data2 = new PositionInfo(TotalFeedConstant) { Successor = value };
                         if (Successor1 >= 0)
                             data2.Successor1 = (uint)Successor1;
@@ -772,13 +772,13 @@ namespace Item.Ralvitia.ObjectService
             {
                 data = GetCachedPosition(PositionIndex);
 
-                var error = WriteComObject(ComObjectType.POSITIONPOINTER, (int)PositionIndex);
+                var error = WriteComObject(ComObjectType.POSITIONPOINTER, PositionIndex);
                 if (error != LogErrorCodes.OK)
                     return LogErrorCodes.NoWrite_ErrorReturned;
 
                 // This is a read-modify-write of the selected record's controlword, so only the
                 // given bit or bits change.
-                uint value = (uint)GetComObjectValue<uint>(ComObjectType.POSITIONCONTROLWORD);
+                uint value = GetComObjectValue<uint>(ComObjectType.POSITIONCONTROLWORD);
                 if (IsSet)
                     value |= (uint)bit;
                 else
@@ -818,12 +818,12 @@ namespace Item.Ralvitia.ObjectService
             {
                 data = GetCachedPosition(PositionIndex);
 
-                var error = WriteComObject(ComObjectType.POSITIONPOINTER, (int)PositionIndex);
+                var error = WriteComObject(ComObjectType.POSITIONPOINTER, PositionIndex);
                 if (error != LogErrorCodes.OK)
                     return LogErrorCodes.NoWrite_ErrorReturned;
 
                 // Same read-modify-write as above, applied to controlword 2.
-                uint value = (uint)GetComObjectValue<uint>(ComObjectType.POSITIONCONTROLWORD2);
+                uint value = GetComObjectValue<uint>(ComObjectType.POSITIONCONTROLWORD2);
                 if (IsSet)
                     value |= (uint)bit;
                 else
