@@ -622,11 +622,10 @@ namespace Item.Ralvitia.ObjectService
         public LogErrorCodes LoadiMSiMDFile(string Filename, bool ProductInfo = true, bool ControllerSettings = true, bool Positions = true)
         {
             double Version = IdentifyIMDVersion(Filename);
-            // When no version is found, the file is parsed with the newest format. The log call
-            // passes MaxReadErrors as its code.
+            // When no version is found, the file is parsed with the newest format.
             if(Version == -1)
             {
-                LogEvent("LoadConfigurationFile failed - Version not detected. Defaulting to newest supported version and trying to import.", MaxReadErrors, true, Logger.LogType.Warn);
+                LogEvent("LoadConfigurationFile failed - Version not detected. Defaulting to newest supported version and trying to import.", (int)LogErrorCodes.IMD_IMS_Read_VersionNotDetected, true, Logger.LogType.Warn);
                 Version = 9999999;
             }
 
