@@ -941,7 +941,7 @@ namespace Item.Ralvitia.ObjectService
             Reduce(ref SpeedFactorNumerator, ref SpeedFactorDivisor);
 
             GetCANFactors(AccelDecimals, out factornumerator, out factordivisorShift);
-            int AccelFactorNumerator = (int)(Math.Pow(2, 8) * ReductionNumerator) * (int)factornumerator;
+            int AccelFactorNumerator = (int)(Math.Pow(2, 8) * ReductionNumerator) * factornumerator;
             uint AccelFactorDivisor = (uint)GetCANDivisor(PosDivisorUnit, AnTrieb, factordivisorShift, FeedConstant);
             if (AccelDivisorUnit == 225)
                 AccelFactorNumerator *= 60;
@@ -949,7 +949,7 @@ namespace Item.Ralvitia.ObjectService
                 AccelFactorDivisor *= 60;
             Reduce(ref AccelFactorNumerator, ref AccelFactorDivisor);
 
-            LogErrorCodes RetCode = WriteComObject(ComObjectType.CANANTRIEB, (int)ReductionNumerator);            
+            LogErrorCodes RetCode = WriteComObject(ComObjectType.CANANTRIEB, ReductionNumerator);            
             ExecuteAndMergeError(ref RetCode, WriteComObject(ComObjectType.CANPOSFACTORNUMERATOR, PositionFactorNumerator));
             ExecuteAndMergeError(ref RetCode, WriteComObject(ComObjectType.CANPOSFACTORDIVISOR, PositionFactorDivisor));
             ExecuteAndMergeError(ref RetCode, WriteComObject(ComObjectType.CANSPEEDFACTORNUMERATOR, SpeedFactorNumerator));
