@@ -923,7 +923,7 @@ namespace Item.Ralvitia.ObjectService
             // scaled by the gearbox reduction and the decimal factor. With reduction 5 and factor
             // 1, the position numerator is 65536*5 = 327680. Large reductions can overflow int.
             int PositionFactorNumerator = (int)(Math.Pow(2, 16) * ReductionNumerator) * factornumerator;
-            uint PositionFactorDivisor = (uint)GetCANDivisor(PosDivisorUnit, AnTrieb, factordivisor, FeedConstant);
+            uint PositionFactorDivisor = GetCANDivisor(PosDivisorUnit, AnTrieb, factordivisor, FeedConstant);
             Reduce(ref PositionFactorNumerator, ref PositionFactorDivisor);
 
 
@@ -931,7 +931,7 @@ namespace Item.Ralvitia.ObjectService
             int SpeedFactorNumerator = (int)(Math.Pow(2, 12) * ReductionNumerator) * factornumerator;
             // Speed and acceleration divisors are also built from PosDivisorUnit, not from their
             // own unit bytes. The unit bytes only change the 60 scaling below.
-            uint SpeedFactorDivisor = (uint)GetCANDivisor(PosDivisorUnit, AnTrieb, factordivisor, FeedConstant);
+            uint SpeedFactorDivisor = GetCANDivisor(PosDivisorUnit, AnTrieb, factordivisor, FeedConstant);
             // Unit code 209 gets numerator times 60. For acceleration, code 225 multiplies the
             // numerator by 60 and code 226 multiplies the divisor by 60.
             if (SpeedDivisorUnit == 209)
@@ -942,7 +942,7 @@ namespace Item.Ralvitia.ObjectService
 
             GetCANFactors(AccelDecimals, out factornumerator, out factordivisor);
             int AccelFactorNumerator = (int)(Math.Pow(2, 8) * ReductionNumerator) * factornumerator;
-            uint AccelFactorDivisor = (uint)GetCANDivisor(PosDivisorUnit, AnTrieb, factordivisor, FeedConstant);
+            uint AccelFactorDivisor = GetCANDivisor(PosDivisorUnit, AnTrieb, factordivisor, FeedConstant);
             if (AccelDivisorUnit == 225)
                 AccelFactorNumerator *= 60;
             if (AccelDivisorUnit == 226)
