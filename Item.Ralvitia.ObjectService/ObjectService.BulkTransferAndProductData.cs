@@ -1,5 +1,3 @@
-#define NOTEST
-
 using Item.Logger;
 using System;
 using System.Collections.Generic;
@@ -418,7 +416,7 @@ namespace Item.Ralvitia.ObjectService
 
             if (hi != null && mi != null && lo != null)
             {
-                byte[] bytes = new byte[MaxReadErrors];
+                byte[] bytes = new byte[10];
 
                 int value = hi.GetValue<int>();
                 bytes[0] = (byte)(value >> 24);
