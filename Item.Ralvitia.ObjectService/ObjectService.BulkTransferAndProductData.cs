@@ -48,13 +48,13 @@ namespace Item.Ralvitia.ObjectService
         }
 
         /// <summary>
-        /// Any non-OK code overwrites e, so after a series of calls e holds the last failure, not
-        /// the first.
+        /// Any non-OK code overwrites error, so after a series of calls error holds the last
+        /// failure, not the first.
         /// </summary>
-        private void ExecuteAndMergeError(ref LogErrorCodes e, LogErrorCodes newe)
+        private void ExecuteAndMergeError(ref LogErrorCodes error, LogErrorCodes newError)
         {
-            if (newe != LogErrorCodes.OK)
-                e = newe;
+            if (newError != LogErrorCodes.OK)
+                error = newError;
         }
 
         private double CalculateAndSetSecurityDistance()
@@ -141,12 +141,12 @@ namespace Item.Ralvitia.ObjectService
             LogErrorCodes LogError = LogErrorCodes.OK;
             //First setting proficomm so that the synchronously stored values go
             //to the persistent memory instead of only the ram
-            ComObject comobject = ComObjects[ComObjectType.PROFICOMM];
+            ComObject proficomm = ComObjects[ComObjectType.PROFICOMM];
             // The cached PROFICOMM value is put back without sending it, so the local copy still
             // shows what the controller reported before the write.
-            int oldPD = comobject.GetValue<int>(-1);
-            LogError = WriteComObject(comobject, 65536);
-            comobject.SetValue(oldPD, false);
+            int oldPD = proficomm.GetValue<int>(-1);
+            LogError = WriteComObject(proficomm, 65536);
+            proficomm.SetValue(oldPD, false);
 
             foreach (ComObject comObject in ComObjects.Values)
             {
@@ -576,19 +576,19 @@ namespace Item.Ralvitia.ObjectService
 
         private static void GetNumDivfromFeedConstant(double FeedConstant, ref int Num, ref uint Div)
         {
-            int temp = 1;
-            uint temp2 = 1;
+            int numerator = 1;
+            uint divisor = 1;
             // Multiplies by 10 until the value is whole, with the divisor capped at 10^8. For
             // example, 0.25 becomes 25/100 and is then reduced to 1/4.
-            while ((int)FeedConstant != FeedConstant && temp2 < 100000000)
+            while ((int)FeedConstant != FeedConstant && divisor < 100000000)
             {
-                temp2 *= 10;
+                divisor *= 10;
                 FeedConstant *= 10;
             }
-            temp = (int)FeedConstant;
-            Reduce(ref temp, ref temp2);
-            Num = temp;
-            Div = temp2;
+            numerator = (int)FeedConstant;
+            Reduce(ref numerator, ref divisor);
+            Num = numerator;
+            Div = divisor;
         }
 
         private void LoadDefaultMinMaxValue()
@@ -650,20 +650,20 @@ namespace Item.Ralvitia.ObjectService
         /// </summary>
         private void ReadCustomHardwareFiles()
         {
-            itemProductData customLMU = itemProductData.DeserializeFromXML("CustomLinearUnit.xml");
-            itemProducts.LinearUnitList.AddRange(customLMU.LinearUnitList);
+            itemProductData customProducts = itemProductData.DeserializeFromXML("CustomLinearUnit.xml");
+            itemProducts.LinearUnitList.AddRange(customProducts.LinearUnitList);
 
-            customLMU = itemProductData.DeserializeFromXML("CustomMotor.xml");
-            itemProducts.MotorList.AddRange(customLMU.MotorList);
+            customProducts = itemProductData.DeserializeFromXML("CustomMotor.xml");
+            itemProducts.MotorList.AddRange(customProducts.MotorList);
 
-            customLMU = itemProductData.DeserializeFromXML("CustomGearbox.xml");
-            itemProducts.GearboxUnitList.AddRange(customLMU.GearboxUnitList);
+            customProducts = itemProductData.DeserializeFromXML("CustomGearbox.xml");
+            itemProducts.GearboxUnitList.AddRange(customProducts.GearboxUnitList);
 
-            customLMU = itemProductData.DeserializeFromXML("CustomTempSensor.xml");
-            itemProducts.SensorList.AddRange(customLMU.SensorList);
+            customProducts = itemProductData.DeserializeFromXML("CustomTempSensor.xml");
+            itemProducts.SensorList.AddRange(customProducts.SensorList);
 
-            customLMU = itemProductData.DeserializeFromXML("CustomLimitSwitch.xml");
-            itemProducts.LimitSwitchList.AddRange(customLMU.LimitSwitchList);
+            customProducts = itemProductData.DeserializeFromXML("CustomLimitSwitch.xml");
+            itemProducts.LimitSwitchList.AddRange(customProducts.LimitSwitchList);
         }
 
         private void InitializeComObjectsFromControllersProductNumbers()
