@@ -599,17 +599,15 @@ namespace Item.Ralvitia.ObjectService
 
 			// The write result is returned, and the change event is raised regardless of that
 			// result.
-			var Ignore = this.WriteComObject(ComObjectType.DREHMOMENTSOLLWERT, SollDrehmoment);
+			var Result = this.WriteComObject(ComObjectType.DREHMOMENTSOLLWERT, SollDrehmoment);
 
 			this.RaiseComObjectChangedEvent(ComObjectType.DREHMOMENTSOLLWERT);
 
-			return Ignore;
+			return Result;
 		}
 
 		private LogErrorCodes Movement_DrehzahlStart(double SollDrehzahl, bool ForceMode)
 		{
-			LogErrorCodes Result;
-
 			// The four ramps are written from DREHZAHLACCEL before the mode check. A call that
 			// then fails with WrongMode has still changed them.
 			WriteComObject(ComObjectType.DREHZAHLACCELPOS, ComObjects[ComObjectType.DREHZAHLACCEL].GetValue<double>(-1));
@@ -676,14 +674,11 @@ namespace Item.Ralvitia.ObjectService
 				WriteComObject(ComObjectType.REGLERFREIGABE, (uint)0x0001);
 			}
 
-			Result = WriteComObject(ComObjectType.DREHZAHLSOLLWERT, SollDrehzahl);
-			return Result;
+			return WriteComObject(ComObjectType.DREHZAHLSOLLWERT, SollDrehzahl);
 		}
 
 		private LogErrorCodes Movement_PositionierenStart(int Waypoint, bool ForceMode)
 		{
-			LogErrorCodes Result;
-
 			// Betriebsart prüfen
 			if (Get(ComObjectType.BETRIEBSART).GetValue<uint>(-1) != (uint)BetriebsArt.Positioning)
 			{
@@ -711,8 +706,7 @@ namespace Item.Ralvitia.ObjectService
 			}
 
 			// Reglerfreigabe setzen
-			Result = WriteComObject(ComObjectType.REGLERFREIGABE, (uint)((Waypoint << 16) | 0x0021));
-			return Result;
+			return WriteComObject(ComObjectType.REGLERFREIGABE, (uint)((Waypoint << 16) | 0x0021));
 		}
 
 		private LogErrorCodes Movement_JogForward(bool ForceMode)
@@ -746,8 +740,6 @@ namespace Item.Ralvitia.ObjectService
 
 		private LogErrorCodes Movement_JogBackward(bool ForceMode)
 		{
-			LogErrorCodes Result;
-
 			// Betriebsart prüfen
 			if (Get(ComObjectType.BETRIEBSART).GetValue<uint>(-1) != (uint)BetriebsArt.Positioning)
 			{
@@ -772,8 +764,7 @@ namespace Item.Ralvitia.ObjectService
 			LastMovementSwitch = DateTime.UtcNow;
 
 			// Reglerfreigabe setzen
-			Result = WriteComObject(ComObjectType.REGLERFREIGABE, (uint)0x0028);
-			return Result;
+			return WriteComObject(ComObjectType.REGLERFREIGABE, (uint)0x0028);
 		}
 
 		private LogErrorCodes Movement_ReferenzfahrtStart(bool ForceMode)
