@@ -5,6 +5,7 @@ using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
+using Item.Ralvitia.ComService;
 
 namespace Item.Ralvitia.ObjectService
 {
@@ -501,18 +502,18 @@ namespace Item.Ralvitia.ObjectService
 
 		private void SetDefaultErrorManagementValues()
 		{
-			WriteComObject(ComObjectType.ERRORACTIONINDEX, 2, ComObjectType.ERRORACTION, 0x0010);
-			WriteComObject(ComObjectType.ERRORACTIONINDEX, 3, ComObjectType.ERRORACTION, 0x0010);
-			WriteComObject(ComObjectType.ERRORACTIONINDEX, 4, ComObjectType.ERRORACTION, 0x0010);
-			WriteComObject(ComObjectType.ERRORACTIONINDEX, 8, ComObjectType.ERRORACTION, 0x0040);
-			WriteComObject(ComObjectType.ERRORACTIONINDEX, 10, ComObjectType.ERRORACTION, 0x0040);
-			WriteComObject(ComObjectType.ERRORACTIONINDEX, 11, ComObjectType.ERRORACTION, 0x0010);
-			WriteComObject(ComObjectType.ERRORACTIONINDEX, 12, ComObjectType.ERRORACTION, 0x0010);
-			WriteComObject(ComObjectType.ERRORACTIONINDEX, 17, ComObjectType.ERRORACTION, 0x0040);
-			WriteComObject(ComObjectType.ERRORACTIONINDEX, 18, ComObjectType.ERRORACTION, 0x0004);
-			WriteComObject(ComObjectType.ERRORACTIONINDEX, 31, ComObjectType.ERRORACTION, 0x0004);
-			WriteComObject(ComObjectType.ERRORACTIONINDEX, 40, ComObjectType.ERRORACTION, 0x0040);
-			WriteComObject(ComObjectType.ERRORACTIONINDEX, 43, ComObjectType.ERRORACTION, 0x0040);
+			WriteComObject(ComObjectType.ERRORACTIONINDEX, 2, ComObjectType.ERRORACTION, (int)ErrorAction.DisableController);
+			WriteComObject(ComObjectType.ERRORACTIONINDEX, 3, ComObjectType.ERRORACTION, (int)ErrorAction.DisableController);
+			WriteComObject(ComObjectType.ERRORACTIONINDEX, 4, ComObjectType.ERRORACTION, (int)ErrorAction.DisableController);
+			WriteComObject(ComObjectType.ERRORACTIONINDEX, 8, ComObjectType.ERRORACTION, (int)ErrorAction.StopMaximalCurrent);
+			WriteComObject(ComObjectType.ERRORACTIONINDEX, 10, ComObjectType.ERRORACTION, (int)ErrorAction.StopMaximalCurrent);
+			WriteComObject(ComObjectType.ERRORACTIONINDEX, 11, ComObjectType.ERRORACTION, (int)ErrorAction.DisableController);
+			WriteComObject(ComObjectType.ERRORACTIONINDEX, 12, ComObjectType.ERRORACTION, (int)ErrorAction.DisableController);
+			WriteComObject(ComObjectType.ERRORACTIONINDEX, 17, ComObjectType.ERRORACTION, (int)ErrorAction.StopMaximalCurrent);
+			WriteComObject(ComObjectType.ERRORACTIONINDEX, 18, ComObjectType.ERRORACTION, (int)ErrorAction.Warning);
+			WriteComObject(ComObjectType.ERRORACTIONINDEX, 31, ComObjectType.ERRORACTION, (int)ErrorAction.Warning);
+			WriteComObject(ComObjectType.ERRORACTIONINDEX, 40, ComObjectType.ERRORACTION, (int)ErrorAction.StopMaximalCurrent);
+			WriteComObject(ComObjectType.ERRORACTIONINDEX, 43, ComObjectType.ERRORACTION, (int)ErrorAction.StopMaximalCurrent);
 		}
 
 		private void SetDefaultSchleppfehlerValues()
@@ -645,9 +646,9 @@ namespace Item.Ralvitia.ObjectService
 			{
 				// Auswahlmatrix für Unipolar mit Rampe setzen
 
-				if (Get(ComObjectType.SPEEDSELECTIONMATRIX).GetValue<int>(-1) != 0x221)
+				if (Get(ComObjectType.SPEEDSELECTIONMATRIX).GetValue<int>(-1) != (int)SpeedSelectionMatrix.Acceleration)
 				{
-					WriteComObject(ComObjectType.SPEEDSELECTIONMATRIX, 0x221);
+					WriteComObject(ComObjectType.SPEEDSELECTIONMATRIX, (int)SpeedSelectionMatrix.Acceleration);
 				}
 
 				// und Rampe benutzen
@@ -671,7 +672,7 @@ namespace Item.Ralvitia.ObjectService
 			// Reglerfreigabe setzen falls noch nicht vorhanden
 			if ((ComObjects[ComObjectType.STATUSWORD].GetValue<uint>(-1) & (uint)StatusWord.RegelbereitAktiv) == 0)
 			{
-				WriteComObject(ComObjectType.REGLERFREIGABE, (uint)0x0001);
+				WriteComObject(ComObjectType.REGLERFREIGABE, (uint)ReglerFreigabeType.PC_Enable);
 			}
 
 			return WriteComObject(ComObjectType.DREHZAHLSOLLWERT, SollDrehzahl);
@@ -700,7 +701,7 @@ namespace Item.Ralvitia.ObjectService
 			// positioning command follows.
 			if ((Get(ComObjectType.STATUSWORD).GetValue<uint>(-1) & (uint)StatusWord.RegelbereitAktiv) == 0)
 			{
-				WriteComObject(ComObjectType.REGLERFREIGABE, (uint)0x0001);
+				WriteComObject(ComObjectType.REGLERFREIGABE, (uint)ReglerFreigabeType.PC_Enable);
 				// die RAP-Software wartet hier um sicher zu gehen das der Regler fertig ist
 				Thread.Sleep(500);
 			}
@@ -796,7 +797,7 @@ namespace Item.Ralvitia.ObjectService
 			if (!CurrentStatus.HasFlag(StatusWord.EndstufeAktiv))
 			{
 				// Reglerfreigabe, wenn noch nicht vorhanden
-				WriteComObject(ComObjectType.REGLERFREIGABE, (uint)0x0001);
+				WriteComObject(ComObjectType.REGLERFREIGABE, (uint)ReglerFreigabeType.PC_Enable);
 				WaitForPowerStageToggleOn(500);
 			}
 
