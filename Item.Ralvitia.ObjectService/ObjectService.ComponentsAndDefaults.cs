@@ -494,9 +494,9 @@ namespace Item.Ralvitia.ObjectService
 			// Position uses -4 decimals; speed and acceleration use -3.
 			WriteComObject(ComObjectType.CANANTRIEB, (uint)CurrentGearbox.GearReduction);
 			WriteComObject(ComObjectType.CANABTRIEB, 1u);
-			WriteComObject(ComObjectType.CANPOSDECIMALS, (int)-4);
-			WriteComObject(ComObjectType.CANSPEEDDECIMALS, (int)-3);
-			WriteComObject(ComObjectType.CANACCELDECIMALS, (int)-3);
+			WriteComObject(ComObjectType.CANPOSDECIMALS, -4);
+			WriteComObject(ComObjectType.CANSPEEDDECIMALS, -3);
+			WriteComObject(ComObjectType.CANACCELDECIMALS, -3);
 			SetCANFeedConstant(CurrentRALVITIA.FeedConstant);
 		}
 
