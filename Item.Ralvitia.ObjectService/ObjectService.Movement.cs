@@ -2,6 +2,7 @@ using Item.Logger;
 using System;
 using System.Linq;
 using System.Threading;
+using Item.Ralvitia.ComService;
 
 namespace Item.Ralvitia.ObjectService
 {
@@ -110,7 +111,7 @@ namespace Item.Ralvitia.ObjectService
                                 // it; with FieldbusAndPC, digital input 5 must also be set.
                                 if (configRegSelector == (int)ReglerFreigabeSelector.FieldbusAndPC && IsDinEnabled(5) || configRegSelector == (int)ReglerFreigabeSelector.AlwaysTrue)
                                 {
-                                    WriteComObject(ComObjectType.REGLERFREIGABE, 1u);
+                                    WriteComObject(ComObjectType.REGLERFREIGABE, (uint)ReglerFreigabeType.PC_Enable);
                                     Thread.Sleep(500);
                                 }
                                 else if (CurrentController.Series == "BL" && configRegSelector != (int)ReglerFreigabeSelector.AlwaysTrue)
@@ -517,11 +518,11 @@ namespace Item.Ralvitia.ObjectService
         /// </summary>
         private LogErrorCodes DrehmomentPrepare(bool ForceMode)
         {
-            if (Get(ComObjectType.BETRIEBSART).GetValue<uint>() != 4)
+            if (Get(ComObjectType.BETRIEBSART).GetValue<uint>() != (uint)BetriebsArt.ControlledByTorque)
             {
                 if (ForceMode)
                 {
-                    WriteComObject(ComObjectType.BETRIEBSART, 4u);
+                    WriteComObject(ComObjectType.BETRIEBSART, (uint)BetriebsArt.ControlledByTorque);
                 }
                 else
                 {
@@ -534,9 +535,9 @@ namespace Item.Ralvitia.ObjectService
             SendComObjectToController_Internal(co);
             if (ComObjects[ComObjectType.DREHZAHLGRENZE].GetValue<double>() != 0.0)
             {
-                if (Get(ComObjectType.TORQUESELECTIONMATRIX).GetValue<int>() != 0x12)
+                if (Get(ComObjectType.TORQUESELECTIONMATRIX).GetValue<int>() != (int)TorqueSelectionMatrix.TorqueNoRamp)
                 {
-                    WriteComObject(ComObjectType.TORQUESELECTIONMATRIX, 0x12);
+                    WriteComObject(ComObjectType.TORQUESELECTIONMATRIX, (int)TorqueSelectionMatrix.TorqueNoRamp);
                 }
                 WriteComObject(ComObjectType.REFMUX10, 0x3);
 
@@ -558,9 +559,9 @@ namespace Item.Ralvitia.ObjectService
                 WriteComObject(ComObjectType.TORQUESELECTIONMATRIX, 0x10);
             }
             // Status bit 1 clear means not enabled, so enable is requested.
-            if ((ComObjects[ComObjectType.STATUSWORD].GetValue<uint>() & 0x2) == 0)
+            if ((ComObjects[ComObjectType.STATUSWORD].GetValue<uint>() & (uint)StatusWord.RegelbereitAktiv) == 0)
             {
-                WriteComObject(ComObjectType.REGLERFREIGABE, 1u);
+                WriteComObject(ComObjectType.REGLERFREIGABE, (uint)ReglerFreigabeType.PC_Enable);
             }
             return LogErrorCodes.OK;
         }
