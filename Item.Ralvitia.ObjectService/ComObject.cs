@@ -75,7 +75,7 @@ namespace Item.Ralvitia.ObjectService
 
                 if (this.OutUnitType == ComUnitType.POSL)
                 {
-                    ComObject Obj = Service.Get((ComObjectType)(ID - 1));
+                    ComObject Obj = Service.Get(ID - 1);
                     // The partner's limit supplies the high word and this object's limit the low
                     // word. The cast to uint keeps the low word from being sign-extended when the
                     // two are combined.
@@ -84,7 +84,7 @@ namespace Item.Ralvitia.ObjectService
 
                 if (this.OutUnitType == ComUnitType.POSH)
                 {
-                    ComObject Obj = Service.Get((ComObjectType)(ID + 1));
+                    ComObject Obj = Service.Get(ID + 1);
                     return ConvertControllerINTToDoubleValue(ComUnitType.POSH, iMinValue, (uint)Obj.iMinValue, Service.TotalFeedConstant, Service.TorqueConstant);
                 }
 
@@ -106,7 +106,7 @@ namespace Item.Ralvitia.ObjectService
 
                 if (OutUnitType == ComUnitType.POSL)
                 {
-                    ComObject Obj = Service.Get((ComObjectType)(ID - 1));
+                    ComObject Obj = Service.Get(ID - 1);
 
                     if (InVariableType == typeof(uint))
                     {
@@ -120,7 +120,7 @@ namespace Item.Ralvitia.ObjectService
 
                 if (OutUnitType == ComUnitType.POSH)
                 {
-                    ComObject Obj = Service.Get((ComObjectType)(ID + 1));
+                    ComObject Obj = Service.Get(ID + 1);
                     if (InVariableType == typeof(uint))
                     {
                         return ConvertControllerINTToDoubleValue(ComUnitType.POSH, (uint)iMaxValue, (uint)Obj.iMaxValue, Service.TotalFeedConstant, Service.TorqueConstant);
@@ -489,7 +489,7 @@ namespace Item.Ralvitia.ObjectService
                         // fixed-point number with 32 fractional bits, then scales it by the feed
                         // constant. For example, high 1, low 0x80000000 and feed 10 give 1.5 × 10
                         // = 15.
-                        Returns = ((((Int64)(((UInt64)ValueLow)) | (Int64)(Value << 32)) / 4294967296.0) * TotalFeedConstant);
+                        Returns = ((((Int64)ValueLow | (Value << 32)) / 4294967296.0) * TotalFeedConstant);
                         break;
                     case ComUnitType.ROTORANGLE:
                         // 2^31 raw corresponds to 180°. For example, 1073741824 raw gives 90°.
@@ -1418,7 +1418,7 @@ namespace Item.Ralvitia.ObjectService
                     return string.Format(System.Globalization.CultureInfo.InvariantCulture, "{0:0.0##}", OutValue);
             }
 
-            return System.Convert.ToString(OutValue, System.Globalization.CultureInfo.InvariantCulture);
+            return Convert.ToString(OutValue, System.Globalization.CultureInfo.InvariantCulture);
         }
 
         private Int32 GetValue_Int()
