@@ -1111,13 +1111,11 @@ namespace Item.Ralvitia.ObjectService
                 ComObject MyPartner = null;
                 if (OutUnitType == ComUnitType.POSH)
                 {
-                    ComObjectType NewID = (ComObjectType)((int)this.ID + 1);
-                    MyPartner = Service.Get(NewID);
+                    MyPartner = Service.Get(this.ID + 1);
                 }
                 else
                 {
-                    ComObjectType NewID = (ComObjectType)((int)this.ID - 1);
-                    MyPartner = Service.Get(NewID);
+                    MyPartner = Service.Get(this.ID - 1);
                 }
 
                 if (MyPartner != null)
@@ -1166,13 +1164,11 @@ namespace Item.Ralvitia.ObjectService
             ComObject MyPartner = null;
             if (OutUnitType == ComUnitType.POSH)
             {
-                ComObjectType NewID = (ComObjectType)((int)this.ID + 1);
-                MyPartner = Service.Get(NewID);
+                MyPartner = Service.Get(this.ID + 1);
             }
             else
             {
-                ComObjectType NewID = (ComObjectType)((int)this.ID - 1);
-                MyPartner = Service.Get(NewID);
+                MyPartner = Service.Get(this.ID - 1);
             }
 
             if (MyPartner != null)
@@ -1210,15 +1206,13 @@ namespace Item.Ralvitia.ObjectService
                 ComObject MyPartner = null;
                 if (OutUnitType == ComUnitType.POSH)
                 {
-                    ComObjectType NewID = (ComObjectType)((int)this.ID + 1);
-                    MyPartner = Service.Get(NewID);
+                    MyPartner = Service.Get(this.ID + 1);
                     if (MyPartner != null) MyPartner.IntValueH = value;
                     IntValueH = value;
                 }
                 else
                 {
-                    ComObjectType NewID = (ComObjectType)((int)this.ID - 1);
-                    MyPartner = Service.Get(NewID);
+                    MyPartner = Service.Get(this.ID - 1);
                     if (MyPartner != null) MyPartner.IntValue = value;
                     IntValue = value;
                 }
