@@ -1324,7 +1324,7 @@ namespace Item.Ralvitia.ObjectService
             catch (Exception ex)
             {
                 string Message = "GetValue_Double(): Conversion failed with FEEDCONSTANT: " + Service.TotalFeedConstant.ToString("0.0") + " and TorqueConstant: " + Service.TorqueConstant.ToString("0.0");
-                Service.LogEvent(Message, 59, true, LogType.Error, ex);
+                Service.LogEvent(Message, (int)LogErrorCodes.ArithmeticOverflow, true, LogType.Error, ex);
                 return 0;
             }
         }
