@@ -581,11 +581,11 @@ namespace Item.Ralvitia.ObjectService
         {
             this.ValidateIndex(index);
             // Mask for the target byte. For index 3 the mask is 0xFF000000, which as an int is
-            // negative, and ~num still clears exactly that byte.
-            int num = 255 << index * 8;
+            // negative, and ~mask still clears exactly that byte.
+            int mask = 255 << index * 8;
             // Clears the byte, then ORs in the new one. For example, Value 0x12345678, SetByte(0,
             // 0xAB) gives 0x123456AB.
-            this.Value = (this.Value & ~num | (int)value << index * 8);
+            this.Value = (this.Value & ~mask | (int)value << index * 8);
         }
         #endregion
     }
@@ -783,10 +783,10 @@ namespace Item.Ralvitia.ObjectService
         public void SetByte(int index, byte value)
         {
             this.ValidateIndex(index);
-            int num = 255 << index * 8;
-            // ~num is an int, so the expression is widened to long before the cast back to UInt32.
+            int mask = 255 << index * 8;
+            // ~mask is an int, so the expression is widened to long before the cast back to UInt32.
             // The cast keeps only the low 32 bits, which is the intended result.
-            this.Value = (UInt32)(this.Value & ~num | (uint)value << index * 8);
+            this.Value = (UInt32)(this.Value & ~mask | (uint)value << index * 8);
         }
         #endregion
     }
