@@ -445,28 +445,28 @@ namespace Item.Ralvitia.ObjectService
             }
 
             int value = 0;
-            int control = Connection.ReadComObjectFromController(type, 'R', Index, SubIndex, ref value);
+            int ret = Connection.ReadComObjectFromController(type, 'R', Index, SubIndex, ref value);
             // Results from the connection: 1 means success, 0 means the connection failed, 2 means
             // the controller returned an error, and 3 means an unspecified error with an error
             // value. Every failure returns 0.
-            if (control == 1)
+            if (ret == 1)
             {
                 LogEvent(string.Format("Read: {0}|{1} = {2:0.#}", Index.ToString(), SubIndex.ToString(), value.ToString()), (int)LogErrorCodes.ReadCompleted, false, Logger.LogType.Debug);
                 return value;
             }
-            else if (control == 0)
+            else if (ret == 0)
             {
                 // Reads are expected to fail while disconnected, so they are logged only when a
                 // connection is supposed to exist.
                 if (IsConnected) // don't report error when not connected - this is normal
                     LogEvent($"ComObject: 0x{Index:X4}:{SubIndex} - Unable to read - Connection failed", (int)LogErrorCodes.NoRead_ConnectionFailed, true, Logger.LogType.Error);
             }
-            else if (control == 2)
+            else if (ret == 2)
             {
                 ComError error = (ComError)GetConnectionErrorValue();
                 LogEvent($"ComObject: 0x{Index:X4}:{SubIndex} - Unable to read - Error: {error.ToString()}", (int)LogErrorCodes.NoRead_ErrorReturned, true, Logger.LogType.Error);
             }
-            else if (control == 3)
+            else if (ret == 3)
             {
                 ComError error = (ComError)GetConnectionErrorValue();
                 LogEvent($"ComObject: 0x{Index:X4}:{SubIndex} - Unable to read - Unknown error: {error.ToString()}", (int)LogErrorCodes.NoRead_UnknownError, true, Logger.LogType.Error);
