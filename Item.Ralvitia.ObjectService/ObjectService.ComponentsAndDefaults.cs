@@ -5,6 +5,7 @@ using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
+using Item.Ralvitia.ComService;
 
 namespace Item.Ralvitia.ObjectService
 {
@@ -493,26 +494,26 @@ namespace Item.Ralvitia.ObjectService
 			// Position uses -4 decimals; speed and acceleration use -3.
 			WriteComObject(ComObjectType.CANANTRIEB, (uint)CurrentGearbox.GearReduction);
 			WriteComObject(ComObjectType.CANABTRIEB, 1u);
-			WriteComObject(ComObjectType.CANPOSDECIMALS, (int)-4);
-			WriteComObject(ComObjectType.CANSPEEDDECIMALS, (int)-3);
-			WriteComObject(ComObjectType.CANACCELDECIMALS, (int)-3);
+			WriteComObject(ComObjectType.CANPOSDECIMALS, -4);
+			WriteComObject(ComObjectType.CANSPEEDDECIMALS, -3);
+			WriteComObject(ComObjectType.CANACCELDECIMALS, -3);
 			SetCANFeedConstant(CurrentRALVITIA.FeedConstant);
 		}
 
 		private void SetDefaultErrorManagementValues()
 		{
-			WriteComObject(ComObjectType.ERRORACTIONINDEX, 2, ComObjectType.ERRORACTION, 0x0010);
-			WriteComObject(ComObjectType.ERRORACTIONINDEX, 3, ComObjectType.ERRORACTION, 0x0010);
-			WriteComObject(ComObjectType.ERRORACTIONINDEX, 4, ComObjectType.ERRORACTION, 0x0010);
-			WriteComObject(ComObjectType.ERRORACTIONINDEX, 8, ComObjectType.ERRORACTION, 0x0040);
-			WriteComObject(ComObjectType.ERRORACTIONINDEX, 10, ComObjectType.ERRORACTION, 0x0040);
-			WriteComObject(ComObjectType.ERRORACTIONINDEX, 11, ComObjectType.ERRORACTION, 0x0010);
-			WriteComObject(ComObjectType.ERRORACTIONINDEX, 12, ComObjectType.ERRORACTION, 0x0010);
-			WriteComObject(ComObjectType.ERRORACTIONINDEX, 17, ComObjectType.ERRORACTION, 0x0040);
-			WriteComObject(ComObjectType.ERRORACTIONINDEX, 18, ComObjectType.ERRORACTION, 0x0004);
-			WriteComObject(ComObjectType.ERRORACTIONINDEX, 31, ComObjectType.ERRORACTION, 0x0004);
-			WriteComObject(ComObjectType.ERRORACTIONINDEX, 40, ComObjectType.ERRORACTION, 0x0040);
-			WriteComObject(ComObjectType.ERRORACTIONINDEX, 43, ComObjectType.ERRORACTION, 0x0040);
+			WriteComObject(ComObjectType.ERRORACTIONINDEX, 2, ComObjectType.ERRORACTION, (int)ErrorAction.DisableController);
+			WriteComObject(ComObjectType.ERRORACTIONINDEX, 3, ComObjectType.ERRORACTION, (int)ErrorAction.DisableController);
+			WriteComObject(ComObjectType.ERRORACTIONINDEX, 4, ComObjectType.ERRORACTION, (int)ErrorAction.DisableController);
+			WriteComObject(ComObjectType.ERRORACTIONINDEX, 8, ComObjectType.ERRORACTION, (int)ErrorAction.StopMaximalCurrent);
+			WriteComObject(ComObjectType.ERRORACTIONINDEX, 10, ComObjectType.ERRORACTION, (int)ErrorAction.StopMaximalCurrent);
+			WriteComObject(ComObjectType.ERRORACTIONINDEX, 11, ComObjectType.ERRORACTION, (int)ErrorAction.DisableController);
+			WriteComObject(ComObjectType.ERRORACTIONINDEX, 12, ComObjectType.ERRORACTION, (int)ErrorAction.DisableController);
+			WriteComObject(ComObjectType.ERRORACTIONINDEX, 17, ComObjectType.ERRORACTION, (int)ErrorAction.StopMaximalCurrent);
+			WriteComObject(ComObjectType.ERRORACTIONINDEX, 18, ComObjectType.ERRORACTION, (int)ErrorAction.Warning);
+			WriteComObject(ComObjectType.ERRORACTIONINDEX, 31, ComObjectType.ERRORACTION, (int)ErrorAction.Warning);
+			WriteComObject(ComObjectType.ERRORACTIONINDEX, 40, ComObjectType.ERRORACTION, (int)ErrorAction.StopMaximalCurrent);
+			WriteComObject(ComObjectType.ERRORACTIONINDEX, 43, ComObjectType.ERRORACTION, (int)ErrorAction.StopMaximalCurrent);
 		}
 
 		private void SetDefaultSchleppfehlerValues()
@@ -599,17 +600,15 @@ namespace Item.Ralvitia.ObjectService
 
 			// The write result is returned, and the change event is raised regardless of that
 			// result.
-			var Ignore = this.WriteComObject(ComObjectType.DREHMOMENTSOLLWERT, SollDrehmoment);
+			var Result = this.WriteComObject(ComObjectType.DREHMOMENTSOLLWERT, SollDrehmoment);
 
 			this.RaiseComObjectChangedEvent(ComObjectType.DREHMOMENTSOLLWERT);
 
-			return Ignore;
+			return Result;
 		}
 
 		private LogErrorCodes Movement_DrehzahlStart(double SollDrehzahl, bool ForceMode)
 		{
-			LogErrorCodes Result;
-
 			// The four ramps are written from DREHZAHLACCEL before the mode check. A call that
 			// then fails with WrongMode has still changed them.
 			WriteComObject(ComObjectType.DREHZAHLACCELPOS, ComObjects[ComObjectType.DREHZAHLACCEL].GetValue<double>(-1));
@@ -647,9 +646,9 @@ namespace Item.Ralvitia.ObjectService
 			{
 				// Auswahlmatrix für Unipolar mit Rampe setzen
 
-				if (Get(ComObjectType.SPEEDSELECTIONMATRIX).GetValue<int>(-1) != 0x221)
+				if (Get(ComObjectType.SPEEDSELECTIONMATRIX).GetValue<int>(-1) != (int)SpeedSelectionMatrix.Acceleration)
 				{
-					WriteComObject(ComObjectType.SPEEDSELECTIONMATRIX, 0x221);
+					WriteComObject(ComObjectType.SPEEDSELECTIONMATRIX, (int)SpeedSelectionMatrix.Acceleration);
 				}
 
 				// und Rampe benutzen
@@ -673,17 +672,14 @@ namespace Item.Ralvitia.ObjectService
 			// Reglerfreigabe setzen falls noch nicht vorhanden
 			if ((ComObjects[ComObjectType.STATUSWORD].GetValue<uint>(-1) & (uint)StatusWord.RegelbereitAktiv) == 0)
 			{
-				WriteComObject(ComObjectType.REGLERFREIGABE, (uint)0x0001);
+				WriteComObject(ComObjectType.REGLERFREIGABE, (uint)ReglerFreigabeType.PC_Enable);
 			}
 
-			Result = WriteComObject(ComObjectType.DREHZAHLSOLLWERT, SollDrehzahl);
-			return Result;
+			return WriteComObject(ComObjectType.DREHZAHLSOLLWERT, SollDrehzahl);
 		}
 
 		private LogErrorCodes Movement_PositionierenStart(int Waypoint, bool ForceMode)
 		{
-			LogErrorCodes Result;
-
 			// Betriebsart prüfen
 			if (Get(ComObjectType.BETRIEBSART).GetValue<uint>(-1) != (uint)BetriebsArt.Positioning)
 			{
@@ -705,14 +701,13 @@ namespace Item.Ralvitia.ObjectService
 			// positioning command follows.
 			if ((Get(ComObjectType.STATUSWORD).GetValue<uint>(-1) & (uint)StatusWord.RegelbereitAktiv) == 0)
 			{
-				WriteComObject(ComObjectType.REGLERFREIGABE, (uint)0x0001);
+				WriteComObject(ComObjectType.REGLERFREIGABE, (uint)ReglerFreigabeType.PC_Enable);
 				// die RAP-Software wartet hier um sicher zu gehen das der Regler fertig ist
 				Thread.Sleep(500);
 			}
 
 			// Reglerfreigabe setzen
-			Result = WriteComObject(ComObjectType.REGLERFREIGABE, (uint)((Waypoint << 16) | 0x0021));
-			return Result;
+			return WriteComObject(ComObjectType.REGLERFREIGABE, (uint)((Waypoint << 16) | 0x0021));
 		}
 
 		private LogErrorCodes Movement_JogForward(bool ForceMode)
@@ -746,8 +741,6 @@ namespace Item.Ralvitia.ObjectService
 
 		private LogErrorCodes Movement_JogBackward(bool ForceMode)
 		{
-			LogErrorCodes Result;
-
 			// Betriebsart prüfen
 			if (Get(ComObjectType.BETRIEBSART).GetValue<uint>(-1) != (uint)BetriebsArt.Positioning)
 			{
@@ -772,8 +765,7 @@ namespace Item.Ralvitia.ObjectService
 			LastMovementSwitch = DateTime.UtcNow;
 
 			// Reglerfreigabe setzen
-			Result = WriteComObject(ComObjectType.REGLERFREIGABE, (uint)0x0028);
-			return Result;
+			return WriteComObject(ComObjectType.REGLERFREIGABE, (uint)0x0028);
 		}
 
 		private LogErrorCodes Movement_ReferenzfahrtStart(bool ForceMode)
@@ -805,7 +797,7 @@ namespace Item.Ralvitia.ObjectService
 			if (!CurrentStatus.HasFlag(StatusWord.EndstufeAktiv))
 			{
 				// Reglerfreigabe, wenn noch nicht vorhanden
-				WriteComObject(ComObjectType.REGLERFREIGABE, (uint)0x0001);
+				WriteComObject(ComObjectType.REGLERFREIGABE, (uint)ReglerFreigabeType.PC_Enable);
 				WaitForPowerStageToggleOn(500);
 			}
 

@@ -445,28 +445,28 @@ namespace Item.Ralvitia.ObjectService
             }
 
             int value = 0;
-            int control = Connection.ReadComObjectFromController(type, 'R', Index, SubIndex, ref value);
+            int ret = Connection.ReadComObjectFromController(type, 'R', Index, SubIndex, ref value);
             // Results from the connection: 1 means success, 0 means the connection failed, 2 means
             // the controller returned an error, and 3 means an unspecified error with an error
             // value. Every failure returns 0.
-            if (control == 1)
+            if (ret == 1)
             {
                 LogEvent(string.Format("Read: {0}|{1} = {2:0.#}", Index.ToString(), SubIndex.ToString(), value.ToString()), (int)LogErrorCodes.ReadCompleted, false, Logger.LogType.Debug);
                 return value;
             }
-            else if (control == 0)
+            else if (ret == 0)
             {
                 // Reads are expected to fail while disconnected, so they are logged only when a
                 // connection is supposed to exist.
                 if (IsConnected) // don't report error when not connected - this is normal
                     LogEvent($"ComObject: 0x{Index:X4}:{SubIndex} - Unable to read - Connection failed", (int)LogErrorCodes.NoRead_ConnectionFailed, true, Logger.LogType.Error);
             }
-            else if (control == 2)
+            else if (ret == 2)
             {
                 ComError error = (ComError)GetConnectionErrorValue();
                 LogEvent($"ComObject: 0x{Index:X4}:{SubIndex} - Unable to read - Error: {error.ToString()}", (int)LogErrorCodes.NoRead_ErrorReturned, true, Logger.LogType.Error);
             }
-            else if (control == 3)
+            else if (ret == 3)
             {
                 ComError error = (ComError)GetConnectionErrorValue();
                 LogEvent($"ComObject: 0x{Index:X4}:{SubIndex} - Unable to read - Unknown error: {error.ToString()}", (int)LogErrorCodes.NoRead_UnknownError, true, Logger.LogType.Error);
@@ -622,11 +622,10 @@ namespace Item.Ralvitia.ObjectService
         public LogErrorCodes LoadiMSiMDFile(string Filename, bool ProductInfo = true, bool ControllerSettings = true, bool Positions = true)
         {
             double Version = IdentifyIMDVersion(Filename);
-            // When no version is found, the file is parsed with the newest format. The log call
-            // passes MaxReadErrors as its code.
+            // When no version is found, the file is parsed with the newest format.
             if(Version == -1)
             {
-                LogEvent("LoadConfigurationFile failed - Version not detected. Defaulting to newest supported version and trying to import.", MaxReadErrors, true, Logger.LogType.Warn);
+                LogEvent("LoadConfigurationFile failed - Version not detected. Defaulting to newest supported version and trying to import.", (int)LogErrorCodes.IMD_IMS_Read_VersionNotDetected, true, Logger.LogType.Warn);
                 Version = 9999999;
             }
 
@@ -917,22 +916,22 @@ namespace Item.Ralvitia.ObjectService
             int ReductionNumerator = (int)CurrentGearbox.GearReduction;
 
             int factornumerator;
-            int factordivisorShift;
+            int factordivisor;
 
-            GetCANFactors(PosDecimals, out factornumerator, out factordivisorShift);
+            GetCANFactors(PosDecimals, out factornumerator, out factordivisor);
             // Positions use 2^16 counts per revolution, speeds 2^12 and accelerations 2^8. Each is
             // scaled by the gearbox reduction and the decimal factor. With reduction 5 and factor
             // 1, the position numerator is 65536*5 = 327680. Large reductions can overflow int.
             int PositionFactorNumerator = (int)(Math.Pow(2, 16) * ReductionNumerator) * factornumerator;
-            uint PositionFactorDivisor = (uint)GetCANDivisor(PosDivisorUnit, AnTrieb, factordivisorShift, FeedConstant);
+            uint PositionFactorDivisor = GetCANDivisor(PosDivisorUnit, AnTrieb, factordivisor, FeedConstant);
             Reduce(ref PositionFactorNumerator, ref PositionFactorDivisor);
 
 
-            GetCANFactors(SpeedDecimals, out factornumerator, out factordivisorShift);
+            GetCANFactors(SpeedDecimals, out factornumerator, out factordivisor);
             int SpeedFactorNumerator = (int)(Math.Pow(2, 12) * ReductionNumerator) * factornumerator;
             // Speed and acceleration divisors are also built from PosDivisorUnit, not from their
             // own unit bytes. The unit bytes only change the 60 scaling below.
-            uint SpeedFactorDivisor = (uint)GetCANDivisor(PosDivisorUnit, AnTrieb, factordivisorShift, FeedConstant);
+            uint SpeedFactorDivisor = GetCANDivisor(PosDivisorUnit, AnTrieb, factordivisor, FeedConstant);
             // Unit code 209 gets numerator times 60. For acceleration, code 225 multiplies the
             // numerator by 60 and code 226 multiplies the divisor by 60.
             if (SpeedDivisorUnit == 209)
@@ -941,16 +940,16 @@ namespace Item.Ralvitia.ObjectService
             }
             Reduce(ref SpeedFactorNumerator, ref SpeedFactorDivisor);
 
-            GetCANFactors(AccelDecimals, out factornumerator, out factordivisorShift);
-            int AccelFactorNumerator = (int)(Math.Pow(2, 8) * ReductionNumerator) * (int)factornumerator;
-            uint AccelFactorDivisor = (uint)GetCANDivisor(PosDivisorUnit, AnTrieb, factordivisorShift, FeedConstant);
+            GetCANFactors(AccelDecimals, out factornumerator, out factordivisor);
+            int AccelFactorNumerator = (int)(Math.Pow(2, 8) * ReductionNumerator) * factornumerator;
+            uint AccelFactorDivisor = GetCANDivisor(PosDivisorUnit, AnTrieb, factordivisor, FeedConstant);
             if (AccelDivisorUnit == 225)
                 AccelFactorNumerator *= 60;
             if (AccelDivisorUnit == 226)
                 AccelFactorDivisor *= 60;
             Reduce(ref AccelFactorNumerator, ref AccelFactorDivisor);
 
-            LogErrorCodes RetCode = WriteComObject(ComObjectType.CANANTRIEB, (int)ReductionNumerator);            
+            LogErrorCodes RetCode = WriteComObject(ComObjectType.CANANTRIEB, ReductionNumerator);            
             ExecuteAndMergeError(ref RetCode, WriteComObject(ComObjectType.CANPOSFACTORNUMERATOR, PositionFactorNumerator));
             ExecuteAndMergeError(ref RetCode, WriteComObject(ComObjectType.CANPOSFACTORDIVISOR, PositionFactorDivisor));
             ExecuteAndMergeError(ref RetCode, WriteComObject(ComObjectType.CANSPEEDFACTORNUMERATOR, SpeedFactorNumerator));

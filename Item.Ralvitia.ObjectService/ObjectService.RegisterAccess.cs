@@ -1,3 +1,5 @@
+using Item.Ralvitia.ComService;
+
 namespace Item.Ralvitia.ObjectService
 {
 	public sealed partial class ObjectService : IObjectService, System.IDisposable
@@ -9,7 +11,7 @@ namespace Item.Ralvitia.ObjectService
 		/// will work everywhere.
 		/// </summary>
 		private void BeforeSettingComObjectValue(
-			Item.Ralvitia.ObjectService.ComObject Object,
+			ComObject Object,
 			ref object Value)
 		{
 			// Only Controller registers are adjusted. Value is passed by ref, so the caller writes
@@ -107,7 +109,7 @@ namespace Item.Ralvitia.ObjectService
 		/// then things will work everywhere.
 		/// </summary>
 		private void AfterSettingComObjectValue(
-			Item.Ralvitia.ObjectService.ComObject Object)
+			ComObject Object)
 		{
 			switch (Object.RegisterType)
 			{
@@ -200,7 +202,7 @@ namespace Item.Ralvitia.ObjectService
 		}
 
 		private void BeforeWritingComObjectValueToController(
-			Item.Ralvitia.ObjectService.ComObject Object)
+			ComObject Object)
 		{
 			// At the moment, this doesn't do anything, but we leave it in as our
 			// "choke point" for before writes, and so it's easy for us to add something
@@ -211,7 +213,7 @@ namespace Item.Ralvitia.ObjectService
 		/// After writing a COM object's value to the controller take steps to ensure
 		/// dependent values are kept consistent and raise the changed events.
 		/// </summary>
-		private void AfterWritingComObjectValueToController(Item.Ralvitia.ObjectService.ComObject Object)
+		private void AfterWritingComObjectValueToController(ComObject Object)
 		{
 			if (Object.RegisterType == RegisterType.Controller)
 			{
@@ -240,9 +242,9 @@ namespace Item.Ralvitia.ObjectService
 						// where we're still not doing it right outside the parametrier.
 						// It doesn't hurt to retain it because the condition is
 						// checked first.
-						if (this.Get(ComObjectType.SPEEDSELECTIONMATRIX).GetValue<int>() != 545)
+						if (this.Get(ComObjectType.SPEEDSELECTIONMATRIX).GetValue<int>() != (int)SpeedSelectionMatrix.Acceleration)
 						{
-							this.WriteComObject(ComObjectType.SPEEDSELECTIONMATRIX, 545);
+							this.WriteComObject(ComObjectType.SPEEDSELECTIONMATRIX, (int)SpeedSelectionMatrix.Acceleration);
 						}
 
 						break;
@@ -253,9 +255,9 @@ namespace Item.Ralvitia.ObjectService
 						// where we're still not doing it right outside the parametrier.
 						// It doesn't hurt to retain it because the condition is
 						// checked first.
-						if (this.Get(ComObjectType.TORQUESELECTIONMATRIX).GetValue<int>() != 18)
+						if (this.Get(ComObjectType.TORQUESELECTIONMATRIX).GetValue<int>() != (int)TorqueSelectionMatrix.TorqueNoRamp)
 						{
-							this.WriteComObject(ComObjectType.TORQUESELECTIONMATRIX, 18);
+							this.WriteComObject(ComObjectType.TORQUESELECTIONMATRIX, (int)TorqueSelectionMatrix.TorqueNoRamp);
 						}
 
 						break;
@@ -275,7 +277,7 @@ namespace Item.Ralvitia.ObjectService
 			}
 		}
 
-		private void AfterReadingComObjectFromController(Item.Ralvitia.ObjectService.ComObject Object)
+		private void AfterReadingComObjectFromController(ComObject Object)
 		{
 			if (Object.RegisterType == RegisterType.Controller)
 			{
@@ -338,7 +340,7 @@ namespace Item.Ralvitia.ObjectService
 			}
 		}
 
-		private LogErrorCodes SendComObjectToController_Internal(Item.Ralvitia.ObjectService.ComObject Object)
+		private LogErrorCodes SendComObjectToController_Internal(ComObject Object)
 		{
 			if (Object == null)
 			{
@@ -394,8 +396,8 @@ namespace Item.Ralvitia.ObjectService
 			return LogError;
 		}
 
-		private Item.Ralvitia.ObjectService.ComObject ReadComObjectFromController_Internal(
-			Item.Ralvitia.ObjectService.ComObjectType ObjectType)
+		private ComObject ReadComObjectFromController_Internal(
+			ComObjectType ObjectType)
 		{
 			// This method reads a single register, or a split register, and does nothing
 			// but put the value on the wire.
@@ -405,7 +407,7 @@ namespace Item.Ralvitia.ObjectService
 				return null;
 			}
 
-			Item.Ralvitia.ObjectService.ComObject Object = this.ComObjects[ObjectType];
+			ComObject Object = this.ComObjects[ObjectType];
 
 			LogErrorCodes LogError = LogErrorCodes.NoRead_UnknownError;
 			// IDs outside the range 1 to 0x00FEFFFF are not plain registers. Of those, only
@@ -534,7 +536,7 @@ namespace Item.Ralvitia.ObjectService
 		}
 
 		private LogErrorCodes WriteSingleRegisterInController_Internal(
-			Item.Ralvitia.ObjectService.ComObject Object)
+			ComObject Object)
 		{
 			if( this.CheckComObjectDoesNotExistOnController(Object.ID))
 			{
@@ -600,7 +602,7 @@ namespace Item.Ralvitia.ObjectService
 						this.ComStatus = ComStatus.TRYCONNECTION;
 						this.LogEvent(
 							"ComObject: "+Object.ID+" = "+writeValue.ToString()+" - Unable to write - Connection failed", 
-							17,
+							(int)LogErrorCodes.NoWrite_ConnectionFailed,
 							true,
 							Logger.LogType.Error
 						);
@@ -625,7 +627,7 @@ namespace Item.Ralvitia.ObjectService
 						+ writeValue.ToString()
 						+ " - Unable to write - Error: "
 						+ ErrorValue.ToString(),
-						18,
+						(int)LogErrorCodes.NoWrite_ErrorReturned,
 						true,
 						Logger.LogType.Warn
 					);
@@ -642,7 +644,7 @@ namespace Item.Ralvitia.ObjectService
 						+ writeValue.ToString()
 						+ " - Unable to write - Unknown error: "
 						+ ErrorValue.ToString(),
-						19,
+						(int)LogErrorCodes.NoWrite_UnknownError,
 						true,
 						Logger.LogType.Error
 					);
@@ -656,7 +658,7 @@ namespace Item.Ralvitia.ObjectService
 					+ " = "
 					+ writeValue.ToString()
 					+ " - Unable to write - Unknown error.",
-					19,
+					(int)LogErrorCodes.NoWrite_UnknownError,
 					true,
 					Logger.LogType.Error
 				);
@@ -670,7 +672,7 @@ namespace Item.Ralvitia.ObjectService
 		}
 
 		private LogErrorCodes ReadSingleRegisterFromController_Internal(
-			Item.Ralvitia.ObjectService.ComObject Object)
+			ComObject Object)
 		{
 			if( this.CheckComObjectDoesNotExistOnController(Object.ID))
 			{
@@ -770,7 +772,7 @@ namespace Item.Ralvitia.ObjectService
 
 					this.LogEvent(
 						"ComObject: " + Object.ID + " = " + Object.GetValueForController().ToString() + " - Unable to read - Connection failed",
-						20,
+						(int)LogErrorCodes.NoRead_ConnectionFailed,
 						true,
 						Logger.LogType.Error
 					);
@@ -789,7 +791,7 @@ namespace Item.Ralvitia.ObjectService
 
 				this.LogEvent(
 					"ComObject: " + Object.ID + " = " + Object.GetValueForController().ToString() + " - Unable to read - Connection error: " + ErrorValue.ToString(),
-					21,
+					(int)LogErrorCodes.NoRead_ErrorReturned,
 					true,
 					Logger.LogType.Warn
 				);
@@ -803,7 +805,7 @@ namespace Item.Ralvitia.ObjectService
 
 				this.LogEvent(
 					"ComObject: " + Object.ID + " = " + Object.GetValueForController().ToString() + " - Unable to read - Unknown error: " + ErrorValue.ToString(),
-					22,
+					(int)LogErrorCodes.NoRead_UnknownError,
 					true,
 					Logger.LogType.Error
 				);
@@ -813,7 +815,7 @@ namespace Item.Ralvitia.ObjectService
 
 			this.LogEvent(
 				"ComObject: " + Object.ID + " = " + Object.GetValueForController().ToString() + " - Unable to read - Unknown error.",
-				22,
+				(int)LogErrorCodes.NoRead_UnknownError,
 				true,
 				Logger.LogType.Error
 			);
@@ -826,12 +828,12 @@ namespace Item.Ralvitia.ObjectService
 		/// </summary>
 		/// <returns></returns>
 		private bool ReadMinMaxFromController_Internal(
-			Item.Ralvitia.ObjectService.ComObject Object)
+			ComObject Object)
 		{
 			bool ret = false;
 
-			Object.SetFlag(Item.Ralvitia.ObjectService.ComStatusFlags.MINNOTREADABLE);
-			Object.SetFlag(Item.Ralvitia.ObjectService.ComStatusFlags.MAXNOTREADABLE);
+			Object.SetFlag(ComStatusFlags.MINNOTREADABLE);
+			Object.SetFlag(ComStatusFlags.MAXNOTREADABLE);
 
 			int Min = int.MinValue;
 			int Max = int.MaxValue;
@@ -846,7 +848,7 @@ namespace Item.Ralvitia.ObjectService
 
 			if (TransactionReturnValue == 1)
 			{
-				Object.ClearFlag(Item.Ralvitia.ObjectService.ComStatusFlags.MINNOTREADABLE);
+				Object.ClearFlag(ComStatusFlags.MINNOTREADABLE);
 				ret = true;
 			}
 			else if (TransactionReturnValue == 0)
@@ -855,7 +857,7 @@ namespace Item.Ralvitia.ObjectService
 				{
 					this.LogEvent(
 						"ReadMinFromController: " + Object.ID + " - Unable to read - Connection failed",
-						20,
+						(int)LogErrorCodes.NoRead_ConnectionFailed,
 						false,
 						Logger.LogType.Error
 					);
@@ -870,7 +872,7 @@ namespace Item.Ralvitia.ObjectService
 				{
 					this.LogEvent(
 						"Min: " + Object.ID + " = " + Object.ToString() + " - Unable to read - Connection error: " + ErrorValue.ToString(),
-						21,
+						(int)LogErrorCodes.NoRead_ErrorReturned,
 						false,
 						Logger.LogType.Error
 					);
@@ -887,7 +889,7 @@ namespace Item.Ralvitia.ObjectService
 
 			if (TransactionReturnValue == 1)
 			{
-				Object.ClearFlag(Item.Ralvitia.ObjectService.ComStatusFlags.MAXNOTREADABLE);
+				Object.ClearFlag(ComStatusFlags.MAXNOTREADABLE);
 				// ret is true only when the min read succeeded. A failed max read leaves it as it
 				// was, so limits are applied whenever the min is readable, with int.MaxValue as
 				// the max if the max read failed.
@@ -899,7 +901,7 @@ namespace Item.Ralvitia.ObjectService
 				{
 					this.LogEvent(
 						"ReadMaxFromController: " + Object.ID + " - Unable to read - Connection failed",
-						20,
+						(int)LogErrorCodes.NoRead_ConnectionFailed,
 						false,
 						Logger.LogType.Error
 					);
@@ -913,7 +915,7 @@ namespace Item.Ralvitia.ObjectService
 				{
 					this.LogEvent(
 						"Max: " + Object.ID + " = " + Object.ToString() + " - Unable to read - Connection error: " + ErrorValue.ToString(),
-						21,
+						(int)LogErrorCodes.NoRead_ErrorReturned,
 						false,
 						Logger.LogType.Error
 					);
@@ -931,7 +933,7 @@ namespace Item.Ralvitia.ObjectService
 				Object.SetMinMax(Min, Max);
 			}
 
-			Object.SetFlag(Item.Ralvitia.ObjectService.ComStatusFlags.MINMAXVALID);
+			Object.SetFlag(ComStatusFlags.MINMAXVALID);
 
 			// The method always returns true, whatever the outcome of the reads.
 			return true;
@@ -946,9 +948,9 @@ namespace Item.Ralvitia.ObjectService
 			// Compares the controller values with the stored ones and only marks differences with
 			// PARAMCHANGED; the stored values are left unchanged. A connection failure stops the
 			// whole pass, while other errors are logged and the pass goes on.
-			foreach (Item.Ralvitia.ObjectService.ComObject o in this.ComObjects.Values)
+			foreach (ComObject o in this.ComObjects.Values)
 			{
-				o.ClearFlag(Item.Ralvitia.ObjectService.ComStatusFlags.PARAMCHANGED);
+				o.ClearFlag(ComStatusFlags.PARAMCHANGED);
 
 				// This removes all of the weirdness that used to come back from the check on the
 				// wrappers when you called it in this way, because the ComObjects collection
@@ -962,32 +964,32 @@ namespace Item.Ralvitia.ObjectService
 					continue;
 				}
 
-				int returnValue = 0;
-				int registerGroup = this.Connection.ReadComObjectFromController(
+				int readValue = 0;
+				int ret = this.Connection.ReadComObjectFromController(
 					o.RegisterType,
 					'R',
 					o.Index,
 					o.SubIndex,
-					ref returnValue
+					ref readValue
 				);
 
-				if (registerGroup == 1)
+				if (ret == 1)
 				{
-					if (returnValue != o.GetValue<int>())
+					if (readValue != o.GetValue<int>())
 					{
 						o.SetFlag(ComStatusFlags.PARAMCHANGED);
 					}
 
 					continue;
 				}
-				else if (registerGroup == 0)
+				else if (ret == 0)
 				{
 					if (this.IsConnected)
 					{
 						this.ComStatus = ComStatus.TRYCONNECTION;
 						this.LogEvent(
 							"ComObject: " + o.ID + " - Unable to read - Connection failed",
-							20,
+							(int)LogErrorCodes.NoRead_ConnectionFailed,
 							true,
 							Logger.LogType.Error
 						);
@@ -995,22 +997,22 @@ namespace Item.Ralvitia.ObjectService
 
 					return false;
 				}
-				else if (registerGroup == 2)
+				else if (ret == 2)
 				{
 					ComError ErrorValue = (ComError)this.GetConnectionErrorValue();
 					this.LogEvent(
 						"ComObject: " + o.ID + " = " + o.GetValue<int>().ToString() + " - Unable to read - Connection error: " + ErrorValue.ToString(),
-						21,
+						(int)LogErrorCodes.NoRead_ErrorReturned,
 						true,
 						Logger.LogType.Error
 					);
 				}
-				else if (registerGroup == 3)
+				else if (ret == 3)
 				{
 					ComError ErrorValue = (ComError)this.GetConnectionErrorValue();
 					this.LogEvent(
 						"ComObject: " + o.ID + " = " + o.GetValue<int>().ToString() + " - Unable to read - Unknown error: " + ErrorValue.ToString(),
-						22,
+						(int)LogErrorCodes.NoRead_UnknownError,
 						true,
 						Logger.LogType.Error
 					);
@@ -1019,7 +1021,7 @@ namespace Item.Ralvitia.ObjectService
 				{
 					this.LogEvent(
 						"ComObject: " + o.ID + " = " + o.GetValue<int>().ToString() + " - Unable to read - Unknown error.",
-						22,
+						(int)LogErrorCodes.NoRead_UnknownError,
 						true,
 						Logger.LogType.Error
 					);
@@ -1092,7 +1094,7 @@ namespace Item.Ralvitia.ObjectService
 			return this.ComObjects.ContainsKey(ObjectType) && this.ClearFlag(this.ComObjects[ObjectType], Flag);
 		}
 
-		internal bool SetMinMax(ComObject Object, System.Double min, System.Double max)
+		internal bool SetMinMax(ComObject Object, double min, double max)
 		{
 			if (Object != null)
 			{
@@ -1104,12 +1106,12 @@ namespace Item.Ralvitia.ObjectService
 			return false;
 		}
 
-		internal bool SetMinMax(ComObjectType ObjectType, System.Double min, System.Double max)
+		internal bool SetMinMax(ComObjectType ObjectType, double min, double max)
 		{
 			return this.ComObjects.ContainsKey(ObjectType) && this.SetMinMax(this.ComObjects[ObjectType], min, max);
 		}
 
-		internal bool SetMinMax(ComObject Object, System.Int32 min, System.Int32 max)
+		internal bool SetMinMax(ComObject Object, int min, int max)
 		{
 			if (Object != null)
 			{
@@ -1121,7 +1123,7 @@ namespace Item.Ralvitia.ObjectService
 			return false;
 		}
 
-		internal bool SetMinMax(ComObjectType ObjectType, System.Int32 min, System.Int32 max)
+		internal bool SetMinMax(ComObjectType ObjectType, int min, int max)
 		{
 			return this.ComObjects.ContainsKey(ObjectType) && this.SetMinMax(this.ComObjects[ObjectType], min, max);
 		}
@@ -1217,55 +1219,55 @@ namespace Item.Ralvitia.ObjectService
 			switch (o.ID)
 			{
 				case ComObjectType.STATUSWORD:
-					StatusWord s = (StatusWord)o.GetValue<uint>();
-					if (this.CurrentState.StatusWord != s)
+					StatusWord statusWord = (StatusWord)o.GetValue<uint>();
+					if (this.CurrentState.StatusWord != statusWord)
 					{
 						// Only the status word and the actual position are stored here. The other
 						// cases only report a change, and SendStatusChangedEvent then fills in
 						// their values.
-						this.CurrentState.StatusWord = s;
+						this.CurrentState.StatusWord = statusWord;
 						StateChanged = true;
 					}
 					break;
 				case ComObjectType.BETRIEBSART:
-					Item.Ralvitia.ObjectService.BetriebsArt b = (BetriebsArt)o.GetValue<uint>();
-					if (this.CurrentState.BetriebsArt != b)
+					BetriebsArt betriebsArt = (BetriebsArt)o.GetValue<uint>();
+					if (this.CurrentState.BetriebsArt != betriebsArt)
 					{
 						StateChanged = true;
 					}
 					break;
 				case ComObjectType.SWENDSWITCHMINIMUMH:
-					double d = o.GetValue<double>();
-					if (this.CurrentState.MinPosition != d)
+					double minPosition = o.GetValue<double>();
+					if (this.CurrentState.MinPosition != minPosition)
 					{
 						StateChanged = true;
 					}
 					break;
 				case ComObjectType.SWENDSWITCHMAXIMUMH:
-					double d1 = o.GetValue<double>();
-					if (this.CurrentState.MaxPosition != d1)
+					double maxPosition = o.GetValue<double>();
+					if (this.CurrentState.MaxPosition != maxPosition)
 					{
 						StateChanged = true;
 					}
 					break;
 
 				case ComObjectType.POSACTUAL:
-					double d2 = o.GetValue<double>();
-					if (this.CurrentState.CurrentPosition != d2)
+					double currentPosition = o.GetValue<double>();
+					if (this.CurrentState.CurrentPosition != currentPosition)
 					{
-						this.CurrentState.CurrentPosition = d2;
+						this.CurrentState.CurrentPosition = currentPosition;
 						StateChanged = true;
 					}
 					break;
 
 				case ComObjectType.IDENTMOKSTATUS:
 					IdentMOKStatus mokStatus = (IdentMOKStatus)(o.GetValue<int>() & 0X000000FF);
-					IdentMOKError mokState = (IdentMOKError)(o.GetValue<int>() & 0X0000FF00);
+					IdentMOKError mokError = (IdentMOKError)(o.GetValue<int>() & 0X0000FF00);
 					if (CurrentState.IdentMOKStatus != mokStatus)
 					{
 						StateChanged = true;
 					}
-					if (CurrentState.IdentMOKError != mokState)
+					if (CurrentState.IdentMOKError != mokError)
 					{
 						StateChanged = true;
 					}

@@ -23,7 +23,7 @@ namespace Item.Ralvitia.ObjectService
                 MotorData Motor = GetMotorData(ProductNumber);
                 if (Motor == null)
                 {
-                    LogEvent("WriteMotorParameters failed - motor not found in product list", 56, true, Logger.LogType.Error, null);
+                    LogEvent("WriteMotorParameters failed - motor not found in product list", (int)LogErrorCodes.MotorParameters_MotorNotFound, true, Logger.LogType.Error, null);
                     return LogErrorCodes.MotorParameters_MotorNotFound;
                 }
                 LogErrorCodes result = LogErrorCodes.OK;
@@ -77,7 +77,7 @@ namespace Item.Ralvitia.ObjectService
             }
             catch (Exception exc)
             {
-                LogEvent("WriteMotorParameters failed", 55, true, Logger.LogType.Error, exc);
+                LogEvent("WriteMotorParameters failed", (int)LogErrorCodes.MotorParameters_WriteFailed, true, Logger.LogType.Error, exc);
                 return LogErrorCodes.MotorParameters_WriteFailed;
             }
         }
@@ -228,7 +228,7 @@ namespace Item.Ralvitia.ObjectService
             // failure.
             if (ret == 1)
             {
-                LogEvent(string.Format("Write: {0}|{1} = {2:0.#}", Index.ToString(), SubIndex.ToString(), Value.ToString()), 46, false, Logger.LogType.Debug, null);
+                LogEvent(string.Format("Write: {0}|{1} = {2:0.#}", Index.ToString(), SubIndex.ToString(), Value.ToString()), (int)LogErrorCodes.WriteCompleted, false, Logger.LogType.Debug, null);
                 return LogErrorCodes.OK;
             }
             else if (ret == 0)
@@ -239,25 +239,25 @@ namespace Item.Ralvitia.ObjectService
                 if (IsConnected)
                 {
                     ComStatus = ComStatus.TRYCONNECTION;
-                    LogEvent(string.Format("ComObject: 0x{0:X4}:{1} = {2} - Unable to write - Connection failed", Index, SubIndex, Value), 17, true, Logger.LogType.Error, null);
+                    LogEvent(string.Format("ComObject: 0x{0:X4}:{1} = {2} - Unable to write - Connection failed", Index, SubIndex, Value), (int)LogErrorCodes.NoWrite_ConnectionFailed, true, Logger.LogType.Error, null);
                 }
                 return LogErrorCodes.NoWrite_ConnectionFailed;
             }
             else if (ret == 2)
             {
                 ComError comErr = (ComError)GetConnectionErrorValue();
-                LogEvent(string.Format("ComObject: 0x{0:X4}:{1} = {2} - Unable to write - Error: {3}", Index, SubIndex, Value, comErr.ToString()), 18, true, Logger.LogType.Error, null);
+                LogEvent(string.Format("ComObject: 0x{0:X4}:{1} = {2} - Unable to write - Error: {3}", Index, SubIndex, Value, comErr.ToString()), (int)LogErrorCodes.NoWrite_ErrorReturned, true, Logger.LogType.Error, null);
                 return LogErrorCodes.NoWrite_ErrorReturned;
             }
             else if (ret == 3)
             {
                 ComError comErr = (ComError)GetConnectionErrorValue();
-                LogEvent(string.Format("ComObject: 0x{0:X4}:{1} = {2} - Unable to write - Unknown error: {3}", Index, SubIndex, Value, comErr.ToString()), 19, true, Logger.LogType.Error, null);
+                LogEvent(string.Format("ComObject: 0x{0:X4}:{1} = {2} - Unable to write - Unknown error: {3}", Index, SubIndex, Value, comErr.ToString()), (int)LogErrorCodes.NoWrite_UnknownError, true, Logger.LogType.Error, null);
                 return LogErrorCodes.NoWrite_UnknownError;
             }
             else
             {
-                LogEvent(string.Format("ComObject: 0x{0:X4}:{1} = {2} - Unable to write - Unknown error.", Index, SubIndex, Value), 19, true, Logger.LogType.Error, null);
+                LogEvent(string.Format("ComObject: 0x{0:X4}:{1} = {2} - Unable to write - Unknown error.", Index, SubIndex, Value), (int)LogErrorCodes.NoWrite_UnknownError, true, Logger.LogType.Error, null);
                 return LogErrorCodes.NoWrite_UnknownError;
             }
         }
@@ -291,7 +291,7 @@ namespace Item.Ralvitia.ObjectService
             {
                 // If the pointer cannot be set, the method returns before anything is cached or
                 // written, and PositionChanged is not raised.
-                ret = WriteComObject(ComObjectType.POSITIONPOINTER, (int)PositionIndex);
+                ret = WriteComObject(ComObjectType.POSITIONPOINTER, PositionIndex);
                 if (ret != LogErrorCodes.OK)
                     return LogErrorCodes.NoWrite_ErrorReturned;
 
@@ -300,7 +300,7 @@ namespace Item.Ralvitia.ObjectService
                 this.PositionData[PositionIndex] = data;
 
                 // A zero end position is replaced by 0.001 unless sic is set. The cached object
-                // stored on line 271 is the same instance, so it also sees the change.
+                // stored above is the same instance, so it also sees the change.
                 if (!sic && (data.Endpos == 0))
                     data.Endpos = 0.001;
 
@@ -367,7 +367,7 @@ namespace Item.Ralvitia.ObjectService
                 data.LastReadSuccessor = DateTime.UtcNow;
                 data.LastReadEndpos = DateTime.UtcNow;
 
-                var error = WriteComObject(ComObjectType.POSITIONPOINTER, (int)PositionIndex);
+                var error = WriteComObject(ComObjectType.POSITIONPOINTER, PositionIndex);
                 if (error != LogErrorCodes.OK)
                     return LogErrorCodes.NoWrite_ErrorReturned;
 
@@ -483,13 +483,13 @@ namespace Item.Ralvitia.ObjectService
                 data.LastReadSuccessor = DateTime.UtcNow;
                 data.LastReadEndpos = DateTime.UtcNow;
 
-                var error = WriteComObject(ComObjectType.POSITIONPOINTER, (int)PositionIndex);
+                var error = WriteComObject(ComObjectType.POSITIONPOINTER, PositionIndex);
                 if (error != LogErrorCodes.OK)
                     return LogErrorCodes.NoWrite_ErrorReturned;
 
-                // These reads and all the following writes go to the record selected on line 435,
-                // so they must stay inside the lock and after the pointer write.
-                data.Successor = (uint)GetComObjectValue<uint>(ComObjectType.POSITIONSUCCESSOR);
+                // These reads and all the following writes go to the record selected by the
+                // pointer write, so they must stay inside the lock and after it.
+                data.Successor = GetComObjectValue<uint>(ComObjectType.POSITIONSUCCESSOR);
                 data.Controlword = (PositionControlword)GetComObjectValue<uint>(ComObjectType.POSITIONCONTROLWORD);
                 // Only the low six bits (mask 63) of the controlword read from the controller are
                 // kept. Every higher bit is cleared on reset.
@@ -558,13 +558,13 @@ namespace Item.Ralvitia.ObjectService
                 // below are updated in it.
                 data = GetCachedPosition(PositionIndex);
 
-                var error = WriteComObject(ComObjectType.POSITIONPOINTER, (int)PositionIndex);
+                var error = WriteComObject(ComObjectType.POSITIONPOINTER, PositionIndex);
                 if (error != LogErrorCodes.OK)
                     return LogErrorCodes.NoWrite_ErrorReturned;
 
                 // The controlword is read from the selected record so that bits not owned by the
                 // successor mode or Modus keep their controller value.
-                uint value = (uint)GetComObjectValue<uint>(ComObjectType.POSITIONCONTROLWORD);
+                uint value = GetComObjectValue<uint>(ComObjectType.POSITIONCONTROLWORD);
                 var newData = new PositionInfo(TotalFeedConstant) { Controlword = (PositionControlword)value };
                 if ((Successor1 >= 0) && (Successor2 >= 0))
                     newData.SuccessorMode = SuccessorMode.Dynamic;
@@ -619,14 +619,14 @@ namespace Item.Ralvitia.ObjectService
                         break;
                 }
                 // This is merged with a bitwise OR, unlike the ExecuteAndMergeError calls used
-                // elsewhere. The controlword read on line 506 now carries the SuccessorMode chosen
+                // elsewhere. The controlword read above now carries the SuccessorMode chosen
                 // by the successor arguments and the bits chosen by Modus. Bits that Modus does
                 // not touch keep their read-back value.
                 ret |= WriteComObject(ComObjectType.POSITIONCONTROLWORD, value);
                 data.ControlwordInt32 = value;
 
                 // A zero target is written as 0.001, and this adjusted value is also what gets
-                // cached on line 569.
+                // cached in data.Endpos below.
                 if (Ziel == 0)
                     Ziel = 0.001;
                 ExecuteAndMergeError(ref ret, WriteComObject(ComObjectType.POSITIONENDH, Ziel));
@@ -663,7 +663,7 @@ namespace Item.Ralvitia.ObjectService
                     {
                         // When only one successor is given, the stored word is read back first so
                         // that the other half keeps its value on the controller.
-                        uint value2 = (uint)GetComObjectValue<uint>(ComObjectType.POSITIONSUCCESSOR);
+                        uint value2 = GetComObjectValue<uint>(ComObjectType.POSITIONSUCCESSOR);
                         PositionInfo data2 = new PositionInfo(TotalFeedConstant) { Successor = value2 };
                         if (Successor1 >= 0)
                             data2.Successor1 = (uint)Successor1;
@@ -708,7 +708,7 @@ namespace Item.Ralvitia.ObjectService
             {
                 data = GetCachedPosition(PositionIndex);
 
-                var error = WriteComObject(ComObjectType.POSITIONPOINTER, (int)PositionIndex);
+                var error = WriteComObject(ComObjectType.POSITIONPOINTER, PositionIndex);
                 if (error != LogErrorCodes.OK)
                     return LogErrorCodes.NoWrite_ErrorReturned;
 
@@ -727,7 +727,7 @@ namespace Item.Ralvitia.ObjectService
                     {
                         // When only one successor is given, the stored successor word is read back
                         // so that the half not passed in is preserved.
-                        uint value = (uint)GetComObjectValue<uint>(ComObjectType.POSITIONSUCCESSOR);
+                        uint value = GetComObjectValue<uint>(ComObjectType.POSITIONSUCCESSOR);
                         PositionInfo data2 = new PositionInfo(TotalFeedConstant) { Successor = value };
                         if (Successor1 >= 0)
                             data2.Successor1 = (uint)Successor1;
@@ -772,13 +772,13 @@ namespace Item.Ralvitia.ObjectService
             {
                 data = GetCachedPosition(PositionIndex);
 
-                var error = WriteComObject(ComObjectType.POSITIONPOINTER, (int)PositionIndex);
+                var error = WriteComObject(ComObjectType.POSITIONPOINTER, PositionIndex);
                 if (error != LogErrorCodes.OK)
                     return LogErrorCodes.NoWrite_ErrorReturned;
 
                 // This is a read-modify-write of the selected record's controlword, so only the
                 // given bit or bits change.
-                uint value = (uint)GetComObjectValue<uint>(ComObjectType.POSITIONCONTROLWORD);
+                uint value = GetComObjectValue<uint>(ComObjectType.POSITIONCONTROLWORD);
                 if (IsSet)
                     value |= (uint)bit;
                 else
@@ -818,12 +818,12 @@ namespace Item.Ralvitia.ObjectService
             {
                 data = GetCachedPosition(PositionIndex);
 
-                var error = WriteComObject(ComObjectType.POSITIONPOINTER, (int)PositionIndex);
+                var error = WriteComObject(ComObjectType.POSITIONPOINTER, PositionIndex);
                 if (error != LogErrorCodes.OK)
                     return LogErrorCodes.NoWrite_ErrorReturned;
 
                 // Same read-modify-write as above, applied to controlword 2.
-                uint value = (uint)GetComObjectValue<uint>(ComObjectType.POSITIONCONTROLWORD2);
+                uint value = GetComObjectValue<uint>(ComObjectType.POSITIONCONTROLWORD2);
                 if (IsSet)
                     value |= (uint)bit;
                 else
