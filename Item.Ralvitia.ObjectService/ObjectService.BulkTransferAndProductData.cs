@@ -703,7 +703,7 @@ namespace Item.Ralvitia.ObjectService
 
         private void InitializeComObjectsFromCurrentProductNumbers(int prodno_lmu, int prodno_motor, int prodno_gearbox, int prodno_tempsensor, int prodno_limitswitch)
         {
-            // Order matters: the motor current limit uses CurrentGearbox and CurrentRALVITIA, so those
+            // Order matters: the motor current limit uses CurrentGearbox and CurrentLMU, so those
             // must be loaded before the motor.
             LoadGearboxData(prodno_gearbox);
             LoadLinearMotionUnitData(prodno_lmu);
@@ -717,15 +717,15 @@ namespace Item.Ralvitia.ObjectService
             // Motor revolutions per minute are converted to user units per second and truncated.
             // For example, 3000 rpm with a feed constant of 100 gives 5000.
             double motorRPMUserUnits = (int)(CurrentMotor.MaximumSpeed * TotalFeedConstant / 60);
-            double ralvitiaRPMUserUnits = CurrentRALVITIA.MaximumSpeed;
+            double lmuRPMUserUnits = CurrentLMU.MaximumSpeed;
             // 100 is used only when neither a motor nor a linear unit is set. With both set, the
             // lower of the two limits wins.
             double result = 100.0;
 
-            if (CurrentMotor.ProductNumber != 0 && CurrentRALVITIA.ProductNumber != 0)
-                result = Math.Min(motorRPMUserUnits, ralvitiaRPMUserUnits);
-            else if (CurrentRALVITIA.ProductNumber != 0)
-                result = ralvitiaRPMUserUnits;
+            if (CurrentMotor.ProductNumber != 0 && CurrentLMU.ProductNumber != 0)
+                result = Math.Min(motorRPMUserUnits, lmuRPMUserUnits);
+            else if (CurrentLMU.ProductNumber != 0)
+                result = lmuRPMUserUnits;
             else if (CurrentMotor.ProductNumber != 0)
                 result = motorRPMUserUnits;
             return result;
@@ -735,13 +735,13 @@ namespace Item.Ralvitia.ObjectService
         {
             // The unit's maximum torque as seen from the motor side. For example, 10 at a gear
             // reduction of 2 gives 5.
-            double ralvitiaMaxForceInMotorSide = (CurrentRALVITIA.MaximumTorque / CurrentGearbox.GearReduction);
+            double lmuMaxForceInMotorSide = (CurrentLMU.MaximumTorque / CurrentGearbox.GearReduction);
             double result = CurrentMotor.MaximumCurrent_A;
 
             // The current is lowered only if the motor could push more torque than the unit
             // allows. For example, 8 A at Kt 1 against a limit of 5 gives 5 A.
-            if (ralvitiaMaxForceInMotorSide > 0 && (result * CurrentMotor.TorqueConstant) > ralvitiaMaxForceInMotorSide)
-                result = ralvitiaMaxForceInMotorSide / CurrentMotor.TorqueConstant;
+            if (lmuMaxForceInMotorSide > 0 && (result * CurrentMotor.TorqueConstant) > lmuMaxForceInMotorSide)
+                result = lmuMaxForceInMotorSide / CurrentMotor.TorqueConstant;
 
             return result;
         }

@@ -270,7 +270,7 @@ namespace Item.Ralvitia.ObjectService
 
         public LinearUnitData GetCurrentLMUData()
         {
-            return CurrentRALVITIA.Clone();
+            return CurrentLMU.Clone();
         }
 
         public GearboxUnitData GetCurrentGearboxData()

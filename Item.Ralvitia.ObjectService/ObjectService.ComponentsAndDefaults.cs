@@ -159,7 +159,7 @@ namespace Item.Ralvitia.ObjectService
 
 		private void WriteLinearMotionUnit(LinearUnitData data)
 		{
-			CurrentRALVITIA = data.Clone();
+			CurrentLMU = data.Clone();
 
 			WriteComObject(ComObjectType.PRODNOLINEARUNIT, data.ProductNumber);
 
@@ -192,7 +192,7 @@ namespace Item.Ralvitia.ObjectService
 
 			UpdateMotionObjects();
 
-			LMUChanged?.Invoke(this, CurrentRALVITIA.Clone());
+			LMUChanged?.Invoke(this, CurrentLMU.Clone());
 		}
 
 		/// <summary>
@@ -201,7 +201,7 @@ namespace Item.Ralvitia.ObjectService
 		/// </summary>
 		private void CalculateLinearMotionUnitData(LinearUnitData data)
 		{
-			CurrentRALVITIA = data.Clone();
+			CurrentLMU = data.Clone();
 
 			CalculateTotalFeedConstant();
 
@@ -238,7 +238,7 @@ namespace Item.Ralvitia.ObjectService
 
 			UpdateMotionObjects();
 
-			LMUChanged?.Invoke(this, CurrentRALVITIA.Clone());
+			LMUChanged?.Invoke(this, CurrentLMU.Clone());
 		}
 
 		private void LoadTempSensorData(int TempSensorProductNumber)
@@ -485,7 +485,7 @@ namespace Item.Ralvitia.ObjectService
 			// The gear reduction is cast to int, so any fractional part is dropped. For example,
 			// 7.5 becomes 7.
 			WriteComObject(ComObjectType.PROFIBUSGEARNUMERATOR, (int)CurrentGearbox.GearReduction);
-			SetProfibusFeedConstant(CurrentRALVITIA.FeedConstant);
+			SetProfibusFeedConstant(CurrentLMU.FeedConstant);
 		}
 
 		private void SetDefaultCANFactorGroup()
@@ -497,7 +497,7 @@ namespace Item.Ralvitia.ObjectService
 			WriteComObject(ComObjectType.CANPOSDECIMALS, -4);
 			WriteComObject(ComObjectType.CANSPEEDDECIMALS, -3);
 			WriteComObject(ComObjectType.CANACCELDECIMALS, -3);
-			SetCANFeedConstant(CurrentRALVITIA.FeedConstant);
+			SetCANFeedConstant(CurrentLMU.FeedConstant);
 		}
 
 		private void SetDefaultErrorManagementValues()

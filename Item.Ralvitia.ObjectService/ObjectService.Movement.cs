@@ -611,7 +611,7 @@ namespace Item.Ralvitia.ObjectService
         {
             // With motion type 0 the constant is 1; otherwise feed constant divided by gear
             // reduction, e.g. 10 over 5 gives 2.
-            TotalFeedConstant = Get(ComObjectType.MOTIONTYPE).GetValue<uint>() == 0 ? 1 : (double)CurrentRALVITIA.FeedConstant / CurrentGearbox.GearReduction;
+            TotalFeedConstant = Get(ComObjectType.MOTIONTYPE).GetValue<uint>() == 0 ? 1 : (double)CurrentLMU.FeedConstant / CurrentGearbox.GearReduction;
         }
 
         /// <summary>

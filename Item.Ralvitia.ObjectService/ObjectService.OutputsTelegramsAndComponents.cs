@@ -527,7 +527,7 @@ namespace Item.Ralvitia.ObjectService {
 				// A change of gearbox or linear unit alters the total feed constant, so positions
 				// are backed up before anything is written; the backup is restored at the end only
 				// when ConvertPositions is true.
-				if (GearboxProductNumber != CurrentGearbox.ProductNumber || LinearUnitProductNumber != CurrentRALVITIA.ProductNumber) {
+				if (GearboxProductNumber != CurrentGearbox.ProductNumber || LinearUnitProductNumber != CurrentLMU.ProductNumber) {
 					BackupPositionsBeforeTotalFeedConstantChanges();
 					if (!ConvertPositions) {
 						RetVal = LogErrorCodes.TotalFeedConstantInvalidatedPositions;
@@ -605,7 +605,7 @@ namespace Item.Ralvitia.ObjectService {
 				LogErrorCodes RetVal = LogErrorCodes.OK;
 				// The product number is compared with the current unit before any write, so the
 				// backup holds positions under the old feed constant.
-				if (LinearUnitProductNumber != CurrentRALVITIA.ProductNumber) {
+				if (LinearUnitProductNumber != CurrentLMU.ProductNumber) {
 					BackupPositionsBeforeTotalFeedConstantChanges();
 					if (!ConvertPositions) {
 						RetVal = LogErrorCodes.TotalFeedConstantInvalidatedPositions;

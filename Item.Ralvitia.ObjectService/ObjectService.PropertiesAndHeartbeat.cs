@@ -411,7 +411,7 @@ namespace Item.Ralvitia.ObjectService{
 		#region ComObjects, Telegram Data, Positiondata
 		RALVITIAStatusEventArgs CurrentState = new RALVITIAStatusEventArgs();
 		MotorData CurrentMotor = new MotorData();
-		LinearUnitData CurrentRALVITIA = new LinearUnitData();
+		LinearUnitData CurrentLMU = new LinearUnitData();
 		TempSensorData CurrentTempSensor = new TempSensorData();
 		GearboxUnitData CurrentGearbox = new GearboxUnitData();
 		LimitSwitchData CurrentLimitSwitch = new LimitSwitchData();
