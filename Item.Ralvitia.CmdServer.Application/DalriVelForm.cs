@@ -9,7 +9,7 @@ using static System.Environment;
 namespace Item.Ralvitia.CmdServer.Application
 {
     /// <summary>
-    /// Window whose only job is to host a background loop that keeps an DalriVel running and
+    /// Window whose only job is to host a background loop that keeps a DalriVel running and
     /// logs its lifecycle to a text file in the user's documents folder.
     /// </summary>
     public class DalriVelForm : Form
